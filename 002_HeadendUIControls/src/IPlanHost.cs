@@ -10,7 +10,7 @@ namespace Headend.UI.Controls;
 /// </summary>
 public interface IPlanHost
 {
-    Plan Plan { get; }
+    Plan? Plan { get; }
     JobDesign Design { get; }
     /// <summary>
     /// Default is null so hosts without a parts index need not implement it.
@@ -35,8 +35,8 @@ public interface IPlanHost
     void TogglesChanged();
     void ToolChanged(PlanTool tool);
     void TypeText(string text);
-    (double W, double H)? PaperArea { get; }
-    string PicturePath(string key);
+    (double, double)? PaperArea { get; }
+    string? PicturePath(string key);
     /// <summary>The selection as one part, kept together, to put down anywhere again.</summary>
     void CopySelection();
     void Paste(Pt at);

@@ -107,8 +107,8 @@ public sealed class SheetCanvas : Control
                             var g = new StreamGeometry();
                             using (var gc = g.Open())
                             {
-                                gc.BeginFigure(Screen(poly.Points[0].x, poly.Points[0].y), poly.Closed && shape.FillColor is not null);
-                                foreach (var p in poly.Points.Skip(1)) gc.LineTo(Screen(p.x, p.y));
+                                gc.BeginFigure(Screen(poly.Points[0].X, poly.Points[0].Y), poly.Closed && shape.FillColor is not null);
+                                foreach (var p in poly.Points.Skip(1)) gc.LineTo(Screen(p.X, p.Y));
                                 gc.EndFigure(poly.Closed);
                             }
                             ctx.DrawGeometry(poly.Closed && Parse(shape.FillColor) is { } f ? new SolidColorBrush(f) : null, Stroke(poly.Weight, shape, pen), g);

@@ -25,7 +25,7 @@ public sealed class SymbolIcon : Control
     public override void Render(DrawingContext ctx)
     {
         if (Symbols.Get(SymbolKey) is not { } def) return;
-        var points = def.Strokes.SelectMany(s => s.P).ToList();
+        var points = def.Strokes.SelectMany(s => s.pts).ToList();
         double minX = points.Min(p => p.X), maxX = points.Max(p => p.X), minY = points.Min(p => p.Y), maxY = points.Max(p => p.Y);
         // Four pixels of the cell are kept as a 2-pixel margin; extents under .01 are raised to
         // avoid dividing by zero for a flat or single-point symbol.

@@ -42,7 +42,7 @@ public static class CommentResponseLetter
         {
             string[] cols = { "Item", "Where", "Reviewer comment", "Our response", "Status" };
             for (int i = 0; i < cols.Length; i++)
-                Page.Text(X[i] + 0.03, y - LineH, cols[i], 0.095, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, true);
+                Page.Text(X[i] + 0.03, y - LineH, cols[i], 0.095, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, true);
 
             y -= 0.22;
             Page.Line(Left, y, Right, y, "E-SEC-TABL", 0.015);
@@ -53,7 +53,7 @@ public static class CommentResponseLetter
         // With no comments the table still gets one closed placeholder row, so it is never empty.
         var comments = submittal.Comments.Count > 0
             ? submittal.Comments
-            : new() { new ReviewComment { Comment = "No comments were recorded.", Status = CommentStatus.Closed } };
+            : new() { new ReviewComment { Comment = "No comments were recorded.", Status = CommentStatus.NoActionNeeded } };
 
         foreach (var c in comments)
         {
@@ -77,7 +77,7 @@ public static class CommentResponseLetter
             for (int col = 0; col < cells.Count; col++)
                 for (int l = 0; l < cells[col].Count; l++)
                     Page.Text(X[col] + 0.03, y - LineH - l * LineH, cells[col][l],
-                        Th, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, col == 0);
+                        Th, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, col == 0);
 
             y -= rowH;
             Page.Line(Left, y, Right, y, "E-SEC-TABL", 0.005);
@@ -89,16 +89,16 @@ public static class CommentResponseLetter
         int open = submittal.Comments.Count(x => x.IsOpen);
         Page.Text(Left, y - 0.35, open == 0 ? "All comments above are addressed."
             : $"{open} comment(s) are still being worked on; we'll follow up on them.",
-            0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, false);
+            0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, false);
         Page.Text(Left, y - 0.6, "Prepared by " + cover.PreparedBy + ", " + cover.CompanyName,
-            0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, false);
+            0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, false);
 
         // Footers go on after layout so every page knows the final page count.
         for (int p = 0; p < pages.Count; p++)
         {
             pages[p].Text(Left, 0.5, TitleBlock.Fit(
                 $"{cover.JobNumber} · Submittal {submittal.Number:00} · response to review",
-                5, 0.08, false), 0.08, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, false);
+                5, 0.08, false), 0.08, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, false);
             // Right aligned at the right margin.
             pages[p].Text(Right, 0.5, $"Page {p + 1} of {pages.Count}", 0.08, "E-SEC-TEXT", HAlign.Right);
         }
@@ -119,11 +119,11 @@ public static class CommentResponseLetter
             // Company text starts 0.2 in right of the logo, or at the margin when there is none.
             textX = Left + w + 0.2;
         }
-        p.Text(textX, 10.2, cover.CompanyName, 0.17, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, true);
+        p.Text(textX, 10.2, cover.CompanyName, 0.17, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, true);
         // At most three address lines fit above the rule at 9.50.
         for (int i = 0; i < cover.CompanyAddress.Count && i < 3; i++)
             p.Text(textX, 9.98 - i * LineH, TitleBlock.Fit(cover.CompanyAddress[i], Right - textX, Th),
-                Th, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, false);
+                Th, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, false);
         p.Line(Left, 9.50, Right, 9.50, "E-SEC-BORD", 0.02);
 
         double fy = 9.15;
@@ -131,7 +131,7 @@ public static class CommentResponseLetter
         {
             // Empty values skip the field and its row, so later fields move up.
             if (value.Length == 0) return;
-            p.Text(Left, fy, label, 0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Baseline, true);
+            p.Text(Left, fy, label, 0.11, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, true);
             p.Text(1.85, fy, TitleBlock.Fit(value, 5.9, 0.11), 0.11, "E-SEC-TEXT");
             fy -= 0.20;
         }

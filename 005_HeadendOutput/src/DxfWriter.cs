@@ -79,7 +79,7 @@ public static class DxfWriter
                     if (t.Rotation != 0) N(50, t.Rotation);
                     C(7, "STANDARD");
                     int h = t.H switch { HAlign.Center => 1, HAlign.Right => 2, _ => 0 };
-                    int v = t.V switch { VAlign.Center => 2, VAlign.Top => 3, _ => 0 };
+                    int v = t.V switch { VAlign.Middle => 2, VAlign.Top => 3, _ => 0 };
                     // The second alignment point is written only for non-default alignment; left
                     // and baseline use the insertion point alone.
                     if (h != 0 || v != 0)

@@ -27,7 +27,7 @@ public static class LogoTools
         double scale = Math.Min(1, (double)maxSide / Math.Max(box.Width, box.Height));
         using var final = scale < 1
             ? cropped.Resize(new SKImageInfo(Math.Max(1, (int)(box.Width * scale)),
-                Math.Max(1, (int)(box.Height * scale))), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear))
+                Math.Max(1, (int)(box.Height * scale))), SKFilterQuality.Medium)
             : cropped.Copy();
 
         using var image = SKImage.FromBitmap(final);

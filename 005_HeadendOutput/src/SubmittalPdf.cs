@@ -301,5 +301,3 @@ public static partial class SubmittalPdf
 }
 
 public enum PlotFit { FitToPaper, FullSize, HalfSize }
-
-public enum LabelStock { Avery5160, Printer2x1 }

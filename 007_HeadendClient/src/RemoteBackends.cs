@@ -163,7 +163,7 @@ public sealed class RemoteJobsBackend : IJobsBackend
         // Warm the cache with the details' underlay files. Best-effort: a failed
         // download is ignored.
         foreach (var key in details.SelectMany(d => d.Entities)
-            .Where(e => e.Kind == CadKind.Underlay && e.Text.Length > 0)
+            .Where(e => e.Kind == CadKind.Image && e.Text.Length > 0)
             .Select(e => e.Text).Distinct())
         {
             // Downloads run one at a time here, unlike the bounded parallel prefetch in OpenAsync.
@@ -191,7 +191,7 @@ public sealed class RemoteJobsBackend : IJobsBackend
         await Parallel.ForEachAsync(
             payload.Plans.Select(p => p.Underlay?.FileKey).OfType<string>()
                 .Concat(payload.Plans.SelectMany(p => p.Entities)
-                    .Where(e => e.Kind == CadKind.Underlay && e.Text.Length > 0)
+                    .Where(e => e.Kind == CadKind.Image && e.Text.Length > 0)
                     .Select(e => e.Text))
                 .Where(k => k.Length > 0).Distinct().ToList(),
             new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct },

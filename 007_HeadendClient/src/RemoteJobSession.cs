@@ -527,7 +527,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
     private async Task FetchFilesAsync(Entity e, CancellationToken ct)
     {
         if (_files == null || e is not Plan plan) return;
-        var keys = plan.Entities.Where(x => x.Kind == CadKind.BackgroundImage && x.Text.Length > 0)
+        var keys = plan.Entities.Where(x => x.Kind == CadKind.Image && x.Text.Length > 0)
             .Select(x => x.Text).ToList();
         if (plan.Underlay is { } under
             && under.FileKey is { Length: > 0 } underlayKey)

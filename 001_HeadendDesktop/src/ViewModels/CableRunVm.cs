@@ -1,4 +1,4 @@
-using Headend.Core.Design.CableRuns;
+using static Headend.Core.Design.CableRuns;
 
 namespace Headend.Desktop.ViewModels;
 

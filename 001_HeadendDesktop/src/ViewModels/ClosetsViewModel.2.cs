@@ -1,7 +1,6 @@
 using Headend.Core.Design;
 using Headend.Core.Jobs;
 using Headend.Core.Library;
-using Headend.Core.Rules;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -114,7 +114,7 @@ public sealed partial class JobWorkspaceViewModel : ObservableObject, IAsyncDisp
             case Headend.Core.Design.ProblemTarget.Device:
                 if (p.TargetId is Guid did) GoToItem(did);
                 break;
-            case Headend.Core.Design.ProblemTarget.Power:
+            case Headend.Core.Design.ProblemTarget.Closet:
                 SelectedTab = TabPower;
                 break;
         }

@@ -374,3 +374,7 @@ public sealed partial class LocationsViewModel : ObservableObject
         _ws.NotifyLocationsChanged();
     }
 }
+
+/// <summary>Where a dragged location lands against the one under the pointer: above it, into it,
+/// or below it.</summary>
+public enum DropSpot { Above, Into, Below }

@@ -4,7 +4,6 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Headend.Core.Library;
-using Headend.Core.Q360;
 
 namespace Headend.Desktop.ViewModels;
 

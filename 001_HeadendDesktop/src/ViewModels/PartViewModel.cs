@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Headend.Core.Jobs;
 using Headend.Core.Library;
-using Headend.Core.Q360;
 
 namespace Headend.Desktop.ViewModels;
 

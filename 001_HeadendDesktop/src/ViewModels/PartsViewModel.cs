@@ -293,7 +293,7 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
                 $"\n\nAlready attached (skipped): {plan.AlreadyAttached:N0}{unmatched}\n\n" +
                 "This only adds documents. Nothing else on the parts changes.";
 
-            if (!await Dialogs.ConfirmAsync("Add data sheets", msg, "Attach", destructive: false))
+            if (!await Dialogs.ConfirmAsync("Add data sheets", msg, "Attach", danger: false))
                 return;
 
             IsBusy = true;

@@ -15,6 +15,10 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     /// Async void so it can be called straight from the canvas; awaits run on the UI thread and
     /// nothing above can catch a throw.
     /// </summary>
+    public void Calibrate(Pt a, Pt b) => CalibrateAsync(a, b);
+
+    public void EditText(Guid shapeId) => EditEntityTextAsync(shapeId);
+
     private async void CalibrateAsync(Pt pointA, Pt pointB)
     {
         if (SelectedPlan is null || _ws.Dialogs is null)
@@ -58,7 +62,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             return;
         }
         // A shape id can name the text entity itself or the group it belongs to.
-        var entity = plan.Entities.FirstOrDefault(s => s.Type == CadEntityType.Text && (s.Id == shapeId || s.Group == shapeId));
+        var entity = plan.Entities.FirstOrDefault(s => s.Kind == CadKind.Text && (s.Id == shapeId || s.Group == shapeId));
         if (entity is null || _ws.Dialogs is null)
         {
             return;
@@ -71,9 +75,16 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         BeginChange();
         // Every text entity matching the id or group gets the new text, not only the first one
         // found above.
-        SelectedPlan.Entities = SelectedPlan.Entities.Select(s => s.Type == CadEntityType.Text && (s.Id == shapeId || s.Group == shapeId) ? s with { Text = text } : s).ToList();
+        SelectedPlan.Entities = SelectedPlan.Entities.Select(s => s.Kind == CadKind.Text && (s.Id == shapeId || s.Group == shapeId) ? WithText(s, text) : s).ToList();
         EndChange();
         RefreshLook();
+
+        static CadEntity WithText(CadEntity s, string text)
+        {
+            var copy = s.Clone();
+            copy.Text = text;
+            return copy;
+        }
     }
 
     // ---- Saved details, engineers only --------

@@ -1,15 +1,10 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Headend.Core.Assembly;
 using Headend.Core.Common;
 using Headend.Core.Jobs;
-using Headend.Core.Lifecycle;
-using Headend.Core.Takeoff;
 using Headend.Data;
-using Headend.Data.Admin;
 using Headend.Integrations;
-using Headend.Integrations.Catalog;
 using Headend.UI;
 using Headend.Output;
 using SkiaSharp;

@@ -7,7 +7,6 @@ using Headend.Core.Common;
 using Headend.Core.Jobs;
 using Headend.Core.Library;
 using Headend.Core.Plans;
-using Headend.Core.Storage;
 using Headend.Data;
 using Headend.Desktop.Services;
 using Headend.Output;
@@ -182,6 +181,19 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
 	#region Finding a detail by what it goes on
 
 	public static IReadOnlyList<string> LibraryGroups { get; } = ["All", "Wiring details", "Product drawings"];
+
+	/// <summary>The saved details and product drawings (LoadLibraryAsync), and the one being edited.</summary>
+	[ObservableProperty] public partial List<DetailTemplate> Library { get; set; } = [];
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(HasLibraryItem))]
+	public partial DetailTemplate? SelectedLibraryItem { get; set; }
+	[ObservableProperty] public partial string LibraryGroup { get; set; } = "All";
+	[ObservableProperty] public partial string LibrarySearch { get; set; } = "";
+	[ObservableProperty] public partial string EditName { get; set; } = "";
+	/// <summary>The linked parts, typed as part numbers separated by commas.</summary>
+	[ObservableProperty] public partial string EditParts { get; set; } = "";
+	[ObservableProperty] public partial string EditLockWords { get; set; } = "";
+	[ObservableProperty] public partial List<DoorItemCheck> EditDoorItems { get; set; } = [];
+	[ObservableProperty] public partial string LinkedPartsText { get; set; } = "";
 
 	/// <summary>The library, filtered and sorted the way the picker shows it.</summary>
 	public List<DetailTemplate> ShownLibrary

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Headend.Client;
 using Headend.Core.Common;
-using Headend.Core.Floorplan;
 using Headend.Core.Jobs;
 using Headend.Core.Library;
 using Headend.Core.Plans;
@@ -17,9 +16,6 @@ using Headend.Desktop.Services;
 using Headend.Integrations.Drawings;
 using Headend.UI.Controls;
 using Avalonia.Threading;
-using Headend.Core.Auth;
-using Headend.Core.Pipe;
-using Headend.UI.Shell;
 
 namespace Headend.Desktop.ViewModels;
 

@@ -5,7 +5,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Headend.Core.Cad;
 using Headend.Core.Plans;
 using Headend.Integrations;
 using Headend.UI.Controls;

@@ -71,17 +71,16 @@ public sealed partial class SoldViewModel : ObservableObject
     private async Task UpdateFromQ360Async()
     {
         var j = _ws.Job;
-        var dialogs = App.Resolve<IDialogs>();
+        if (_ws.Dialogs is not { } dialogs) return;
 
-        // A job that was never imported still has DateTime.MinValue. Any later time means an
-        // earlier import exists, so the shorter wording is shown.
-        var question = j.LastCsvUtc > System.DateTime.MinValue
-            ? $"This updates the sold items from a new export of the same job.\n\nLast imported {j.LastCsv}\n\nLabor, travel and misc lines are skipped. Nothing is changed in Q360."
+        // A job that already holds sold items had an earlier import, so the shorter wording is shown.
+        var question = _ws.Design.SoldItems.Count > 0
+            ? $"This updates the sold items from a new export of the same job.\n\nLabor, travel and misc lines are skipped. Nothing is changed in Q360."
             : "This imports the job's sold items from a Q360 job CSV export.\n\nIf that job's design was already imported, the imported parts are used — what the customer was sold, not what was drawn.\n\nThe CSV needs the Item Code, Part #, item Description, and the order number.\n\nIn Q360, open the job, right-click any part on its Pick List, choose Export to CSV, and send or save that file.";
 
-        if (!await dialogs.ConfirmAsync(question, "Sold items", "Choose a file")) return;
+        if (!await dialogs.ConfirmAsync("Sold items", question, "Choose a file")) return;
 
-        var path = await dialogs.PickOpenCsvAsync("Q360 job export");
+        var path = await dialogs.PickFileAsync("Q360 job export", "CSV", "*.csv");
         if (path == null) return;
 
         Q360JobExport export;
@@ -94,60 +93,46 @@ public sealed partial class SoldViewModel : ObservableObject
         }
         catch (System.Exception e)
         {
-            await App.Resolve<IDialogs>().WarnAsync($"Couldn't read that file: {e.Message}");
+            await dialogs.ShowMessageAsync("Can't read that file", e.Message);
             return;
         }
 
-        var plan = SoldItemSync.Plan(j.Design, export);
+        var plan = SoldItemSyncPlan.Plan(_ws.Design.SoldItems, export.Lines);
 
         // Here nothing would change, though the export may still have had lines, all of them
         // labor, travel or misc. Only this case returns without saving anything.
         if (plan.Changed.Count == 0 && plan.Added.Count == 0 && plan.Removed.Count == 0)
         {
-            await dialogs.InfoAsync(
-                $"{export.JobNo} — nothing sold in that export but labor, travel and misc.\n\n" +
+            await dialogs.ShowMessageAsync("Sold items",
+                $"{export.ProjectNo} — nothing sold in that export but labor, travel and misc.\n\n" +
                 $"{export.SkippedLabor:N0} of those lines were skipped. If this really is the job's full export, the sold list is already current.");
             return;
         }
 
-        var msg = $"Job {export.JobNo} — {export.Lines.Count:N0} sold lines.\n\n" +
+        var msg = $"Job {export.ProjectNo} — {export.Lines.Count:N0} sold lines.\n\n" +
                   Describe(plan, _ws.Services.PartIndex, export.SkippedLabor);
 
-        if (j.Design.SoldItems.Count == 0)
+        if (_ws.Design.SoldItems.Count == 0)
             msg += "\n\nNothing was imported before.";
 
-        if (!await dialogs.ConfirmAsync(msg, "Sold items"))
+        if (!await dialogs.ConfirmAsync("Sold items", msg))
             return;
 
         // Runs only after the user confirms. Cancelling at any earlier prompt returns before
         // anything on the job or design has been touched.
-        plan.ResetAccount();
-
-        // Take the system number from the export, but never clobber one the design already has.
-        if (!string.IsNullOrWhiteSpace(export.SystemNo) && string.IsNullOrWhiteSpace(j.Design.SystemNo)) j.Design.SystemNo = export.SystemNo;
-
-        // The plan's lines replace the whole sold list, including lines counted as unchanged. So
-        // the plan must carry every line, not only the differences.
-        j.Design.SoldItems = plan.Lines;
-        // The export's own account wins; otherwise keep the one to hand.
-        if (!string.IsNullOrWhiteSpace(export.SalesPerson) || string.IsNullOrWhiteSpace(j.Design.SalesPerson))
-            j.Design.SalesPerson = export.SalesPerson;
-        j.CloudJobNo = export.JobNo;
-        j.LastCsv = "Sold items imported from a Q360 CSV export";
-        j.LastCsvUtc = System.DateTime.UtcNow;
+        _ws.Design.ApplySold(plan, _ws.Services.PartIndex, _ws.Services.CurrentUser);
+        j.Q360ProjectId = export.ProjectNo;
 
         // The design numbers come from here — they've changed, so anything drawn from them is stale.
-        foreach (var sys in j.Design.Systems) sys.Reset();
-
-        _ws.InvalidateDesign();
-        _ws.NotifyChanged();
+        _ws.NotifySoldChanged();
+        _ws.Changed();
 
         Refresh();
 
         int skippedLabor = export.SkippedLabor;
 
         if (skippedLabor > 0)
-            await dialogs.InfoAsync(
+            await dialogs.ShowMessageAsync("Sold items",
                 $"{skippedLabor:N0} labor / travel / misc lines were left out.\n\n" +
                 "The Design tab compares what it found on the sheets against this list — item for item. " +
                 "A labor line isn't drawn on any sheet, so left in it would show up there as a line that wasn't sold.");
@@ -177,7 +162,7 @@ public sealed partial class SoldViewModel : ObservableObject
         if (skippedLabor > 0)      results.AppendLine($"Labor / travel / misc lines skipped: {skippedLabor:N0}");
 
         // Under the counts, list the changed lines with their new numbers, and the removals — at most 12.
-        var changes = plan.Changed.Select(c => $"  {c.NewLine.PartNumber}: {c.OldLine.Quantity:0.##} → {c.NewLine.Quantity:0.##}  {c.NewLine.Description}")
+        var changes = plan.Changed.Select(c => $"  {c.Incoming.PartNumber}: {c.Existing.Quantity:0.##} → {c.Incoming.Quantity:0.##}  {c.Incoming.Description}")
             .Concat(plan.Removed.Select(r => $"  removed {r.Quantity:0.##} × {r.PartNumber}  {r.Description}"))
             .Take(12).ToList();
         if (changes.Count > 0)

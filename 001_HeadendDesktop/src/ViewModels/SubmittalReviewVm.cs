@@ -54,7 +54,7 @@ public sealed partial class SubmittalReviewVm : ObservableObject
     public string ReviewFileName => S.ReviewFileName;
     /// <summary>Resubmit applies only to the statuses that call for changes.</summary>
     public bool CanResubmit
-        => S.Status is SubmittalStatus.ApprovedAsNoted or SubmittalStatus.Revise or SubmittalStatus.Rejected;
+        => S.Status is SubmittalStatus.ApprovedAsNoted or SubmittalStatus.ReviseAndResubmit or SubmittalStatus.Rejected;
 
     public string Counts
         => Comments.Count == 0

@@ -242,7 +242,7 @@ public sealed partial class SubmittalsViewModel : ObservableObject
         // groups.
         var byId = picked.ToDictionary(r => r.Line.PartId);
         return SubmittalPlanner.Group(byId.Values.Select(r => r.Line), Order)
-            .Select(g => new PreviewGroup(g.Heading, g.Items.Select(l => byId[l.PartId]).ToList()))
+            .Select(g => new PreviewGroup(g.Key, g.Rows.Select(l => byId[l.PartId]).ToList()))
             .ToList();
     }
 
@@ -521,8 +521,109 @@ public sealed partial class SubmittalsViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsResubmittal), nameof(ResubmitText))]
     public partial int? ResubmitOf { get; set; }
 
+    public bool IsResubmittal => ResubmitOf is not null;
+
     [RelayCommand]
     private partial Task BuildAsync();
+
+    /// <summary>
+    /// Builds the package (cover, product index, drawing set, data sheets, product drawings) in the
+    /// order previewed, saves it where the user says, stores a copy with the job's files and records
+    /// the submittal on the job.
+    /// </summary>
+    private partial async Task BuildAsync()
+    {
+        if (_ws.Dialogs is not { } d || Busy || !CanEdit)
+            return;
+        List<SubmittalRowVm> picked = Rows.Where(r => r.Include).ToList();
+        if (picked.Count == 0)
+        {
+            await d.ShowMessageAsync("Nothing picked", "Tick the products to include first.");
+            return;
+        }
+        var job = _ws.Job;
+        int number = job.Submittals.Select(x => x.Number).DefaultIfEmpty(0).Max() + 1;
+        string name = string.Concat($"{job.JobNumber} Submittal {number:00}".Trim().Split(System.IO.Path.GetInvalidFileNameChars()));
+        string? path = await d.SaveFileAsync("Save the submittal", name + ".pdf", "PDF", "pdf");
+        if (path is null)
+            return;
+
+        Busy = true;
+        string? drawingsPdf = null;
+        try
+        {
+            AppServices services = _ws.Services;
+            var files = services.Files;
+            var std = services.Standards;
+            var items = new List<Headend.Output.SubmittalItem>();
+            foreach ((string heading, SubmittalRowVm r) in OrderedPicks(picked))
+            {
+                var local = new List<string>();
+                foreach ((string file, _) in DocsOf(r))
+                    local.Add(await files.EnsureLocalAsync(file));
+                items.Add(new Headend.Output.SubmittalItem(r.Line, local, heading));
+            }
+            if (IncludeProductDrawings)
+                await AddProductDrawingsAsync(items, std);
+
+            Headend.Core.Jobs.JobDesign design = _ws.Design;
+            if (IncludeDrawings)
+            {
+                string set = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"headend-drawings-{System.Guid.NewGuid():N}.pdf");
+                await Task.Run(() => Headend.Output.SkiaSheetRenderer.WritePdf(
+                    DrawingSet.Build(design, services.PartIndex, std, services.CurrentUser, services.InitialsOf, System.DateTimeOffset.Now, key => files.PathFor(key)),
+                    set, $"{job.JobNumber} Drawings", services.CurrentUserName));
+                _tempFiles.Add(set);
+                drawingsPdf = set;
+            }
+
+            string logo = std.LogoKey.Length > 0 ? await files.EnsureLocalAsync(std.LogoKey) : "";
+            var cover = new Headend.Output.SubmittalCover(
+                std.CompanyName, std.AddressLines, logo,
+                job.JobNumber, job.Name, job.Customer, job.SiteAddress, job.GeneralContractor,
+                number, Title.Trim(), System.DateTimeOffset.Now, services.CurrentUserName);
+            var result = await Task.Run(() => Headend.Output.SubmittalPdf.Build(path, cover, items, drawingsPdf));
+            string key = await files.SaveAsync(path);
+
+            job.Submittals = [.. job.Submittals, new Submittal
+            {
+                Number = number,
+                Title = Title.Trim(),
+                Date = System.DateTimeOffset.Now,
+                By = services.CurrentUser,
+                PartIds = picked.Select(r => r.Line.PartId).ToList(),
+                IncludedDrawings = IncludeDrawings,
+                PageCount = result.PageCount,
+                FileKey = key,
+                ResubmittalOf = ResubmitOf,
+            }];
+            ResubmitOf = null;
+            Previewing = false;
+            _groups = null;
+            Refresh();
+            _ws.Changed();
+
+            if (result.Missing.Count > 0)
+                await d.ShowMessageAsync("Some files were left out",
+                    string.Join(System.Environment.NewLine, result.Missing));
+            d.OpenFile(path);
+        }
+        catch (System.IO.IOException ex)
+        {
+            await d.ShowMessageAsync("Can't save the PDF", ex.Message + "\n\nIf it's open in a PDF viewer, close it and try again.");
+        }
+        catch (Exception ex) when (ex is System.UnauthorizedAccessException or Headend.Client.ServerException)
+        {
+            await d.ShowMessageAsync("Couldn't build the submittal", ex.Message);
+        }
+        finally
+        {
+            foreach (string f in _tempFiles)
+                try { System.IO.File.Delete(f); } catch (System.IO.IOException) { }
+            _tempFiles.Clear();
+            Busy = false;
+        }
+    }
 
     [RelayCommand]
     private async Task OpenAsync(SubmittalHistoryVm? row)

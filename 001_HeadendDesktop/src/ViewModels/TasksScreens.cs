@@ -147,3 +147,86 @@ public sealed partial class DesignRowVm : ObservableObject
     [ObservableProperty] public partial string AssignedTo { get; set; } = "";
     [ObservableProperty] public partial decimal? Days { get; set; }
 }
+
+/// <summary>
+/// "Plan field work": the closets the crew works from (the stops), in the order they go, the steps at
+/// each, and how to sequence them. Create builds the linked field tasks (FieldPlan) and hooks them onto
+/// the GC dates; planning again replaces the field tasks planned before.
+/// </summary>
+public sealed partial class FieldPlannerVm : ObservableObject
+{
+    public FieldPlannerVm(TasksViewModel owner)
+    {
+        _owner = owner;
+        // Reopening starts from the stops and item order of the field tasks already planned.
+        foreach (var stop in FieldPlan.Remembered(owner.Ws.Design, owner.Tasks))
+        {
+            var label = owner.Ws.Design.FindLocation(stop.ClosetId)?.Label ?? "";
+            Stops.Add(new FieldItemVm(stop.ClosetId, label, label));
+            _items[stop.ClosetId] = stop.ItemIds;
+        }
+        foreach (var step in FieldPlan.Steps) Steps.Add(new FieldStepVm(step));
+        Start = owner.Calendar.OnOrAfter(owner.Today.AddDays(1)).ToDateTime(TimeOnly.MinValue);
+    }
+
+    private readonly TasksViewModel _owner;
+    private readonly Dictionary<Guid, List<Guid>> _items = new();
+
+    public ObservableCollection<FieldItemVm> Stops { get; } = new();
+    public ObservableCollection<FieldStepVm> Steps { get; } = new();
+    public static IReadOnlyList<FieldOrder> Orders { get; } = Enum.GetValues<FieldOrder>();
+    [ObservableProperty] public partial FieldItemVm? SelectedStop { get; set; }
+    [ObservableProperty] public partial FieldOrder Order { get; set; }
+    /// <summary>Doors or devices per task on the per-door steps; 0 keeps a stop's step whole.</summary>
+    [ObservableProperty] public partial decimal? DoorsPerTask { get; set; } = 10;
+    [ObservableProperty] public partial DateTime? Start { get; set; }
+    [ObservableProperty] public partial string Crew { get; set; } = "";
+
+    [RelayCommand] private void MoveStopUp() => MoveStop(-1);
+    [RelayCommand] private void MoveStopDown() => MoveStop(1);
+    private void MoveStop(int by)
+    {
+        if (SelectedStop is not { } s) return;
+        var i = Stops.IndexOf(s);
+        var j = Math.Clamp(i + by, 0, Stops.Count - 1);
+        if (i != j) Stops.Move(i, j);
+    }
+
+    /// <summary>Puts the stops in name order, numbers as numbers (HE-2 before HE-10).</summary>
+    [RelayCommand]
+    private void SortStops()
+    {
+        var sorted = Stops.OrderBy(s => s.SortKey, NaturalOrder.Instance).ToList();
+        for (var i = 0; i < sorted.Count; i++) Stops.Move(Stops.IndexOf(sorted[i]), i);
+    }
+
+    [RelayCommand] private void Cancel() => _owner.FieldPlanner = null;
+
+    [RelayCommand]
+    private async Task CreateAsync()
+    {
+        var dlg = _owner.Ws.Dialogs;
+        if (dlg is null || Start is null) return;
+        var stops = Stops.Where(s => s.Include).Select(s => new FieldStop(s.Id, _items[s.Id])).ToList();
+        var steps = Steps.Where(s => s.Include).Select(s => s.Name).ToList();
+        if (stops.Count == 0 || steps.Count == 0)
+        {
+            await dlg.ShowMessageAsync("Nothing to plan", "Tick at least one closet and one step.");
+            return;
+        }
+        var job = _owner.Ws.Design;
+        var old = _owner.Tasks.Where(t => t.GeneratedKey.StartsWith(FieldPlan.KeyPrefix, StringComparison.Ordinal)).ToList();
+        if (old.Count > 0 && !await dlg.ConfirmAsync("Plan field work",
+                $"This replaces the {old.Count} field tasks planned before.", "Replace", danger: true)) return;
+        foreach (var t in old) job.RemoveTask(t);
+        var order = _owner.Tasks.Select(t => t.SortOrder).DefaultIfEmpty(0).Max();
+        var built = FieldPlan.Build(job, new FieldPlanOptions(stops, steps, Order, (int)(DoorsPerTask ?? 0),
+            DateOnly.FromDateTime(Start.Value), Crew), _owner.Ws.Services.CurrentUser, order);
+        _owner.Tasks.AddRange(built);
+        FieldPlan.Link(job, _owner.Tasks, built);
+        _owner.FieldPlanner = null;
+        _owner.Filter = "Field work";
+        _owner.Refresh();
+        _owner.Ws.Changed();
+    }
+}

@@ -261,7 +261,7 @@ public sealed partial class TasksViewModel : ObservableObject
         if (picked.Count == 0) return;
 
         var what = picked.Count == 1 ? $"\"{picked[0].Title}\"" : $"{picked.Count} tasks";
-        if (!await d.ConfirmAsync(picked.Count == 1 ? "Delete task" : "Delete tasks", $"Delete {what}? Tasks that waited on them will wait on what they waited on instead.", "Delete", destructive: true)) return;
+        if (!await d.ConfirmAsync(picked.Count == 1 ? "Delete task" : "Delete tasks", $"Delete {what}? Tasks that waited on them will wait on what they waited on instead.", "Delete", danger: true)) return;
         // Tasks are removed one at a time, so a task that waited on more than one picked task is
         // rewired on each pass.
         foreach (var t in picked) ws.Design.RemoveTask(t);
@@ -312,7 +312,7 @@ public sealed partial class TasksViewModel : ObservableObject
             $"Adds {added.Count} tasks: kickoff, submittal, ordering and lead time, door hardware by others, owner IT, closet power, " +
             $"GC dates for {areaMarkers} work area(s) (area ready, ceilings close, doors hung), programming, punch and closeout.\n\n" +
             "GC dates start as estimates: enter the GC's real dates and tick \"Date set by GC\". Then use Plan field work for the techs' order; it hooks onto these dates.",
-            "Add tasks", destructive: false)) return;
+            "Add tasks", danger: false)) return;
         // Nothing is added when the user cancels the confirmation, even though the tasks were
         // already built.
         Tasks.AddRange(added);

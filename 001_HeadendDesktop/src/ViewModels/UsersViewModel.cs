@@ -183,7 +183,7 @@ public sealed partial class UsersViewModel : ObservableObject
     {
         if (Selected is null || Dialogs is null)
             return;
-        if (!await Dialogs.ConfirmAsync("Sign out everywhere", $"Sign {Selected.Name} out of every PC, phone and tablet now? Use this for a lost device.", "Sign out", destructive: true))
+        if (!await Dialogs.ConfirmAsync("Sign out everywhere", $"Sign {Selected.Name} out of every PC, phone and tablet now? Use this for a lost device.", "Sign out", danger: true))
             return;
         try
         {

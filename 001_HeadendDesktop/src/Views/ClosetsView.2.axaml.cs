@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -92,7 +93,7 @@ public partial class ClosetsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Closets"),
             [!ComboBox.SelectedItemProperty] = new Binding("SelectedCloset"),
-            PlaceholderText = "Add closets under Locations",
+            Watermark = "Add closets under Locations",
         });
 
         // The whole action group is disabled until a closet is chosen. Remove and Renumber also
@@ -294,13 +295,13 @@ public partial class ClosetsView : UserControl
         fields.Children.Add(Field("Label (shown on drawings)", new TextBox
         {
             [!TextBox.TextProperty] = Edit("Label", ""),
-            PlaceholderText = "e.g. VMS Server, Paging Amplifier",
+            Watermark = "e.g. VMS Server, Paging Amplifier",
         }));
         fields.Children.Add(Field("Part", new AutoCompleteBox
         {
             [!AutoCompleteBox.ItemsSourceProperty] = new Binding("PartOptions"),
             [!AutoCompleteBox.SelectedItemProperty] = Edit("PartItem", null),
-            PlaceholderText = "Search part…",
+            Watermark = "Search part…",
             FilterMode = AutoCompleteFilterMode.Custom,
             ItemFilter = PickerFilters.Part,
             MinimumPrefixLength = 2,
@@ -401,7 +402,7 @@ public partial class ClosetsView : UserControl
             Content = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("PortRows"),
-                ItemTemplate = new FuncDataTemplate<PortRowVm>((row, _) => BuildPortRow(row)),
+                ItemTemplate = new FuncDataTemplate<PortRowVm>((row, _) => BuildSlotRow()),
             },
         });
 
@@ -479,7 +480,7 @@ public partial class ClosetsView : UserControl
         TextBox box = new()
         {
             [!TextBox.TextProperty] = Edit(path, ""),
-            PlaceholderText = placeholder,
+            Watermark = placeholder,
         };
         Grid.SetRow(box, row);
         Grid.SetColumn(box, column);

@@ -21,8 +21,6 @@ public partial class ClosetsView : UserControl
     public static readonly FuncDataTemplate<object> SlotRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildSlotRow());
 
-    public ClosetsView() => InitializeComponent();
-
     private static Control BuildSlotRow()
     {
         // Column widths: a fixed 80-pixel label, a star column for the drop-down, and an
@@ -43,7 +41,7 @@ public partial class ClosetsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.SemiBold
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.Bind(TextBlock.TextProperty, new Binding("PortLabel"));
         // The label has no column set, so it stays in column 0.
         grid.Children.Add(label);
 
@@ -55,7 +53,7 @@ public partial class ClosetsView : UserControl
         // Options is bound before SelectedOption so the list is already there when the selection
         // is matched against it.
         choice.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
-        choice.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
+        choice.Bind(ComboBox.SelectedItemProperty, new Binding("Device"));
         grid.Children.Add(choice);
 
         var lockBox = new CheckBox
@@ -64,7 +62,7 @@ public partial class ClosetsView : UserControl
             Content = "Lock"
         };
         Grid.SetColumn(lockBox, 2);
-        lockBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsLocked"));
+        lockBox.Bind(CheckBox.IsCheckedProperty, new Binding("Locked"));
         grid.Children.Add(lockBox);
 
         return grid;

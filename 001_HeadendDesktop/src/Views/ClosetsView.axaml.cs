@@ -5,7 +5,7 @@ namespace Headend.Desktop.Views;
 public partial class ClosetsView : UserControl
 {
     /// <summary>
-    /// InitializeComponent loads the XAML layout; without it the view shows nothing.
+    /// BuildLayout builds the page in code; without it the view shows nothing.
     /// </summary>
-    public ClosetsView() => InitializeComponent();
+    public ClosetsView() => BuildLayout();
 }

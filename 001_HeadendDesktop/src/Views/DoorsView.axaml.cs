@@ -10,6 +10,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -49,6 +50,57 @@ public partial class DoorsView : UserControl
 
     private DoorsViewModel? Vm => DataContext as DoorsViewModel;
 
+    // The grid's columns: tag, description, type, the room and closet picks, what the door is,
+    // one tick column per door item, and the pick status; each header carries its filter.
+    private void BuildColumns()
+    {
+        var grid = this.FindControl<DataGrid>("Grid")!;
+        DataGridColumn Text(string label, string column, string property, double width) => Named(new DataGridTextColumn
+        {
+            Header = FilterHeader(label, column),
+            Binding = new Binding(property),
+            Width = new DataGridLength(width),
+        }, label);
+
+        grid.Columns.Add(Text("Tag", "tag", nameof(DoorRow.Tag), 90));
+        grid.Columns.Add(Text("Description", "description", nameof(DoorRow.Description), 200));
+        grid.Columns.Add(Named(new DataGridTemplateColumn
+        {
+            Header = FilterHeader("Type", "type"),
+            Width = new DataGridLength(110),
+            CellTemplate = new FuncDataTemplate<DoorRow>((_, _) => new ComboBox
+            {
+                ItemsSource = DoorsViewModel.DoorTypes,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                BorderThickness = new Thickness(0),
+                Background = Brushes.Transparent,
+                [!SelectingItemsControl.SelectedItemProperty] = new Binding(nameof(DoorRow.DoorType)) { Mode = BindingMode.TwoWay },
+            }),
+        }, "Type"));
+        grid.Columns.Add(Named(ComboColumn(FilterHeader("Room", "room"), 170, nameof(DoorRow.Room), RoomItems), "Room"));
+        grid.Columns.Add(Named(ComboColumn(FilterHeader("Closet", "closet"), 130, nameof(DoorRow.Closet), ClosetItems), "Closet"));
+        grid.Columns.Add(Text("What it is", "detail", nameof(DoorRow.Detail), 150));
+        foreach (var type in DoorsViewModel.ItemTypes)
+        {
+            var key = type.Key;
+            grid.Columns.Add(Named(new DataGridTemplateColumn
+            {
+                Header = TickHeader(type),
+                Width = new DataGridLength(58),
+                CellTemplate = new FuncDataTemplate<DoorRow>((_, _) => TickCell(key)),
+            }, type.Label));
+        }
+        grid.Columns.Add(Named(new DataGridTextColumn
+        {
+            Header = FilterHeader("Parts", "parts"),
+            Binding = new Binding(nameof(DoorRow.PartsStatus)),
+            IsReadOnly = true,
+            Width = new DataGridLength(90),
+        }, "Parts"));
+        grid.CellPointerPressed += OnCellPressed;
+        DataContextChanged += OnDataContextChanged;
+    }
+
     private void ResetHeaders()
     {
         // Clearing a filter box raises TextChanged; the flag stops each box from sending
@@ -72,7 +124,7 @@ public partial class DoorsView : UserControl
     {
         var box = new TextBox
         {
-            PlaceholderText = "filter",
+            Watermark = "filter",
             FontSize = 11,
             MinHeight = 22,
             Height = 22,
@@ -127,7 +179,7 @@ public partial class DoorsView : UserControl
             pick[ToolTip.TipProperty] = state == null ? $"Filter by {type.Label}: click for doors that have it (✓), again for doors that don't (✗), again for any." : $"{(state==true?"doors that have it (✓); click for doors that don't (✗)":"doors that don't (✗); click for any")}.";
             // A null type clears the component filter; otherwise the bool chooses between doors
             // that have the component and doors that don't.
-            Vm?.SetInfestedByFilter(state == null ? null : type, state == true);
+            Vm?.SetTickFilter(type.Key, state);
         };
         // Resets the local state along with the visuals, so the next click starts again from "has
         // it".

@@ -51,7 +51,7 @@ public partial class DoorsView : UserControl
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });
         partPicker.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("Part"));
-        partPicker.Bind(AutoCompleteBox.PlaceholderTextProperty, new Binding("PartPlaceholder"));
+        partPicker.Bind(AutoCompleteBox.WatermarkProperty, new Binding("PartPlaceholder"));
 
         var clearPart = new Button
         {
@@ -94,7 +94,7 @@ public partial class DoorsView : UserControl
         quantityGrid.Children.Add(quantity);
         quantityGrid.Children.Add(responsibility);
 
-        var notes = new TextBox { PlaceholderText = "Notes" };
+        var notes = new TextBox { Watermark = "Notes" };
         notes.Bind(TextBox.TextProperty, new Binding("Notes"));
 
         var stack = new StackPanel { Spacing = 6 };

@@ -150,7 +150,7 @@ public partial class FieldChangesView : UserControl
         };
         whatGrid.Children.Add(FieldLabel("What changed (short)"));
         whatGrid.Children.Add(At(FieldLabel("Kind"), 0, 2));
-        var headline = At(new TextBox { PlaceholderText = "e.g. Camera C-12 moved to the east wall" }, 1, 0);
+        var headline = At(new TextBox { Watermark = "e.g. Camera C-12 moved to the east wall" }, 1, 0);
         headline.Bind(TextBox.TextProperty, new Binding("Headline"));
         Editable(headline);
         whatGrid.Children.Add(headline);
@@ -203,7 +203,7 @@ public partial class FieldChangesView : UserControl
         foundOn.Bind(CalendarDatePicker.SelectedDateProperty, new Binding("FoundOn"));
         Editable(foundOn);
         reportGrid.Children.Add(foundOn);
-        var reason = At(new TextBox { PlaceholderText = "e.g. Ductwork in the way" }, 1, 4);
+        var reason = At(new TextBox { Watermark = "e.g. Ductwork in the way" }, 1, 4);
         reason.Bind(TextBox.TextProperty, new Binding("Reason"));
         Editable(reason);
         reportGrid.Children.Add(reason);
@@ -264,7 +264,7 @@ public partial class FieldChangesView : UserControl
         // Engineer review.
         var reviewNote = new TextBox
         {
-            PlaceholderText = "Note (needed to reject)",
+            Watermark = "Note (needed to reject)",
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 40,

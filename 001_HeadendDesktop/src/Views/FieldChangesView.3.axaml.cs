@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Templates;
-using Headend.UI.Services;
-using Headend.UI.ViewModels;
 
 namespace Headend.Desktop.Views;
 

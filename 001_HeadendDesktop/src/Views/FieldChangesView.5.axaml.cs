@@ -60,7 +60,7 @@ public partial class FieldChangesView : UserControl
             editorPanel.Children.Add(valueBox);
             valueBox.Bind(TextBox.TextProperty, new Binding("New"));
             valueBox.Bind(Visual.IsVisibleProperty, new Binding("IsValue"));
-            valueBox.PlaceholderText = "New value";
+            valueBox.Watermark = "New value";
 
             var partBox = new AutoCompleteBox();
             editorPanel.Children.Add(partBox);
@@ -69,7 +69,7 @@ public partial class FieldChangesView : UserControl
             // The part search and the texture list share one visibility flag, so both show
             // together in the same cell.
             partBox.Bind(Visual.IsVisibleProperty, new Binding("IsReplaceExisting"));
-            partBox.PlaceholderText = "Search part…";
+            partBox.Watermark = "Search part…";
             // Custom mode hands all matching to PickerFilters.Part; without it ItemFilter is not
             // used.
             partBox.FilterMode = AutoCompleteFilterMode.Custom;

@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Headend.Desktop.ViewModels;
-using Avalonia.Markup.Xaml;
 namespace Headend.Desktop.Views
 {
     /// <summary>
@@ -19,11 +18,6 @@ namespace Headend.Desktop.Views
         /// </summary>
         internal static readonly FuncDataTemplate<SetupPartRow> PartRowTemplate =
             new FuncDataTemplate<SetupPartRow>((row, scope) => BuildPartRow());
-
-        public JobOverviewView()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
 
         private static Control BuildPartRow()
         {
@@ -44,10 +38,10 @@ namespace Headend.Desktop.Views
                 ItemFilter = PickerFilters.Part,
                 MinimumPrefixLength = 2,
                 MaxDropDownHeight = 300,
-                PlaceholderText = "Search part…",
+                Watermark = "Search part…",
             };
             partBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("PartOptions"));
-            partBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedPart"));
+            partBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("Part"));
             grid.Children.Add(partBox);
 
             var quantityBox = new NumericUpDown
@@ -78,9 +72,9 @@ namespace Headend.Desktop.Views
                 ShowButtonSpinner = false,
             };
             Grid.SetColumn(perCountBox, 6);
-            perCountBox.Bind(NumericUpDown.ValueProperty, new Binding("PerN"));
+            perCountBox.Bind(NumericUpDown.ValueProperty, new Binding("Every"));
             // The N box is shown only while IsPerN is true.
-            perCountBox.Bind(Visual.IsVisibleProperty, new Binding("IsPerN"));
+            perCountBox.Bind(Visual.IsVisibleProperty, new Binding("ShowEvery"));
             ToolTip.SetTip(perCountBox, "N, e.g. 8 for one ACM8 per 8 locks");
             grid.Children.Add(perCountBox);
 

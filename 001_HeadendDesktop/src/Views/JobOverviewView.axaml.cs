@@ -7,7 +7,7 @@ namespace Headend.Desktop.Views;
 public partial class JobOverviewView : UserControl
 {
     /// <summary>
-    /// Code-behind for the job overview screen; layout comes from the paired XAML.
+    /// Code-behind for the job overview screen; InitializeComponent builds the layout in code.
     /// </summary>
     public JobOverviewView()
     {

@@ -152,7 +152,7 @@ public partial class JobOverviewView : UserControl
         grid.Children.Add(setups);
 
         var setupName = At(BoundTextBox("SelectedSetupName"), 0, 4);
-        setupName.PlaceholderText = "Setup name, e.g. LNL-2220 IDF";
+        setupName.Watermark = "Setup name, e.g. LNL-2220 IDF";
         ToolTip.SetTip(setupName, "Rename this setup");
         grid.Children.Add(setupName);
 
@@ -197,7 +197,7 @@ public partial class JobOverviewView : UserControl
                 new Setter(AutoCompleteBox.ItemFilterProperty, PickerFilters.Part),
                 new Setter(AutoCompleteBox.MinimumPrefixLengthProperty, 2),
                 new Setter(AutoCompleteBox.MaxDropDownHeightProperty, 300d),
-                new Setter(AutoCompleteBox.PlaceholderTextProperty, "Search part…"),
+                new Setter(AutoCompleteBox.WatermarkProperty, "Search part…"),
             },
         });
 
@@ -259,11 +259,11 @@ public partial class JobOverviewView : UserControl
         var panel = new StackPanel { Spacing = 6 };
         panel.Children.Add(Label("More parts in this setup (e.g. ACM8, VR10): auto-design adds these too"));
 
-        // Each SetupPartRow in SetupParts gets its own row built by BuildSetupPartRow. The list
+        // Each SetupPartRow in SetupParts gets its own row built by BuildPartRow. The list
         // re-renders as the bound collection changes.
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<SetupPartRow>((row, _) => BuildSetupPartRow(row)),
+            ItemTemplate = new FuncDataTemplate<SetupPartRow>((row, _) => BuildPartRow()),
         };
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("SetupParts"));
         panel.Children.Add(rows);
@@ -303,7 +303,7 @@ public partial class JobOverviewView : UserControl
         grid.Children.Add(busAddress);
 
         var specReference = At(BoundTextBox("SpecReference"), 1, 8);
-        specReference.PlaceholderText = "e.g. 28 10 05, 1.5.1";
+        specReference.Watermark = "e.g. 28 10 05, 1.5.1";
         grid.Children.Add(specReference);
 
         return grid;

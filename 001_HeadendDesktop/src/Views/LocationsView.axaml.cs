@@ -220,7 +220,7 @@ public partial class LocationsView : UserControl
         {
             // DropPlace reports the hovered node itself as the parent, so a Below drop here
             // becomes that node's first child rather than its sibling.
-            if (spot == DropSpot.Below && place.parent == node!.Location.Id)
+            if (spot == DropSpot.Below && place.Parent == node!.Location.Id)
             {
                 // Its own first child — indent the line so it reads as the
                 // child's level, not the parent's.

@@ -95,7 +95,7 @@ public partial class MainWindow : Window, IDialogs
         => MessageWindow.ChooseAsync(this, title, prompt, options);
 
     public Task<bool> EditEngineeringAsync(PartEngineeringViewModel vm)
-        => new PartEngineeringWindow(vm).ShowDialog<bool>(this);
+        => new PartEngineeringWindow { DataContext = vm }.ShowDialog<bool>(this);
 
     public void OpenFile(string path)
     {

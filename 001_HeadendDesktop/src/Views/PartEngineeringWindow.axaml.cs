@@ -9,6 +9,6 @@ public partial class PartEngineeringWindow : Window
     /// <summary>
     /// The Cancel button is marked IsCancel, so pressing Escape also runs this.
     /// </summary>
-    private void OnCancel(object? s, RoutedEventArgs e) => Close();
-    private void OnSave(object? s, RoutedEventArgs e) => Close();
+    private void OnCancel(object? s, RoutedEventArgs e) => Close(false);
+    private void OnSave(object? s, RoutedEventArgs e) => Close(true);
 }

@@ -73,7 +73,7 @@ public partial class PartEngineeringWindow : Window
         portType.DisplayMemberBinding = new Binding("Name");
         grid.Children.Add(portType);
 
-        var note = new TextBox { PlaceholderText = "Note (optional)" };
+        var note = new TextBox { Watermark = "Note (optional)" };
         Grid.SetColumn(note, 6);
         note.Bind(TextBox.TextProperty, new Binding("Note"));
         grid.Children.Add(note);

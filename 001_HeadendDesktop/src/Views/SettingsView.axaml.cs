@@ -41,13 +41,13 @@ public partial class SettingsView : UserControl
             Margin = new Thickness(0, 2, 0, 2)
         };
 
-        var label = new TextBox { PlaceholderText = "e.g. SOD (Supplied By Others)" };
-        label.Bind(TextBox.TextProperty, new Binding("Label"));
+        var label = new TextBox { Watermark = "e.g. SOD (Supplied By Others)" };
+        label.Bind(TextBox.TextProperty, new Binding("Name"));
         grid.Children.Add(label);
 
-        var abbreviation = new TextBox { PlaceholderText = "e.g. SOD" };
+        var abbreviation = new TextBox { Watermark = "e.g. SOD" };
         Grid.SetColumn(abbreviation, 2);
-        abbreviation.Bind(TextBox.TextProperty, new Binding("Abbreviation"));
+        abbreviation.Bind(TextBox.TextProperty, new Binding("ShortName"));
         grid.Children.Add(abbreviation);
 
         var wiring = new ComboBox
@@ -62,7 +62,7 @@ public partial class SettingsView : UserControl
 
         var remove = new Button { Content = "✕" };
         Grid.SetColumn(remove, 6);
-        remove.Bind(Button.CommandProperty, SettingsCommand("RemoveWiringTermCommand"));
+        remove.Bind(Button.CommandProperty, SettingsCommand("RemoveCustomItemCommand"));
         // An empty binding passes the row's own item, telling the command which entry to remove.
         remove.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(remove);
@@ -81,7 +81,7 @@ public partial class SettingsView : UserControl
 
         var name = new TextBox
         {
-            PlaceholderText = "Template name, e.g. Door trim-out",
+            Watermark = "Template name, e.g. Door trim-out",
             FontWeight = FontWeight.SemiBold
         };
         name.Bind(TextBox.TextProperty, new Binding("Name"));
@@ -90,7 +90,7 @@ public partial class SettingsView : UserControl
         var remove = new Button { Content = "✕" };
         Grid.SetColumn(remove, 2);
         ToolTip.SetTip(remove, "Delete this template");
-        remove.Bind(Button.CommandProperty, SettingsCommand("RemoveChecklistTemplateCommand"));
+        remove.Bind(Button.CommandProperty, SettingsCommand("RemoveTemplateCommand"));
         remove.Bind(Button.CommandParameterProperty, new Binding());
         grid.Children.Add(remove);
 
@@ -100,10 +100,10 @@ public partial class SettingsView : UserControl
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 60,
-            PlaceholderText = "One checklist item per line"
+            Watermark = "One checklist item per line"
         };
         Grid.SetRow(items, 1);
-        items.Bind(TextBox.TextProperty, new Binding("ItemsText"));
+        items.Bind(TextBox.TextProperty, new Binding("Items"));
         grid.Children.Add(items);
 
         return grid;

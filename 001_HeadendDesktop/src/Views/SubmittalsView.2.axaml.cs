@@ -23,11 +23,6 @@ public partial class SubmittalsView : UserControl
     /// </summary>
     private ListBox OutlineList = null!;
 
-    public SubmittalsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole view in code. The order matters: both tabs must be built before
     /// "OutlineList" is registered, or a null field would be registered. The scope is completed
@@ -105,7 +100,7 @@ public partial class SubmittalsView : UserControl
                 new TextBlock { Text = "Title", VerticalAlignment = VerticalAlignment.Center },
                 new TextBox
                 {
-                    PlaceholderText = "e.g. Access Control Product Data",
+                    Watermark = "e.g. Access Control Product Data",
                     [Grid.ColumnProperty] = 2,
                     [!TextBox.TextProperty] = new Binding("Title"),
                 },
@@ -277,7 +272,7 @@ public partial class SubmittalsView : UserControl
             [!IsVisibleProperty] = new Binding("IsPreviewing"),
             [!ListBox.ItemsSourceProperty] = new Binding("Outline"),
             [!ListBox.SelectedItemProperty] = new Binding("SelectedOutline"),
-            ItemTemplate = new FuncDataTemplate<OutlineRowVm>((_, _) => BuildOutlineRow()),
+            ItemTemplate = new FuncDataTemplate<OutlineRowVm>((_, _) => BuildSubmittalRow()),
         };
 
         // Only shown when there are parts; the panel's placeholder text takes its place when
@@ -381,7 +376,7 @@ public partial class SubmittalsView : UserControl
         {
             [!ListBox.ItemsSourceProperty] = new Binding("History"),
             [!ListBox.SelectedItemProperty] = new Binding("SelectedHistory"),
-            ItemTemplate = new FuncDataTemplate<SubmittalHistoryVm>((_, _) => BuildHistoryRow()),
+            ItemTemplate = new FuncDataTemplate<SubmittalHistoryVm>((_, _) => BuildHistoryEntry()),
         };
 
         // Inside the detail card the DataContext is Review, not the screen's view model. Bindings
@@ -446,7 +441,7 @@ public partial class SubmittalsView : UserControl
                 new TextBlock { Text = "Reviewed by", VerticalAlignment = VerticalAlignment.Center },
                 new TextBox
                 {
-                    PlaceholderText = "e.g. Northgate Design Studio",
+                    Watermark = "e.g. Northgate Design Studio",
                     [Grid.ColumnProperty] = 2,
                     [!TextBox.TextProperty] = new Binding("ReviewedBy"),
                     [!IsEnabledProperty] = new Binding("IsEditable"),
@@ -558,7 +553,7 @@ public partial class SubmittalsView : UserControl
         });
         comments.Columns.Add(new DataGridTextColumn
         {
-            Header = "Where (page / sheet / product)", Binding = new Binding("Location"), Width = new DataGridLength(140),
+            Header = "Where (page / sheet / product)", Binding = new Binding("Where"), Width = new DataGridLength(140),
         });
         // Uses separate display and editing templates, so the cell shows one control normally and
         // swaps to the editor when the row enters edit mode.
@@ -566,8 +561,8 @@ public partial class SubmittalsView : UserControl
         {
             Header = "Reviewer comment",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildCommentCell()),
-            CellEditingTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildCommentEditor()),
+            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildNotesCell()),
+            CellEditingTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildNotesEditor()),
         });
         comments.Columns.Add(new DataGridTextColumn
         {
@@ -577,8 +572,8 @@ public partial class SubmittalsView : UserControl
         {
             Header = "Our response",
             Width = new DataGridLength(2, DataGridLengthUnitType.Star),
-            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildResponseCell()),
-            CellEditingTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildResponseEditor()),
+            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => CommentRowTemplates.BuildResponseCell()),
+            CellEditingTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => CommentRowTemplates.BuildResponseEditor()),
         });
         // Has a display template only, with no editing template, so this column never switches
         // into an edit-mode control of its own.
@@ -586,7 +581,7 @@ public partial class SubmittalsView : UserControl
         {
             Header = "Status",
             Width = new DataGridLength(150),
-            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => BuildStatusCell()),
+            CellTemplate = new FuncDataTemplate<CommentRowVm>((_, _) => CommentRowTemplates.BuildStatusPicker()),
         });
         comments.Columns.Add(new DataGridTextColumn
         {

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Headend.UI.ViewModels;
-using Headend.UI.Widgets;
 
 namespace Headend.Desktop.Views;
 
@@ -33,8 +31,8 @@ public partial class SubmittalsView : UserControl
             FontWeight = FontWeight.SemiBold,
             Margin = new Thickness(0, 6, 0, 0)
         };
-        groupHeader.Bind(TextBlock.TextProperty, new Binding("Label"));
-        groupHeader.Bind(Visual.IsVisibleProperty, new Binding("IsGroupHeader"));
+        groupHeader.Bind(TextBlock.TextProperty, new Binding("Text"));
+        groupHeader.Bind(Visual.IsVisibleProperty, new Binding("IsHeading"));
         // A resource observable keeps the brush in step when the resource changes, rather than
         // reading it once.
         groupHeader.Bind(TextBlock.ForegroundProperty, groupHeader.GetResourceObservable("HeBrand"));
@@ -44,9 +42,9 @@ public partial class SubmittalsView : UserControl
         {
             FontStyle = FontStyle.Italic
         };
-        emptyNote.Bind(TextBlock.TextProperty, new Binding("Label"));
+        emptyNote.Bind(TextBlock.TextProperty, new Binding("Text"));
         emptyNote.Classes.Add("muted");
-        emptyNote.Bind(Visual.IsVisibleProperty, new Binding("IsEmptyNote"));
+        emptyNote.Bind(Visual.IsVisibleProperty, new Binding("IsFixed"));
         textColumn.Children.Add(emptyNote);
 
         var itemTitle = new TextBlock
@@ -54,8 +52,8 @@ public partial class SubmittalsView : UserControl
             Margin = new Thickness(16, 0, 0, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        itemTitle.Bind(TextBlock.TextProperty, new Binding("Label"));
-        itemTitle.Bind(Visual.IsVisibleProperty, new Binding("IsItem"));
+        itemTitle.Bind(TextBlock.TextProperty, new Binding("Text"));
+        itemTitle.Bind(Visual.IsVisibleProperty, new Binding("IsProduct"));
         textColumn.Children.Add(itemTitle);
 
         var itemDetail = new TextBlock
@@ -66,7 +64,7 @@ public partial class SubmittalsView : UserControl
         };
         itemDetail.Bind(TextBlock.TextProperty, new Binding("Detail"));
         itemDetail.Classes.Add("muted");
-        itemDetail.Bind(Visual.IsVisibleProperty, new Binding("IsItem"));
+        itemDetail.Bind(Visual.IsVisibleProperty, new Binding("IsProduct"));
         textColumn.Children.Add(itemDetail);
 
         var statusColumn = new StackPanel
@@ -88,7 +86,7 @@ public partial class SubmittalsView : UserControl
         groupDetail.Classes.Add("muted");
         // Items show Detail under their title in the left column. Every other row shows it here,
         // so Detail appears in only one place per row.
-        groupDetail.Bind(Visual.IsVisibleProperty, new Binding("!IsItem"));
+        groupDetail.Bind(Visual.IsVisibleProperty, new Binding("!IsProduct"));
         statusColumn.Children.Add(groupDetail);
 
         var missingDataSheet = new TextBlock
@@ -97,7 +95,7 @@ public partial class SubmittalsView : UserControl
             FontSize = 11
         };
         missingDataSheet.Bind(TextBlock.ForegroundProperty, missingDataSheet.GetResourceObservable("HeWarn"));
-        missingDataSheet.Bind(Visual.IsVisibleProperty, new Binding("MissingDataSheet"));
+        missingDataSheet.Bind(Visual.IsVisibleProperty, new Binding("IsMissing"));
         statusColumn.Children.Add(missingDataSheet);
 
         var count = new TextBlock
@@ -106,7 +104,7 @@ public partial class SubmittalsView : UserControl
             MinWidth = 44,
             TextAlignment = TextAlignment.Right
         };
-        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        count.Bind(TextBlock.TextProperty, new Binding("PageText"));
         count.Classes.Add("muted");
         // The count has no visibility binding, so it is present on every kind of row.
         statusColumn.Children.Add(count);

@@ -8,11 +8,6 @@ namespace Headend.Desktop.Views;
 
 public partial class SubmittalsView : UserControl
 {
-    public SubmittalsView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildDataSheetCell()
     {
         var panel = new StackPanel

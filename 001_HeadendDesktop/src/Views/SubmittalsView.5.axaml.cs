@@ -6,10 +6,8 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Headend.Client;
-using Headend.Core.Integration;
 using Headend.Data;
 using Headend.Desktop.ViewModels;
-using Headend.UI;
 
 namespace Headend.Desktop.Views;
 
@@ -45,7 +43,7 @@ public partial class SubmittalsView : UserControl
         // Spanning rows 0–1 keeps the revision label beside both the title and the date/author
         // line inside the 34 px column.
         Grid.SetRowSpan(revision, 2);
-        revision.Bind(TextBlock.TextProperty, new Binding("RevisionLabel"));
+        revision.Bind(TextBlock.TextProperty, new Binding("Number"));
         grid.Children.Add(revision);
 
         var title = new TextBlock
@@ -58,9 +56,9 @@ public partial class SubmittalsView : UserControl
         grid.Children.Add(title);
 
         var dateRun = new Run();
-        dateRun.Bind(Run.TextProperty, new Binding("DateLabel"));
+        dateRun.Bind(Run.TextProperty, new Binding("Date"));
         var authorRun = new Run();
-        authorRun.Bind(Run.TextProperty, new Binding("SubmittedBy"));
+        authorRun.Bind(Run.TextProperty, new Binding("By"));
         var meta = new TextBlock
         {
             FontSize = 11,
@@ -100,11 +98,11 @@ public partial class SubmittalsView : UserControl
         };
         Grid.SetColumn(warnNote, 1);
         Grid.SetRow(warnNote, 3);
-        warnNote.Bind(TextBlock.TextProperty, new Binding("StatusNote"));
+        warnNote.Bind(TextBlock.TextProperty, new Binding("CommentsText"));
         // The brush comes from the HeWarn resource rather than a fixed colour, so it follows theme
         // changes.
         warnNote.Bind(TextBlock.ForegroundProperty, warnNote.GetResourceObservable("HeWarn"));
-        warnNote.Bind(TextBlock.IsVisibleProperty, new Binding("IsOverdue"));
+        warnNote.Bind(TextBlock.IsVisibleProperty, new Binding("HasOpen"));
         grid.Children.Add(warnNote);
 
         var mutedNote = new TextBlock
@@ -115,8 +113,8 @@ public partial class SubmittalsView : UserControl
         mutedNote.Classes.Add("muted");
         Grid.SetColumn(mutedNote, 1);
         Grid.SetRow(mutedNote, 3);
-        mutedNote.Bind(TextBlock.TextProperty, new Binding("StatusNote"));
-        mutedNote.Bind(TextBlock.IsVisibleProperty, new Binding("!IsOverdue"));
+        mutedNote.Bind(TextBlock.TextProperty, new Binding("CommentsText"));
+        mutedNote.Bind(TextBlock.IsVisibleProperty, new Binding("!HasOpen"));
         grid.Children.Add(mutedNote);
 
         return grid;
@@ -129,7 +127,7 @@ public partial class SubmittalsView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(6, 4, 6, 4),
         };
-        text.Bind(TextBlock.TextProperty, new Binding("Notes"));
+        text.Bind(TextBlock.TextProperty, new Binding("Text"));
         return text;
     }
 
@@ -142,7 +140,7 @@ public partial class SubmittalsView : UserControl
             AcceptsReturn = true,
             MinHeight = 60,
         };
-        editor.Bind(TextBox.TextProperty, new Binding("Notes"));
+        editor.Bind(TextBox.TextProperty, new Binding("Text"));
         return editor;
     }
 

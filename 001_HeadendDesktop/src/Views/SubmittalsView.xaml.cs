@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Headend.Desktop.ViewModels;
@@ -22,6 +23,13 @@ public partial class SubmittalsView : UserControl
             return editor;
         }
 
+        public static Control BuildResponseCell()
+        {
+            var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Avalonia.Thickness(6, 4, 6, 4) };
+            text.Bind(TextBlock.TextProperty, new Binding("Response"));
+            return text;
+        }
+
         public static Control BuildStatusPicker()
         {
             var picker = new ComboBox
@@ -32,7 +40,7 @@ public partial class SubmittalsView : UserControl
             // Bindings carry no source, so they resolve against each row's data context, the
             // comment row.
             picker.Bind(ComboBox.SelectedItemProperty, new Binding("Status"));
-            picker.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+            picker.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
             return picker;
         }
     }

@@ -35,7 +35,7 @@ public partial class TasksView : UserControl
         grid.Children.Add(assignee);
         Grid.SetColumn(assignee, 3);
         assignee.Bind(TextBox.TextProperty, new Binding("Assignee"));
-        assignee.PlaceholderText = "Who";
+        assignee.Watermark = "Who";
 
         var workDays = new NumericUpDown();
         grid.Children.Add(workDays);

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Headend.Desktop.Services;
-using Microsoft.Extensions.DependencyInjection;
 using Avalonia;
 
 namespace Headend.Desktop.Views;
@@ -15,10 +14,10 @@ namespace Headend.Desktop.Views;
 public partial class TasksView : UserControl
 {
     /// <summary>
-    /// Yields null when MainViewModel is not registered or has no top level yet, so every caller
-    /// must handle a missing storage provider.
+    /// Yields null while the view is not in a window yet, so every caller must handle a missing
+    /// storage provider.
     /// </summary>
-    private IStorageProvider? Sp => (App.Services.GetService<MainViewModel>()?.TopLevity)?.StorageProvider;
+    private IStorageProvider? Sp => TopLevel.GetTopLevel(this)?.StorageProvider;
 
     private static Control BuildFileRow()
     {

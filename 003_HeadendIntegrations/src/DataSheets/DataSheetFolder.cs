@@ -129,11 +129,11 @@ public static class DataSheetFolder
         var ext = Path.GetExtension(fileName);
         if (ext.Equals(".dwg", StringComparison.OrdinalIgnoreCase) ||
             ext.Equals(".dxf", StringComparison.OrdinalIgnoreCase))
-            return PartDocumentKind.Cad;
+            return PartDocumentKind.CadBlock;
 
         return Path.GetFileNameWithoutExtension(fileName)
                    .EndsWith("_install", StringComparison.OrdinalIgnoreCase)
-            ? PartDocumentKind.InstallGuide
+            ? PartDocumentKind.InstallManual
             : PartDocumentKind.DataSheet;
     }
 

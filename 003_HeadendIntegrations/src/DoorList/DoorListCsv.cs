@@ -264,7 +264,7 @@ public static partial class DoorListCsv
             text = text[q.Length..].Trim();
         }
 
-        Responsibility resp = Responsibility.Ours;
+        Responsibility resp = Responsibility.Us;
         Match r = RespWords().Match(text);
         if (r.Success)
         {
@@ -272,7 +272,7 @@ public static partial class DoorListCsv
             // The match is tested for "other" first, so "supplied by others" and "by others" both
             // give Others. Any other phrase the regex accepts, apart from "existing", counts as
             // ours.
-            resp = w.Contains("other") ? Responsibility.Others : w.Contains("exist") ? Responsibility.Existing : Responsibility.Ours;
+            resp = w.Contains("other") ? Responsibility.Others : w.Contains("exist") ? Responsibility.Existing : Responsibility.Us;
             // Every owner phrase is removed from the cell, not only the first match, along with
             // any dash, comma or colon left around it. "2x 2580C - By Others" ends as part
             // "2580C", quantity 2, owned by others.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Headend.Core.Plans;
-using Headend.Core.Plans.CadEdit;
+using static Headend.Core.Plans.CadEdit;
 using ACadSharp;          // CadDocument lives in ACadSharp
 using ACadSharp.Blocks;
 using ACadSharp.Entities;
@@ -252,7 +252,7 @@ namespace Headend.Integrations.Drawings;
             {
               // The ellipse is stored as its center and one rim point, so the radius is the
               // distance between them after the transform.
-              Shapes.Add(new CadEntity { Kind = CadKind.Ellipse, Layer = label, Points = new() {
+              Shapes.Add(new CadEntity { Kind = CadKind.Circle, Layer = label, Points = new() {
                 P(mo, c.Center), P(mo, c.Center + new XYZ(c.Radius, 0, 0)) } });
               break;
             }
@@ -391,7 +391,7 @@ namespace Headend.Integrations.Drawings;
         }
         else
         {
-          ring = new CadEntity { Kind = CadKind.Polygon, Layer = layer, Points = clean,
+          ring = new CadEntity { Kind = CadKind.Polyline, Layer = layer, Points = clean,
                                  Closed = closed && clean.Count > 2 };
         }
         Shapes.Add(ring);

@@ -632,7 +632,7 @@ public static class EmfReader
 				// The dash style is the field before any dash cap (128) and dash offset (64), so
 				// it is found by stepping back from the end of the gated fields.
 				int dash = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(o - ((optional & 128) != 0 ? 4 : 0) - ((optional & 64) != 0 ? 4 : 0) - 4));
-				type = dash switch { 1 => LineType.Dash, 2 => LineType.Dot, 3 => LineType.DashDot, 4 => LineType.DashDotDot, 5 => LineType.Dash, _ => LineType.Continuous };
+				type = dash switch { 1 => LineType.Dashed, 2 => LineType.Dotted, 3 => LineType.Center, 4 => LineType.Phantom, 5 => LineType.Dashed, _ => LineType.Continuous };
 			}
 			if ((optional & 256) != 0)
 			{
@@ -640,7 +640,7 @@ public static class EmfReader
 				int cnt = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(o));
 				// A custom pattern of 3 lengths takes 4 + 3 × 4 = 16 bytes.
 				o += 4 + cnt * 4;
-				if (type == LineType.Continuous) type = LineType.Dash;
+				if (type == LineType.Continuous) type = LineType.Dashed;
 			}
 			if ((optional & 512) != 0) o += 4;
 			if ((optional & 1024) != 0) { int n = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(o)); o += 4 + n * 4; }
@@ -806,7 +806,7 @@ public static class EmfReader
 			double lw = pen.Width * PlusScale();
 			Shapes.Add(new CadEntity
 			{
-				Kind = mapped.Count == 2 && !closed ? CadKind.Line : CadKind.Lwpolyline,
+				Kind = mapped.Count == 2 && !closed ? CadKind.Line : CadKind.Polyline,
 				Layer = "E-SEC-ANNO",
 				Points = mapped,
 				Closed = closed && mapped.Count > 2,
@@ -828,7 +828,7 @@ public static class EmfReader
 			string hex = ArgbHex(color);
 			Shapes.Add(new CadEntity
 			{
-				Kind = CadKind.Lwpolyline,
+				Kind = CadKind.Polyline,
 				Layer = "E-SEC-ANNO",
 				Points = mapped,
 				Closed = true,
@@ -907,7 +907,7 @@ public static class EmfReader
 			// The x is the left edge, the middle or the right edge of the layout rectangle, to
 			// match the anchor.
 			double x = align == 1 ? rx + rw / 2 : align == 2 ? rx + rw : rx;
-			var anchor = align switch { 1 => TextAnchor.Center, 2 => TextAnchor.Right, _ => TextAnchor.Left };
+			var anchor = align switch { 1 => TextAnchor.BottomCenter, 2 => TextAnchor.BottomRight, _ => TextAnchor.BottomLeft };
 			// Each line steps down 1.15 em, so three lines at em 10 fill 34.5 units.
 			double block = lines.Length * step;
 			double top = (format?.LineAlign ?? 0) switch
@@ -937,7 +937,7 @@ public static class EmfReader
 			string s = System.Text.Encoding.Unicode.GetString(this.d, d + 16, n * 2);
 			int w = d + 16 + n * 2;
 			// Only the first glyph's position is read; the whole string is placed there.
-			PlusText(s, fl(this.d, w), fl(this.d, w + 4), font, argb, TextAnchor.Left);
+			PlusText(s, fl(this.d, w), fl(this.d, w + 4), font, argb, TextAnchor.BottomLeft);
 
 			static float fl(byte[] b, int p) => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(p));
 		}
@@ -975,7 +975,7 @@ public static class EmfReader
 				shape.TextHeight = Math.Round(shape.TextHeight * scale, 4);
 				if (shape.LineWeight > 0) shape.LineWeight = Math.Max(0.003, Math.Round(shape.LineWeight * scale, 4));
 				if (shape.Kind == CadKind.Text) shape.Rotation = Math.Round((shape.Rotation + rot + 360) % 360, 2);
-				if (shape.Kind == CadKind.Raster)
+				if (shape.Kind == CadKind.Image)
 				{
 					// The picture key is renumbered in the outer dictionary so it does not clash
 					// with this metafile's own keys.
@@ -1045,7 +1045,7 @@ public static class EmfReader
 
 		static Pen MakePen(uint style, int width, uint color, uint brushStyle = 0)
 		{
-			var lt = (style & 0xF) switch { 1 => LineType.Dash, 2 => LineType.Dot, 3 => LineType.DashDot, 4 => LineType.DashDotDot, _ => LineType.Continuous };
+			var lt = (style & 0xF) switch { 1 => LineType.Dashed, 2 => LineType.Dotted, 3 => LineType.Center, 4 => LineType.Phantom, _ => LineType.Continuous };
 			// Pen style 5 is PS_NULL, and brush style 1 on an extended pen is a hollow brush. Both
 			// draw no line.
 			return new((style & 0xF) == 5 || brushStyle == 1, Math.Abs(width), color, lt);
@@ -1259,7 +1259,7 @@ public static class EmfReader
 			string hex = stroked ? Hex(_s.Pen.Color) : Hex(fillc!.Value);
 			var line = new CadEntity
 			{
-				Kind = kept.Count == 2 && !closed ? CadKind.Line : CadKind.Lwpolyline,
+				Kind = kept.Count == 2 && !closed ? CadKind.Line : CadKind.Polyline,
 				Layer = "E-SEC-ANNO",
 				Points = kept,
 				Closed = closed && kept.Count > 2,
@@ -1314,7 +1314,7 @@ public static class EmfReader
 			Pictures[key] = bmp;
 			Shapes.Add(new CadEntity
 			{
-				Kind = CadKind.Raster,
+				Kind = CadKind.Image,
 				Layer = "E-SEC-ANNO",
 				Points = new()
 				{
@@ -1356,7 +1356,7 @@ public static class EmfReader
 				8 => origin + dir * (cap * 0.212), // bottom: the baseline is a descent above
 				_ => origin                         // baseline
 			};
-			var anchor = (align & 6) switch { 2 => TextAnchor.Right, 6 => TextAnchor.Center, _ => TextAnchor.Left };
+			var anchor = (align & 6) switch { 2 => TextAnchor.BottomRight, 6 => TextAnchor.BottomCenter, _ => TextAnchor.BottomLeft };
 			double angle = Math.Atan2(alongP.Y, alongP.X) * 180 / Math.PI;
 			if (Math.Abs(angle) < 0.01) angle = 0;
 			string hex = Hex(_s.TextColor);

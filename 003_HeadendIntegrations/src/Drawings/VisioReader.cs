@@ -2,7 +2,7 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Xml.Linq;
 using Headend.Core.Plans;
-using Headend.Core.Plans.CadEdit;
+using static Headend.Core.Plans.CadEdit;
 
 namespace Headend.Integrations.Drawings;
 
@@ -515,13 +515,13 @@ public static class VisioReader
                     if (!drawLine && !drawFill) continue;
                     var plan = new CadEntity
                     {
-                        Kind = pts.Count == 2 && !closedOk ? CadKind.Plan : CadKind.PlanRing,
+                        Kind = pts.Count == 2 && !closedOk ? CadKind.Line : CadKind.Polyline,
                         Layer = "E-SEC-ANNO",
                         Points = pts,
                         Closed = closedOk && pts.Count > 2,
                         Color = drawLine ? (stroke == "#000000" ? "" : stroke) : fill,
                         LineWeight = drawLine ? Math.Max(0.005, Math.Round(weight, 4)) : 0.003,
-                        LineType = drawLine ? Dash(pattern) : LineType.Solid,
+                        LineType = drawLine ? Dash(pattern) : LineType.Continuous,
                         Filled = drawFill,
                         FillColor = drawFill ? fill : ""
                     };
@@ -551,7 +551,7 @@ public static class VisioReader
                 var u = dir * (1 / len); var n = new Pt(-u.Y, u.X);
                 // The head is a filled triangle with its tip on the line's end; the base sits one
                 // size back and is 0.7 of the size wide.
-                var fill = new CadEntity { Kind = CadKind.PlanRing, Layer = "E-SEC-ANNO", Closed = true, Filled = true, Points = new List<Pt> { tip, tip - u * size + n * (size * 0.35), tip - u * size - n * (size * 0.35) }, Color = color == "#000000" ? "" : color, FillColor = color, LineWeight = Math.Max(0.005, weight) };
+                var fill = new CadEntity { Kind = CadKind.Polyline, Layer = "E-SEC-ANNO", Closed = true, Filled = true, Points = new List<Pt> { tip, tip - u * size + n * (size * 0.35), tip - u * size - n * (size * 0.35) }, Color = color == "#000000" ? "" : color, FillColor = color, LineWeight = Math.Max(0.005, weight) };
                 Shapes.Add(fill);
             }
             // The default size of 2 gives a head 0.06 + 0.05 = 0.11 long.
@@ -564,10 +564,10 @@ public static class VisioReader
 
         private static LineType Dash(int pattern) => pattern switch
         {
-            1 => LineType.Solid,
+            1 => LineType.Continuous,
             3 or 10 or 16 => LineType.Dotted,
-            4 or 5 or 6 or 11 or 12 => LineType.DashDot,
-            7 or 8 => LineType.LongDash,
+            4 or 5 or 6 or 11 or 12 => LineType.Center,
+            7 or 8 => LineType.Dashed,
             _ => LineType.Dashed
         };
 
@@ -876,7 +876,7 @@ public static class VisioReader
                         s.TextHeight *= Math.Sqrt(Math.Abs(all.A * all.D - all.B * all.C));
                         // A picture inside the drawing keeps its place among the shapes, keyed
                         // the same way as the rest of the page's pictures.
-                        if (s.Kind == CadKind.Picture && emf.Pictures.TryGetValue(s.Text, out var b)) { var key = "vsdx-" + Pictures.Count; Pictures[key] = b; s.Text = key; }
+                        if (s.Kind == CadKind.Image && emf.Pictures.TryGetValue(s.Text, out var b)) { var key = "vsdx-" + Pictures.Count; Pictures[key] = b; s.Text = key; }
                         Shapes.Add(s);
                     }
                 }
@@ -887,7 +887,7 @@ public static class VisioReader
                 // within this import.
                 var key = "vsdx-" + Pictures.Count;
                 Pictures[key] = bytes;
-                Shapes.Add(new CadEntity { Kind = CadKind.Picture, Layer = "E-SEC-ANNO", Points = new List<Pt> { m.Apply(new Pt(0, 0)), m.Apply(new Pt(width, height)) }, Text = key });
+                Shapes.Add(new CadEntity { Kind = CadKind.Image, Layer = "E-SEC-ANNO", Points = new List<Pt> { m.Apply(new Pt(0, 0)), m.Apply(new Pt(width, height)) }, Text = key });
             }
         }
 
@@ -961,7 +961,7 @@ public static class VisioReader
             // top margin, 2 to the bottom margin, and anything else centres the block.
             var firstY = vert switch { 0 => txtH / 2 - top, 2 => -txtH / 2 + bottom + blockH, _ => blockH / 2 };
             var originX = horz switch { 0 => -txtW / 2 + left, 2 => txtW / 2 - right, _ => 0 };
-            var anchorType = horz switch { 0 => TextAnchor.Left, 2 => TextAnchor.Right, _ => TextAnchor.Center };
+            var anchorType = horz switch { 0 => TextAnchor.BottomLeft, 2 => TextAnchor.BottomRight, _ => TextAnchor.BottomCenter };
 
             // The rotation in degrees, normalised into 0–360 and rounded to two places; −90°
             // becomes 270.
@@ -977,7 +977,7 @@ public static class VisioReader
                 var wrldPin = cenCp + new Pt(cr * originX - sr * ly, sr * originX + cr * ly) * factor;
                 Shapes.Add(new CadEntity
                 {
-                    Kind = CadKind.PlanText, Layer = "E-SEC-ANNO",
+                    Kind = CadKind.Text, Layer = "E-SEC-ANNO",
                     Points = new List<Pt> { wrldPin },
                     Text = lines[i].TrimEnd(), TextHeight = Math.Round(size * factor / 1.38, 4),
                     Rotation = deg, Anchor = anchorType,

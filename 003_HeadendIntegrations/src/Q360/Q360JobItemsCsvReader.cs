@@ -67,16 +67,16 @@ public static class Q360JobItemsCsvReader
             lines.Add(new SoldLine(
                 LineKey:      lineKey,
                 OrderNo:      Get(r, "Order No."),
-                ConType:      Get(r, "Con Type"),
-                MasterNo:     master,
-                VenPart:      FirstNonEmpty(Get(r, "Vend. PrtNo."), master),
+                OrderType:    Get(r, "Con Type"),
+                ItemCode:     master,
+                PartNumber:   FirstNonEmpty(Get(r, "Vend. PrtNo."), master),
                 Manufacturer: Get(r, "Manufacturer"),
                 Description:  Get(r, "Description"),
-                Qty:          qty,
-                Group1:       Get(r, "Group 1"),
-                Group2:       Get(r, "Group 2"),
+                Quantity:     qty,
+                System:       Get(r, "Group 1"),
+                Area:         Get(r, "Group 2"),
                 Serial:       Get(r, "Serial No"),
-                ItemStatus:   Get(r, "Item Status")));
+                Status:       Get(r, "Item Status")));
         }
 
         // The project check runs over all rows, including the skipped labor rows. A file that

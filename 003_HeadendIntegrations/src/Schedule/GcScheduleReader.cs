@@ -195,7 +195,7 @@ public static class GcScheduleReader
     }
 
     static List<List<string>> CsvToRows(CsvTable t) =>
-        new() { t.Headers.ToList() }.Concat(t.Rows.Select(r => t.Headers.Select(h => r[h]).ToList())).ToList();
+        new List<List<string>> { t.Headers.ToList() }.Concat(t.Rows.Select(r => t.Headers.Select(h => r[h]).ToList())).ToList();
 
     // ---- Excel ----
 

@@ -1,5 +1,5 @@
 namespace Headend.Core.Accounts;
-public enum Role { Tech, PM, Engineer, Admin }
+public enum Role { Operator, Planner, Editor, Admin }
 /// <summary>
 /// A login session stores only a hash of its token; RevokedAt stays null until the session is
 /// revoked.

@@ -54,8 +54,8 @@ public static class DesignCheck
             if (missing.Count > 0)
                 list.Add(new(Severity.Error, "Boards",
                     $"{Name(job, d)} isn't on a board ({string.Join(", ", missing)} port).", d.Id, ProblemTarget.Device));
-            // Only devices with Dnc responsibility are asked to have a part chosen.
-            if (d.PartId == null && d.Responsibility == Responsibility.Dnc)
+            // Only devices we provide are asked to have a part chosen.
+            if (d.PartId == null && d.Responsibility == Responsibility.Us)
                 list.Add(new(Severity.Warning, "Parts", $"{Name(job, d)} has no part chosen.", d.Id, ProblemTarget.Device));
         }
         foreach (var d in job.StandaloneDevices.Where(d => d.ClosetId == null))
@@ -316,9 +316,9 @@ public static class DesignCheck
     private static void Cables(JobDesign job, PartIndex parts, List<DesignProblem> list)
     {
         var settings = job.Job.Settings;
-        // Only runs flagged as Error are considered. The length is then compared against the limit
-        // for their kind.
-        foreach (var run in CableRuns.All(job, parts).Where(r => r.Error))
+        // Only runs with a measured length are considered. The length is then compared against the
+        // limit for their kind.
+        foreach (var run in CableRuns.All(job, parts).Where(r => r.Length is not null))
         {
             var limit = run.Network ? settings.MaxNetworkRunFeet : settings.MaxDoorRunFeet;
             // A limit of zero or less turns off the length check for that kind of run.

@@ -71,6 +71,6 @@ public static class PortNeeds
     {
         // The type key alone is enough, so a board counts as one before its part is chosen.
         return d.TypeKey is "controller" or "io-board"
-               || parts.Get(d.PartId)?.Engineering.Kind is PartKind.Panel or PartKind.Module;
+               || parts.Get(d.PartId)?.Engineering.Kind is PartKind.Controller or PartKind.InterfaceBoard;
     }
 }

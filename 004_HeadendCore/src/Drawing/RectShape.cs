@@ -6,4 +6,4 @@ public sealed record RectShape(
     double W, double H,
     string Layer,
     double Weight,
-    bool Fill) : Shape(Layer);
+    bool Fill = false) : Shape(Layer);

@@ -8,9 +8,9 @@ public sealed record TextShape(
     string Text,
     double Height,
     string Layer,
-    HAlign H,
-    VAlign V,
-    bool Bold) : Shape(Layer)
+    HAlign H = HAlign.Left,
+    VAlign V = VAlign.Bottom,
+    bool Bold = false) : Shape(Layer)
 {
     /// <summary>Rotation angle.</summary>
     public double Rotation { get; init; }

@@ -11,6 +11,11 @@ public enum ComponentScope
 
     /// <summary>Head-end equipment (controller, PSU, UPS, rack...).</summary>
     HeadEnd,
+
+    /// <summary>Other names: equipment lives in a closet; a standalone device sits at a point in a room.</summary>
+    Closet = HeadEnd,
+    Point = Standalone,
+    Room = Standalone,
 }
 
 /// <summary>

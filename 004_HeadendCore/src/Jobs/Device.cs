@@ -1,4 +1,3 @@
-using Headend.Core.Catalog;
 using Headend.Core.Common;
 
 namespace Headend.Core.Jobs;

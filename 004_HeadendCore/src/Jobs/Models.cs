@@ -11,7 +11,6 @@ public enum DoorType { Single, Double, RollUp, Gate, Turnstile, Elevator, Other 
 /// </summary>
 public enum DeviceStatus { Designed, Installed, Terminated, Tested }
 public enum LocationKind { Building, Floor, Area, Room }
-public enum ComponentScope { Door, Standalone, HeadEnd }
 public enum CustomWiring { None, Input, Output, ReaderPort }
 public enum QrLabelSet { Equipment, Doors, Devices, All }
 public enum SetupPer { Closet, PowerSupply, Enclosure, PoweredItems, Doors }

@@ -22,7 +22,6 @@ public enum PartKind
     License,
     Other,
 }
-public enum PartLifecycle { Active, Discontinued, Inactive }
 /// <summary>
 /// Manual is zero, so parts default to manually entered.
 /// </summary>

@@ -4,8 +4,9 @@ namespace Headend.Core.Library;
 
 /// <summary>
 /// Derived from Q360 data by Part.Lifecycle; Active is also the result when there is no such data.
+/// Archived is another name for Inactive, Legacy for Discontinued.
 /// </summary>
-public enum PartLifecycle { Active, Inactive, Discontinued }
+public enum PartLifecycle { Active, Inactive, Discontinued, Archived = Inactive, Legacy = Discontinued }
 
 /// <summary>
 /// A catalog part — one record for every part, manual or imported. Fields a part

@@ -1,12 +1,6 @@
 namespace Headend.Core.Library;
 
 /// <summary>
-/// Distinguishes a manufacturer cross-reference from an OEM one; Code holds the text in either
-/// case.
-/// </summary>
-public enum PartAliasKind { ManufacturerCode, OemCode }
-
-/// <summary>
 /// A code by which a part is also known — a manufacturer or OEM cross-reference.
 /// </summary>
 public sealed class PartAlias

@@ -39,7 +39,7 @@ public static class DeviceIcons
     /// A 26° half-angle gives a 52° total field of view.
     /// </summary>
     public static readonly DeviceIcon CameraFixed = new("camera-fixed", "Camera, fixed", "Cameras",
-        [ Shut(Ring(0, 0, 0.8, 24)) ], coneHalfAngle: 26);
+        [ Shut(Ring(0, 0, 0.8, 24)) ], ConeHalfAngle: 26);
 
     public static readonly System.Collections.Generic.IReadOnlyList<DeviceIcon> All =
     [
@@ -48,12 +48,12 @@ public static class DeviceIcons
         new("camera-bullet", "Camera, bullet", "Cameras",
             [ Shut(P(-0.9, -0.45, 0.5, -0.45, 0.5, 0.45, -0.9, 0.45)),
               Shut(P(0.5, -0.3, 0.85, -0.3, 0.85, 0.3, 0.5, 0.3)) ],
-            coneHalfAngle: 24),
+            ConeHalfAngle: 24),
         // Camera, dome — a ring around a filled lens disc (no bogus centre mark: the lens sits on the
         // dome's centre `at` point, so any glyph there would read as a second, offset pin).
         new("camera-dome", "Camera, dome", "Cameras",
             [ Shut(Ring(0, 0, 0.8, 24)), Shut(Ring(0, 0, 0.35, 16), fill: true) ],
-            coneHalfAngle: 30),
+            ConeHalfAngle: 30),
         // Camera, PTZ — dome body plus four directional heads: the up/left heads and the right/down heads
         // are two mirrored arrow *pairs* (shaft + a head to each side), so the two tilt arrows never
         // collide into an X and the two pan arrows read as a left/right pair.
@@ -72,7 +72,7 @@ public static class DeviceIcons
         new("camera-multi", "Camera, multi-sensor 180°", "Cameras",
             [ Shut(P(-0.8, 0, 0.8, 0, 0.8, -0.35, -0.8, -0.35)),
               Open(Arc(0.8, 0, 180)) ],
-            coneHalfAngle: 80),
+            ConeHalfAngle: 80),
         // Camera, 360° / fisheye — round housing with concentric fisheye rings.
         new("camera-360", "Camera, 360° / fisheye", "Cameras",
             [ Shut(Ring(0, 0, 0.8, 24)), Shut(Ring(0, 0, 0.5, 20)),
@@ -83,7 +83,7 @@ public static class DeviceIcons
               Open(P(-0.6, -0.2, -0.6, 0.2)),
               Open(P(-0.6, 0, -0.2, 0)),
               Open(P(-0.2, -0.2, -0.2, 0.2)) ],
-            coneHalfAngle: 10),
+            ConeHalfAngle: 10),
         // Generic symbols for the door-pin glyph options (no engineering verbiage attached).
         Circle,
         new("circle-filled", "Circle, filled", "General", [ Shut(Ring(0, 0, 0.8, 24), fill: true) ]),

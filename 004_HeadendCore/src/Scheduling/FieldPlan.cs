@@ -126,10 +126,10 @@ public static class FieldPlan
             }
         }
 
-        // StopsInSequence sorts by step first, so every stop finishes a step before any stop
+        // StepByStep sorts by step first, so every stop finishes a step before any stop
         // starts the next one. Otherwise each stop runs all its steps before the next stop begins.
         // Chunk order is kept in both cases.
-        var ordered = o.Order is FieldPlanOrder.StopsInSequence
+        var ordered = o.Order is FieldOrder.StepByStep
                     ? plan.OrderBy(u => u.step).ThenBy(u => u.stop).ThenBy(u => u.chunk)
                     : plan.OrderBy(u => u.stop).ThenBy(u => u.step).ThenBy(u => u.chunk);
 

@@ -110,15 +110,15 @@ public sealed class JobTask : Entity
     /// </summary>
     public int ChecklistDone => Checklist.Count(c => c.Done);
 
-    /// <summary>Mark done or back to pending, stamping who and when. A done task also SAYS
+    /// <summary>Mark done or back to not started, stamping who and when. A done task also SAYS
     /// when it was finished on the dates: Finish is when the work happened, and if there is no
     /// start or the work started after that, Start steps to match, so the bar never reaches
     /// left of its own finish.</summary>
     public void MarkDone(bool done, string user, DateOnly? today = null)
     {
-        // Undoing always lands on Pending, even if the task was in progress before it was marked
+        // Undoing always lands on NotStarted, even if the task was in progress before it was marked
         // done.
-        Status = done ? JobTaskStatus.Done : JobTaskStatus.Pending;
+        Status = done ? JobTaskStatus.Done : JobTaskStatus.NotStarted;
         // Stamped in UTC at the moment of the call, not on the day passed in as today.
         CompletedAt = done ? DateTimeOffset.UtcNow : null;
         CompletedBy = done ? user : "";

@@ -1,7 +1,5 @@
 namespace Headend.Core.Scheduling;
 
-    public enum ScheduleIssueKind { Loop, MilestoneLate }
-
     /// <summary>
     /// Something wrong with a computed schedule, kept apart from the tasks rather than written onto them — a
     /// warning is a fact about the whole plan at one moment, not an attribute of one task, and a task does
@@ -40,6 +38,57 @@ namespace Headend.Core.Scheduling;
             // Starting roots in sort order keeps unrelated tasks in sort order in the result.
             foreach (var t in tasks.OrderBy(t => t.SortOrder)) Visit(t);
             return result;
+        }
+
+        /// <summary>
+        /// Lays the dates out again: a task that isn't pinned starts the work day after the last of
+        /// what it depends on finishes (or on its own start when it depends on nothing) and runs its
+        /// duration on the calendar; a milestone finishes the day it starts. Done tasks keep the
+        /// dates they happened on, pinned ones keep theirs. Returns what the planner should see:
+        /// loops, moved starts (notes), work running past a pinned date, late and blocked tasks.
+        /// </summary>
+        public static List<ScheduleIssue> Reflow(IReadOnlyList<JobTask> tasks, WorkCalendar calendar, DateOnly today)
+        {
+            var issues = new List<ScheduleIssue>();
+            // A repeated id keeps its first task, as the rest of the schedule reads it.
+            var byId = tasks.GroupBy(t => t.Id).ToDictionary(g => g.Key, g => g.First());
+            foreach (var t in Order(tasks, byId, issues))
+            {
+                var deps = t.DependsOn.Where(byId.ContainsKey).Select(id => byId[id]).Where(d => d != t).ToList();
+                var ends = deps.Select(d => d.Finish ?? d.Start).OfType<DateOnly>().ToList();
+                DateOnly? after = ends.Count > 0 ? calendar.NextWorkDay(ends.Max()) : null;
+
+                if (!t.IsDone && t.FixedDates && t.Start is { } pin)
+                {
+                    // A pinned date doesn't move; what it waits on running past it is the problem.
+                    if (t.Milestone) t.Finish = pin;
+                    else t.Finish ??= calendar.FinishOf(pin, t.Duration);
+                    foreach (var d in deps.Where(d => !d.IsDone && (d.Finish ?? d.Start) is { } f && f >= pin))
+                        issues.Add(new(d.Id, ScheduleIssueKind.PastGcDate,
+                            $"Finishes {(d.Finish ?? d.Start):M/d}, past \"{t.Title}\" on {pin:M/d}."));
+                }
+                else if (!t.IsDone)
+                {
+                    var was = t.Start;
+                    var start = after ?? (t.Start is { } own ? calendar.OnOrAfter(own) : (DateOnly?)null);
+                    if (start is { } st)
+                    {
+                        t.Start = st;
+                        t.Finish = t.Milestone ? st : calendar.FinishOf(st, t.Duration);
+                        if (was is { } w && w != st)
+                            issues.Add(new(t.Id, ScheduleIssueKind.Note,
+                                $"Moved to {st:M/d} (was {w:M/d}) to follow what it depends on."));
+                    }
+                }
+
+                if (t.IsDone) continue;
+                if (t.Status == JobTaskStatus.Blocked)
+                    issues.Add(new(t.Id, ScheduleIssueKind.Blocked,
+                        "Blocked" + (t.BlockedReason.Length > 0 ? ": " + t.BlockedReason : ".")));
+                if ((t.Finish ?? t.Start) is { } due && due < today)
+                    issues.Add(new(t.Id, ScheduleIssueKind.Late, $"Should have finished {due:M/d}; not done yet."));
+            }
+            return issues;
         }
 
         /// <summary>Would this dependency introduce a cycle? Walks everything <c>on</c> depends on.</summary>

@@ -70,7 +70,7 @@ public static class SubmittalPlanner
             var qty = group.Sum(d => Math.Max(1, d.Quantity));
             // The line is by others only when no device of the part is ours to provide and
             // install; one such device clears the flag for the whole line.
-            var byOthers = group.All(d => d.Responsibility != Responsibility.WeProvideAndInstall);
+            var byOthers = group.All(d => d.Responsibility != Responsibility.Us);
             lines.Add(Make(part, qty, byOthers, soldOnly: false, soldSystem));
         }
 

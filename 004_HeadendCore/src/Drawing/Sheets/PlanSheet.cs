@@ -214,7 +214,7 @@ public static class PlanSheet
             // cases reuse it. Hatch lines come first so the outline sits on top of them. The
             // spacing 1 / inchPerFoot in feet gives a fixed 1 in gap on paper.
             if ((e.Filled ? e.FillColor.Length == 7 ? e.FillColor : color ?? "#000000" : null) is var fillWith
-                && e.Hatch != FillPattern.Solid && e.IsClosedShape && inchPerFoot > 0)
+                && e.Hatch != HatchPattern.None && e.IsClosedShape && inchPerFoot > 0)
                 foreach (var (p1, p2) in Hatching.Lines(e, 1.0 / inchPerFoot))
                 {
                     var (ax, ay) = P(p1);
