@@ -45,11 +45,17 @@ public sealed class HeadendDbContext(DbContextOptions<HeadendDbContext> options)
     public DbSet<User> Users => Set<User>();
     public DbSet<SessionToken> Sessions => Set<SessionToken>();
 
-    /// <summary>A context over the SQLite file at <paramref name="path"/> (made on first migrate).</summary>
-    public static HeadendDbContext OpenSqlite(string path) => new(
-        new DbContextOptionsBuilder<HeadendDbContext>()
+    /// <summary>
+    /// A context over the SQLite file at <paramref name="path"/>. Its folder is made when missing,
+    /// so a fresh data folder gets its database on the first migrate.
+    /// </summary>
+    public static HeadendDbContext OpenSqlite(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        return new(new DbContextOptionsBuilder<HeadendDbContext>()
             .UseSqlite(new SqliteConnectionStringBuilder { DataSource = path }.ToString())
             .Options);
+    }
 
     protected override void OnModelCreating(ModelBuilder m)
     {

@@ -102,7 +102,7 @@ public sealed class Tokens
 public sealed class TokenAuth(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger,
     UrlEncoder encoder, Tokens tokens, ServerData data) : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "HeadendToken";
+    public const string SchemeName = "HeadendToken";
     /// <summary>Signed in, but two-step setup or a password change must come first: only
     /// api/me/... answers.</summary>
     public const string Limited = "limited";
@@ -110,7 +110,7 @@ public sealed class TokenAuth(IOptionsMonitor<AuthenticationSchemeOptions> optio
     public static void AddPolicies(AuthorizationOptions o)
     {
         o.AddPolicy("session", p => p.RequireAuthenticatedUser());
-        o.DefaultPolicy = new AuthorizationPolicyBuilder(Scheme).RequireAuthenticatedUser()
+        o.DefaultPolicy = new AuthorizationPolicyBuilder(SchemeName).RequireAuthenticatedUser()
             .RequireAssertion(c => !c.User.HasClaim(Limited, "true")).Build();
         o.AddPolicy("edit", p => p.Combine(o.DefaultPolicy).RequireRole(nameof(Role.Editor), nameof(Role.Admin)));
         o.AddPolicy("admin", p => p.Combine(o.DefaultPolicy).RequireRole(nameof(Role.Admin)));
@@ -136,8 +136,8 @@ public sealed class TokenAuth(IOptionsMonitor<AuthenticationSchemeOptions> optio
             new Claim(ClaimTypes.Role, user.Role.ToString()),
             new Claim("sid", session.Id.ToString()),
             new Claim(Limited, limited ? "true" : "false"),
-        ], Scheme);
-        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme));
+        ], SchemeName);
+        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
     }
 }
 

@@ -78,17 +78,18 @@ public static class LibraryApi
 
     /// <summary>
     /// Adds what the server doesn't have yet — parts, jobs with all their records, presets, and
-    /// the standards when none are set — and names the files those refer to that it lacks.
+    /// the standards while the server's are untouched — and names the files those refer to that it lacks.
     /// </summary>
     private static async Task<ImportResult> Import(ImportRequest req, ServerData d, ClaimsPrincipal p)
     {
         var user = p.Email();
-        int partsAdded = 0, jobsAdded = 0, presetsAdded = 0;
+        // What was actually added, for the file keys it refers to.
+        var added = new List<object>();
         await using (var db = d.Open(user))
         {
             var haveParts = (await db.Parts.Select(x => x.Id).ToListAsync()).ToHashSet();
             foreach (var part in req.Parts ?? [])
-                if (haveParts.Add(part.Id)) { db.Parts.Add(part); partsAdded++; }
+                if (haveParts.Add(part.Id)) { db.Parts.Add(part); added.Add(part); }
             var haveJobs = (await db.Jobs.Select(x => x.Id).ToListAsync()).ToHashSet();
             foreach (var job in req.Jobs ?? [])
             {
@@ -102,22 +103,31 @@ public static class LibraryApi
                     db.Add(plan);
                     await PlanShapes.ReplaceAllAsync(db, plan, true);
                 }
-                jobsAdded++;
+                added.Add(job);
             }
             await db.SaveChangesAsync();
         }
         var jobs = new JobStore(() => d.Open(user), user);
         var havePresets = (await jobs.ListPresetsAsync()).Select(x => x.Id).ToHashSet();
         foreach (var preset in req.Presets ?? [])
-            if (havePresets.Add(preset.Id)) { await jobs.SavePresetAsync(preset); presetsAdded++; }
-        await using (var db = d.Open(user))
-            if (req.Standards is not null && !await db.Companies.AnyAsync())
-                await new CompanyStore(() => d.Open(user)).SaveStandardsAsync(req.Standards);
+            if (havePresets.Add(preset.Id)) { await jobs.SavePresetAsync(preset); added.Add(preset); }
+        // Standards come over while the server's are as setup left them (only a company name).
+        var company = new CompanyStore(() => d.Open(user));
+        var current = await company.LoadStandardsAsync();
+        if (req.Standards is not null && JsonSerializer.Serialize(current, ApiJson.Options)
+                == JsonSerializer.Serialize(new CompanyStandards { CompanyName = current.CompanyName }, ApiJson.Options))
+        {
+            if (req.Standards.CompanyName.Length == 0) req.Standards.CompanyName = current.CompanyName;
+            await company.SaveStandardsAsync(req.Standards);
+            added.Add(req.Standards);
+        }
+        int partsAdded = added.OfType<Part>().Count(), jobsAdded = added.OfType<JobPayload>().Count(),
+            presetsAdded = added.OfType<DoorPreset>().Count();
 
-        // Every file key the import mentions (fileKey, storageKey, logoKey..., and the file an
-        // underlay or background shape names in its text) that the server's store doesn't hold.
+        // Every file key the added records mention (fileKey, storageKey, logoKey..., and the file
+        // an underlay or background shape names in its text) that the server's store doesn't hold.
         var keys = new HashSet<string>();
-        CollectKeys(JsonSerializer.SerializeToNode(req, ApiJson.Options), keys);
+        foreach (var item in added) CollectKeys(JsonSerializer.SerializeToNode(item, item.GetType(), ApiJson.Options), keys);
         var files = d.Files;
         var missing = keys.Where(k => !k.Contains("..") && !k.Contains('/') && !k.Contains('\\') && !File.Exists(files.PathFor(k)))
             .OrderBy(k => k).ToList();

@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using Headend.Data;
 using Headend.Data.Api;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.EntityFrameworkCore;
@@ -40,7 +41,7 @@ public static class ServerHost
     /// <summary>
     /// Builds the server from command-line style arguments: --urls (default
     /// https://127.0.0.1:5443), --data FOLDER (or HEADEND_SERVER_DATA; default
-    /// ./headend-server-data), --require-two-factor true|false (default true), --setup-code CODE.
+    /// $TMPDIR/headend-server-data), --require-two-factor true|false (default true), --setup-code CODE.
     /// The program runs it; tests start it in-process with --urls https://127.0.0.1:0.
     /// </summary>
     public static WebApplication Build(string[] args)
@@ -48,7 +49,7 @@ public static class ServerHost
         var builder = WebApplication.CreateBuilder(args);
         var config = builder.Configuration;
         var folder = Path.GetFullPath(config["data"] ?? Environment.GetEnvironmentVariable("HEADEND_SERVER_DATA")
-            ?? Path.Combine(Directory.GetCurrentDirectory(), "headend-server-data"));
+            ?? Path.Combine(Path.GetTempPath(), "headend-server-data"));
         Directory.CreateDirectory(folder);
         var data = new ServerData
         {
@@ -64,12 +65,14 @@ public static class ServerHost
             k.Limits.MaxRequestBodySize = 1L << 30;    // drawings and documents are uploaded whole
         });
         builder.Services.Configure<Microsoft.AspNetCore.Http.Features.FormOptions>(o => o.MultipartBodyLengthLimit = 1L << 30);
+        // Kept with the server's data, not in the home folder.
+        builder.Services.AddDataProtection().PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(folder, "keys")));
         builder.Services.AddSingleton(data);
         builder.Services.AddSingleton<Tokens>();
         builder.Services.ConfigureHttpJsonOptions(o => ApiJson.Configure(o.SerializerOptions));
         builder.Services.AddSignalR().AddJsonProtocol(o => ApiJson.Configure(o.PayloadSerializerOptions));
-        builder.Services.AddAuthentication(TokenAuth.Scheme)
-            .AddScheme<AuthenticationSchemeOptions, TokenAuth>(TokenAuth.Scheme, null);
+        builder.Services.AddAuthentication(TokenAuth.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, TokenAuth>(TokenAuth.SchemeName, null);
         builder.Services.AddAuthorization(TokenAuth.AddPolicies);
 
         var app = builder.Build();

@@ -28,7 +28,7 @@ public static class GridLayoutMemory
             Restore(g);
             // ConditionalWeakTable drops its entry along with the grid, so hooking a grid never
             // keeps it alive.
-            if (Hooked.TryGetValue(g, out _)) return;
+            if (Hooked.TryGetValue(g, out var _)) return;
             Hooked.Add(g, new());
             g.ColumnReordered += (_, _) =>
             {

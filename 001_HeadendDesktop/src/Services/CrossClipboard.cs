@@ -60,7 +60,7 @@ public static class CrossClipboard
             {
                 using var ms = new MemoryStream();
                 // Re-encoded as PNG, so callers get one raster format.
-                bitmap.Save(ms, PngBitmapEncoderOptions.Default);
+                bitmap.Save(ms);
                 return new Copied(null, null, ms.ToArray());
             }
         }

@@ -116,8 +116,8 @@ public sealed partial class ClosetsViewModel : ObservableObject
     /// </summary>
     private List<PartOption> BuildEquipmentParts() =>
         _ws.PickableParts()
-            .OrderByDescending(p => p.Engineering.Kind is not (PartKind.Controller or PartKind.Iob
-                                    or PartKind.ReaderBoard or PartKind.PowerSupply))
+            .OrderByDescending(p => p.Engineering.Kind is not (PartKind.Controller or PartKind.InterfaceBoard
+                                    or PartKind.PowerSupply))
             .Select(p => new PartOption(p))
             .ToList();
 

@@ -126,7 +126,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     {
         // Without a dialog host there is no way to confirm, so nothing is removed.
         if (Selected is null || _ws.Dialogs is null) return;
-        if (!await _ws.Dialogs.ConfirmAsync("Remove device", $"Remove {Selected.TypeLabel} {Selected.Editor.Tag}?", "Remove", isDanger: true)) return;
+        if (!await _ws.Dialogs.ConfirmAsync("Remove device", $"Remove {Selected.TypeLabel} {Selected.Editor.Tag}?", "Remove", danger: true)) return;
         // Remove from the design before dropping the row, so the count shown matches the saved
         // data.
         _ws.Design.RemoveDevice(Selected.Device);

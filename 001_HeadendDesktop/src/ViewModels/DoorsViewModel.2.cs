@@ -124,7 +124,7 @@ public sealed class DoorRow : RowBase
         {
             // Only items supplied by this job (Headend) count; equipment by others never affects
             // the pick status.
-            var device = Design.DevicesOn(Door).Where(d => d.Responsibility == Responsibility.Headend).ToList();
+            var device = Design.DevicesOn(Door).Where(d => d.Responsibility == Responsibility.Us).ToList();
             int unpicked = device.Count(d => d.PartId is null);
             // Example: three supplied items, one with a part chosen, gives "2 to pick"; no
             // supplied items gives "".

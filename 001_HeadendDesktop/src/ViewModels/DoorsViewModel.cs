@@ -312,7 +312,7 @@ public sealed partial class DoorsViewModel : ObservableObject
     {
         var rooms = new List<LocationOption> { LocationOption.None };
         rooms.AddRange(_ws.Design.Locations
-            .Where(l => !l.IsCloset && l.Kind == LocationKind.Indoor)
+            .Where(l => !l.IsCloset && l.Kind == LocationKind.Room)
             .OrderBy(l => l.Label)
             .Select(l => new LocationOption(l.Id, _ws.Design.PathOf(l.Id))));
 

@@ -90,7 +90,7 @@ public sealed class FieldEditRowVm : ObservableObject
     /// <summary>
     /// Relabel, quantity and add all take free text, so they share one text box.
     /// </summary>
-    public bool IsText => e.Kind is FieldEditKind.Relabel or FieldEditKind.Quantity or FieldEditKind.Add;
+    public bool IsText => e.Kind is FieldEditKind.Tag or FieldEditKind.Quantity or FieldEditKind.Notes;
     public bool IsPart => e.Kind == FieldEditKind.Part;
     public bool IsRoom => e.Kind == FieldEditKind.Room;
     public bool IsCloset => e.Kind == FieldEditKind.Closet;
@@ -99,7 +99,7 @@ public sealed class FieldEditRowVm : ObservableObject
     /// <summary>
     /// Adds and removes have no prior value to show, so "was:" is left off for them.
     /// </summary>
-    public string Before => e.Kind is FieldEditKind.Add or FieldEditKind.Remove ? "" : e.Before.Length > 0 ? "was: " + e.Before : "was: (none)";
+    public string Before => e.Kind is FieldEditKind.Notes or FieldEditKind.Remove ? "" : e.Before.Length > 0 ? "was: " + e.Before : "was: (none)";
 
     public RelayCommand RemoveCommand => new(() => owner.RemoveEdit(this));
 
@@ -186,7 +186,7 @@ public sealed class FieldEditRowVm : ObservableObject
         var device = design.Devices.FirstOrDefault(x => x.Id == id);
         e.Before = e.Kind switch
         {
-            FieldEditKind.Relabel => door?.Tag ?? device?.Tag ?? "",
+            FieldEditKind.Tag => door?.Tag ?? device?.Tag ?? "",
             FieldEditKind.Part => owner.Owner.Ws.Services.PartIndex.Get(device?.PartId) is { } p
                 ? (p.Manufacturer + " " + p.PartNumber).Trim() : "",
             FieldEditKind.Room => design.FindLocation(door?.RoomId ?? (device is not null ? design.RoomOf(device) : null))?.Label ?? "",

@@ -218,7 +218,11 @@ public sealed partial class FieldChangeEditorVm : ObservableObject
     /// <summary>
     /// Empty once the change is tied to anything; otherwise a prompt to tie it.
     /// </summary>
-    public string TiedNote => FieldChanges.IsTied(_fc) ? "" : "Not tied to a door, device, task or place yet.";
+    public string TiedNote => HasTarget || HasTask || _fc.LocationId.HasValue ? "" : "Not tied to a door, device, task or place yet.";
+
+    /// <summary>Whether a door or device is picked ("About").</summary>
+    public bool HasTarget => _fc.DoorId.HasValue || _fc.DeviceId.HasValue;
+    public bool HasTask => _fc.TaskId.HasValue;
 
     /// <summary>Open whatever this change is tied to, so you can see what it is about.</summary>
     [RelayCommand]
@@ -322,11 +326,11 @@ public sealed partial class FieldChangeEditorVm : ObservableObject
         }
         // The kind starts from what the report was filed as, and is one click
         // away from being wrong.
-        var kind = _fc.DoorId.HasValue ? FieldEditKind.SetDoor
-            : _fc.Kind == FieldChangeKind.Missing ? FieldEditKind.SetDevice
-            : _fc.Kind == FieldChangeKind.WrongDeviceType ? FieldEditKind.ReplaceDevice
-            : _fc.Kind == FieldChangeKind.NewDevice ? FieldEditKind.AddDevice
-            : FieldEditKind.SetDoor;
+        var kind = _fc.DoorId.HasValue ? FieldEditKind.Tag
+            : _fc.Kind == FieldChangeKind.Removed ? FieldEditKind.Remove
+            : _fc.Kind == FieldChangeKind.DifferentPart ? FieldEditKind.Part
+            : _fc.Kind == FieldChangeKind.Wiring ? FieldEditKind.Closet
+            : FieldEditKind.Tag;
         var edit = new FieldEdit { Kind = kind };
         _fc.Edits.Add(edit);
         var vm = new FieldEditRowVm(this, edit);

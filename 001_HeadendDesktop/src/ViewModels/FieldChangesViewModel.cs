@@ -84,7 +84,7 @@ public sealed partial class FieldChangesViewModel : ObservableObject
         Rows = _ws.Design.FieldChanges
             .Where(f => Filter switch
             {
-                "Waiting for review" => f.Status == FieldChangeStatus.Open,
+                "Waiting for review" => f.Status == FieldChangeStatus.Proposed,
                 "Approved" => f.Status == FieldChangeStatus.Approved,
                 "Rejected" => f.Status == FieldChangeStatus.Rejected,
                 _ => true
@@ -180,7 +180,7 @@ public sealed partial class FieldChangesViewModel : ObservableObject
             : "These design edits will be made:\n\n" + string.Join("\n", fc.Edits.Select(e =>
                 "• " + _ws.Design.NameOf(e.TargetId ?? fc.DeviceId ?? fc.DoorId)
                 + ": " + FieldChanges.EditText(e.Kind)
-                + (e.Kind == FieldEditKind.SetNote ? "" : " → " + (e.After.Length > 0 ? e.After : e.Value))));
+                + (e.Kind == FieldEditKind.Notes ? "" : " → " + (e.After.Length > 0 ? e.After : e.Value))));
         if (!await _ws.Dialogs.ConfirmAsync(
                 "Approve " + fc.Label, what, "Approve and update the design", false)) return;
         List<string> done = _ws.Design.ApproveFieldChange(fc, _ws.Services.PartIndex, _ws.Services.CurrentUser, note);

@@ -24,9 +24,9 @@ public sealed partial class GcLineVm : ObservableObject
     {
         _owner = owner;
         Line = line;
-        // Only Move and Add rows start ticked. Any other action opens unticked until the user
-        // picks a task.
-        Use  = line.Action is GcImportAction.Move or GcImportAction.Add;
+        // Only rows that move a tied task's dates or tie to a matching task start ticked. Any
+        // other action opens unticked until the user picks a task.
+        Use  = line.Action is GcImportAction.Update or GcImportAction.Link;
         // A row that arrives already tied opens on its task, not on "Add as a new GC date".
         _link = line.LinkTo is { } t ? owner.LinkChoices.FirstOrDefault(c => ReferenceEquals(c.Task, t)) ?? LinkChoice.AddNew
                                      : LinkChoice.AddNew;
@@ -73,11 +73,11 @@ public sealed partial class GcLineVm : ObservableObject
         }
     }
 
-    /// <summary>How this row lands. An unmatched linked row is an ADD at the chosen task, not a
-    /// new date.</summary>
-    public GcImportAction Kind => Line.Linked is not null ? GcImportAction.Move
-                                : Line.LinkTo is not null ? GcImportAction.Add
-                                :                        GcImportAction.New;
+    /// <summary>How this row lands. An unmatched row tied to a chosen task sets that task's dates,
+    /// not a new date.</summary>
+    public GcImportAction Kind => Line.Linked is not null ? GcImportAction.Update
+                                : Line.LinkTo is not null ? GcImportAction.Link
+                                :                        GcImportAction.Add;
 
     /// <summary>The concrete consequence, named, not the enum.</summary>
     public string What

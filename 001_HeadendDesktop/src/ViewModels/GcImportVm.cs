@@ -77,7 +77,7 @@ public sealed partial class GcImportVm : ObservableObject
         var ticked = _all.Where(l => l.Use).ToList();
         Summary = $"{_all.Count} activities in the file · {_all.Count(l => l.Line.Linked != null)} already tied to our tasks · " +
             $"{_all.Count(l => l.Line.DatesChanged)} with new dates · ticked: {ticked.Count(l => l.Kind == GcImportAction.Add)} to add, " +
-            $"{ticked.Count(l => l.Kind == GcImportAction.Update)} to update, {ticked.Count(l => l.Kind == GcImportAction.Adopt)} to tie";
+            $"{ticked.Count(l => l.Kind == GcImportAction.Update)} to update, {ticked.Count(l => l.Kind == GcImportAction.Link)} to tie";
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public sealed partial class GcImportVm : ObservableObject
         var job = _owner.Ws.Job;
         var done = GcScheduleSync.Apply(_owner.Tasks, _all.Select(l => l.Line), job.Id, job.CompanyId, _owner.Ws.Services.CurrentUser);
         // Ties are counted as updates in the message, since they change existing tasks.
-        var updated = ticked.Count(l => l.Kind is GcImportAction.Update or GcImportAction.Adopt);
+        var updated = ticked.Count(l => l.Kind is GcImportAction.Update or GcImportAction.Link);
 
         // The import is closed and the task list refreshed before the message, so the user sees
         // the result behind it.

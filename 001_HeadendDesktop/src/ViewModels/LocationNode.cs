@@ -77,7 +77,7 @@ public sealed partial class LocationNode : ObservableObject
 
     /// <summary>True for every row of the first kind, and for any other row
     /// that has an address.</summary>
-    public bool ShowAddress => Location.Kind == LocationKind.Closet || HasAddress;
+    public bool ShowAddress => Location.Kind == LocationKind.Building || HasAddress;
 
     public LocationKind Kind
     {

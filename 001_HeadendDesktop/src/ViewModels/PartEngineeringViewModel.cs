@@ -47,16 +47,14 @@ public sealed partial class PartEngineeringViewModel : ObservableObject
     public  List<UsedForOption>       UsedForOptions  { get; }
 
     // Which capability detail sections are relevant to the chosen kind.
-    public bool ShowsPowerProvided => Kind is PartKind.Power or PartKind.ServiceGateway
-                                          or PartKind.Controller or PartKind.PoeInjector
-                                          or PartKind.ContentRouter;
-    public bool ShowsEnclosure     => Kind == PartKind.Chassis;
-    public bool ShowsRack          => Kind is PartKind.ContentRouter or PartKind.ConversionRouter
-                                          or PartKind.PatchPanel or PartKind.Mixed;
-    public bool ShowsBoardSpace    => Kind is PartKind.Backplate or PartKind.Power
-                                          or PartKind.Module or PartKind.ServiceGateway
-                                          or PartKind.Controller or PartKind.ConversionRouter
-                                          or PartKind.Relay or PartKind.Mixed;
+    public bool ShowsPowerProvided => Kind is PartKind.PowerSupply or PartKind.PowerDistribution
+                                          or PartKind.Controller or PartKind.NetworkSwitch;
+    public bool ShowsEnclosure     => Kind == PartKind.Enclosure;
+    public bool ShowsRack          => Kind is PartKind.NetworkSwitch or PartKind.MediaConverter
+                                          or PartKind.ServerRecorder or PartKind.Other;
+    public bool ShowsBoardSpace    => Kind is PartKind.InterfaceBoard or PartKind.PowerSupply
+                                          or PartKind.PowerDistribution or PartKind.Controller
+                                          or PartKind.MediaConverter or PartKind.Other;
 
     private string _source = "Manual";
 

@@ -67,10 +67,10 @@ public sealed class PartRow
             }
             var bits = new List<string> { Labels.Words(e.Kind) };
             List<string> inputs = [.. e.Ports
-                .Where(p => p.Direction == PortDirection.Input)
+                .Where(p => p.Direction == PortDirection.Provides)
                 .Select(p => $"{p.Count} {PortTypes.Get(p.TypeKey).Short}")];
             List<string> outputs = [.. e.Ports
-                .Where(p => p.Direction == PortDirection.Output)
+                .Where(p => p.Direction == PortDirection.Uses)
                 .Select(p => $"{p.Count} {PortTypes.Get(p.TypeKey).Short}")];
             // Input ports read as "provides" and outputs as "uses", e.g. "2 X" in becomes
             // "provides 2 X".

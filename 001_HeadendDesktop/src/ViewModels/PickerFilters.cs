@@ -33,9 +33,9 @@ public static class Labels
     public static readonly IValueConverter ResponsibilityText =
         new FuncValueConverter<Responsibility, string>(r => r switch
         {
-            Responsibility.AuDalneto => "By us",
-            Responsibility.ThirdParty => "By others",
-            Responsibility.Preexisting => "Existing",
+            Responsibility.Us => "By us",
+            Responsibility.Others => "By others",
+            Responsibility.Existing => "Existing",
             _ => r.ToString()
         });
 }

@@ -207,7 +207,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         var options = new List<LocationOption> { LocationOption.None };
         // Sorted by full path, so rooms group under their building and floor.
         options.AddRange(_ws.Design.Locations
-            .Where(l => l.Kind != LocationKind.Closet)
+            .Where(l => !l.IsCloset)
             .OrderBy(l => _ws.Design.PathOf(l.Id))
             .Select(l => new LocationOption(l.Id, _ws.Design.PathOf(l.Id))));
         return options;

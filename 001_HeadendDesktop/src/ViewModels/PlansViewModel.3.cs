@@ -63,7 +63,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         // the mark instead of duplicating it.
         SelectedPlan.Entities = SelectedPlan.Entities
             .Where(e => e.LocationId != closetId).Concat(
-            [new CadEntity { Kind = CadKind.Block, Layer = "E-SEC-DEVC",
+            [new CadEntity { Kind = CadKind.Symbol, Layer = "E-SEC-DEVC",
                 SymbolKey = Symbols.Closet.Key, Points = [at], Size = 0.15 * FeetPerPaperInch,
                 Text = name, LocationId = closetId }]).ToList();
     }
@@ -315,8 +315,8 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     public void OpenItem(Guid id)
     {
         if (_ws.Design.Placements.FirstOrDefault(p => p.Id == id) is not { } p) return;
-        if (p.DoorId is { } d) _ws.GoTo(new Headend.Core.Design.DesignProblem(Headend.Core.Design.Severity.OK, "", "", d, Headend.Core.Design.ProblemTarget.Door));
-        else if (p.DeviceId is { } dev) _ws.GoTo(new Headend.Core.Design.DesignProblem(Headend.Core.Design.Severity.OK, "", "", dev, Headend.Core.Design.ProblemTarget.Device));
+        if (p.DoorId is { } d) _ws.GoTo(new Headend.Core.Design.DesignProblem(Headend.Core.Design.Severity.Info, "", "", d, Headend.Core.Design.ProblemTarget.Door));
+        else if (p.DeviceId is { } dev) _ws.GoTo(new Headend.Core.Design.DesignProblem(Headend.Core.Design.Severity.Info, "", "", dev, Headend.Core.Design.ProblemTarget.Device));
     }
 
     public void SelectionChanged()
@@ -421,7 +421,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     private string Snapshot() => SelectedPlan == null ? ""
         : JsonSerializer.Serialize(new PlanState(SelectedPlan.Entities, SelectedPlan.Underlay,
             [.. _ws.Design.Placements.Where(p => p.PlanId == SelectedPlan.Id)
-                .Select(p => new PinState(p.TargetId, p.IsDoor, p.X, p.Y, p.Rotation, p.Icon, p.IconScale)).OrderBy(s => s.Target)],
+                .Select(p => new PinState(p.TargetId, p.DoorId.HasValue, p.X, p.Y, p.Rotation, p.Icon, p.IconScale)).OrderBy(s => s.Target)],
             SelectedPlan.Details, SelectedPlan.Layers));
     private void Restore(string json)
     {

@@ -61,7 +61,7 @@ public sealed partial class PlansViewModel : ObservableObject, Headend.UI.Contro
             "CIRCLE" or "C" => Headend.UI.Controls.PlanTool.Circle,
             "TEXT" or "DT" or "MT" or "T" => Headend.UI.Controls.PlanTool.Text,
             "RC" or "CLOUD" or "REVCLOUD" => Headend.UI.Controls.PlanTool.Cloud,
-            "DIST" or "DI" or "MEASURE" => Headend.UI.Controls.PlanTool.Dimension,
+            "DIST" or "DI" or "MEASURE" => Headend.UI.Controls.PlanTool.Measure,
             "CAL" or "CALIBRATE" => Headend.UI.Controls.PlanTool.Calibrate,
             "SEL" or "SELECT" or "S" => Headend.UI.Controls.PlanTool.Select,
             "SYM" or "SYMBOL" or "INSERT" or "I" => Headend.UI.Controls.PlanTool.Symbol,
@@ -96,7 +96,7 @@ public sealed partial class PlansViewModel : ObservableObject, Headend.UI.Contro
 
     public static IReadOnlyList<Headend.UI.Controls.PlanTool> DrawTools { get; } = [
         Headend.UI.Controls.PlanTool.Line, Headend.UI.Controls.PlanTool.Polyline, Headend.UI.Controls.PlanTool.Rectangle, Headend.UI.Controls.PlanTool.Circle,
-        Headend.UI.Controls.PlanTool.Text, Headend.UI.Controls.PlanTool.Cloud, Headend.UI.Controls.PlanTool.Dimension, Headend.UI.Controls.PlanTool.Calibrate ];
+        Headend.UI.Controls.PlanTool.Text, Headend.UI.Controls.PlanTool.Cloud, Headend.UI.Controls.PlanTool.Measure, Headend.UI.Controls.PlanTool.Calibrate ];
 
     public bool IsDetailSheet => SelectedPlan?.IsDetailSheet ?? false;
 

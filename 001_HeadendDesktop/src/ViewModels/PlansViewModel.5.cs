@@ -9,6 +9,8 @@ namespace Headend.Desktop.ViewModels;
 
 public sealed partial class PlansViewModel : ObservableObject, IPlanHost
 {
+    /// <summary>The saved details offered for this job, suggested ones first, each with its tick.</summary>
+    [ObservableProperty] private List<DetailChoiceVm> choices = [];
     [ObservableProperty] private List<string> targetChoices = [];
     [ObservableProperty] private string? selectedTarget;
 
@@ -292,6 +294,6 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         { await _ws.Dialogs.ShowMessageAsync("Save as detail", "Open the Details sheet and lay out its drawing first."); return; }
         if (!CanEditLibrary)
         { await _ws.Dialogs.ShowMessageAsync("Engineers only", "Only engineers and admins add details to the saved set."); return; }
-        await SaveAsNewDetailAsync(Plan.Entities, Plan.Title != "" ? Plan.Title : "Detail");
+        await SaveAsNewDetailAsync(Plan.Entities, Plan.Name != "" ? Plan.Name : "Detail");
     }
 }

@@ -225,6 +225,11 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         StatusText = $"Added \"{full.Name}\". " + string.Join(" ", notes);
     }
 
+    private static readonly string[] ToolFlags =
+    [
+        nameof(IsSelectTool), nameof(IsLineTool), nameof(IsPolylineTool), nameof(IsRectTool), nameof(IsCircleTool),
+        nameof(IsTextTool), nameof(IsCloudTool), nameof(IsMeasureTool), nameof(IsCalibrateTool), nameof(IsSymbolTool),
+    ];
     private void NotifyTools()
     {
         foreach (var name in ToolFlags) OnPropertyChanged(name);
@@ -249,8 +254,8 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
 
     /// <summary>The plan pins on the plan canvas, for the pin palette above it.</summary>
     public static System.Collections.Generic.IReadOnlyList<IconChoice> IconChoices { get; } =
-        new[] { new IconChoice(null) }.Concat(
-            DeviceIcons.Categories.SelectMany(c => c.Icons).Select(i => new IconChoice(i)))
+        new[] { new IconChoice(null, "Standard icon") }.Concat(
+            DeviceIcons.All.Select(i => new IconChoice(i, i.Name)))
             .ToList();
     private System.Collections.Generic.List<PlanPlacement> SelectedPins =>
         Canvas is null ? new() : _ws.Design.Placements.Where(p => Canvas.Selected.Contains(p.Id)).ToList();
@@ -305,12 +310,14 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             Canvas?.InvalidateVisual();
         }
     }
+    /// <summary>The part of the device a pin stands for; null for a door pin or a device with no part.</summary>
+    private Guid? PartOf(PlanPlacement pin) => _ws.Design.Devices.FirstOrDefault(d => d.Id == pin.DeviceId)?.PartId;
     /// <summary>Whichever one part the selected pins are, or null.</summary>
     private Part? SelectedPinsPart
     {
         get
         {
-            var ids = SelectedPins.Where(p => p.PartId is not null).Select(p => p.PartId!.Value).Distinct().ToList();
+            var ids = SelectedPins.Select(PartOf).OfType<Guid>().Distinct().ToList();
             // Only a single distinct part among the selected pins counts; pins without a part are
             // left out here.
             return ids.Count == 1 ? _ws.Services.PartIndex.Get(ids[0]) : null;
@@ -320,7 +327,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     /// Every selected pin must carry a part, not just the ones that give the single part above.
     /// </summary>
     public bool CanIconForPart =>
-        SelectedPinsPart is not null && SelectedPins.All(p => p.PartId is not null) && _ws.Services.CanEdit;
+        SelectedPinsPart is not null && SelectedPins.All(p => PartOf(p) is not null) && _ws.Services.CanEdit;
     public string IconForPartText =>
         SelectedPinsPart is { } part ? $"Use for every {part.PartNumber}" : "";
     /// <summary>The icon somebody gave just this pin wins over the one a part brings.</summary>
@@ -371,6 +378,14 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     public static System.Collections.Generic.IReadOnlyList<string> ColorChoices { get; } =
         ["By layer", "Red", "Orange", "Yellow", "Green", "Cyan", "Blue", "Violet", "Magenta",
          "Pink", "Brown", "White", "Light gray", "Gray", "Dark gray", "Black"];
+    /// <summary>The hex each named color is stored as; "By layer" and "Same as line" store "".</summary>
+    private static readonly System.Collections.Generic.Dictionary<string, string> ColorHex = new()
+    {
+        ["Red"] = "#FF0000", ["Orange"] = "#FF8000", ["Yellow"] = "#FFFF00", ["Green"] = "#00A000",
+        ["Cyan"] = "#00C0C0", ["Blue"] = "#0000FF", ["Violet"] = "#8000FF", ["Magenta"] = "#FF00FF",
+        ["Pink"] = "#FF80C0", ["Brown"] = "#804000", ["White"] = "#FFFFFF", ["Light gray"] = "#C0C0C0",
+        ["Gray"] = "#808080", ["Dark gray"] = "#404040", ["Black"] = "#000000",
+    };
     public static System.Collections.Generic.IReadOnlyList<string> FillChoices { get; } =
         ["Same as line", ..ColorChoices.Skip(1)];
     public static System.Collections.Generic.IReadOnlyList<string> WeightChoices { get; } =
@@ -423,11 +438,11 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         set { if (value is not null) { var h = ColorHex.GetValueOrDefault(value, ""); SetLook(e => e.Color = h, nameof(LookColor)); } } }
     public string LookWeight { get {
         double w = LookTargets[0].LineWeight;
-        int i = Array.FindIndex(LineTypes.Weights, x => Math.Abs(x.Weight - w) < 1e-6);
+        int i = Array.FindIndex(LineTypes.Weights, x => Math.Abs(x.Feet - w) < 1e-6);
         // A weight matching no known weight shows as the first choice.
         return WeightChoices[i < 0 ? 0 : i];
     }
-        set { int i = WeightChoices.ToList().IndexOf(value); if (i >= 0) SetLook(e => e.LineWeight = LineTypes.Weights[i].Weight, nameof(LookWeight)); } }
+        set { int i = WeightChoices.ToList().IndexOf(value); if (i >= 0) SetLook(e => e.LineWeight = LineTypes.Weights[i].Feet, nameof(LookWeight)); } }
     public string LookLineType { get => LookTargets[0].LineType.ToString();
         set { if (Enum.TryParse<LineType>(value, out var t)) SetLook(e => e.LineType = t, nameof(LookLineType)); } }
     public bool LookFilled { get => LookTargets[0].Filled;

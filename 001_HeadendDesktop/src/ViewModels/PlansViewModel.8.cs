@@ -14,7 +14,11 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     // ---------------- board styling ----------------
 
     /// <summary>The scale labels the dropdown offers, matching <see cref="ScaleRatios"/> by index.</summary>
-    public static IReadOnlyList<string> ScaleChoices { get; }
+    public static IReadOnlyList<string> ScaleChoices { get; } =
+        ["1/4\" = 1'-0\"", "3/16\" = 1'-0\"", "1/8\" = 1'-0\"", "3/32\" = 1'-0\"", "1/16\" = 1'-0\"", "1/32\" = 1'-0\"", "1/64\" = 1'-0\""];
+
+    /// <summary>Each choice as the plan's PrintScale: building inches per paper inch (1/8" = 1'-0" is 96).</summary>
+    private static readonly double[] ScaleRatios = [48, 64, 96, 128, 192, 384, 768];
 
     /// <summary>The scale choice, e.g. "1/32". A ratio that matches no preset shows the third choice.</summary>
     public string PlanScale
@@ -70,8 +74,8 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     /// <summary>A drawn shape takes the look the toolbar is set to.</summary>
     private void ApplyNewLook(CadEntity e)
     {
-        // Blocks keep their own look, and every other kind takes the toolbar look.
-        if (e.Kind != CadKind.Block)
+        // Symbols keep their own look, and every other kind takes the toolbar look.
+        if (e.Kind != CadKind.Symbol)
             e.CopyLook(_newLook);
     }
 

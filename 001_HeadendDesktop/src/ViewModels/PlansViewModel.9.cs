@@ -39,7 +39,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         List<PlacedDetail>? Details = null, List<PlanLayer>? Layers = null);
 
     /// <summary>A row of the pin-icon picker, shown by its label.</summary>
-    public sealed record IconChoice(DeviceIcon Icon, string Label)
+    public sealed record IconChoice(DeviceIcon? Icon, string Label)
     {
         /// <summary>
         /// The picker shows each row through ToString, so only the label appears.

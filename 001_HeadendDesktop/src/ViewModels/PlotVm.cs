@@ -95,9 +95,9 @@ public sealed partial class PlotVm : ObservableObject
     /// Matched by display text against ScaleChoices; any other value, including null, falls through
     /// to fit-to-paper.
     /// </summary>
-    PlotFit Fit => Scale == ScaleChoices[1] ? PlotFit.ActualScale
-                 : Scale == ScaleChoices[2] ? PlotFit.Half
-                 : PlotFit.Fit;
+    PlotFit Fit => Scale == ScaleChoices[1] ? PlotFit.FullSize
+                 : Scale == ScaleChoices[2] ? PlotFit.HalfSize
+                 : PlotFit.FitToPaper;
 
     PlotOptions? Options()
     {

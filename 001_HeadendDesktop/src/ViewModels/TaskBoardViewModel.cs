@@ -67,7 +67,7 @@ public sealed partial class TaskBoardViewModel : ObservableObject
         try
         {
             var jobsAll = await services.Jobs.ListAsync();
-            var jobs = jobsAll.Where(j => j.Status != JobStatus.Archived).ToDictionary(j => j.Id);
+            var jobs = jobsAll.Where(j => j.Status != JobStatus.Closed).ToDictionary(j => j.Id);
             var plan = await services.Jobs.ListAllTasksAsync();
 
             // Today's date from the clock, read once per load.
@@ -149,7 +149,7 @@ public sealed partial class TaskBoardViewModel : ObservableObject
                 "Other trades' dates (next 3 weeks)" => !r.Task.IsDone && r.Task.Trade != "Us"
                     && r.Task.Start <= weekEnd.AddDays(14),
                 "Design work (open)" => !r.Task.IsDone && r.Task.Track == TaskTrack.Design,
-                "TS work (open)" => !r.Task.IsDone && r.Task.Track == TaskTrack.Ts,
+                "TS work (open)" => !r.Task.IsDone && r.Task.Track == TaskTrack.TechServices,
                 "Field work (open)" => !r.Task.IsDone && r.Task.Track == TaskTrack.Field,
                 "Done in the last 7 days" => r.Task.IsDone
                     && r.Task.CompletedAt >= DateTimeOffset.UtcNow.AddDays(-7),

@@ -25,9 +25,9 @@ public sealed partial class TaskEditorVm : ObservableObject
         // The None choice comes first so a task with no place still has an entry to show.
         var locations = new List<LocationOption> { LocationOption.None };
         locations.AddRange(owner.Ws.Design.Locations
-            // Tasks are scheduled by building, gate, opening and closet — the rooms
+            // Tasks are scheduled by building, floor, area and closet — the rooms
             // they're in are the detail underneath, in the room-by-room list (#109).
-            .Where(l => l.Kind is LocationKind.Building or LocationKind.Gate or LocationKind.Opening || l.IsCloset)
+            .Where(l => l.Kind is LocationKind.Building or LocationKind.Floor or LocationKind.Area || l.IsCloset)
             .OrderBy(l => owner.Ws.Design.PathOf(l.Id))
             .Select(l => new LocationOption(l.Id, owner.Ws.Design.PathOf(l.Id))));
         AreaOptions = locations;
@@ -76,10 +76,10 @@ public sealed partial class TaskEditorVm : ObservableObject
     public string Track
     {
         get => Task.Track switch
-        { TaskTrack.Design => "Design", TaskTrack.Field => "Field", TaskTrack.Ts => TrackChoices[3], _ => "Coordination" };
+        { TaskTrack.Design => "Design", TaskTrack.Field => "Field", TaskTrack.TechServices => TrackChoices[3], _ => "Coordination" };
         // Any text that isn't a known track, including null, falls back to Coordination.
         set => Plan(() => Task.Track = value switch
-        { "Design" => TaskTrack.Design, "Field" => TaskTrack.Field, _ when value == TrackChoices[3] => TaskTrack.Ts, _ => TaskTrack.Coordination });
+        { "Design" => TaskTrack.Design, "Field" => TaskTrack.Field, _ when value == TrackChoices[3] => TaskTrack.TechServices, _ => TaskTrack.Coordination });
     }
 
     /// <summary>Headend's live answer on a task that names its door (or a layout item)
@@ -406,7 +406,7 @@ public sealed partial class TaskEditorVm : ObservableObject
             if (latest.ChecklistTemplates.Any(t => t.Name.Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
                 && !await dialogs.ConfirmAsync("Replace template",
                     $"There's already a template named \"{name}\". Replace its lines with this checklist?",
-                    "Replace", defaultYes: false))
+                    "Replace", danger: false))
                 return;
 
             ChecklistTemplates.AddOrReplace(latest.ChecklistTemplates,

@@ -93,7 +93,7 @@ public partial class ClosetsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Closets"),
             [!ComboBox.SelectedItemProperty] = new Binding("SelectedCloset"),
-            Watermark = "Add closets under Locations",
+            PlaceholderText = "Add closets under Locations",
         });
 
         // The whole action group is disabled until a closet is chosen. Remove and Renumber also

@@ -10,7 +10,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -215,7 +214,7 @@ public partial class DoorsView : UserControl
         };
         // The indexer binding reads the row's value for this component key; true shows the check
         // mark and false shows nothing.
-        mark.Bind(TextBlock.TextProperty, new ReflectionBinding($"[{key}]") { Converter = TickMark });
+        mark.Bind(TextBlock.TextProperty, new Binding($"[{key}]") { Converter = TickMark });
         var badge = new Border
         {
             Width = 18, Height = 18, CornerRadius = new CornerRadius(3), BorderThickness = new Thickness(1.5),
@@ -224,7 +223,7 @@ public partial class DoorsView : UserControl
         };
         // Fill is blue only when the component is ticked; the gray outline stays the same either
         // way.
-        badge.Bind(Border.BackgroundProperty, new ReflectionBinding($"[{key}]") { Converter = TickFill });
+        badge.Bind(Border.BackgroundProperty, new Binding($"[{key}]") { Converter = TickFill });
         // the click lands on the whole cell, not just the badge, with the hand cursor so it reads as a control
         var cell = new Border
         {
@@ -271,7 +270,7 @@ public partial class DoorsView : UserControl
                     TextTrimming = TextTrimming.CharacterEllipsis,
                 };
                 // AsText shows an empty cell for a null room or closet instead of failing.
-                text.Bind(TextBlock.TextProperty, new ReflectionBinding(property) { Converter = AsText });
+                text.Bind(TextBlock.TextProperty, new Binding(property) { Converter = AsText });
                 return text;
             }),
             CellEditingTemplate = new FuncDataTemplate<DoorRow>((_, _) =>
@@ -284,7 +283,7 @@ public partial class DoorsView : UserControl
                     ItemsSource = items(),
                 };
                 // Two-way, so picking an entry writes the room or closet back to the row property.
-                combo.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding(property) { Mode = BindingMode.TwoWay });
+                combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(property) { Mode = BindingMode.TwoWay });
                 // Posted rather than run inline, so focus and the open dropdown are applied after
                 // the editor has been attached and laid out.
                 combo.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>

@@ -15,7 +15,9 @@ namespace Headend.Desktop.Views;
 // notes box. Edits apply live.
 public partial class DoorsView : UserControl
 {
-    public DoorsView() => AvaloniaXamlLoader.Load(this);
+    /// <summary>The editor row for each of the door's items (DoorsViewModel.Items).</summary>
+    public static IDataTemplate ItemRowTemplate { get; } =
+        new FuncDataTemplate<DeviceEditor>((_, _) => BuildDoorRow());
 
     /// <summary>
     /// Every binding path here, except PartOptions, resolves against the door entry this row is
@@ -24,7 +26,7 @@ public partial class DoorsView : UserControl
     private static Control BuildDoorRow()
     {
         var heading = new TextBlock { FontWeight = FontWeight.SemiBold };
-        heading.Bind(TextBlock.TextProperty, new Binding("Title"));
+        heading.Bind(TextBlock.TextProperty, new Binding("TypeLabel"));
 
         var dataSheet = new TextBlock { Text = "Data sheet ✓" };
         Grid.SetColumn(dataSheet, 1);
@@ -78,7 +80,7 @@ public partial class DoorsView : UserControl
             FormatString = "0",
             ShowButtonSpinner = false,
         };
-        quantity.Bind(NumericUpDown.ValueProperty, new Binding("Quantity"));
+        quantity.Bind(NumericUpDown.ValueProperty, new Binding("QuantityValue"));
 
         var responsibility = new ComboBox
         {
@@ -95,7 +97,7 @@ public partial class DoorsView : UserControl
         quantityGrid.Children.Add(responsibility);
 
         var notes = new TextBox { Watermark = "Notes" };
-        notes.Bind(TextBox.TextProperty, new Binding("Notes"));
+        notes.Bind(TextBox.TextProperty, new Binding("Description"));
 
         var stack = new StackPanel { Spacing = 6 };
         stack.Children.Add(headerGrid);

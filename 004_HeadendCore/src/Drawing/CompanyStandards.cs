@@ -11,8 +11,8 @@ public sealed class CompanyStandards
     public string? Website { get; set; }
     public string? Disclaimer { get; set; } = "These Drawings are the property of the Company and are to be used exclusively in conjunction with said Company's project to which they refer. These Drawings are confidential and shall be used only for the project for which they are issued and are not to be duplicated or distributed without the Company's written authorization. This is an electronically produced drawing.";
 
-    /// <summary>Logo image key ("data:image/png;base64,…"); null = none.</summary>
-    public string? LogoKey { get; set; }
+    /// <summary>Logo image key ("data:image/png;base64,…"); empty = none.</summary>
+    public string LogoKey { get; set; } = "";
 
     /// <summary>Logo box width ÷ height. Mark-only logos are square (1.0); a wordmark
     /// logo (name baked into the image) is wider.</summary>
@@ -21,9 +21,9 @@ public sealed class CompanyStandards
     /// <summary>True when the logo image already carries the wordmark.</summary>
     public bool NameWithLogo { get; set; }
 
-    /// <summary>Sheet size in points (72/inch): 2592×1728 = 36×24 in.</summary>
-    public double SheetWidth { get; set; } = 2592;
-    public double SheetHeight { get; set; } = 1728;
+    /// <summary>Sheet size in inches: 36×24.</summary>
+    public double SheetWidth { get; set; } = 36;
+    public double SheetHeight { get; set; } = 24;
 
     /// <summary>Sheet number prefix: title sheet "AD.0", then plans "AD.1", "AD.2", …</summary>
     public string SheetNumberPrefix { get; set; } = "AD.";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Headend.Tests.Data;
 
-/// <summary>A migrated headend.db in a temp folder, as AppServices makes it.</summary>
+/// <summary>A migrated headend.db in a fresh temp data folder, as AppServices.StartAsync makes it.</summary>
 public sealed class TempDb : IAsyncLifetime
 {
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "headend-test-" + Guid.NewGuid().ToString("N"));
@@ -19,7 +19,6 @@ public sealed class TempDb : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(Folder);
         await using var db = Open();
         await db.Database.MigrateAsync();
     }
