@@ -166,7 +166,7 @@ public static class AuthApi
         {
             await using var db = data.Open(req.Email);
             if (await db.Users.AnyAsync()) return ServerHost.Message(403, "This server is already set up. Sign in instead.");
-            if (data.SetupCode.Length > 0 && req.SetupCode?.Trim() != data.SetupCode)
+            if (!string.Equals(req.SetupCode?.Trim(), data.SetupCode, StringComparison.OrdinalIgnoreCase))
                 return ServerHost.Message(403, "That setup code isn't right. It is in the server's start-up log.");
             if (Refused(req.Email, req.Password) is { } refused) return refused;
             var user = new User
@@ -355,7 +355,9 @@ public static class AuthApi
     private static IResult? Refused(string? email, string? password)
     {
         if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) return ServerHost.Message(400, "Enter an email address.");
-        if ((password ?? "").Length < 8) return ServerHost.Message(400, "Passwords need at least 8 characters.");
+        password ??= "";
+        if (password.Length < 12 || !password.Any(char.IsLetter) || !password.Any(char.IsDigit) || password.All(char.IsLetterOrDigit))
+            return ServerHost.Message(400, "Passwords need 12 or more characters, with letters, numbers and symbols.");
         return null;
     }
 

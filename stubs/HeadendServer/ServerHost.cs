@@ -21,8 +21,8 @@ public sealed class ServerData
     public string DbPath => Path.Combine(Folder, "headend-server.db");
     public FileStore Files => new(Path.Combine(Folder, "files"));
     public bool RequireTwoFactor { get; init; } = true;
-    /// <summary>When set, first-run setup must present it.</summary>
-    public string SetupCode { get; init; } = "";
+    /// <summary>First-run setup must present it.</summary>
+    public required string SetupCode { get; init; }
     public required X509Certificate2 Certificate { get; init; }
     /// <summary>SHA-256 of the certificate, colon-separated uppercase hex pairs: the form
     /// ServerConnection pins.</summary>
@@ -41,7 +41,8 @@ public static class ServerHost
     /// <summary>
     /// Builds the server from command-line style arguments: --urls (default
     /// https://127.0.0.1:5443), --data FOLDER (or HEADEND_SERVER_DATA; default
-    /// $TMPDIR/headend-server-data), --require-two-factor true|false (default true), --setup-code CODE.
+    /// $TMPDIR/headend-server-data), --require-two-factor true|false (default true), --setup-code CODE
+    /// (or HEADEND_SETUP_CODE; default a fresh random one, printed while the server has no users).
     /// The program runs it; tests start it in-process with --urls https://127.0.0.1:0.
     /// </summary>
     public static WebApplication Build(string[] args)
@@ -55,7 +56,10 @@ public static class ServerHost
         {
             Folder = folder,
             RequireTwoFactor = !string.Equals(config["require-two-factor"], "false", StringComparison.OrdinalIgnoreCase),
-            SetupCode = config["setup-code"] ?? Environment.GetEnvironmentVariable("HEADEND_SETUP_CODE") ?? "",
+            // Asked for by first-run setup, so only someone who can read this server's log can
+            // make the first admin.
+            SetupCode = config["setup-code"] ?? Environment.GetEnvironmentVariable("HEADEND_SETUP_CODE")
+                ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(4)),
             Certificate = LoadOrMakeCertificate(folder),
         };
         if (config["urls"] is null) builder.WebHost.UseUrls("https://127.0.0.1:5443");
@@ -93,6 +97,8 @@ public static class ServerHost
             Console.WriteLine("Headend server stand-in listening on " + string.Join(", ", urls));
             Console.WriteLine("Certificate fingerprint (SHA-256): " + data.Fingerprint);
             Console.WriteLine("Data folder: " + folder);
+            using var db = data.Open();
+            if (!db.Users.Any()) Console.WriteLine("Setup code for the first admin: " + data.SetupCode);
         });
         return app;
     }

@@ -36,6 +36,7 @@ public sealed partial class ClosetsViewModel : ObservableObject
 
     [ObservableProperty, NotifyPropertyChangedFor("HasCloset")]
     private LocationOption? selectedCloset;
+    public bool HasCloset => SelectedCloset is not null;
 
     /// <summary>
     /// Loading the closet can change the selected equipment, which in turn reloads the port map, so

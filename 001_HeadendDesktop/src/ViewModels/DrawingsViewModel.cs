@@ -197,8 +197,8 @@ public sealed partial class DrawingsViewModel : ObservableObject
             // Sizes match within 0.01 in both width and height; a missing height compares as 0,
             // and a size not in the list shows as the company standard.
             return PaperSizes.All.FirstOrDefault(p =>
-                Math.Abs(p.W - settings.SheetWidth.Value) < 0.01 &&
-                Math.Abs(p.H - (settings.SheetHeight ?? 0)) < 0.01).Name ?? DrawingSizes[0];
+                Math.Abs(p.Width - settings.SheetWidth.Value) < 0.01 &&
+                Math.Abs(p.Height - (settings.SheetHeight ?? 0)) < 0.01).Name ?? DrawingSizes[0];
         }
         set
         {
@@ -210,8 +210,8 @@ public sealed partial class DrawingsViewModel : ObservableObject
             // A name not in the list yields the default entry, whose null name clears both width
             // and height back to the standard.
             var chosen = PaperSizes.All.FirstOrDefault(p => p.Name == value);   // (null, 0, 0) = standard
-            settings.SheetWidth = chosen.Name is null ? null : chosen.W;
-            settings.SheetHeight = chosen.Name is null ? null : chosen.H;
+            settings.SheetWidth = chosen.Name is null ? null : chosen.Width;
+            settings.SheetHeight = chosen.Name is null ? null : chosen.Height;
             ws.Job.Settings = settings;
             ws.Changed();
             Refresh();

@@ -243,6 +243,7 @@ public sealed partial class LocationsViewModel : ObservableObject
     }
 
     private (Guid Id, Guid? Parent, int Index)? _lastMove;
+    public bool CanUndoMove => _lastMove is not null;
 
     /// <summary>Puts the last location move back.</summary>
     [RelayCommand]

@@ -294,6 +294,6 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         { await _ws.Dialogs.ShowMessageAsync("Save as detail", "Open the Details sheet and lay out its drawing first."); return; }
         if (!CanEditLibrary)
         { await _ws.Dialogs.ShowMessageAsync("Engineers only", "Only engineers and admins add details to the saved set."); return; }
-        await SaveAsNewDetailAsync(Plan.Entities, Plan.Name != "" ? Plan.Name : "Detail");
+        await SaveAsNewDetailAsync(Plan.Entities, Plan.Name != "" ? Plan.Name : "Detail", null);
     }
 }

@@ -310,8 +310,6 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             Canvas?.InvalidateVisual();
         }
     }
-    /// <summary>The part of the device a pin stands for; null for a door pin or a device with no part.</summary>
-    private Guid? PartOf(PlanPlacement pin) => _ws.Design.Devices.FirstOrDefault(d => d.Id == pin.DeviceId)?.PartId;
     /// <summary>Whichever one part the selected pins are, or null.</summary>
     private Part? SelectedPinsPart
     {

@@ -30,6 +30,9 @@ public sealed partial class PlotVm : ObservableObject
 
     public string SheetSizeText { get; }
 
+    /// <summary>Said when this machine has no printer, so only a PDF can be made.</summary>
+    public string PrinterNote => Outputs.Count > 1 ? "" : "No printer is set up on this computer: plot to a PDF file.";
+
     public static IReadOnlyList<string> SheetChoices { get; } = new[]
         { "All sheets", "This sheet", "Sheets changed since the last issue" };
 
@@ -55,6 +58,24 @@ public sealed partial class PlotVm : ObservableObject
     [ObservableProperty] public partial string Info { get; set; }
 
     [ObservableProperty] public partial bool Busy { get; set; }
+
+    public PlotVm(DrawingsViewModel owner)
+    {
+        _owner = owner;
+        _papers = [];
+        Papers = [];
+        Info = "";
+        Outputs = [Pdf, .. OperatingSystem.IsWindows() ? WindowsPrinting.Printers() : UnixPrinting.Printers()];
+        var first = owner.AllSheets.FirstOrDefault();
+        SheetSizeText = first is null ? "" : $"Drawings are {first.Width:0.#} × {first.Height:0.#} in";
+        Sheets = SheetChoices[0];
+        Scale = ScaleChoices[0];
+        BlackOnly = true;
+        ReducedNote = true;
+        Copies = 1;
+        // Setting the output loads its papers and picks one, which describes the plot.
+        Output = Pdf;
+    }
 
     // ── Reactions ────────────────────────────────────────────────────────────
 

@@ -289,10 +289,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         var standards = _services.Standards;
         CompanyName = standards.CompanyName;
-        Tagline = standards.Tagline;
+        Tagline = standards.Tagline ?? "";
         Address = string.Join(Environment.NewLine, standards.AddressLines);
-        Website = standards.Website;
-        Disclaimer = standards.Disclaimer;
+        Website = standards.Website ?? "";
+        Disclaimer = standards.Disclaimer ?? "";
         SheetPrefix = standards.SheetNumberPrefix;
         ByUsText = standards.ByUsText;
         // Load reverses the same mapping. Any width and height pair not listed falls back to

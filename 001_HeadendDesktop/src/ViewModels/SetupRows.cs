@@ -43,10 +43,10 @@ public sealed record PerChoice(SetupPer Per, string Label)
     /// </summary>
     public static IReadOnlyList<PerChoice> All { get; } =
     [
-        new(SetupPer.Job,                      "per closet"),
+        new(SetupPer.Closet,                   "per closet"),
         new(SetupPer.PowerSupply,              "per power supply"),
         new(SetupPer.Enclosure,                "per enclosure"),
-        new(SetupPer.Locks,                    "per N locks / powered items"),
+        new(SetupPer.PoweredItems,             "per N locks / powered items"),
         new(SetupPer.Doors,                    "per N doors"),
     ];
 }
@@ -115,7 +115,7 @@ public sealed partial class SetupPartRow : ObservableObject
     }
 
     /// <summary>The count half only matters for the two "per N of something" modes.</summary>
-    public bool ShowEvery => X?.Per is SetupPer.Locks or SetupPer.Doors;
+    public bool ShowEvery => X?.Per is SetupPer.PoweredItems or SetupPer.Doors;
     public decimal? Every
     {
         get => X?.Every ?? 8;

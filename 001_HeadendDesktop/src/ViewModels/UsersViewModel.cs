@@ -168,7 +168,7 @@ public sealed partial class UsersViewModel : ObservableObject
         {
             // Reload after the two-step reset so the user's list row and the audit trail show the
             // change; sign-out-everywhere does not reload.
-            await Server!.PostAsync($"api/users/{Selected.Id}/reset-2fa");
+            await Server!.PostAsync($"api/users/{Selected.Id}/reset-2fa", null);
             Status = "Two-step reset.";
             await LoadAsync();
         }
@@ -187,7 +187,7 @@ public sealed partial class UsersViewModel : ObservableObject
             return;
         try
         {
-            await Server!.PostAsync($"api/users/{Selected.Id}/sign-out-everywhere");
+            await Server!.PostAsync($"api/users/{Selected.Id}/sign-out-everywhere", null);
             Status = "Signed out everywhere.";
         }
         catch (ServerException ex)

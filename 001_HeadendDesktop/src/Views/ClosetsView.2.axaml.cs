@@ -108,9 +108,9 @@ public partial class ClosetsView : UserControl
         actions.Children.Add(new ComboBox
         {
             MinWidth = 170,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Setups"),
-            [!ComboBox.SelectedItemProperty] = new Binding("SelectedSetup"),
-            [!Visual.IsVisibleProperty] = new Binding("HasSeveralSetups"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("SetupChoices"),
+            [!ComboBox.SelectedItemProperty] = new Binding("ClosetSetup"),
+            [!Visual.IsVisibleProperty] = new Binding("HasSetups"),
             [ToolTip.TipProperty] = "Which head-end setup this closet uses (setups are on the Overview tab, Design settings)",
         });
         actions.Children.Add(new Button
@@ -154,13 +154,13 @@ public partial class ClosetsView : UserControl
         {
             Content = "Remove…",
             [!Button.CommandProperty] = new Binding("RemoveCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection"),
+            [!InputElement.IsEnabledProperty] = new Binding("HasEquipment"),
         });
         actions.Children.Add(new Button
         {
             Content = "Renumber…",
             [!Button.CommandProperty] = new Binding("RenumberCommand"),
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection"),
+            [!InputElement.IsEnabledProperty] = new Binding("HasEquipment"),
             [ToolTip.TipProperty] = "Puts names back in order with no gaps (ENC-1, ENC-2; PS-1, PS-2…). Shows the changes first. To rename one item, type a new Tag on the right.",
         });
         bar.Children.Add(actions);
@@ -170,7 +170,7 @@ public partial class ClosetsView : UserControl
             [Grid.ColumnProperty] = 5,
             HorizontalAlignment = HorizontalAlignment.Right,
             Content = "Lenel OnGuard export…",
-            [!Button.CommandProperty] = new Binding("OnGuardExportCommand"),
+            [!Button.CommandProperty] = new Binding("ExportOnGuardCommand"),
             [ToolTip.TipProperty] = "The whole job's access panels, boards with addresses, readers with their door points, alarm inputs / outputs and cameras, as spreadsheets in the order OnGuard needs them",
         });
         return bar;
@@ -194,7 +194,7 @@ public partial class ClosetsView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             Classes = { "muted" },
-            [!TextBlock.TextProperty] = new Binding("CableSummary"),
+            [!TextBlock.TextProperty] = new Binding("CableTotals"),
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 12,
@@ -289,18 +289,18 @@ public partial class ClosetsView : UserControl
 
         Grid tagRow = new() { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
         tagRow.Children.Add(Field("Tag", new TextBox { [!TextBox.TextProperty] = Edit("Tag", "") }));
-        tagRow.Children.Add(Field("Quantity", Number("Quantity", 1, null), column: 2));
+        tagRow.Children.Add(Field("Quantity", Number("QuantityValue", 1, null), column: 2));
         fields.Children.Add(tagRow);
 
         fields.Children.Add(Field("Label (shown on drawings)", new TextBox
         {
-            [!TextBox.TextProperty] = Edit("Label", ""),
+            [!TextBox.TextProperty] = Edit("Description", ""),
             Watermark = "e.g. VMS Server, Paging Amplifier",
         }));
         fields.Children.Add(Field("Part", new AutoCompleteBox
         {
             [!AutoCompleteBox.ItemsSourceProperty] = new Binding("PartOptions"),
-            [!AutoCompleteBox.SelectedItemProperty] = Edit("PartItem", null),
+            [!AutoCompleteBox.SelectedItemProperty] = Edit("Part", null),
             Watermark = "Search part…",
             FilterMode = AutoCompleteFilterMode.Custom,
             ItemFilter = PickerFilters.Part,
@@ -320,23 +320,23 @@ public partial class ClosetsView : UserControl
         wiring.Children.Add(Field("Mounted in", new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("MountOptions"),
-            [!ComboBox.SelectedItemProperty] = Edit("MountedIn", null),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Enclosures"),
+            [!ComboBox.SelectedItemProperty] = Edit("Enclosure", null),
         }, column: 4));
         fields.Children.Add(wiring);
 
         Grid rackUnits = new()
         {
             ColumnDefinitions = new ColumnDefinitions("*,8,*"),
-            [!Visual.IsVisibleProperty] = Edit("IsRackMounted", false),
+            [!Visual.IsVisibleProperty] = Edit("ShowsHeight", false),
         };
         // Only the position row has a second visibility flag: the whole rack-units grid needs
         // IsRackMounted, and the unit number also needs HasRackPosition, while Height (U) shows
         // whenever the grid does. Both are limited to 1 through 60.
         StackPanel position = Field("Rack unit (bottom, 1 = lowest)", Number("RackUnit", 1, 60));
-        position[!Visual.IsVisibleProperty] = Edit("HasRackPosition", false);
+        position[!Visual.IsVisibleProperty] = Edit("IsInRack", false);
         rackUnits.Children.Add(position);
-        rackUnits.Children.Add(Field("Height (U)", Number("HeightU", 1, 60), column: 2));
+        rackUnits.Children.Add(Field("Height (U)", Number("RackHeight", 1, 60), column: 2));
         fields.Children.Add(rackUnits);
 
         // Rows are caption, box, a 6-pixel spacer, caption, box. Host name spans the last three
@@ -359,7 +359,7 @@ public partial class ClosetsView : UserControl
         StackPanel networkPanel = Field("Network (shown on drawings; turn off on the Drawings tab)", network);
         // The whole network block, including its label, is shown only when the selected equipment
         // is networked.
-        networkPanel[!Visual.IsVisibleProperty] = Edit("IsNetworked", false);
+        networkPanel[!Visual.IsVisibleProperty] = Edit("ShowsNetwork", false);
         fields.Children.Add(networkPanel);
 
         fields.Children.Add(new TextBlock
@@ -374,34 +374,34 @@ public partial class ClosetsView : UserControl
         {
             Classes = { "h2" },
             Text = "Port map",
-            [!Visual.IsVisibleProperty] = new Binding("HasPorts"),
+            [!Visual.IsVisibleProperty] = new Binding("IsBoardSelected"),
         });
         fields.Children.Add(new TextBlock
         {
             Classes = { "muted" },
             TextWrapping = TextWrapping.Wrap,
-            [!Visual.IsVisibleProperty] = new Binding("HasPorts"),
+            [!Visual.IsVisibleProperty] = new Binding("IsBoardSelected"),
             Text = "Pick what lands on each port. A port you change by hand is locked, so auto-design won't move it.",
         });
         fields.Children.Add(new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
             FontWeight = FontWeight.SemiBold,
-            [!TextBlock.TextProperty] = new Binding("PortNote"),
-            [!Visual.IsVisibleProperty] = new Binding("HasPortNote"),
+            [!TextBlock.TextProperty] = new Binding("SwitchText"),
+            [!Visual.IsVisibleProperty] = new Binding("IsSwitchSelected"),
         });
 
         // The fields are docked to the top and the port-map scroller is added last, so it takes
         // the remaining height and scrolls on its own.
-        DockPanel editor = new() { [!Visual.IsVisibleProperty] = new Binding("HasSelection") };
+        DockPanel editor = new() { [!Visual.IsVisibleProperty] = new Binding("HasEquipment") };
         editor.Children.Add(fields);
         editor.Children.Add(new ScrollViewer
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasPorts"),
+            [!Visual.IsVisibleProperty] = new Binding("IsBoardSelected"),
             Margin = new Thickness(0, 6, 0, 0),
             Content = new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("PortRows"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("PortMap"),
                 ItemTemplate = new FuncDataTemplate<PortRowVm>((row, _) => BuildSlotRow()),
             },
         });

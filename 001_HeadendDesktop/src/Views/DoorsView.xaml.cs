@@ -29,7 +29,7 @@ public partial class DoorsView : UserControl
         heading.Bind(TextBlock.TextProperty, new Binding("TypeLabel"));
 
         var dataSheet = new TextBlock { Text = "Data sheet ✓" };
-        Grid.SetColumn(dataSheet, 1);
+        Avalonia.Controls.Grid.SetColumn(dataSheet, 1);
         dataSheet.Classes.Add("label");
         dataSheet.Bind(Visual.IsVisibleProperty, new Binding("HasDataSheet"));
 
@@ -62,7 +62,7 @@ public partial class DoorsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         // Column 1 is the fixed 4-pixel gap between picker and button.
-        Grid.SetColumn(clearPart, 2);
+        Avalonia.Controls.Grid.SetColumn(clearPart, 2);
         clearPart.Bind(Button.CommandProperty, new Binding("ClearPartCommand"));
         // The clear button only shows while a part is set.
         clearPart.Bind(Visual.IsVisibleProperty, new Binding("HasPart"));
@@ -89,7 +89,7 @@ public partial class DoorsView : UserControl
             ItemTemplate = new FuncDataTemplate<Responsibility>((_, _) => BuildResponsibilityItem()),
         };
         // Column 1 is the 8-pixel gap after the 70-pixel quantity box.
-        Grid.SetColumn(responsibility, 2);
+        Avalonia.Controls.Grid.SetColumn(responsibility, 2);
         responsibility.Bind(ComboBox.SelectedItemProperty, new Binding("Responsibility"));
 
         var quantityGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("70,8,*") };

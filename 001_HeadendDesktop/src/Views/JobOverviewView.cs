@@ -81,7 +81,7 @@ public partial class JobOverviewView : UserControl
         grid.Children.Add(At(Label("Job name"), 0, 2));
         grid.Children.Add(At(Label("Status"), 0, 4));
         grid.Children.Add(At(BoundTextBox("JobNumber"), 1, 0));
-        grid.Children.Add(At(BoundTextBox("JobName"), 1, 2));
+        grid.Children.Add(At(BoundTextBox("Name"), 1, 2));
 
         var status = At(new ComboBox
         {
@@ -101,14 +101,14 @@ public partial class JobOverviewView : UserControl
         // The label spans three columns, but the address box spans all five (three fields plus
         // both 12-pixel gaps), so it lines up with the full width of the rows above and below.
         grid.Children.Add(At(Label("Site street address"), 6, 0, 3));
-        grid.Children.Add(At(BoundTextBox("SiteAddress"), 7, 0, 5));
+        grid.Children.Add(At(BoundTextBox("SiteStreet"), 7, 0, 5));
 
         grid.Children.Add(At(Label("City"), 9, 0));
         grid.Children.Add(At(Label("State"), 9, 2));
         grid.Children.Add(At(Label("ZIP"), 9, 4));
-        grid.Children.Add(At(BoundTextBox("City"), 10, 0));
-        grid.Children.Add(At(BoundTextBox("State"), 10, 2));
-        grid.Children.Add(At(BoundTextBox("Zip"), 10, 4));
+        grid.Children.Add(At(BoundTextBox("SiteCity"), 10, 0));
+        grid.Children.Add(At(BoundTextBox("SiteState"), 10, 2));
+        grid.Children.Add(At(BoundTextBox("SiteZip"), 10, 4));
 
         grid.Children.Add(At(Label("Access control platform"), 12, 0));
         grid.Children.Add(At(Label("Video platform"), 12, 2));
@@ -147,18 +147,18 @@ public partial class JobOverviewView : UserControl
         // ItemsSource is bound before SelectedItem, so the selected setup can be matched against
         // the loaded list.
         var setups = At(new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch }, 0, 2);
-        setups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Setups"));
+        setups.Bind(ItemsControl.ItemsSourceProperty, new Binding("SetupChoices"));
         setups.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedSetup"));
         grid.Children.Add(setups);
 
-        var setupName = At(BoundTextBox("SelectedSetupName"), 0, 4);
+        var setupName = At(BoundTextBox("SetupName"), 0, 4);
         setupName.Watermark = "Setup name, e.g. LNL-2220 IDF";
         ToolTip.SetTip(setupName, "Rename this setup");
         grid.Children.Add(setupName);
 
         var buttons = At(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }, 0, 6);
         var add = new Button { Content = "+ New setup" };
-        add.Bind(Button.CommandProperty, new Binding("AddSetupCommand"));
+        add.Bind(Button.CommandProperty, new Binding("NewSetupCommand"));
         ToolTip.SetTip(add, "Adds another setup, starting as a copy of this one. Then pick which closets use it in Closets & Boards.");
         buttons.Children.Add(add);
         var delete = new Button { Content = "Delete setup…" };
@@ -172,7 +172,7 @@ public partial class JobOverviewView : UserControl
         // combo in column 2 and spans through the buttons column (columns 2 to 6).
         var usage = At(new TextBlock { TextWrapping = TextWrapping.Wrap }, 2, 2, 5);
         usage.Classes.Add("muted");
-        usage.Bind(TextBlock.TextProperty, new Binding("SetupUsageSummary"));
+        usage.Bind(TextBlock.TextProperty, new Binding("SetupUsedBy"));
         grid.Children.Add(usage);
 
         return grid;
@@ -203,23 +203,23 @@ public partial class JobOverviewView : UserControl
 
         grid.Children.Add(At(Label("Controller (e.g. LNL-M2220)"), 0, 0));
         grid.Children.Add(At(Label("Reader board (e.g. LNL-1320)"), 0, 2));
-        grid.Children.Add(At(PartPicker("Controller", "Controller"), 1, 0));
-        grid.Children.Add(At(PartPicker("ReaderBoard", "ReaderBoard"), 1, 2));
+        grid.Children.Add(At(PartPicker("ControllerPart", "Controller"), 1, 0));
+        grid.Children.Add(At(PartPicker("ReaderBoardPart", "ReaderBoard"), 1, 2));
 
         grid.Children.Add(At(Label("Input board (e.g. LNL-1100)"), 3, 0));
         grid.Children.Add(At(Label("Output board (e.g. LNL-1200)"), 3, 2));
-        grid.Children.Add(At(PartPicker("InputBoard", "InputBoard"), 4, 0));
-        grid.Children.Add(At(PartPicker("OutputBoard", "OutputBoard"), 4, 2));
+        grid.Children.Add(At(PartPicker("InputBoardPart", "InputBoard"), 4, 0));
+        grid.Children.Add(At(PartPicker("OutputBoardPart", "OutputBoard"), 4, 2));
 
         grid.Children.Add(At(Label("Power supply"), 6, 0));
         grid.Children.Add(At(Label("Enclosure"), 6, 2));
-        grid.Children.Add(At(PartPicker("PowerSupply", "PowerSupply"), 7, 0));
-        grid.Children.Add(At(PartPicker("Enclosure", "Enclosure"), 7, 2));
+        grid.Children.Add(At(PartPicker("PowerSupplyPart", "PowerSupply"), 7, 0));
+        grid.Children.Add(At(PartPicker("EnclosurePart", "Enclosure"), 7, 2));
 
         grid.Children.Add(At(Label("Battery"), 9, 0));
         grid.Children.Add(At(Label("Power distribution (e.g. PD16WCB, blank = none)"), 9, 2));
-        grid.Children.Add(At(PartPicker("PowerDistribution", "PowerDistribution"), 10, 2));
-        grid.Children.Add(At(PartPicker("Battery", "Battery"), 10, 0));
+        grid.Children.Add(At(PartPicker("PowerDistributionPart", "PowerDistribution"), 10, 2));
+        grid.Children.Add(At(PartPicker("BatteryPart", "Battery"), 10, 0));
 
         return grid;
     }
@@ -259,17 +259,17 @@ public partial class JobOverviewView : UserControl
         var panel = new StackPanel { Spacing = 6 };
         panel.Children.Add(Label("More parts in this setup (e.g. ACM8, VR10): auto-design adds these too"));
 
-        // Each SetupPartRow in SetupParts gets its own row built by BuildPartRow. The list
+        // Each SetupPartRow in ExtraRows gets its own row built by BuildPartRow. The list
         // re-renders as the bound collection changes.
         var rows = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<SetupPartRow>((row, _) => BuildPartRow()),
         };
-        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("SetupParts"));
+        rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ExtraRows"));
         panel.Children.Add(rows);
 
         var add = new Button { Content = "+ Add part" };
-        add.Bind(Button.CommandProperty, new Binding("AddSetupPartCommand"));
+        add.Bind(Button.CommandProperty, new Binding("AddExtraPartCommand"));
         add.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(add);
 
@@ -295,7 +295,7 @@ public partial class JobOverviewView : UserControl
 
         grid.Children.Add(At(NumberBox("StandbyHours"), 1, 0));
         grid.Children.Add(At(NumberBox("AlarmMinutes"), 1, 2));
-        grid.Children.Add(At(NumberBox("SpareCapacityPercent"), 1, 4));
+        grid.Children.Add(At(NumberBox("SparePercent"), 1, 4));
         var busAddress = At(NumberBox("FirstBusAddress"), 1, 6);
         // The "0" format shows the bus address as a whole number, while the other number boxes
         // keep their default formatting.
@@ -325,9 +325,9 @@ public partial class JobOverviewView : UserControl
         grid.Children.Add(At(Label("Longest network run (ft)", true), 0, 8));
         grid.Children.Add(At(Label("Longest door run (ft)", true), 0, 10));
 
-        grid.Children.Add(At(PartPicker("PoeSwitch", "Switch"), 1, 0));
-        grid.Children.Add(At(NumberBox("VerticalFeetPerRun", "Down the wall at the device and down into the panel or rack"), 1, 2));
-        grid.Children.Add(At(NumberBox("SlackFeetPerEnd", "Service loop left at each end"), 1, 4));
+        grid.Children.Add(At(PartPicker("SwitchPart", "Switch"), 1, 0));
+        grid.Children.Add(At(NumberBox("CableVerticalFeet", "Down the wall at the device and down into the panel or rack"), 1, 2));
+        grid.Children.Add(At(NumberBox("CableSlackFeet", "Service loop left at each end"), 1, 4));
         grid.Children.Add(At(NumberBox("CableWastePercent"), 1, 6));
         // 295 feet is about 90 metres (295 × 0.3048 ≈ 89.9).
         grid.Children.Add(At(NumberBox("MaxNetworkRunFeet", "Runs longer than this are flagged (295' = 90 m)"), 1, 8));
@@ -355,7 +355,7 @@ public partial class JobOverviewView : UserControl
         glance.Children.Add(At(new TextBlock { Text = "Closets / IDFs" }, 2, 0));
         glance.Children.Add(At(CountText("ClosetCount"), 2, 1));
         glance.Children.Add(At(new TextBlock { Text = "Items still needing a part" }, 3, 0));
-        var unresolved = At(CountText("UnresolvedCount"), 3, 1);
+        var unresolved = At(CountText("UnassignedPartCount"), 3, 1);
         // Taking the foreground from the HeWarn resource as an observable means the colour follows
         // the resource if it changes, for example when the theme switches. A one-time lookup would
         // not.

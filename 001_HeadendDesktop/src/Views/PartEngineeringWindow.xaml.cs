@@ -37,7 +37,7 @@ public partial class PartEngineeringWindow : Window
         return check;
     });
 
-    private static readonly FuncDataTemplate<object> PortRowTemplate = new((_, _) =>
+    public static readonly FuncDataTemplate<object> PortRowTemplate = new((_, _) =>
     {
         var grid = new Grid
         {
@@ -55,7 +55,7 @@ public partial class PartEngineeringWindow : Window
 
         var count = new NumericUpDown();
         Grid.SetColumn(count, 2);
-        count.Bind(NumericUpDown.ValueProperty, new Binding("Count"));
+        count.Bind(NumericUpDown.ValueProperty, new Binding("CountValue"));
         // Limits the count to 0–999. The "0" format shows only whole numbers.
         count.Minimum = 0m;
         count.Maximum = 999m;
@@ -68,9 +68,9 @@ public partial class PartEngineeringWindow : Window
             ItemsSource = PartEngineeringViewModel.PortTypeOptions
         };
         Grid.SetColumn(portType, 4);
-        portType.Bind(ComboBox.SelectedItemProperty, new Binding("PortType"));
-        // Shows each port type by its Name while the bound value stays the whole object.
-        portType.DisplayMemberBinding = new Binding("Name");
+        portType.Bind(ComboBox.SelectedItemProperty, new Binding("Type"));
+        // Shows each port type by its Label while the bound value stays the whole object.
+        portType.DisplayMemberBinding = new Binding("Label");
         grid.Children.Add(portType);
 
         var note = new TextBox { Watermark = "Note (optional)" };

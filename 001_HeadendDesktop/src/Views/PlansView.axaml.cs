@@ -8,6 +8,8 @@ namespace Headend.Desktop.Views;
 
 public partial class PlansView : UserControl
 {
+    public PlansView() => InitializeComponent();
+
     private void OnCommandKey(object? sender, KeyEventArgs e)
     {
         if (DataContext is not PlansViewModel vm) return;

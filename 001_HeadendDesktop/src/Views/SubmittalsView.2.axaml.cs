@@ -35,7 +35,7 @@ public partial class SubmittalsView : UserControl
         var tabs = new TabControl
         {
             Padding = new Thickness(0, 6, 0, 0),
-            [!TabControl.SelectedIndexProperty] = new Binding("SelectedTab"),
+            [!TabControl.SelectedIndexProperty] = new Binding("Section"),
         };
         tabs.Items.Add(BuildSubmittalTab());
         tabs.Items.Add(BuildSentTab());
@@ -53,7 +53,7 @@ public partial class SubmittalsView : UserControl
         {
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("ResubmittalNote"),
+            [!TextBlock.TextProperty] = new Binding("ResubmitText"),
         };
         // The foreground follows the "HeBrand" resource through an observable rather than a
         // one-time lookup. The value resolves once the control is in the tree and updates if the
@@ -79,7 +79,7 @@ public partial class SubmittalsView : UserControl
                         Content = "Not a resubmittal",
                         Padding = new Thickness(10, 2),
                         [Grid.ColumnProperty] = 1,
-                        [!Button.CommandProperty] = new Binding("ClearResubmittalCommand"),
+                        [!Button.CommandProperty] = new Binding("CancelResubmitCommand"),
                     },
                 },
             },
@@ -118,8 +118,8 @@ public partial class SubmittalsView : UserControl
                         new CheckBox
                         {
                             Content = "Add parts sold but not in the design",
-                            [!CheckBox.IsCheckedProperty] = new Binding("IncludeSoldNotDesigned"),
-                            [!IsVisibleProperty] = new Binding("HasSoldNotDesigned"),
+                            [!CheckBox.IsCheckedProperty] = new Binding("IncludeSoldOnly"),
+                            [!IsVisibleProperty] = new Binding("HasSold"),
                         },
                     },
                 },
@@ -143,8 +143,8 @@ public partial class SubmittalsView : UserControl
                         {
                             Content = "Preview…",
                             [!Button.CommandProperty] = new Binding("PreviewCommand"),
-                            [!IsEnabledProperty] = new Binding("!IsBusy"),
-                            [!IsVisibleProperty] = new Binding("!IsPreviewing"),
+                            [!IsEnabledProperty] = new Binding("!Busy"),
+                            [!IsVisibleProperty] = new Binding("!Previewing"),
                             [ToolTip.TipProperty] = "See what goes in and in what order, and change the order, before building.",
                         },
                         new Button
@@ -152,8 +152,8 @@ public partial class SubmittalsView : UserControl
                             Classes = { "primary" },
                             Content = "Build submittal PDF…",
                             [!Button.CommandProperty] = new Binding("BuildCommand"),
-                            [!IsEnabledProperty] = new Binding("!IsBusy"),
-                            [!IsVisibleProperty] = new Binding("CanBuild"),
+                            [!IsEnabledProperty] = new Binding("!Busy"),
+                            [!IsVisibleProperty] = new Binding("CanEdit"),
                         },
                     },
                 },
@@ -167,7 +167,7 @@ public partial class SubmittalsView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Margin = new Thickness(0, 0, 0, 6),
             [Grid.RowProperty] = 2,
-            [!IsVisibleProperty] = new Binding("IsPreviewing"),
+            [!IsVisibleProperty] = new Binding("Previewing"),
             Children =
             {
                 new TextBlock
@@ -205,7 +205,7 @@ public partial class SubmittalsView : UserControl
                         new Button
                         {
                             Content = "Back to products",
-                            [!Button.CommandProperty] = new Binding("ClosePreviewCommand"),
+                            [!Button.CommandProperty] = new Binding("BackToPickingCommand"),
                         },
                     },
                 },
@@ -219,7 +219,7 @@ public partial class SubmittalsView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             Margin = new Thickness(0, 0, 0, 6),
             [Grid.RowProperty] = 2,
-            [!IsVisibleProperty] = new Binding("!IsPreviewing"),
+            [!IsVisibleProperty] = new Binding("!Previewing"),
             Children =
             {
                 new TextBlock
@@ -227,7 +227,7 @@ public partial class SubmittalsView : UserControl
                     Classes = { "muted" },
                     VerticalAlignment = VerticalAlignment.Center,
                     TextWrapping = TextWrapping.Wrap,
-                    [!TextBlock.TextProperty] = new Binding("SelectionSummary"),
+                    [!TextBlock.TextProperty] = new Binding("Summary"),
                 },
                 new StackPanel
                 {
@@ -246,17 +246,17 @@ public partial class SubmittalsView : UserControl
                         new Button
                         {
                             Content = "All",
-                            [!Button.CommandProperty] = new Binding("SelectAllCommand"),
+                            [!Button.CommandProperty] = new Binding("PickAllCommand"),
                         },
                         new Button
                         {
                             Content = "None",
-                            [!Button.CommandProperty] = new Binding("SelectNoneCommand"),
+                            [!Button.CommandProperty] = new Binding("PickNoneCommand"),
                         },
                         new Button
                         {
                             Content = "Only with data sheets",
-                            [!Button.CommandProperty] = new Binding("SelectWithDataSheetsCommand"),
+                            [!Button.CommandProperty] = new Binding("PickWithSheetsCommand"),
                         },
                     },
                 },
@@ -269,7 +269,7 @@ public partial class SubmittalsView : UserControl
         {
             Name = "OutlineList",
             [Grid.RowProperty] = 3,
-            [!IsVisibleProperty] = new Binding("IsPreviewing"),
+            [!IsVisibleProperty] = new Binding("Previewing"),
             [!ListBox.ItemsSourceProperty] = new Binding("Outline"),
             [!ListBox.SelectedItemProperty] = new Binding("SelectedOutline"),
             ItemTemplate = new FuncDataTemplate<OutlineRowVm>((_, _) => BuildSubmittalRow()),
@@ -317,7 +317,7 @@ public partial class SubmittalsView : UserControl
         var parts = new Panel
         {
             [Grid.RowProperty] = 3,
-            [!IsVisibleProperty] = new Binding("!IsPreviewing"),
+            [!IsVisibleProperty] = new Binding("!Previewing"),
             Children =
             {
                 new TextBlock
@@ -375,7 +375,7 @@ public partial class SubmittalsView : UserControl
         var history = new ListBox
         {
             [!ListBox.ItemsSourceProperty] = new Binding("History"),
-            [!ListBox.SelectedItemProperty] = new Binding("SelectedHistory"),
+            [!ListBox.SelectedItemProperty] = new Binding("SelectedSent"),
             ItemTemplate = new FuncDataTemplate<SubmittalHistoryVm>((_, _) => BuildHistoryEntry()),
         };
 
@@ -408,8 +408,8 @@ public partial class SubmittalsView : UserControl
                             // through fromView. The parameter is the picked history entry, not the
                             // Review object this card is bound to.
                             Content = "Open what we sent",
-                            [!Button.CommandProperty] = new Binding("DataContext.OpenSentCommand") { RelativeSource = fromView },
-                            [!Button.CommandParameterProperty] = new Binding("DataContext.SelectedHistory") { RelativeSource = fromView },
+                            [!Button.CommandProperty] = new Binding("DataContext.OpenCommand") { RelativeSource = fromView },
+                            [!Button.CommandParameterProperty] = new Binding("DataContext.SelectedSent") { RelativeSource = fromView },
                         },
                         new Button
                         {
@@ -443,8 +443,8 @@ public partial class SubmittalsView : UserControl
                 {
                     Watermark = "e.g. Northgate Design Studio",
                     [Grid.ColumnProperty] = 2,
-                    [!TextBox.TextProperty] = new Binding("ReviewedBy"),
-                    [!IsEnabledProperty] = new Binding("IsEditable"),
+                    [!TextBox.TextProperty] = new Binding("Reviewer"),
+                    [!IsEnabledProperty] = new Binding("CanEdit"),
                 },
                 new TextBlock
                 {
@@ -457,7 +457,7 @@ public partial class SubmittalsView : UserControl
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     [Grid.ColumnProperty] = 6,
                     [!CalendarDatePicker.SelectedDateProperty] = new Binding("ReturnedOn"),
-                    [!IsEnabledProperty] = new Binding("IsEditable"),
+                    [!IsEnabledProperty] = new Binding("CanEdit"),
                 },
                 new StackPanel
                 {
@@ -472,15 +472,15 @@ public partial class SubmittalsView : UserControl
                             // Shown only when there is a markup to open. The tooltip shows the
                             // file path of that markup.
                             Content = "Open marked-up PDF",
-                            [!Button.CommandProperty] = new Binding("OpenMarkupCommand"),
-                            [!IsVisibleProperty] = new Binding("HasMarkup"),
-                            [!ToolTip.TipProperty] = new Binding("MarkupPath"),
+                            [!Button.CommandProperty] = new Binding("OpenReviewCommand"),
+                            [!IsVisibleProperty] = new Binding("HasReviewFile"),
+                            [!ToolTip.TipProperty] = new Binding("ReviewFileName"),
                         },
                         new Button
                         {
                             Content = "Attach marked-up PDF…",
-                            [!Button.CommandProperty] = new Binding("AttachMarkupCommand"),
-                            [!IsVisibleProperty] = new Binding("IsEditable"),
+                            [!Button.CommandProperty] = new Binding("AttachReviewCommand"),
+                            [!IsVisibleProperty] = new Binding("CanEdit"),
                         },
                     },
                 },
@@ -510,14 +510,14 @@ public partial class SubmittalsView : UserControl
                 {
                     Classes = { "muted" },
                     VerticalAlignment = VerticalAlignment.Center,
-                    [!TextBlock.TextProperty] = new Binding("CommentSummary"),
+                    [!TextBlock.TextProperty] = new Binding("Counts"),
                 },
                 new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     [Grid.ColumnProperty] = 1,
-                    [!IsVisibleProperty] = new Binding("IsEditable"),
+                    [!IsVisibleProperty] = new Binding("CanEdit"),
                     Children =
                     {
                         new Button
@@ -544,8 +544,8 @@ public partial class SubmittalsView : UserControl
             CanUserSortColumns = false,
             [Grid.RowProperty] = 4,
             [!DataGrid.ItemsSourceProperty] = new Binding("Comments"),
-            [!DataGrid.SelectedItemProperty] = new Binding("SelectedComment"),
-            [!DataGrid.IsReadOnlyProperty] = new Binding("!IsEditable"),
+            [!DataGrid.SelectedItemProperty] = new Binding("Selected"),
+            [!DataGrid.IsReadOnlyProperty] = new Binding("!CanEdit"),
         };
         comments.Columns.Add(new DataGridTextColumn
         {

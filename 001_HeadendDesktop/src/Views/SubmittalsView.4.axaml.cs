@@ -22,7 +22,7 @@ public partial class SubmittalsView : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        status.Bind(TextBlock.TextProperty, new Binding("DataSheetStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("DataSheet"));
         panel.Children.Add(status);
 
         var addButton = new Button
@@ -34,10 +34,10 @@ public partial class SubmittalsView : UserControl
         };
         ToolTip.SetTip(addButton, "Pick the data sheet PDF for this part. It's saved to the part in the Parts Library.");
         // The button shows only while the row's IsDataSheetMissing is true.
-        addButton.Bind(Visual.IsVisibleProperty, new Binding("IsDataSheetMissing"));
+        addButton.Bind(Visual.IsVisibleProperty, new Binding("IsMissing"));
         // Each row's DataContext is its part, so the attach command is bound from the DataContext
         // of the nearest enclosing UserControl instead.
-        addButton.Bind(Button.CommandProperty, new Binding("DataContext.AttachDataSheetCommand")
+        addButton.Bind(Button.CommandProperty, new Binding("DataContext.AddDataSheetCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

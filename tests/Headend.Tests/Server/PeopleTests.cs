@@ -21,7 +21,7 @@ public class PeopleTests
         // A temporary password has to be changed before anything else answers.
         Assert.True(bobPc.MustChangePassword);
         await Assert.ThrowsAsync<ServerException>(() => bobPc.GetAsync<List<UserInfo>>("api/directory"));
-        await bobPc.ChangePasswordAsync("temporary-42!", "bobs own password");
+        await bobPc.ChangePasswordAsync("temporary-42!", "bobs own password 7");
         Assert.Equal(2, (await bobPc.GetAsync<List<UserInfo>>("api/directory")).Count);
         // People is for admins only.
         var refused = await Assert.ThrowsAsync<ServerException>(() => bobPc.GetAsync<List<UserInfo>>("api/users"));

@@ -13,6 +13,7 @@ namespace Headend.Tests.Server;
 public sealed class LocalServer : IAsyncDisposable
 {
     private readonly WebApplication _app;
+    public const string SetupCode = "5E7C0DE5";
     public string Folder { get; }
     public string Url { get; }
     public string Fingerprint { get; }
@@ -24,7 +25,7 @@ public sealed class LocalServer : IAsyncDisposable
     {
         var folder = Path.Combine(Path.GetTempPath(), "headend-server-test-" + Guid.NewGuid().ToString("N"));
         var app = HeadendServer.ServerHost.Build(["--urls", "https://127.0.0.1:0", "--data", folder,
-            "--require-two-factor", requireTwoFactor ? "true" : "false", "--Logging:LogLevel:Default", "Warning"]);
+            "--require-two-factor", requireTwoFactor ? "true" : "false", "--setup-code", SetupCode, "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
         return new LocalServer(app, folder, HeadendServer.ServerHost.Address(app),
             app.Services.GetRequiredService<HeadendServer.ServerData>().Fingerprint);
@@ -39,7 +40,7 @@ public sealed class LocalServer : IAsyncDisposable
     {
         var server = await StartAsync(requireTwoFactor: false);
         var admin = server.Connect();
-        await admin.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security"));
+        await admin.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security", LocalServer.SetupCode));
         await admin.SignInAsync("ann@example.com", "correct horse 1", "");
         return (server, admin);
     }
@@ -66,7 +67,7 @@ public class SignInTests
 
         using var conn = server.Connect();
         Assert.True((await conn.InfoAsync()).NeedsSetup);
-        await conn.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security"));
+        await conn.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security", LocalServer.SetupCode));
         Assert.False((await conn.InfoAsync()).NeedsSetup);
 
         // Signed in without a code, but two-step setup has to come first: nothing else answers.
@@ -93,7 +94,10 @@ public class SignInTests
     {
         await using var server = await LocalServer.StartAsync();
         using var conn = server.Connect();
-        await conn.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security"));
+        // Setup needs the code from the server's log.
+        await Assert.ThrowsAsync<ServerException>(() => conn.SetupAsync(
+            new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security", "guess")));
+        await conn.SetupAsync(new SetupRequest("ann@example.com", "Ann Admin", "AA", "correct horse 1", "Acme Security", LocalServer.SetupCode));
         var wrong = await Assert.ThrowsAsync<ServerException>(() => conn.SignInAsync("ann@example.com", "wrong horse 1", ""));
         Assert.Equal("That email and password don't match.", wrong.Message);
         Assert.False(conn.IsSignedIn);
@@ -106,7 +110,7 @@ public class SignInTests
         await conn.SignOutAsync();
         await Assert.ThrowsAsync<ServerException>(() => conn.SignInAsync("ann@example.com", "correct horse 1", "000000"));
         // And a second setup on a server that has an admin is refused.
-        await Assert.ThrowsAsync<ServerException>(() => conn.SetupAsync(new SetupRequest("eve@example.com", "Eve", "E", "correct horse 2", "X")));
+        await Assert.ThrowsAsync<ServerException>(() => conn.SetupAsync(new SetupRequest("eve@example.com", "Eve", "E", "correct horse 2", "X", LocalServer.SetupCode)));
     }
 
     [Fact]
@@ -126,7 +130,7 @@ public class SignInTests
             {
                 Assert.True(await bob.SignInAsync("bob@example.com", "temporary-42!", ""));
                 Assert.True(bob.MustChangePassword);
-                await bob.ChangePasswordAsync("temporary-42!", "bobs own password");
+                await bob.ChangePasswordAsync("temporary-42!", "bobs own password 7");
             }
 
             // The next start picks the session back up with the saved refresh token.
