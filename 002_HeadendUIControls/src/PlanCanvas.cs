@@ -471,11 +471,13 @@ public sealed class PlanCanvas : Control
     protected override void OnPointerReleased(PointerReleasedEventArgs e)
     {
         base.OnPointerReleased(e);
-        e.Pointer.Capture(null);
-        if (_panFrom is not null) { _panFrom = null; return; }
+        if (_panFrom is not null) { _panFrom = null; e.Pointer.Capture(null); return; }
         if (_dragging) { _dragging = false; _moving.Clear(); _movingPins.Clear(); Host?.EndChange(); }
         else if (_boxing && _pressAt is { } from) BoxSelect(W(from), W(e.GetPosition(this)));
         _pressAt = null; _boxing = false;
+        // Released last: letting go of the capture raises CaptureLost, which would end the box
+        // before it selects.
+        e.Pointer.Capture(null);
         InvalidateVisual();
     }
 
@@ -602,13 +604,13 @@ public sealed class PlanCanvas : Control
                 _pts.Add(p);
                 break;
         }
-        Step(plan, host);
-        Prompt();
+        // A finished measure has put its answer in the status line.
+        if (Step(plan, host)) Prompt();
         InvalidateVisual();
     }
 
     /// <summary>Finishes the tool's shape once it has all its points.</summary>
-    private void Step(Plan plan, IPlanHost host)
+    private bool Step(Plan plan, IPlanHost host)
     {
         switch (Tool)
         {
@@ -628,12 +630,12 @@ public sealed class PlanCanvas : Control
             case PlanTool.Measure when _pts.Count == 2:
                 host.Status("Distance: " + PlanOps.FeetInches(Pt.Distance(_pts[0], _pts[1])));
                 _pts.Clear();
-                return;
+                return false;
             case PlanTool.Calibrate when _pts.Count == 2:
                 var (a, b) = (_pts[0], _pts[1]);
                 _pts.Clear();
                 host.Calibrate(a, b);
-                return;
+                return true;
             case PlanTool.DimLinear or PlanTool.DimAligned when _pts.Count == 3:
                 host.AddEntity(Dimension(_pts[0], _pts[1], _pts[2], plan));
                 _pts.Clear();
@@ -649,6 +651,7 @@ public sealed class PlanCanvas : Control
                 if (Tool == PlanTool.CopyTool) _pts.RemoveAt(1); else _pts.Clear();
                 break;
         }
+        return true;
     }
 
     private CadEntity Dimension(Pt a, Pt b, Pt through, Plan plan) => new()

@@ -25,8 +25,9 @@ public sealed partial class GcLineVm : ObservableObject
         _owner = owner;
         Line = line;
         // Only rows that move a tied task's dates or tie to a matching task start ticked. Any
-        // other action opens unticked until the user picks a task.
-        Use  = line.Action is GcImportAction.Update or GcImportAction.Link;
+        // other action opens unticked until the user picks a task. The field is set, not Use,
+        // since the owner's list isn't built yet to be counted.
+        use  = line.Action is GcImportAction.Update or GcImportAction.Link;
         // A row that arrives already tied opens on its task, not on "Add as a new GC date".
         _link = line.LinkTo is { } t ? owner.LinkChoices.FirstOrDefault(c => ReferenceEquals(c.Task, t)) ?? LinkChoice.AddNew
                                      : LinkChoice.AddNew;

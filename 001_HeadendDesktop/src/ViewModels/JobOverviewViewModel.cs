@@ -203,6 +203,9 @@ public sealed partial class JobOverviewViewModel(JobWorkspaceViewModel ws) : Obs
         }
     }
 
+    /// <summary>Only an additional setup can be deleted, never the main one.</summary>
+    public bool CanDeleteSetup => P is HeadendSetup;
+
     public string SetupUsedBy
     {
         get

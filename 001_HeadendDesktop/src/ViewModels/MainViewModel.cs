@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ObservableObject
     public JobsViewModel Jobs { get; }
     public SettingsViewModel Settings { get; }
     public UsersViewModel Users { get; }
-    public string UserName => Services.IsServerMode
+    public string UserName => Services.Server?.User is not null
         ? $"{Services.CurrentUserName} · {Services.CurrentRole}"
         : Services.CurrentUser;
     public string ModeText => Services.IsServerMode
@@ -185,6 +185,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         await CloseJobAsync();
         CurrentPage = NewSignIn();
+        // Signing out leaves no server user, so the sidebar's user line is raised here too.
+        OnPropertyChanged(nameof(UserName));
+        OnPropertyChanged(nameof(ModeText));
+        OnPropertyChanged(nameof(ShowUsers));
     }
 
     /// <summary>After signing in or changing where the work lives: start fresh.</summary>

@@ -72,6 +72,10 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
     public async Task LoadAsync()
     {
         IsBusy = true;
+        // Replacing the filter lists below makes their boxes clear the choice and the grid its
+        // selection, so both are taken first and put back after the reload.
+        Guid? keep = Selected?.Part.Id;
+        string category = Category, manufacturer = Manufacturer;
         try
         {
             var parts = await services.Parts.LoadAllAsync();
@@ -100,8 +104,8 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
 
             // A previous choice that no longer exists in the reloaded set falls back to all;
             // otherwise the filter would show nothing with no visible reason.
-            if (!Categories.Contains(Category)) Category = AllCategories;
-            if (!Manufacturers.Contains(Manufacturer)) Manufacturer = AllManufacturers;
+            Category = Categories.Contains(category) ? category : AllCategories;
+            Manufacturer = Manufacturers.Contains(manufacturer) ? manufacturer : AllManufacturers;
 
             int active = _all.Count(r => r.Part.Lifecycle != PartLifecycle.Inactive);
             int withSheet = _all.Count(r => r.Part.HasDataSheet);
@@ -111,6 +115,7 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
             SummaryText = $"{_all.Count:N0} parts · {active:N0} active · {withSheet:N0} with data sheets · {checked_:N0} with checked engineering data";
 
             ApplyFilter();
+            Selected ??= Rows.FirstOrDefault(r => r.Part.Id == keep);
         }
         finally
         {

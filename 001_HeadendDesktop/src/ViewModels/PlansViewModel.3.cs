@@ -40,7 +40,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             return;
         }
         var next = Palette.FirstOrDefault(p => !p.IsPlaced);
-        if (next != null) { _placing = (next.Id, next.IsDoor); StatusText = "Placed. Next: click to place " + next.Title + " (Esc to stop)."; }
+        if (next != null) { _placing = (next.Id, next.IsDoor); _placingCloset = next.IsCloset; StatusText = "Placed. Next: click to place " + next.Title + " (Esc to stop)."; }
         else { _placing = null; CurrentTool = PlanTool.Select; StatusText = "Everything for this plan is placed."; }
     }
 

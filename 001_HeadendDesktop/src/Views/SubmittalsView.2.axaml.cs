@@ -110,11 +110,11 @@ public partial class SubmittalsView : UserControl
                     [Grid.ColumnProperty] = 4,
                     Children =
                     {
-                        Option("Include the drawing set", "IncludeDrawingSet"),
+                        Option("Include the drawing set", "IncludeDrawings"),
                         Option("Include product drawings", "IncludeProductDrawings",
                             "Manufacturer drawings from the library, linked to the parts, after each part's data sheets"),
                         Option("Include install manuals", "IncludeInstallManuals"),
-                        Option("Show parts by others", "ShowByOthers"),
+                        Option("Show parts by others", "IncludeByOthers"),
                         new CheckBox
                         {
                             Content = "Add parts sold but not in the design",
@@ -299,7 +299,7 @@ public partial class SubmittalsView : UserControl
         lines.Columns.Add(TextColumn("Manufacturer", "Manufacturer", new DataGridLength(130)));
         lines.Columns.Add(TextColumn("Part No.", "PartNumber", new DataGridLength(170)));
         lines.Columns.Add(TextColumn("Description", "Description", new DataGridLength(1, DataGridLengthUnitType.Star)));
-        lines.Columns.Add(TextColumn("Qty", "Qty", new DataGridLength(60)));
+        lines.Columns.Add(TextColumn("Qty", "Quantity", new DataGridLength(60)));
         var dataSheet = new DataGridTemplateColumn
         {
             Header = "Data sheet",
@@ -365,7 +365,7 @@ public partial class SubmittalsView : UserControl
                     Classes = { "muted" },
                     FontSize = 12,
                     VerticalAlignment = VerticalAlignment.Center,
-                    [!TextBlock.TextProperty] = new Binding("HistorySummary"),
+                    [!TextBlock.TextProperty] = new Binding("OpenCommentsText"),
                 },
             },
         };

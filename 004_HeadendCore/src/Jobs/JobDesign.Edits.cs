@@ -129,10 +129,13 @@ public sealed partial class JobDesign
         foreach (var door in to.Where(d => d != from).ToList()) SetDoorItems(door, items);
     }
 
-    /// <summary>Lays the preset's items over the door, so every door given the preset ends up the same.</summary>
-    public void ApplyPreset(Door door, DoorPreset preset) =>
+    /// <summary>Lays the preset (its door type and items) over the door, so every door given the preset ends up the same.</summary>
+    public void ApplyPreset(Door door, DoorPreset preset)
+    {
+        door.DoorType = preset.DoorType;
         SetDoorItems(door, preset.Items
             .Select(i => (i.TypeKey, i.PartId, i.Quantity, i.Responsibility, Description: "")).ToList());
+    }
 
     /// <summary>
     /// Makes the door carry exactly these items. A device already on the door is kept (with its

@@ -148,12 +148,13 @@ public class JobDesignEditTests
         j.D.SetOnDoor(j.Door, ComponentTypes.Lock.Key, true);
         var part = Guid.NewGuid();
 
-        j.D.ApplyPreset(j.Door, new DoorPreset { Items = [new DoorPresetItem { TypeKey = "reader", PartId = part, Quantity = 2 }] });
+        j.D.ApplyPreset(j.Door, new DoorPreset { DoorType = DoorType.Double, Items = [new DoorPresetItem { TypeKey = "reader", PartId = part, Quantity = 2 }] });
 
         var only = Assert.Single(j.D.DevicesOn(j.Door));
         Assert.Same(j.Reader, only);
         Assert.Equal((part, 2), (only.PartId, only.Quantity));
         Assert.False(j.D.Has(j.Door, ComponentTypes.Lock.Key));
+        Assert.Equal(DoorType.Double, j.Door.DoorType);
         var other = j.D.AddDoor("102");
         j.D.CopyDoorSetup(j.Door, [other]);
         Assert.Equal(part, j.D.FindOnDoor(other, "reader")?.PartId);

@@ -204,6 +204,28 @@ public sealed class ViewModelJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task TaskChecklistFromATemplateAndTheScheduleExports()
+    {
+        var ws = await NewJobAsync();
+        ws.Tasks.AddTaskCommand.Execute(null);
+        var editor = ws.Tasks.Editor!;
+        await editor.UseTemplateCommand.ExecuteAsync(null);
+        Assert.NotEmpty(editor.Checklist);
+        editor.TickAllCommand.Execute(null);
+        Assert.All(ws.Design.Tasks.Single().Checklist, c => Assert.True(c.Done));
+
+        var pdf = Path.Combine(_folder, "lookahead.pdf");
+        _dialogs.File = pdf;
+        await ws.Tasks.ExportLookAheadCommand.ExecuteAsync(null);
+        Assert.True(Headend.Output.SubmittalPdf.PageCount(pdf) > 0);
+        var csv = Path.Combine(_folder, "schedule.csv");
+        _dialogs.File = csv;
+        await ws.Tasks.ExportCsvCommand.ExecuteAsync(null);
+        Assert.Contains("New task", await System.IO.File.ReadAllTextAsync(csv));
+        Assert.Empty(_dialogs.Messages);
+    }
+
+    [Fact]
     public async Task SoldImportAsksForTheFileAndReportsABadOne()
     {
         var ws = await NewJobAsync();
@@ -265,7 +287,21 @@ public sealed class ViewModelJobTests : IAsyncLifetime
 
         submittals.SelectedSent = submittals.History.Single();
         submittals.SelectedSent.Status = Headend.Core.Submittals.SubmittalStatuses.Text(Headend.Core.Submittals.SubmittalStatus.ReviseAndResubmit);
-        Assert.True(submittals.Review!.CanResubmit);
+        var review = submittals.Review!;
+        Assert.True(review.CanResubmit);
+        _dialogs.File = sheet;
+        await review.AttachReviewCommand.ExecuteAsync(null);
+        Assert.Equal("signo.pdf", review.ReviewFileName);
+        review.AddCommentCommand.Execute(null);
+        review.Comments.Single().Text = "Show the reader's mounting height";
+        Assert.Equal("1 open review comment(s)", submittals.OpenCommentsText);
+        var letter = Path.Combine(_folder, "letter.pdf");
+        _dialogs.File = letter;
+        await review.ResponseLetterCommand.ExecuteAsync(null);
+        Assert.True(Headend.Output.SubmittalPdf.PageCount(letter) > 0);
+        await review.RemoveCommentCommand.ExecuteAsync(null);
+        Assert.Empty(sent.Comments);
+
         submittals.Review.ResubmitCommand.Execute(null);
         Assert.True(submittals.IsResubmittal);
         _dialogs.File = Path.Combine(_folder, "submittal-2.pdf");
@@ -354,6 +390,14 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         Assert.NotNull(ws.Closets.SelectedCloset);
         ws.Closets.AddEquipmentCommand.Execute(ComponentTypes.PowerSupply);
         Assert.Equal(ComponentTypes.PowerSupply.Key, ws.Closets.SelectedEquipment!.Device.TypeKey);
+
+        var cables = Path.Combine(_folder, "cables.csv");
+        _dialogs.File = cables;
+        await ws.Closets.ExportCablesCommand.ExecuteAsync(null);
+        Assert.Contains("Totals", await System.IO.File.ReadAllTextAsync(cables));
+        _dialogs.File = _folder;
+        await ws.Closets.ExportOnGuardCommand.ExecuteAsync(null);
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(_folder, "J-100 OnGuard Hardware")));
 
         ws.SelectedTab = JobWorkspaceViewModel.TabPower;
         Assert.Single(ws.Power.Cards);
