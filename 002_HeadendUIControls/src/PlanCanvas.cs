@@ -438,8 +438,11 @@ public sealed class PlanCanvas : Control
             _pressAt = at; _dragStart = world; _dragging = false; _boxing = hit is null;
             if (hit is { } id)
             {
-                if (add) { if (!Selected.Remove(id)) Selected.Add(id); }
-                else if (!Selected.Contains(id)) { Selected.Clear(); Selected.Add(id); }
+                // A shape in a block (or a detail on a sheet) picks its whole group.
+                var ids = Plan?.Entities.FirstOrDefault(x => x.Id == id) is { Group: { } g } && Plan is { } pl
+                    ? pl.Entities.Where(x => x.Group == g).Select(x => x.Id).ToList() : [id];
+                if (add) { if (Selected.Contains(id)) Selected.ExceptWith(ids); else Selected.UnionWith(ids); }
+                else if (!Selected.Contains(id)) { Selected.Clear(); Selected.UnionWith(ids); }
                 Host?.SelectionChanged();
             }
             else if (!add && Selected.Count > 0) { Selected.Clear(); Host?.SelectionChanged(); }
@@ -529,7 +532,8 @@ public sealed class PlanCanvas : Control
         if ((box.X1 - box.X0) * _scale < 4 && (box.Y1 - box.Y0) * _scale < 4) return;
         var hidden = Hidden; var locked = Locked;
         foreach (var e in plan.Entities)
-            if (!hidden.Contains(e.Layer) && !locked.Contains(e.Layer) && e.Points.Count > 0 && PlanOps.Reach(e).Overlaps(box)) Selected.Add(e.Id);
+            if (!hidden.Contains(e.Layer) && !locked.Contains(e.Layer) && e.Points.Count > 0
+                && e.Points.All(p => p.X >= box.X0 && p.X <= box.X1 && p.Y >= box.Y0 && p.Y <= box.Y1)) Selected.Add(e.Id);
         if (!hidden.Contains(PlanLayer.Devices))
             foreach (var pin in Pins)
                 if (pin.X >= box.X0 && pin.X <= box.X1 && pin.Y >= box.Y0 && pin.Y <= box.Y1) Selected.Add(pin.Id);

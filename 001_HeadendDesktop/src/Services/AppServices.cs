@@ -116,7 +116,7 @@ public sealed class AppServices
         await LoadStandardsAndDirectoryAsync();
     }
 
-    private async Task LoadStandardsAndDirectoryAsync()
+    public async Task LoadStandardsAndDirectoryAsync()
     {
         // Standards must load before the logo step, since the logo key comes from them.
         Standards = await Company.LoadStandardsAsync();

@@ -72,8 +72,10 @@ public sealed partial class JobWorkspaceViewModel : ObservableObject, IAsyncDisp
         Tasks = new TasksViewModel(this);
         FieldChanges = new FieldChangesViewModel(this);
 
-        // Overview needs its part choices rebuilt when Sold changes or the filter is toggled.
+        // Overview needs its part choices rebuilt when Sold changes, the filter is toggled or the
+        // part library changes.
         PartChoicesChanged += Overview.RefreshPartOptions;
+        Services.PartsChanged += Overview.RefreshPartOptions;
         // Problems are computed once up front, so the tab and counts are filled before any save or
         // update.
         Problems.Refresh();

@@ -450,7 +450,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             pin.IconScale = pinState.IconScale > 0 ? pinState.IconScale : 1.0;
         }
 
-        Canvas?.Selected.Clear(); Touch(); RefreshPalette(); RefreshSheetDetails(); Canvas?.InvalidateVisual();
+        Canvas?.Selected.Clear(); SelectionChanged(); Touch(); RefreshPalette(); RefreshSheetDetails(); Canvas?.InvalidateVisual();
     }
 
     private void TouchAll()

@@ -433,7 +433,7 @@ public sealed partial class PlansViewModel : ObservableObject, Headend.UI.Contro
         }).ToList<Headend.Core.Plans.CadEntity>();
         // The lower-left corner of the pasted shapes' bounds, so the group is moved to land with
         // that corner on the paste point.
-        var (minX, _, _, minY) = Headend.Core.Plans.DetailOps.Bounds(placed);
+        var (minX, minY, _, _) = Headend.Core.Plans.DetailOps.Bounds(placed);
         Headend.Core.Plans.DetailOps.Move(placed, at - new Headend.Core.Plans.Pt(minX, minY));
         // BeginChange and EndChange wrap the single assignment so the whole paste undoes in one
         // step.

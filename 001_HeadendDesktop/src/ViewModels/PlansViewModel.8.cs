@@ -171,6 +171,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         RefreshPalette();
         // Shapes selected on the old plan are dropped before the view resets.
         Canvas?.Selected.Clear();
+        SelectionChanged();
         Canvas?.ResetView();
         OnPropertyChanged(nameof(UnderlayOpacity));
         OnPropertyChanged(nameof(UnderlayVisible));

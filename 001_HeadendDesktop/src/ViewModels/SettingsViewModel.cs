@@ -136,7 +136,8 @@ public sealed partial class SettingsViewModel : ObservableObject
                 + $"{result.JobsAdded} jobs, {result.PresetsAdded} door types, "
                 + $"{result.FilesSent} files copied.";
             // The refresh runs only after a full copy. A failure clears the status and shows the
-            // message instead.
+            // message instead. The standards may have come over too, so they are read back first.
+            await _services.LoadStandardsAndDirectoryAsync();
             await _afterChange();
         }
         catch (Exception ex)

@@ -389,6 +389,8 @@ public static class CadEdit
     {
         Pt At(double s)
         {
+            // The very end of the path is its last point (wrapping would give the first).
+            if (Math.Abs(s - total) <= 1e-12) return path[^1];
             // Positions wrap modulo the total length, so a piece running past the end of a closed
             // path continues from its start.
             s = ((s % total) + total) % total;

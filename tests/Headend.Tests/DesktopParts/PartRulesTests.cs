@@ -35,7 +35,7 @@ public sealed class PartRulesTests
         part.Description = "Reader, mullion";   // the engineer's fix
 
         var plan = PartSync.Plan([Rec("A1", "R15", "Reader v2") with { Category = "Access" }], [part], Now);
-        Assert.Equal(["Part No.", "Description", "Category"], Assert.Single(plan.Changed).ChangedFields);
+        Assert.Equal(["Part No.", "Description", "Category", "Discontinued"], Assert.Single(plan.Changed).ChangedFields);
         PartSync.Apply(plan, "bob", Now);
 
         Assert.Equal(("R15", "Reader, mullion", "Access"), (part.PartNumber, part.Description, part.Category));

@@ -21,16 +21,16 @@ public sealed class PartsJobTests : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("HEADEND_DATA", _folder);
         _main = new MainViewModel(await AppServices.StartAsync()) { Dialogs = _dialogs };
-        await _main.InitializeAsync();
         _main.ShowPartsCommand.Execute(null);
+        await Parts.LoadAsync();   // as MainViewModel's start loads it (its updater check needs an installed copy)
     }
 
-    public Task DisposeAsync()
+    public async Task DisposeAsync()
     {
+        await _main.CloseJobAsync();
         Environment.SetEnvironmentVariable("HEADEND_DATA", null);
         SqliteConnection.ClearAllPools();
         Directory.Delete(_folder, true);
-        return Task.CompletedTask;
     }
 
     private string Write(string name, params string[] lines)
@@ -53,6 +53,12 @@ public sealed class PartsJobTests : IAsyncLifetime
     {
         int told = 0;
         _main.Services.PartsChanged += () => told++;
+        _main.Jobs.StartNewJobCommand.Execute(null);
+        _main.Jobs.NewNumber = "J-7";
+        await _main.Jobs.CreateJobCommand.ExecuteAsync(null);
+        var job = _main.OpenJob!;
+        Assert.Empty(job.Overview.PartOptions);
+        _main.ShowPartsCommand.Execute(null);
         await ImportAsync(
             "LNL-2220,P,LNL-M2220,Dual reader controller,Lenel,Access Control,Controllers,",
             "AL-400,P,AL400ULX,Power supply,Altronix,Access Control,Power,",
@@ -62,6 +68,7 @@ public sealed class PartsJobTests : IAsyncLifetime
         Assert.True(told > 0);
         Assert.Equal("LNL-M2220", _main.Services.PartIndex.FindByItemCode("LNL-2220")!.PartNumber);
         Assert.Equal("X-100", _main.Services.PartIndex.Find("OLD-1")!.PartNumber);
+        Assert.Contains(job.Overview.PartOptions, o => o.Part.PartNumber == "LNL-M2220");   // an open job's pickers follow
         Assert.Equal(3, Parts.Rows.Count);      // the inactive part is hidden
         Assert.Equal(new List<string> { "All categories", "Access Control", "Video" }, Parts.Categories);
 
