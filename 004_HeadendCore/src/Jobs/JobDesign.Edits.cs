@@ -283,7 +283,13 @@ public sealed partial class JobDesign
 
     // --------------------------- Tasks ---------------------------
 
-    public void RemoveTask(JobTask task) => Take(Tasks, task);
+    /// <summary>Removes a task; the tasks that waited on it wait on what it waited on instead.</summary>
+    public void RemoveTask(JobTask task)
+    {
+        if (!Take(Tasks, task)) return;
+        foreach (var t in Tasks.Where(t => t.DependsOn.Contains(task.Id)))
+            t.DependsOn = [.. t.DependsOn.Where(id => id != task.Id).Concat(task.DependsOn).Distinct()];
+    }
 
     // --------------------------- Sold items ---------------------------
 

@@ -131,12 +131,12 @@ public sealed class DrawingsSoldSubmittalsTests : IAsyncLifetime
         Assert.Equal(4, issue.SheetHashes.Count);
         Assert.StartsWith("4 sheets · last issued rev 0 on", drawings.Summary);
 
-        // A new door changes the access riser (and the cover's index stays the same).
+        // A new card door changes the closet's riser and battery sheets; the cover's index stays the same.
         var door = _ws.Design.AddDoor("102");
         door.ClosetId = _ws.Design.Closets.Single().Id;
         _ws.Design.SetOnDoor(door, ComponentTypes.Reader.Key, true);
         drawings.RefreshCommand.Execute(null);
-        Assert.Equal(["110 IDF 1 Access Control Riser"],
+        Assert.Equal(["110 IDF 1 Access Control Riser", "110 IDF 1 Battery Calculations"],
             drawings.Sheets.Where(s => s.Status.Length > 0).Select(s => s.Title));
     }
 

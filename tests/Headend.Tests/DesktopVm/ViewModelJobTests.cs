@@ -415,6 +415,29 @@ public sealed class ViewModelJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FieldChangeFromATaskWithAPhotoLeadsBackToTheTask()
+    {
+        var ws = await NewJobAsync();
+        ws.Tasks.AddTaskCommand.Execute(null);
+        var task = ws.Design.Tasks.Single();
+        ws.Tasks.Editor!.NewFieldChangeCommand.Execute(null);
+        Assert.Equal(JobWorkspaceViewModel.TabFieldChanges, ws.SelectedTab);
+        var editor = ws.FieldChanges.Editor!;
+        Assert.True(editor.HasTask);
+
+        var photo = Path.Combine(_folder, "site.jpg");
+        await System.IO.File.WriteAllBytesAsync(photo, [0xFF, 0xD8, 0xFF, 0xD9]);
+        _dialogs.File = photo;
+        await editor.AddPhotoCommand.ExecuteAsync(null);
+        var stored = ws.Design.FieldChanges.Single().Photos.Single();
+        Assert.True(System.IO.File.Exists(_main.Services.Files.PathFor(stored.Key)));
+
+        await editor.GoToTaskCommand.ExecuteAsync(null);
+        Assert.Equal(JobWorkspaceViewModel.TabTasks, ws.SelectedTab);
+        Assert.Equal(task.Id, ws.Tasks.Selected!.Task.Id);
+    }
+
+    [Fact]
     public async Task SettingsSaveKeepsTheCompanyNameAndInitials()
     {
         var settings = _main.Settings;
