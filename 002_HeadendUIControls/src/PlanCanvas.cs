@@ -613,7 +613,8 @@ public sealed class PlanCanvas : Control
         InvalidateVisual();
     }
 
-    /// <summary>Finishes the tool's shape once it has all its points.</summary>
+    /// <summary>Finishes the tool's shape once it has all its points; false when it has put its own
+    /// answer in the status line.</summary>
     private bool Step(Plan plan, IPlanHost host)
     {
         switch (Tool)

@@ -213,6 +213,37 @@ public sealed class PlansJobTests : IAsyncLifetime
         Assert.Equal(2, vm.Plans.Single().Entities.Count);   // the job keeps its copy
     }
 
+    [AvaloniaFact]
+    public async Task APinsIconAndSizeAreKeptAndItsIconCanBecomeItsPartsIcon()
+    {
+        _dialogs.File = Input("parts.csv", "Master No.,T,Part No.,Description,Manufacturer,Master Group,Class,Inactive\r\n"
+            + "AX-1,P,P3265,Dome camera,Axis,Video,Cameras,\r\n");
+        await _main.Parts.LoadAsync();
+        await _main.Parts.ImportQ360Command.ExecuteAsync(null);
+        var part = Assert.Single(_main.Services.PartIndex.All);
+        var camera = _main.OpenJob!.Design.AddDevice("camera", "C1");
+        camera.PartId = part.Id;
+        var (vm, canvas) = Tab();
+        _dialogs.File = null;
+        _dialogs.Text = "Level 1";
+        await vm.AddPlanCommand.ExecuteAsync(null);
+        vm.StartPlaceCommand.Execute(vm.Palette.Single(p => p.Id == camera.Id));
+        vm.PlaceAt(new Pt(3, 3));
+        canvas.Selected.Add(_main.OpenJob.Design.Placements.Single().Id);
+        vm.SelectionChanged();
+
+        vm.PinIcon = PlansViewModel.IconChoices[2];
+        vm.PinSizePercent = 250;
+        vm.RotateCommand.Execute("90");
+        Assert.True(vm.CanIconForPart);
+        await vm.UseIconForPartCommand.ExecuteAsync(null);
+        Assert.Equal(PlansViewModel.IconChoices[2].Icon!.Key, part.Engineering.PlanIcon);
+
+        await ReopenAsync();
+        var pin = _main.OpenJob!.Design.Placements.Single();
+        Assert.Equal((PlansViewModel.IconChoices[2].Icon!.Key, 2.5, 90.0), (pin.Icon, pin.IconScale, pin.Rotation));
+    }
+
     /// <summary>A one-page .vsdx with a 2" x 1" box and a line, as Visio stores them.</summary>
     private static void WriteVisio(string path)
     {

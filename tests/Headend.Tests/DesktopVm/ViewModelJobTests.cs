@@ -353,11 +353,11 @@ public sealed class ViewModelJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task EngineeringOkSavesItAndCancelDoesNot()
+    public async Task EngineeringOkSavesItCancelDoesNotAndDataSheetsComeFromAFolder()
     {
         _dialogs.File = Write("parts.csv",
             "Master No.,T,Part No.,Description,Manufacturer,Master Group,Class,Inactive",
-            "PS-4,P,AL400,Power supply,Altronix,Access Control,Power,");
+            "PS-4,P,AL400ULX,Power supply,Altronix,Access Control,Power,");
         await _main.Parts.ImportQ360Command.ExecuteAsync(null);
 
         _main.Parts.Selected = _main.Parts.Rows.Single();
@@ -368,6 +368,16 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         _dialogs.Engineer = vm => vm.OutputAmps = 9;
         _dialogs.Confirm = false;
         await _main.Parts.EditEngineeringCommand.ExecuteAsync(null);
+
+        var sheets = Directory.CreateDirectory(Path.Combine(_folder, "sheets")).FullName;
+        Headend.Output.SkiaSheetRenderer.WritePdf(
+            [new Headend.Core.Drawing.Sheet { Key = "ds", Title = "AL400ULX", Width = 8.5, Height = 11 }], Path.Combine(sheets, "Altronix AL400ULX data sheet.pdf"), "AL400ULX", "test");
+        _dialogs.File = sheets;
+        _dialogs.Confirm = true;
+        await _main.Parts.AddDataSheetFolderCommand.ExecuteAsync(null);
+        var doc = Assert.Single(_main.Parts.Rows.Single().Part.Documents);
+        await _main.Parts.RemoveDocumentCommand.ExecuteAsync(doc);
+        Assert.Empty(_main.Parts.Rows.Single().Part.Documents);
 
         var saved = (await _main.Services.Parts.LoadAllAsync()).Single().Engineering;
         Assert.Equal(PartKind.PowerSupply, saved.Kind);
