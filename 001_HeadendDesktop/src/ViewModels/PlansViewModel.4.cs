@@ -135,6 +135,7 @@ public sealed partial class PlansViewModel : ObservableObject, Headend.UI.Contro
         SelectedPlan = sheet;
         TouchAll();
         OnPropertyChanged(nameof(IsEmpty));
+        RefreshChoices();
         StatusText = "Detail sheet added. Copy a detail in Visio, click here and press Ctrl+V — or tick details on the left and add them.";
     }
 

@@ -43,10 +43,10 @@ public partial class ClosetsView : UserControl
         TextBlock warning = new()
         {
             [DockPanel.DockProperty] = Dock.Top,
-            [!TextBlock.TextProperty] = new Binding("Warning"),
+            [!TextBlock.TextProperty] = new Binding("LastRun"),
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 8),
-            [!Visual.IsVisibleProperty] = new Binding("Warning") { Converter = StringConverters.IsNotNullOrEmpty },
+            [!Visual.IsVisibleProperty] = new Binding("LastRun") { Converter = StringConverters.IsNotNullOrEmpty },
         };
         // Foreground comes from the "HeBrand" resource as an observable, so the warning colour
         // follows a theme change instead of being read once.
@@ -153,7 +153,7 @@ public partial class ClosetsView : UserControl
         actions.Children.Add(new Button
         {
             Content = "Remove…",
-            [!Button.CommandProperty] = new Binding("RemoveCommand"),
+            [!Button.CommandProperty] = new Binding("RemoveEquipmentCommand"),
             [!InputElement.IsEnabledProperty] = new Binding("HasEquipment"),
         });
         actions.Children.Add(new Button
@@ -210,7 +210,7 @@ public partial class ClosetsView : UserControl
 
         DataGrid cables = new()
         {
-            [!DataGrid.ItemsSourceProperty] = new Binding("CableRuns"),
+            [!DataGrid.ItemsSourceProperty] = new Binding("Cables"),
             IsReadOnly = true,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
             HeadersVisibility = DataGridHeadersVisibility.Column,
@@ -261,14 +261,14 @@ public partial class ClosetsView : UserControl
         };
         ColumnPicker.SetKey(equipment, "closet-equipment");
         equipment.Columns.Add(TextColumn("Tag", "Tag", new DataGridLength(80)));
-        equipment.Columns.Add(TextColumn("Type", "TypeName", new DataGridLength(140)));
+        equipment.Columns.Add(TextColumn("Type", "TypeLabel", new DataGridLength(140)));
         equipment.Columns.Add(TextColumn("Part", "Part", new DataGridLength(1, DataGridLengthUnitType.Star)));
-        equipment.Columns.Add(TextColumn("Bus addr", "BusAddressText", new DataGridLength(80)));
+        equipment.Columns.Add(TextColumn("Bus addr", "BusText", new DataGridLength(80)));
         // Dotted paths show a related item's Name. If Controller or MountedIn is null, the cell is
         // left blank.
-        equipment.Columns.Add(TextColumn("Controller", "Controller.Name", new DataGridLength(95)));
-        equipment.Columns.Add(TextColumn("Mounted in", "MountedIn.Name", new DataGridLength(95)));
-        equipment.Columns.Add(TextColumn("Ports", "Ports", new DataGridLength(80)));
+        equipment.Columns.Add(TextColumn("Controller", "Controller.Label", new DataGridLength(95)));
+        equipment.Columns.Add(TextColumn("Mounted in", "Enclosure.Label", new DataGridLength(95)));
+        equipment.Columns.Add(TextColumn("Ports", "Connections", new DataGridLength(80)));
 
         return new Border
         {
@@ -299,7 +299,7 @@ public partial class ClosetsView : UserControl
         }));
         fields.Children.Add(Field("Part", new AutoCompleteBox
         {
-            [!AutoCompleteBox.ItemsSourceProperty] = new Binding("PartOptions"),
+            [!AutoCompleteBox.ItemsSourceProperty] = new Binding("EquipmentParts"),
             [!AutoCompleteBox.SelectedItemProperty] = Edit("Part", null),
             Watermark = "Search part…",
             FilterMode = AutoCompleteFilterMode.Custom,
@@ -355,7 +355,7 @@ public partial class ClosetsView : UserControl
         network.Children.Add(Caption("MAC", 3, 0));
         network.Children.Add(Caption("Host name", 3, 2, span: 3));
         network.Children.Add(NetworkBox("MacAddress", "00:0B:...", 4, 0));
-        network.Children.Add(NetworkBox("HostName", "e.g. ISC-NCC927-1", 4, 2, span: 3));
+        network.Children.Add(NetworkBox("Hostname", "e.g. ISC-NCC927-1", 4, 2, span: 3));
         StackPanel networkPanel = Field("Network (shown on drawings; turn off on the Drawings tab)", network);
         // The whole network block, including its label, is shown only when the selected equipment
         // is networked.
@@ -412,7 +412,7 @@ public partial class ClosetsView : UserControl
             Classes = { "muted" },
             TextWrapping = TextWrapping.Wrap,
             Text = "Select equipment to edit it and see its port map.",
-            [!Visual.IsVisibleProperty] = new Binding("!HasSelection"),
+            [!Visual.IsVisibleProperty] = new Binding("!HasEquipment"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         });

@@ -23,7 +23,15 @@ public partial class TasksView : UserControl
                     .OfType<TaskRowVm>()
                     .Select(r => r.Task)
                     .ToList();
+            // A task picked from elsewhere (the Tasks board, a field change) is brought into view.
+            Avalonia.Threading.Dispatcher.UIThread.Post(ShowSelected, Avalonia.Threading.DispatcherPriority.Background);
         };
+        TaskGrid.SelectionChanged += (_, _) => ShowSelected();
+    }
+
+    private void ShowSelected()
+    {
+        if (TaskGrid.SelectedItem is { } row) TaskGrid.ScrollIntoView(row, null);
     }
 
     private List<Headend.Core.Scheduling.JobTask> GetSelected() =>

@@ -81,6 +81,22 @@ public sealed class ViewModelJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Q360JobCsvMakesANewJobWithItsSoldItems()
+    {
+        _dialogs.File = Write("job.csv",
+            "Project No.,Title,Customer No.,Branch,Order No.,Con Item No.,Con Type,T,Master No.,Vend. PrtNo.,Manufacturer,Description,Qty",
+            "P-1042,Main St Clinic,C77,North,1042,1042-1,SALE,P,HID-20,920NTNNEK00000,HID,Signo 20 reader,12");
+        await _main.Jobs.ImportQ360JobCommand.ExecuteAsync(null);
+        Assert.Equal("P-1042 · Main St Clinic", _main.OpenJobName);
+        Assert.Single(_main.OpenJob!.Design.SoldItems);
+
+        _dialogs.File = Write("bad.csv", "Project No.,Master No.,Qty,Description", "P-1,X,1,Thing");
+        await _main.Jobs.ImportQ360JobCommand.ExecuteAsync(null);
+        Assert.Equal(["Can't read that file"], _dialogs.Messages);
+        Assert.Single(_main.Jobs.Rows);
+    }
+
+    [Fact]
     public async Task DeleteRefusedWhenTheTypedNameDoesNotMatch()
     {
         await NewJobAsync();
@@ -445,6 +461,67 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         await editor.GoToTaskCommand.ExecuteAsync(null);
         Assert.Equal(JobWorkspaceViewModel.TabTasks, ws.SelectedTab);
         Assert.Equal(task.Id, ws.Tasks.Selected!.Task.Id);
+    }
+
+    [Fact]
+    public async Task AutoDesignAddsTheControllerAndWiresTheDoorReader()
+    {
+        _dialogs.File = Write("parts.csv",
+            "Master No.,T,Part No.,Description,Manufacturer,Master Group,Class,Inactive",
+            "LNL-2220,P,LNL-M2220,Intelligent controller,Lenel,Access Control,Controllers,");
+        await _main.Parts.ImportQ360Command.ExecuteAsync(null);
+        var controller = _main.Parts.Rows.Single().Part;
+        await _main.Services.Parts.SaveEngineeringAsync(controller.Id, new PartEngineering
+        {
+            Kind = PartKind.Controller,
+            Ports = [new PortSpec { TypeKey = PortTypes.Reader.Key, Direction = PortDirection.Provides, Count = 2 },
+                     new PortSpec { TypeKey = PortTypes.Input.Key, Direction = PortDirection.Provides, Count = 8 },
+                     new PortSpec { TypeKey = PortTypes.Output.Key, Direction = PortDirection.Provides, Count = 4 }],
+        }, "", "me");
+        await _main.Parts.LoadAsync();
+
+        var ws = await NewJobAsync();
+        ws.Locations.AddBuildingCommand.Execute(null);
+        ws.Locations.AddClosetCommand.Execute(null);
+        var closet = ws.Design.Closets.Single();
+        ws.Doors.AddDoorCommand.Execute(null);
+        ws.Doors.Selected!.Door.ClosetId = closet.Id;
+        ws.Doors.BulkItems.Single(i => i.Type.Key == ComponentTypes.Reader.Key).Choice = BulkItem.Choices[1];
+        ws.Doors.ApplyBulkCommand.Execute(null);
+        ws.Overview.ControllerPart = new PartOption(_main.Services.PartIndex.Get(controller.Id)!);
+
+        ws.SelectedTab = JobWorkspaceViewModel.TabClosets;
+        await ws.Closets.AutoDesignCommand.ExecuteAsync(null);
+
+        Assert.Contains(ws.Closets.Equipment, e => e.Device.PartId == controller.Id);
+        var reader = ws.Design.Devices.Single(d => d.TypeKey == ComponentTypes.Reader.Key);
+        Assert.NotEmpty(ws.Design.AssignmentsOf(reader));
+        Assert.NotEqual("", ws.Closets.LastRun);
+    }
+
+    [Fact]
+    public async Task OverviewSetupsAndJobDetailsAreKept()
+    {
+        var ws = await NewJobAsync();
+        var overview = ws.Overview;
+        overview.Customer = "Northfield Health";
+        Assert.False(overview.CanDeleteSetup);
+        overview.NewSetupCommand.Execute(null);
+        Assert.True(overview.CanDeleteSetup);
+        overview.SetupName = "Small closet";
+        overview.AddExtraPartCommand.Execute(null);
+        Assert.Single(overview.ExtraRows);
+        overview.NewSetupCommand.Execute(null);
+        await overview.DeleteSetupCommand.ExecuteAsync(null);
+        Assert.False(overview.CanDeleteSetup);
+
+        await _main.CloseJobAsync();
+        await _main.Jobs.OpenCommand.ExecuteAsync(_main.Jobs.Rows.Single());
+        var job = _main.OpenJob!.Job;
+        Assert.Equal("Northfield Health", job.Customer);
+        var setup = Assert.Single(job.Settings.Setups);
+        Assert.Equal("Small closet", setup.Name);
+        Assert.Single(setup.ExtraParts);
     }
 
     [Fact]
