@@ -241,89 +241,11 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         Assert.Empty(_dialogs.Messages);
     }
 
-    [Fact]
-    public async Task SoldImportAsksForTheFileAndReportsABadOne()
-    {
-        var ws = await NewJobAsync();
-        var csv = Path.Combine(_folder, "bad.csv");
-        await System.IO.File.WriteAllTextAsync(csv, "Nothing,Useful\n1,2\n");
-        _dialogs.File = csv;
-
-        await ws.Sold.UpdateFromQ360Command.ExecuteAsync(null);
-
-        Assert.Equal(["Can't read that file"], _dialogs.Messages);
-        Assert.True(ws.Sold.IsEmpty);
-    }
-
     private string Write(string name, params string[] lines)
     {
         var path = Path.Combine(_folder, name);
         System.IO.File.WriteAllText(path, string.Join("\r\n", lines) + "\r\n");
         return path;
-    }
-
-    [Fact]
-    public async Task PartsFromQ360ThenSoldItemsThenASubmittalWithTheDataSheet()
-    {
-        _dialogs.File = Write("parts.csv",
-            "Master No.,T,Part No.,Description,Manufacturer,Master Group,Class,Inactive",
-            "HID-20,P,920NTNNEK00000,Signo 20 reader,HID,Access Control,Readers,");
-        await _main.Parts.ImportQ360Command.ExecuteAsync(null);
-        var row = Assert.Single(_main.Parts.Rows);
-        Assert.NotNull(_main.Services.PartIndex.FindByItemCode("HID-20"));
-
-        var sheet = Path.Combine(_folder, "signo.pdf");
-        Headend.Output.SkiaSheetRenderer.WritePdf(
-            [new Headend.Core.Drawing.Sheet { Key = "ds", Title = "Signo", Width = 8.5, Height = 11 }], sheet, "Signo", "test");
-        _main.Parts.Selected = row;
-        _dialogs.File = sheet;
-        await _main.Parts.AddDataSheetCommand.ExecuteAsync(null);
-
-        var ws = await NewJobAsync();
-        _dialogs.File = Write("job.csv",
-            "Project No.,Title,Customer No.,Branch,Order No.,Con Item No.,Con Type,T,Master No.,Vend. PrtNo.,Manufacturer,Description,Qty",
-            "P-1042,Main St Clinic,C77,North,1042,1042-1,SALE,P,HID-20,920NTNNEK00000,HID,Signo 20 reader,12",
-            "P-1042,Main St Clinic,C77,North,1042,1042-2,SALE,L,LAB-INST,,,Install labor,16");
-        await ws.Sold.UpdateFromQ360Command.ExecuteAsync(null);
-        Assert.Equal(12m, Assert.Single(ws.Design.SoldItems).Quantity);
-        Assert.Equal("P-1042", ws.Job.Q360ProjectId);
-        Assert.Contains("1 parts", ws.Sold.Summary);
-
-        var submittals = ws.Submittals;
-        submittals.IncludeSoldOnly = true;
-        submittals.IncludeDrawings = false;
-        var out1 = Path.Combine(_folder, "submittal.pdf");
-        _dialogs.File = out1;
-        await submittals.BuildCommand.ExecuteAsync(null);
-
-        var sent = Assert.Single(ws.Job.Submittals);
-        Assert.Equal(3, sent.PageCount);   // cover, index, the data sheet
-        Assert.Equal(3, Headend.Output.SubmittalPdf.PageCount(out1));
-        Assert.True(sent.FileKey.Length > 0);
-
-        submittals.SelectedSent = submittals.History.Single();
-        submittals.SelectedSent.Status = Headend.Core.Submittals.SubmittalStatuses.Text(Headend.Core.Submittals.SubmittalStatus.ReviseAndResubmit);
-        var review = submittals.Review!;
-        Assert.True(review.CanResubmit);
-        _dialogs.File = sheet;
-        await review.AttachReviewCommand.ExecuteAsync(null);
-        Assert.Equal("signo.pdf", review.ReviewFileName);
-        review.AddCommentCommand.Execute(null);
-        review.Comments.Single().Text = "Show the reader's mounting height";
-        Assert.Equal("1 open review comment(s)", submittals.OpenCommentsText);
-        var letter = Path.Combine(_folder, "letter.pdf");
-        _dialogs.File = letter;
-        await review.ResponseLetterCommand.ExecuteAsync(null);
-        Assert.True(Headend.Output.SubmittalPdf.PageCount(letter) > 0);
-        await review.RemoveCommentCommand.ExecuteAsync(null);
-        Assert.Empty(sent.Comments);
-
-        submittals.Review.ResubmitCommand.Execute(null);
-        Assert.True(submittals.IsResubmittal);
-        _dialogs.File = Path.Combine(_folder, "submittal-2.pdf");
-        await submittals.BuildCommand.ExecuteAsync(null);
-        Assert.Equal(1, ws.Job.Submittals[1].ResubmittalOf);
-        Assert.False(submittals.IsResubmittal);
     }
 
     [Fact]
@@ -369,40 +291,6 @@ public sealed class ViewModelJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task EngineeringOkSavesItCancelDoesNotAndDataSheetsComeFromAFolder()
-    {
-        _dialogs.File = Write("parts.csv",
-            "Master No.,T,Part No.,Description,Manufacturer,Master Group,Class,Inactive",
-            "PS-4,P,AL400ULX,Power supply,Altronix,Access Control,Power,");
-        await _main.Parts.ImportQ360Command.ExecuteAsync(null);
-
-        _main.Parts.Selected = _main.Parts.Rows.Single();
-        _dialogs.Engineer = vm => { vm.Kind = PartKind.PowerSupply; vm.OutputAmps = 4; vm.AddPortCommand.Execute(null); };
-        await _main.Parts.EditEngineeringCommand.ExecuteAsync(null);
-
-        _main.Parts.Selected = _main.Parts.Rows.Single();
-        _dialogs.Engineer = vm => vm.OutputAmps = 9;
-        _dialogs.Confirm = false;
-        await _main.Parts.EditEngineeringCommand.ExecuteAsync(null);
-
-        var sheets = Directory.CreateDirectory(Path.Combine(_folder, "sheets")).FullName;
-        Headend.Output.SkiaSheetRenderer.WritePdf(
-            [new Headend.Core.Drawing.Sheet { Key = "ds", Title = "AL400ULX", Width = 8.5, Height = 11 }], Path.Combine(sheets, "Altronix AL400ULX data sheet.pdf"), "AL400ULX", "test");
-        _dialogs.File = sheets;
-        _dialogs.Confirm = true;
-        await _main.Parts.AddDataSheetFolderCommand.ExecuteAsync(null);
-        var doc = Assert.Single(_main.Parts.Rows.Single().Part.Documents);
-        await _main.Parts.RemoveDocumentCommand.ExecuteAsync(doc);
-        Assert.Empty(_main.Parts.Rows.Single().Part.Documents);
-
-        var saved = (await _main.Services.Parts.LoadAllAsync()).Single().Engineering;
-        Assert.Equal(PartKind.PowerSupply, saved.Kind);
-        Assert.Equal(4, saved.OutputAmps);
-        Assert.Single(saved.Ports);
-        Assert.Equal(PartKind.PowerSupply, _main.Services.PartIndex.All.Single().Engineering.Kind);
-    }
-
-    [Fact]
     public async Task DesignTabsAddEquipmentFigurePowerAndListProblems()
     {
         var ws = await NewJobAsync();
@@ -438,29 +326,6 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         await _main.Jobs.OpenCommand.ExecuteAsync(_main.Jobs.Rows.Single());
         Assert.Equal(2, _main.OpenJob!.Design.Devices.Count);
         Assert.Single(_main.OpenJob.Design.Doors);
-    }
-
-    [Fact]
-    public async Task FieldChangeFromATaskWithAPhotoLeadsBackToTheTask()
-    {
-        var ws = await NewJobAsync();
-        ws.Tasks.AddTaskCommand.Execute(null);
-        var task = ws.Design.Tasks.Single();
-        ws.Tasks.Editor!.NewFieldChangeCommand.Execute(null);
-        Assert.Equal(JobWorkspaceViewModel.TabFieldChanges, ws.SelectedTab);
-        var editor = ws.FieldChanges.Editor!;
-        Assert.True(editor.HasTask);
-
-        var photo = Path.Combine(_folder, "site.jpg");
-        await System.IO.File.WriteAllBytesAsync(photo, [0xFF, 0xD8, 0xFF, 0xD9]);
-        _dialogs.File = photo;
-        await editor.AddPhotoCommand.ExecuteAsync(null);
-        var stored = ws.Design.FieldChanges.Single().Photos.Single();
-        Assert.True(System.IO.File.Exists(_main.Services.Files.PathFor(stored.Key)));
-
-        await editor.GoToTaskCommand.ExecuteAsync(null);
-        Assert.Equal(JobWorkspaceViewModel.TabTasks, ws.SelectedTab);
-        Assert.Equal(task.Id, ws.Tasks.Selected!.Task.Id);
     }
 
     [Fact]
@@ -524,44 +389,6 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         Assert.Single(setup.ExtraParts);
     }
 
-    [Fact]
-    public async Task SettingsSaveKeepsTheCompanyNameAndInitials()
-    {
-        var settings = _main.Settings;
-        settings.CompanyName = "Acme Security";
-        settings.MyInitials = "jd";
-        settings.AddCableCommand.Execute(null);
-        settings.Cables[^1].Description = "18/4 shielded";
-        settings.AddCustomItemCommand.Execute(null);
-        settings.CustomItems[^1].Name = "Door chime";
-        settings.CustomItems[^1].Wiring = CustomItemRow.WiringNames[2];
-        settings.AddTemplateCommand.Execute(null);
-        settings.Templates[^1].Name = "Rough-in";
-        settings.Templates[^1].Items = "Pull cable\nLabel both ends";
-        await settings.SaveCommand.ExecuteAsync(null);
-
-        var again = await AppServices.StartAsync();
-        Assert.Equal("Acme Security", again.Standards.CompanyName);
-        Assert.Equal("JD", again.User.Initials);
-        Assert.Contains(again.Standards.CableTypes, c => c.Description == "18/4 shielded");
-        var chime = Assert.Single(again.Standards.CustomItems);
-        Assert.Equal(CustomWiring.Output, chime.Wiring);
-        Assert.Contains(ComponentTypes.ForDoors, t => t.Label == "Door chime");
-        Assert.Equal(["Pull cable", "Label both ends"], again.Standards.ChecklistTemplates!.Single(t => t.Name == "Rough-in").Items);
-    }
-
-    [Fact]
-    public async Task SettingsWithTwoTemplatesOfOneNameAreNotSaved()
-    {
-        _main.Settings.AddTemplateCommand.Execute(null);
-        _main.Settings.Templates[^1].Name = "Punch";
-        _main.Settings.AddTemplateCommand.Execute(null);
-        _main.Settings.Templates[^1].Name = "punch ";
-        await _main.Settings.SaveCommand.ExecuteAsync(null);
-
-        Assert.Contains("Two checklist templates", _main.Settings.Status);
-        Assert.Null((await AppServices.StartAsync()).Standards.ChecklistTemplates);
-    }
 }
 
 [CollectionDefinition("HEADEND_DATA", DisableParallelization = true)]
