@@ -6,15 +6,11 @@ using Avalonia.Media;
 using Headend.Desktop.Services;
 using Headend.Desktop.ViewModels;
 using Headend.Desktop.Views;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Headend.Desktop;
 
 public class App : Application
 {
-    /// <summary>The composition root's services (AppServices, MainViewModel), for views that look them up.</summary>
-    public static IServiceProvider Services { get; private set; } = new ServiceCollection().BuildServiceProvider();
-
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
@@ -70,7 +66,6 @@ public class App : Application
                     () => (services.DataFolder, services.CurrentUser);
 
                 vm = new MainViewModel(services);
-                Services = new ServiceCollection().AddSingleton(services).AddSingleton(vm).BuildServiceProvider();
                 window = new MainWindow { DataContext = vm };
                 desktop.MainWindow = window;
                 // Shown before InitializeAsync, so the window appears while data loads; a failure

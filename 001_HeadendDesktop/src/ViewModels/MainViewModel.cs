@@ -90,9 +90,6 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    /// <summary>The window the dialogs come from: its StorageProvider, clipboard and the like.</summary>
-    public Avalonia.Controls.TopLevel? TopLevity => Dialogs as Avalonia.Controls.TopLevel;
-
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsJobsActive), nameof(IsPartsActive),
         nameof(IsJobActive), nameof(IsSettingsActive), nameof(IsUsersActive),
