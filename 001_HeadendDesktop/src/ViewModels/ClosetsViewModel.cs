@@ -128,7 +128,7 @@ public sealed partial class ClosetsViewModel : ObservableObject
     /// <summary>Set while the setup choices are being rebuilt, so the selection echo is ignored.</summary>
     private bool _syncingSetup;
 
-    public List<SetupChoice> SetupChoices { get; private set; } = [];
+    public List<SetupChoice> SetupChoices { get => field.Count > 0 ? field : field = Choices(); private set; } = []; // filled on first read, as the combo reads it first
 
     public SetupChoice? ClosetSetup
     {

@@ -140,7 +140,12 @@ public sealed partial class JobOverviewViewModel(JobWorkspaceViewModel ws) : Obs
     // ---- setups (add, remove, and point each closet at one) ----
 
     private bool _syncing;
-    public List<SetupChoice> SetupChoices { get; private set; } = [];
+    // Filled on first read: the combo reads the list before anything has rebuilt it.
+    public List<SetupChoice> SetupChoices
+    {
+        get => field.Count > 0 ? field : field = [new(null, S.MainSetupName), .. S.Setups.Select(x => new SetupChoice(x.Id, x.Name))];
+        private set;
+    } = [];
 
     private void RebuildChoices()
     {
