@@ -103,9 +103,9 @@ public sealed class DoorRow : RowBase
             // the same value adds or removes nothing and raises no edit.
             if (value == Design.Has(Door, typeKey)) return;
             Design.SetOnDoor(Door, typeKey, value);
-            // "Item[]" is the indexer's change name; raising it refreshes every equipment column
+            // "Item" is the indexer's change name (Avalonia listens for "Item", not "Item[]"); raising it refreshes every equipment column
             // on the row, since one change can alter what the other types show.
-            OnPropertyChanged("Item[]");
+            OnPropertyChanged("Item");
             OnPropertyChanged(nameof(Summary));
             // True tells the owner the equipment changed, unlike the plain field edits, which pass
             // false.
@@ -135,7 +135,7 @@ public sealed class DoorRow : RowBase
     /// <summary>Recomputes the on-door summary (after items have changed without the flag being set through this row — e.g. a bulk test item).</summary>
     public void RefreshItems()
     {
-        OnPropertyChanged("Item[]");
+        OnPropertyChanged("Item");
         OnPropertyChanged(nameof(Summary));
         OnPropertyChanged(nameof(PartsStatus));
     }
