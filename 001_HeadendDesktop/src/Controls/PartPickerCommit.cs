@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -21,6 +22,12 @@ public static class PartPickerCommit
             // Tunnel lets this run before the box itself handles Enter.
             if (e.Key == Key.Enter) Commit(box);
         }, RoutingStrategies.Tunnel);
+        // A pick cleared from outside (another row bound, a clear button) empties the box too;
+        // otherwise it shows the last search text, which Commit would put on the new row.
+        AutoCompleteBox.SelectedItemProperty.Changed.AddClassHandler<AutoCompleteBox>((box, e) =>
+        {
+            if (e.NewValue is null && !box.IsKeyboardFocusWithin) box.Text = "";
+        });
     }
 
     private static void Commit(AutoCompleteBox box)

@@ -127,6 +127,7 @@ public sealed partial class ClosetsViewModel : ObservableObject
 
     /// <summary>Set while the setup choices are being rebuilt, so the selection echo is ignored.</summary>
     private bool _syncingSetup;
+    private SetupChoice? _echo;
 
     public List<SetupChoice> SetupChoices { get => field.Count > 0 ? field : field = Choices(); private set; } = []; // filled on first read, as the combo reads it first
 
@@ -136,6 +137,7 @@ public sealed partial class ClosetsViewModel : ObservableObject
         {
             // With no closet selected there is no setup to show, so the combo box is blank.
             if (SelectedCloset?.Id is not { } closetId) return null;
+            if (_syncingSetup) return _echo; // see JobOverviewViewModel.SelectedSetup
             var setup = _ws.Job.Settings.SetupFor(closetId) as HeadendSetup;
             // Built lazily on first read, because the binding can ask for this before
             // RefreshSetups has run.
@@ -148,7 +150,8 @@ public sealed partial class ClosetsViewModel : ObservableObject
         {
             // Ignores the null and echo writes the combo box sends while its list is being
             // replaced, so rebuilding the choices never changes the job.
-            if (_syncingSetup || value is null || SelectedCloset?.Id is not { } closetId) return;
+            if (_syncingSetup) { _echo = value; return; }
+            if (value is null || SelectedCloset?.Id is not { } closetId) return;
             if (Equals(value, ClosetSetup)) return;
             // The settings are cloned and then assigned back whole, so the job sees one complete
             // replacement and not an edit in place.
@@ -180,6 +183,7 @@ public sealed partial class ClosetsViewModel : ObservableObject
             OnPropertyChanged(nameof(ClosetSetup));
         }
         finally { _syncingSetup = false; }
+        OnPropertyChanged(nameof(ClosetSetup)); // the real pick, now the combo's echo is through
     }
 
     /// <summary>The main setup first, then the job's other setups.</summary>

@@ -185,8 +185,11 @@ public sealed partial class DoorsViewModel : ObservableObject
     {
         get => _selectedRows;
         // Setting the selection reloads the items, because the editor covers every selected door.
-        set { _selectedRows = value; OnPropertyChanged(nameof(MultiText)); OnPropertyChanged(nameof(IsMulti)); OnPropertyChanged(nameof(PanelTitle)); LoadItems(); }
+        set { _selectedRows = value; if (value.Count == 1) _firstClicked = value[0]; OnPropertyChanged(nameof(MultiText)); OnPropertyChanged(nameof(IsMulti)); OnPropertyChanged(nameof(PanelTitle)); LoadItems(); }
     }
+
+    // The door clicked before Ctrl/Shift+clicking others: the grid moves Selected to the last click.
+    private DoorRow? _firstClicked;
 
     // Asked at edit time: every item, change and bulk action reads the
     // selection now, not a snapshot made when this panel was built.
@@ -447,16 +450,17 @@ public sealed partial class DoorsViewModel : ObservableObject
     private async Task CopySetupToSelectedAsync()
     {
         if (Selected is null || _ws.Dialogs is null) return;
-        // The copy source is the open door, and the targets are the other selected doors. With
-        // nothing else selected, the user is told how to select them.
-        var others = SelectedRows.Where(r => r != Selected).ToList();
+        // The copy source is the door clicked first, and the targets are the other selected doors.
+        // With nothing else selected, the user is told how to select them.
+        var source = _firstClicked is { } first && SelectedRows.Contains(first) ? first : Selected;
+        var others = SelectedRows.Where(r => r != source).ToList();
         if (others.Count == 0)
         {
             await _ws.Dialogs.ShowMessageAsync("Copy door setup",
                 "Click the door to copy from, then Ctrl+click or Shift+click the doors to copy to, and try again.");
             return;
         }
-        _ws.Design.CopyDoorSetup(Selected.Door, others.Select(r => r.Door));
+        _ws.Design.CopyDoorSetup(source.Door, others.Select(r => r.Door));
         foreach (var r in others) r.RefreshItems();
         _ws.Changed();
         _ws.Overview.RefreshCounts();

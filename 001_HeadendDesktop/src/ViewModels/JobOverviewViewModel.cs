@@ -165,10 +165,15 @@ public sealed partial class JobOverviewViewModel(JobWorkspaceViewModel ws) : Obs
         finally { _syncing = false; }
     }
 
+    // What the combo pushed back while its list was replaced: read back the same during the swap,
+    // so the binding doesn't take the real pick as already shown (it re-reads after each write).
+    private SetupChoice? _echo;
+
     public SetupChoice SelectedSetup
     {
         get
         {
+            if (_syncing) return _echo!;
             // The combo can read SelectedSetup before any rebuild; this fills the list without
             // raising change events so index 0 exists below.
             if (SetupChoices.Count == 0)
@@ -184,7 +189,8 @@ public sealed partial class JobOverviewViewModel(JobWorkspaceViewModel ws) : Obs
         {
             // _syncing drops the selection the combo pushes back while its list is replaced;
             // otherwise that echo could move _setupId.
-            if (_syncing || value is null || value.Id == _setupId) return;
+            if (_syncing) { _echo = value; return; }
+            if (value is null || value.Id == _setupId) return;
             _setupId = value.Id;
             // false: the choice list has not changed, only which setup the form shows.
             RefreshSetup(false);

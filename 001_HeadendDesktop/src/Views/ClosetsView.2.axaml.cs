@@ -78,7 +78,7 @@ public partial class ClosetsView : UserControl
         Grid bar = new()
         {
             [DockPanel.DockProperty] = Dock.Top,
-            ColumnDefinitions = new ColumnDefinitions("Auto,8,240,16,Auto,*"),
+            ColumnDefinitions = new ColumnDefinitions("Auto,8,240,16,*,Auto"), // the actions wrap; the export stays in view
             Margin = new Thickness(0, 0, 0, 8),
         };
         bar.Children.Add(new TextBlock
@@ -98,11 +98,11 @@ public partial class ClosetsView : UserControl
 
         // The whole action group is disabled until a closet is chosen. Remove and Renumber also
         // bind their own IsEnabled to HasSelection.
-        StackPanel actions = new()
+        WrapPanel actions = new()
         {
             [Grid.ColumnProperty] = 4,
-            Orientation = Orientation.Horizontal,
-            Spacing = 8,
+            ItemSpacing = 8,
+            LineSpacing = 4,
             [!InputElement.IsEnabledProperty] = new Binding("HasCloset"),
         };
         actions.Children.Add(new ComboBox
@@ -143,6 +143,7 @@ public partial class ClosetsView : UserControl
                             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                             {
                                 AncestorType = typeof(UserControl),
+                                Tree = TreeType.Logical, // the menu sits in a popup, outside the view's visual tree
                             },
                         }),
                         new Setter(MenuItem.CommandParameterProperty, new Binding()),
@@ -218,10 +219,10 @@ public partial class ClosetsView : UserControl
         // The key "cables" is passed to ColumnPicker for this grid, and "closet-equipment" for the
         // equipment grid, so each grid is registered under its own key.
         ColumnPicker.SetKey(cables, "cables");
-        cables.Columns.Add(TextColumn("Run", "Run", new DataGridLength(1, DataGridLengthUnitType.Star)));
+        cables.Columns.Add(TextColumn("Run", "Name", new DataGridLength(1, DataGridLengthUnitType.Star)));
         cables.Columns.Add(TextColumn("Cable", "Cable", new DataGridLength(60)));
         cables.Columns.Add(TextColumn("Plan", "Plan", new DataGridLength(140)));
-        cables.Columns.Add(TextColumn("On plan", "OnPlan", new DataGridLength(110)));
+        cables.Columns.Add(TextColumn("On plan", "Measured", new DataGridLength(110)));
         cables.Columns.Add(TextColumn("Length", "Length", new DataGridLength(80)));
         cables.Columns.Add(TextColumn("Note", "Note", new DataGridLength(2, DataGridLengthUnitType.Star)));
 

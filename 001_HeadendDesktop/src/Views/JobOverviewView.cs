@@ -249,7 +249,6 @@ public partial class JobOverviewView : UserControl
         // The command parameter is a plain string, so the clear command tells slots apart by this
         // name alone.
         clear.CommandParameter = slot;
-        clear.Click += (_, _) => picker.Text = ""; // else the box falls back to the typed search text
         grid.Children.Add(clear);
 
         return grid;
