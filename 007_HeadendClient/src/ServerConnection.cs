@@ -235,8 +235,10 @@ public sealed class ServerConnection : IDisposable
         // The saved token must be in place first, because RefreshAsync sends whatever _refresh
         // holds.
         _refresh = saved;
+        // A server that can't be reached (status 0) keeps the saved session for a later try and
+        // reaches the caller as its ServerException.
         try { await RefreshAsync(ct); return true; }
-        catch (ServerException) { ForgetSession(); return false; }
+        catch (ServerException ex) when (ex.Status != 0) { ForgetSession(); return false; }
     }
 
     public Task<TwoFactorStart> StartTwoFactorAsync(CancellationToken ct = default)
@@ -295,7 +297,10 @@ public sealed class ServerConnection : IDisposable
     {
         // Sending an empty token when none is held lets the server refuse it, which surfaces as a
         // ServerException.
-        var r = await _http.PostAsJsonAsync("api/auth/refresh", new RefreshRequest(_refresh ?? ""), Json, ct);
+        HttpResponseMessage r;
+        try { r = await _http.PostAsJsonAsync("api/auth/refresh", new RefreshRequest(_refresh ?? ""), Json, ct); }
+        catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { throw new UntrustedServerException(fp); }
+        catch (HttpRequestException ex) { throw new ServerException("Can't reach the Headend server (" + ex.Message + ").", 0); }
         await ThrowIfError(r);
         Accept((await r.Content.ReadFromJsonAsync<SignInResult>(Json, ct))!);
     }

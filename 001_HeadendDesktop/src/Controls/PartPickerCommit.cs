@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Headend.Desktop.ViewModels;
 
 namespace Headend.Desktop.Controls;
@@ -23,10 +24,12 @@ public static class PartPickerCommit
             if (e.Key == Key.Enter) Commit(box);
         }, RoutingStrategies.Tunnel);
         // A pick cleared from outside (another row bound, a clear button) empties the box too;
-        // otherwise it shows the last search text, which Commit would put on the new row.
+        // otherwise it shows the last search text, which Commit would put on the new row. It is
+        // emptied after the UI turn, in which the box puts its old search text back.
         AutoCompleteBox.SelectedItemProperty.Changed.AddClassHandler<AutoCompleteBox>((box, e) =>
         {
-            if (e.NewValue is null && !box.IsKeyboardFocusWithin) box.Text = "";
+            if (e.NewValue is null && !box.IsKeyboardFocusWithin)
+                Dispatcher.UIThread.Post(() => { if (box.SelectedItem is null) box.Text = ""; });
         });
     }
 

@@ -106,9 +106,10 @@ public sealed partial class DevicesViewModel : ObservableObject
         // A null parameter from a plain Add button falls back to camera.
         type ??= ComponentTypes.Camera;
         var prefix = type.Key switch { "camera" => "C-", "motion" => "M-", "speaker" => "SP-", "intercom-station" => "IC-", _ => "" };
-        // Numbers continue from the count of this type, e.g. two cameras give "C-3". After a
-        // removal the count can drop and repeat a tag already in use.
-        var n = Rows.Count(r => r.Device.TypeKey == type.Key) + 1;
+        // Numbers continue from the highest in use for this type, e.g. C-2 alone gives "C-3", so
+        // a removal never makes a tag repeat.
+        var n = Rows.Where(r => r.Device.TypeKey == type.Key && r.Device.Tag.StartsWith(prefix))
+            .Select(r => int.TryParse(r.Device.Tag[prefix.Length..], out int k) ? k : 0).DefaultIfEmpty(0).Max() + 1;
         // Types without a prefix start with an empty tag.
         var d = _ws.Design.AddDevice(type.Key, prefix.Length > 0 ? $"{prefix}{n}" : "");
         // Mounted where the tech is looking: inherit the selected row's closet.

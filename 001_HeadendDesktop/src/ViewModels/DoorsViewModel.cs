@@ -152,7 +152,7 @@ public sealed partial class DoorsViewModel : ObservableObject
         RowSync.Sync(Rows, _ws.Design.Doors.OrderBy(d => d.SortOrder).ToList(), r => r.Door, d => new DoorRow(d, this));
         // Every row is refreshed, not only the changed ones, because a location or assignment
         // change can alter labels on doors the update doesn't list.
-        foreach (var r in Rows) r.RefreshAll();
+        foreach (var r in Rows) { r.RefreshAll(); r.RefreshItems(); }
         // A door removed elsewhere takes the editor panel with it. Otherwise the item editors
         // reload only when the update touched this door or one of its devices.
         if (Selected is not null && !Rows.Contains(Selected)) Selected = null;
@@ -241,8 +241,10 @@ public sealed partial class DoorsViewModel : ObservableObject
         if (Selected is not null && !targets.Contains(Selected)) targets.Add(Selected);
         if (targets.Count == 0) return;
         var applied = 0;
+        var doors = 0;
         foreach (var row in targets)
         {
+            var before = applied;
             if (BulkRoom is { } room && room != Leave && row.Door.RoomId != room.Id)
             {
                 row.Door.RoomId = room.Id;
@@ -264,13 +266,13 @@ public sealed partial class DoorsViewModel : ObservableObject
                     applied++;
                 }
             }
+            if (applied > before) doors++;
             row.RefreshLocations();
             row.RefreshItems();
         }
-        // The counter totals individual field and item changes, but the message reports doors. So
-        // three changes on one door still read "Changed 1 doors". Zero means every target already
-        // matched.
-        BulkText = applied > 0 ? $"Changed {targets.Count} doors." : "Nothing to change.";
+        // The message reports the doors on which something changed, so three changes on one door
+        // read "Changed 1 doors". Zero means every target already matched.
+        BulkText = applied > 0 ? $"Changed {doors} doors." : "Nothing to change.";
         // The picks are reset after applying so that a second click does nothing, rather than
         // repeating the same change on a new selection.
         ResetBulk();

@@ -238,9 +238,11 @@ public sealed partial class JobOverviewViewModel(JobWorkspaceViewModel ws) : Obs
     [RelayCommand]
     private void NewSetup()
     {
-        // Counts from 2 because the main setup is number 1; with 3 extra setups the new one is
-        // "Setup 5". Names are not checked for uniqueness.
-        var s = new HeadendSetup { Name = $"Setup {S.Setups.Count + 2}" }; // Main is setup 1
+        // Counts from 2 because the main setup is number 1; the new one takes the first
+        // "Setup N" not in use, so a deleted setup's name is used again rather than repeated.
+        int n = 2;
+        while (S.Setups.Any(x => x.Name == $"Setup {n}")) n++;
+        var s = new HeadendSetup { Name = $"Setup {n}" }; // Main is setup 1
         // Copied before the add and before _setupId moves, so P is still the setup showing.
         IHeadendParts.Copy(P, s); // start from whatever's showing
         S.Setups.Add(s);

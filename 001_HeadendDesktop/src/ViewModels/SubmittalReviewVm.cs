@@ -90,9 +90,9 @@ public sealed partial class SubmittalReviewVm : ObservableObject
     private void AddComment()
     {
         if (!CanEdit) return;
-        // The item number is the count plus one, e.g. a third comment gets "3". After a removal
-        // this can repeat an existing number, since numbers are not renumbered.
-        var c = new ReviewComment { Item = (S.Comments.Count + 1).ToString() };
+        // The item number is one past the highest number in use, so a removal never makes it
+        // repeat one; numbers are not renumbered.
+        var c = new ReviewComment { Item = (S.Comments.Select(x => int.TryParse(x.Item, out int n) ? n : 0).DefaultIfEmpty(0).Max() + 1).ToString() };
         S.Comments.Add(c);
         var row = new CommentRowVm(this, c);
         Comments.Add(row);

@@ -128,6 +128,10 @@ public sealed partial class SubmittalsViewModel : ObservableObject
             .Where(l => IncludeByOthers || !l.ByOthers)
             .Select(l => new SubmittalRowVm(l, keep.TryGetValue(l.PartId, out bool on) ? on : true, PicksChanged))
             .ToList();
+        // A hand-made order is pointed at the new rows of its parts (a part no longer listed drops
+        // out, and PreviewAsync regroups when the picks no longer match).
+        var rowOf = Rows.ToDictionary(r => r.Line.PartId);
+        _groups = _groups?.Select(g => new PreviewGroup(g.Heading, g.Items.Where(r => rowOf.ContainsKey(r.Line.PartId)).Select(r => rowOf[r.Line.PartId]).ToList())).ToList();
 
         // Keep the same sent submittal selected across a rebuild. Otherwise select the newest one
         // with open comments, or none.

@@ -110,7 +110,7 @@ public partial class MainWindow : Window, IDialogs
     }
 
     /// <summary>
-    /// The launch task is not awaited, so its result is ignored.
+    /// Hands the address, as built, to the system's opener (as OpenFile does with a file).
     /// </summary>
-    public void OpenWeb(Uri url) => Launcher.LaunchUriAsync(url);
+    public void OpenWeb(Uri url) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
 }

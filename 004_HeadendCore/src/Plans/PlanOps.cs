@@ -255,14 +255,17 @@ public static class PlanOps
     /// <summary>Reads the distance entry back into feet — feet and inches in the crew's own shape.</summary>
     public static double? ParseFeet(string text)
     {
-        // Spaces are stripped first, so "5' 3" reads the same as "5'3".
-        var t = text.Trim().Replace(" ", "");
+        // A whole and a fraction ("6 1/2") become a decimal ("6.5") first; then spaces are
+        // stripped, so "5' 3" reads the same as "5'3".
+        var t = Regex.Replace(text.Trim(), @"(\d+)\s+(\d+)/(\d+)", m => (double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)
+            + double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) / double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture)).Replace(" ", "");
         if (t.Length == 0) return null;
-        // This accepts 5', 5'3, 5'-3" and 5'3.5". The hyphen is only a separator, and inches
-        // divide by 12 and add to the feet.
+        // This accepts 5', 5'3, 5'-3", 5'3.5" and 5'-6 1/2". The hyphen is only a separator, and
+        // inches divide by 12 and take the feet's sign, so -6'-6" is -6.5 ft.
         var fi = Regex.Match(t, @"^(-?\d+(?:\.\d+)?)'(?:-?(\d+(?:\.\d+)?)""?)?$");
         if (fi.Success) return double.Parse(fi.Groups[1].Value, CultureInfo.InvariantCulture)
-            + (fi.Groups[2].Success ? double.Parse(fi.Groups[2].Value, CultureInfo.InvariantCulture) / 12 : 0);
+            + (fi.Groups[1].Value.StartsWith('-') ? -1 : 1)
+            * (fi.Groups[2].Success ? double.Parse(fi.Groups[2].Value, CultureInfo.InvariantCulture) / 12 : 0);
         var inches = Regex.Match(t, @"^(-?\d+(?:\.\d+)?)""$");
         // A bare inch entry divides by 12, so 30" gives 2.5 ft.
         if (inches.Success) return double.Parse(inches.Groups[1].Value, CultureInfo.InvariantCulture) / 12;
