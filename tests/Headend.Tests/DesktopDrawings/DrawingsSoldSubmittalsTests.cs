@@ -194,11 +194,7 @@ public sealed class DrawingsSoldSubmittalsTests : IAsyncLifetime
         subs.PickWithSheetsCommand.Execute(null);
         Assert.Equal(["HID"], subs.Rows.Where(r => r.Include).Select(r => r.Manufacturer));
 
-        // The missing data sheet for the controller, added from its row.
-        _dialogs.File = DataSheet("controller.pdf", 1);
-        await subs.AddDataSheetCommand.ExecuteAsync(subs.Rows.Single(r => r.Manufacturer == "Mercury"));
-        Assert.False(subs.Rows.Single(r => r.Manufacturer == "Mercury").IsMissing);
-        subs.PickWithSheetsCommand.Execute(null);
+        subs.Rows.Single(r => r.Manufacturer == "Mercury").Include = true;
 
         subs.IncludeDrawings = false;
         await subs.PreviewCommand.ExecuteAsync(null);
@@ -206,6 +202,15 @@ public sealed class DrawingsSoldSubmittalsTests : IAsyncLifetime
             subs.Outline.Select(o => o.Text));
         subs.SelectedOutline = subs.Outline.Single(o => o.Text == "MERCURY");
         subs.MoveUpCommand.Execute(null);
+        Assert.Equal("MERCURY", subs.Outline[2].Text);
+
+        // The missing data sheet for the controller, added from its row after the preview: the
+        // hand-made order stays and the sheet is in the next preview and in the package.
+        subs.BackToPickingCommand.Execute(null);
+        _dialogs.File = DataSheet("controller.pdf", 1);
+        await subs.AddDataSheetCommand.ExecuteAsync(subs.Rows.Single(r => r.Manufacturer == "Mercury"));
+        Assert.False(subs.Rows.Single(r => r.Manufacturer == "Mercury").IsMissing);
+        await subs.PreviewCommand.ExecuteAsync(null);
         Assert.Equal("MERCURY", subs.Outline[2].Text);
         Assert.Equal("p. 3", subs.Outline[3].PageText);
 
@@ -223,6 +228,11 @@ public sealed class DrawingsSoldSubmittalsTests : IAsyncLifetime
         Assert.True(review.HasReviewFile);
         review.AddCommentCommand.Execute(null);
         review.AddCommentCommand.Execute(null);
+        review.Selected = review.Comments[0];
+        await review.RemoveCommentCommand.ExecuteAsync(null);
+        // Comment 1 removed: the next is numbered past the highest, 3, not a second 2.
+        review.AddCommentCommand.Execute(null);
+        Assert.Equal(["2", "3"], review.Comments.Select(c => c.Item));
         await review.RemoveCommentCommand.ExecuteAsync(null);
         var comment = review.Comments.Single();
         comment.Text = "Show mounting height";

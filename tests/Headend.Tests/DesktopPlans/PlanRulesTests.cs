@@ -13,6 +13,8 @@ public sealed class PlanRulesTests
     [InlineData("10", 10.0)]
     [InlineData("29'-6\"", 29.5)]
     [InlineData("0'-6.5\"", 6.5 / 12)]
+    [InlineData("2'-6 1/2\"", 2 + 6.5 / 12)]
+    [InlineData("-6'-6\"", -6.5)]
     [InlineData("forty", null)]
     public void LengthsAreReadInFeet(string text, double? feet)
     {

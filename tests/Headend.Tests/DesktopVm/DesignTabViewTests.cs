@@ -57,6 +57,14 @@ public sealed class DesignTabViewTests : IDisposable
         Assert.Equal("Setup 2", ((SetupChoice)combo.SelectedItem!).Name);
         await ws.Overview.DeleteSetupCommand.ExecuteAsync(null);
         Assert.Equal("Setup 1", ((SetupChoice)combo.SelectedItem!).Name);
+
+        // Setup 2 and 3, Setup 2 deleted: the next is Setup 2 again, not a second Setup 3.
+        ws.Overview.NewSetupCommand.Execute(null);
+        ws.Overview.NewSetupCommand.Execute(null);
+        ws.Overview.SelectedSetup = ws.Overview.SetupChoices.Single(c => c.Name == "Setup 2");
+        await ws.Overview.DeleteSetupCommand.ExecuteAsync(null);
+        ws.Overview.NewSetupCommand.Execute(null);
+        Assert.Equal(["Setup 1", "Setup 3", "Setup 2"], ws.Overview.SetupChoices.Select(c => c.Name));
         window.Close();
         await main.CloseJobAsync();
     }
@@ -73,6 +81,11 @@ public sealed class DesignTabViewTests : IDisposable
 
         row[ComponentTypes.Reader.Key] = true;
         Assert.Equal("True", mark.Text);
+
+        // The reader taken off in another program: the live update moves the tick too.
+        ws.Design.SetOnDoor(row.Door, ComponentTypes.Reader.Key, false);
+        ws.Doors.ApplyUpdate(new Headend.Data.JobUpdate(new HashSet<Guid>(), new HashSet<string> { "device" }, [], [], false));
+        Assert.Equal("False", mark.Text);
         await main.CloseJobAsync();
     }
 
@@ -114,6 +127,7 @@ public sealed class DesignTabViewTests : IDisposable
         other.Focus();
 
         window.DataContext = new Row();          // the next device has no part
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         Assert.Equal("", box.Text);
         window.Close();
     }

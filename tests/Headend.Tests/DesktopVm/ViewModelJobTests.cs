@@ -202,6 +202,13 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         reader.Choice = BulkItem.Choices[2];
         doors.ApplyBulkCommand.Execute(null);
         Assert.False(ws.Design.Has(doors.Selected!.Door, ComponentTypes.Reader.Key));
+        // Both doors picked, the first with its reader already: the message counts the one changed.
+        doors.SelectedRows = [.. doors.Rows];
+        reader.Choice = BulkItem.Choices[1];
+        doors.ApplyBulkCommand.Execute(null);
+        Assert.Equal("Changed 1 doors.", doors.BulkText);
+        reader.Choice = BulkItem.Choices[2];
+        doors.ApplyBulkCommand.Execute(null);
         doors.ApplyPresetCommand.Execute(preset);
         Assert.All(ws.Design.Doors, d => Assert.True(ws.Design.Has(d, ComponentTypes.Reader.Key)));
 
@@ -299,6 +306,13 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         ws.Doors.AddDoorCommand.Execute(null);
         ws.Devices.AddDeviceCommand.Execute(ComponentTypes.Camera);
         Assert.Equal("C-1", ws.Devices.Selected!.Device.Tag);
+        // C-1 removed with C-2 still there: the next camera is C-3, not a second C-2.
+        var c1 = ws.Devices.Selected;
+        ws.Devices.AddDeviceCommand.Execute(ComponentTypes.Camera);
+        ws.Devices.Selected = c1;
+        await ws.Devices.RemoveCommand.ExecuteAsync(null);
+        ws.Devices.AddDeviceCommand.Execute(ComponentTypes.Camera);
+        Assert.Equal("C-3", ws.Devices.Selected!.Device.Tag);
 
         ws.SelectedTab = JobWorkspaceViewModel.TabClosets;
         Assert.NotNull(ws.Closets.SelectedCloset);
@@ -324,7 +338,7 @@ public sealed class ViewModelJobTests : IAsyncLifetime
 
         await _main.CloseJobAsync();
         await _main.Jobs.OpenCommand.ExecuteAsync(_main.Jobs.Rows.Single());
-        Assert.Equal(2, _main.OpenJob!.Design.Devices.Count);
+        Assert.Equal(3, _main.OpenJob!.Design.Devices.Count);
         Assert.Single(_main.OpenJob.Design.Doors);
     }
 

@@ -69,6 +69,24 @@ public sealed class DesktopServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task StartingWhileTheServerIsDownGoesToSignInAndKeepsTheSession()
+    {
+        Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = b => b;
+        try
+        {
+            await SetUpFirstAdminAsync();
+            await _server.StopAsync();
+            Assert.IsType<SignInViewModel>(new MainViewModel(await AppServices.StartAsync()).CurrentPage);
+
+            // The server back: the next start resumes the saved session without a password.
+            await using var back = await LocalServer.StartAsync(requireTwoFactor: false, _server.Folder, _server.Url);
+            var services = await AppServices.StartAsync();
+            Assert.Equal((false, "ann@example.com"), (services.NeedsSignIn, services.CurrentUser));
+        }
+        finally { Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = null; }
+    }
+
+    [Fact]
     public async Task MovedDataReachesTheServerAndSettingsShowItsStandards()
     {
         var services = _main.Services;

@@ -21,10 +21,10 @@ public sealed class LocalServer : IAsyncDisposable
     private LocalServer(WebApplication app, string folder, string url, string fingerprint)
         => (_app, Folder, Url, Fingerprint) = (app, folder, url, fingerprint);
 
-    public static async Task<LocalServer> StartAsync(bool requireTwoFactor = true)
+    public static async Task<LocalServer> StartAsync(bool requireTwoFactor = true, string? folder = null, string url = "https://127.0.0.1:0")
     {
-        var folder = Path.Combine(Path.GetTempPath(), "headend-server-test-" + Guid.NewGuid().ToString("N"));
-        var app = HeadendServer.ServerHost.Build(["--urls", "https://127.0.0.1:0", "--data", folder,
+        folder ??= Path.Combine(Path.GetTempPath(), "headend-server-test-" + Guid.NewGuid().ToString("N"));
+        var app = HeadendServer.ServerHost.Build(["--urls", url, "--data", folder,
             "--require-two-factor", requireTwoFactor ? "true" : "false", "--setup-code", SetupCode, "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
         return new LocalServer(app, folder, HeadendServer.ServerHost.Address(app),
@@ -44,6 +44,9 @@ public sealed class LocalServer : IAsyncDisposable
         await admin.SignInAsync("ann@example.com", "correct horse 1", "");
         return (server, admin);
     }
+
+    /// <summary>Stops listening and keeps the data folder, so a server started on it later is the same server.</summary>
+    public Task StopAsync() => _app.StopAsync();
 
     public async ValueTask DisposeAsync()
     {
