@@ -208,7 +208,7 @@ public sealed class AppServices
                     return services;
                 }
             }
-            catch (ServerException) { /* fall through to sign-in — or offline */ }
+            catch (Exception e) when (e is ServerException or UntrustedServerException) { /* fall through to sign-in — or offline */ }
             // Also reached when the server can't be contacted; the local backends stay active.
             services.NeedsSignIn = true;
         }

@@ -87,6 +87,28 @@ public sealed class DesktopServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task StartingAfterTheServerCertificateChangedGoesToSignInAndTrustsTheNewOne()
+    {
+        Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = b => b;
+        try
+        {
+            await SetUpFirstAdminAsync();
+            await _server.StopAsync();
+            File.Delete(Path.Combine(_server.Folder, "server-certificate.pfx"));
+            await using var rebuilt = await LocalServer.StartAsync(requireTwoFactor: false, _server.Folder, _server.Url);
+
+            var main = new MainViewModel(await AppServices.StartAsync()) { Dialogs = new ScriptedDialogs() };
+            var signIn = Assert.IsType<SignInViewModel>(main.CurrentPage);
+            await signIn.ConnectCommand.ExecuteAsync(null);
+            (signIn.Email, signIn.Password) = ("ann@example.com", "correct horse 1");
+            await signIn.SignInCommand.ExecuteAsync(null);
+            Assert.Equal(rebuilt.Fingerprint, ConnectionSettings.Load(_folder).Fingerprint);
+            Assert.False((await AppServices.StartAsync()).NeedsSignIn);
+        }
+        finally { Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = null; }
+    }
+
+    [Fact]
     public async Task MovedDataReachesTheServerAndSettingsShowItsStandards()
     {
         var services = _main.Services;
