@@ -69,7 +69,7 @@ public sealed class DesktopServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task StartingWhileTheServerIsDownGoesToSignInAndKeepsTheSession()
+    public async Task StartingWhileTheServerIsDownOrItsCertificateChangedGoesToSignIn()
     {
         Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = b => b;
         try
@@ -82,23 +82,12 @@ public sealed class DesktopServerTests : IAsyncLifetime
             await using var back = await LocalServer.StartAsync(requireTwoFactor: false, _server.Folder, _server.Url);
             var services = await AppServices.StartAsync();
             Assert.Equal((false, "ann@example.com"), (services.NeedsSignIn, services.CurrentUser));
-        }
-        finally { Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = null; }
-    }
 
-    [Fact]
-    public async Task StartingAfterTheServerCertificateChangedGoesToSignInAndTrustsTheNewOne()
-    {
-        Headend.Client.ServerConnection.Protect = Headend.Client.ServerConnection.Unprotect = b => b;
-        try
-        {
-            await SetUpFirstAdminAsync();
-            await _server.StopAsync();
+            // The server rebuilt with a new certificate: sign-in, where Connect trusts the new one.
+            await back.StopAsync();
             File.Delete(Path.Combine(_server.Folder, "server-certificate.pfx"));
             await using var rebuilt = await LocalServer.StartAsync(requireTwoFactor: false, _server.Folder, _server.Url);
-
-            var main = new MainViewModel(await AppServices.StartAsync()) { Dialogs = new ScriptedDialogs() };
-            var signIn = Assert.IsType<SignInViewModel>(main.CurrentPage);
+            var signIn = Assert.IsType<SignInViewModel>(new MainViewModel(await AppServices.StartAsync()) { Dialogs = new ScriptedDialogs() }.CurrentPage);
             await signIn.ConnectCommand.ExecuteAsync(null);
             (signIn.Email, signIn.Password) = ("ann@example.com", "correct horse 1");
             await signIn.SignInCommand.ExecuteAsync(null);
