@@ -71,7 +71,8 @@ public static partial class UnixPrinting
         "archc" or "arch_c" or "arch-c" or "na_arch-c_18x24in" => ("ARCH C 18 × 24", 18, 24),
         "ansid" or "na_d_22x34in" => ("ANSI D 22 × 34", 22, 34),
         "archd" or "arch_d" or "arch-d" or "na_arch-d_24x36in" => ("ARCH D 24 × 36", 24, 36),
-        "arche1" or "na_arch-e3_27x39in" => ("ARCH E1 30 × 42", 30, 42),
+        "arche1" => ("ARCH E1 30 × 42", 30, 42),
+        "na_arch-e3_27x39in" => ("ARCH E3 27 × 39", 27, 39),
         "arche" or "arch_e" or "arch-e" or "na_arch-e_36x48in" => ("ARCH E 36 × 48", 36, 48),
         "a4" or "iso_a4_210x297mm" => ("A4", 8.27, 11.69),
         "a3" or "iso_a3_297x420mm" => ("A3", 11.69, 16.54),
@@ -119,8 +120,10 @@ public static partial class UnixPrinting
             var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             foreach (var a in args) psi.ArgumentList.Add(a);
             using var p = Process.Start(psi); if (p == null) return null;
-            var output = p.StandardOutput.ReadToEnd();
+            var outputTask = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(15000)) { try { p.Kill(); } catch (InvalidOperationException) { } return null; }
+            var output = outputTask.Result;
             return p.ExitCode == 0 ? output : null;
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) { return null; }
