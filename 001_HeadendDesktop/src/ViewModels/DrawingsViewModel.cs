@@ -262,14 +262,22 @@ public sealed partial class DrawingsViewModel : ObservableObject
         Refresh();
         var folder = await ws.Dialogs.PickFolderAsync("Choose a folder for the DXF sheets (one file per sheet)");
         if (folder is null) return;
-        foreach (var sheet in _sheets)
+        try
         {
-            // Invalid file-name characters are removed by splitting on them and joining the
-            // pieces.
-            var safe = string.Concat((sheet.Number + " " + sheet.Title + ".dxf")
-                .Split(Path.GetInvalidFileNameChars()));
-            // DXF write failures are not caught here, unlike the PDF exports.
-            DxfWriter.Write(sheet, Path.Combine(folder, safe));
+            foreach (var sheet in _sheets)
+            {
+                // Invalid file-name characters are removed by splitting on them and joining the
+                // pieces.
+                var safe = string.Concat((sheet.Number + " " + sheet.Title + ".dxf")
+                    .Split(Path.GetInvalidFileNameChars()));
+                // DXF write failures are caught below, like the PDF exports.
+                DxfWriter.Write(sheet, Path.Combine(folder, safe));
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await ws.Dialogs.ShowMessageAsync("Can't save the DXF", ex.Message);
+            return;
         }
         await ws.Dialogs.ShowMessageAsync("DXF saved",
             $"{_sheets.Count} DXF files saved in:\n{folder}");
