@@ -216,8 +216,8 @@ public sealed partial class JobsViewModel : ObservableObject
             return; // cancelled
         }
         // The comparison ignores case but not surrounding spaces.
-        if (!typed.Equals(job.JobNumber, StringComparison.OrdinalIgnoreCase) &&
-            !typed.Equals(job.Name, StringComparison.OrdinalIgnoreCase))
+        if (!(job.JobNumber.Length > 0 && typed.Equals(job.JobNumber, StringComparison.OrdinalIgnoreCase)) &&
+            !(job.Name.Length > 0 && typed.Equals(job.Name, StringComparison.OrdinalIgnoreCase)))
         {
             await Dialogs.ShowMessageAsync("Not deleted", "The text didn't match, so nothing was deleted.");
             return;

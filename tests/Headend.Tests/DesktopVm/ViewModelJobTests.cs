@@ -106,6 +106,14 @@ public sealed class ViewModelJobTests : IAsyncLifetime
 
         Assert.True(_main.HasOpenJob);
         Assert.Equal(["Not deleted"], _dialogs.Messages);
+
+        // A job with no name isn't deleted by an empty answer.
+        await NewJobAsync("J-102", "");
+        _main.Jobs.Selected = _main.Jobs.Rows.Single(j => j.JobNumber == "J-102");
+        _dialogs.Text = "";
+        await _main.Jobs.DeleteCommand.ExecuteAsync(null);
+        Assert.Equal(2, _main.Jobs.Rows.Count);
+        Assert.Equal(["Not deleted", "Not deleted"], _dialogs.Messages);
     }
 
     [Fact]
