@@ -178,7 +178,8 @@ public sealed partial class LocationsViewModel : ObservableObject
             var all = _ws.Design.Locations.ToList();
             var list = new List<LocationOption> { new(null, "(top level)") };
             list.AddRange(all
-                .Where(l => _ws.Design.CanMoveLocation(sel.Location, l.Id))
+                .Where(l => l.Kind != LocationKind.Room && !l.IsCloset &&
+                            _ws.Design.CanMoveLocation(sel.Location, l.Id))
                 .Select(l => new LocationOption(l.Id, _ws.Design.PathOf(l.Id)))
                 .OrderBy(o => o.Label));
             return list;
