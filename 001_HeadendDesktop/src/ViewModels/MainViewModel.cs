@@ -352,24 +352,34 @@ public sealed partial class MainViewModel : ObservableObject
         // The job is closed and reopened rather than refreshed in place, so the workspace is
         // rebuilt from a fresh session.
         await CloseJobAsync();
-        var jobs = await Services.Jobs.ListAsync();
-        // The job counts as deleted when the fresh list no longer holds its id; the user is told
-        // and sent back to the job list.
-        if (jobs.All(j => j.Id != id))
+        try
         {
-            if (Dialogs is not null)
-                await Dialogs.ShowMessageAsync("Job removed",
-                    "This job was deleted by someone else.");
-            await ShowJobsAsync();
+            var jobs = await Services.Jobs.ListAsync();
+            // The job counts as deleted when the fresh list no longer holds its id; the user is told
+            // and sent back to the job list.
+            if (jobs.All(j => j.Id != id))
+            {
+                if (Dialogs is not null)
+                    await Dialogs.ShowMessageAsync("Job removed",
+                        "This job was deleted by someone else.");
+                await ShowJobsAsync();
+                return;
+            }
+            var session = await Services.Jobs.OpenAsync(id);
+            OpenJob = new JobWorkspaceViewModel(Services, session, CloseFromWorkspaceAsync,
+                ReloadOpenJobAsync)
+            {
+                Dialogs = Dialogs,
+                SelectedTab = tab,
+            };
+        }
+        catch (Exception ex)
+        {
+            if (wasShown) CurrentPage = Jobs;
+            if (Dialogs is null) throw;
+            await Dialogs.ShowMessageAsync("Couldn't reopen the job", ex.Message);
             return;
         }
-        var session = await Services.Jobs.OpenAsync(id);
-        OpenJob = new JobWorkspaceViewModel(Services, session, CloseFromWorkspaceAsync,
-            ReloadOpenJobAsync)
-        {
-            Dialogs = Dialogs,
-            SelectedTab = tab,
-        };
         OpenJob.Notice = message;
         // The page changes only if the job was on screen, so a reload never pulls the user away
         // from another page.
