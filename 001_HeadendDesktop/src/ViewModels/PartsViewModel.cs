@@ -238,14 +238,23 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
             "Data sheet for " + Selected.PartNumber, "PDF", "*.pdf");
         if (path is null) return;
 
-        // The file is stored before the document record is added, so the record always carries a
-        // real storage key.
-        string key = await services.Files.SaveAsync(path);
-        // A single pick is always recorded as a data sheet, whereas the folder import asks KindOf
-        // for each file name.
-        var doc = new PartDocument { Kind = PartDocumentKind.DataSheet, FileName = Path.GetFileName(path), StorageKey = key };
-        await services.Parts.AddDocumentAsync(Selected.Part.Id, doc, services.CurrentUser);
-        await LoadAsync();
+        try
+        {
+            // The file is stored before the document record is added, so the record always carries a
+            // real storage key.
+            string key = await services.Files.SaveAsync(path);
+            // A single pick is always recorded as a data sheet, whereas the folder import asks KindOf
+            // for each file name.
+            var doc = new PartDocument { Kind = PartDocumentKind.DataSheet, FileName = Path.GetFileName(path), StorageKey = key };
+            await services.Parts.AddDocumentAsync(Selected.Part.Id, doc, services.CurrentUser);
+            await LoadAsync();
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException
+                                        or UnauthorizedAccessException
+                                        or Headend.Client.ServerException)
+        {
+            await Dialogs.ShowMessageAsync("Couldn't add the data sheet", ex.Message);
+        }
     }
 
     /// <summary>
