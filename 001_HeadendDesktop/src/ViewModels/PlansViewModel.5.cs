@@ -268,10 +268,11 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
                 // Every cloned shape gets a fresh Id so two jobs or two placements never share
                 // shape ids, and takes the placed detail's Id as its Group, which ShapesOf and
                 // Remove key on.
-                var c = e.Clone(); c.Id = Guid.NewGuid(); c.Group = sel.Detail.Id;
-                // Master shapes are stored relative to their own origin, so each point is offset
-                // by the old copy's top-left corner (x0, y0). A shape at (2, 1) on a detail whose
-                // old bounds began at (30, 10) lands at (32, 11).
+                var c = ToUnits(e, FeetPerPaperInch).Clone(); c.Id = Guid.NewGuid(); c.Group = sel.Detail.Id;
+                // Master shapes are stored in paper units relative to their own origin, so each is
+                // scaled back to sheet units and then offset by the old copy's top-left corner
+                // (x0, y0). A shape at (2, 1) on a detail whose old bounds began at (30, 10) lands
+                // at (30 + 2 × FeetPerPaperInch, 10 + 1 × FeetPerPaperInch).
                 c.Points = c.Points.Select(p => p + new Pt(x0, y0)).ToList(); return c;
             }))
             .ToList();
