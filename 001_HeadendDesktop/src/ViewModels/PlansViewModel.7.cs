@@ -41,7 +41,11 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
             if (folder is null) return;
             // Sorting by full path gives a steady import order and progress count from one run to
             // the next.
-            files = Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+            files = Directory.EnumerateFiles(folder, "*.*", new EnumerationOptions
+                {
+                    RecurseSubdirectories = true, IgnoreInaccessible = true,
+                    AttributesToSkip = 0, MatchType = MatchType.Win32,
+                })
                 .Where(CadFileReader.IsCadFile).OrderBy(f => f).ToList();
             if (files.Count == 0)
             {
