@@ -84,7 +84,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
 
     public bool IsTextOrSymbol => Single?.Kind is CadKind.Text or CadKind.Symbol;
 
-    public bool IsSymbolSelected => Single?.Kind is CadKind.Text or CadKind.Symbol;
+    public bool IsSymbolSelected => Single?.Kind is CadKind.Symbol;
 
     /// <summary>The selected shape's text.</summary>
     public string ShapeText
