@@ -59,7 +59,7 @@ public sealed class TaskRowVm : ObservableObject
     /// gives (2+1)*20 = 60. A missing finish draws one day, and widths never drop below 3 px.
     /// </summary>
     public double BarWidth => !Task.Milestone && Task.Start is { }
-        ? Math.Max(3, (((Task.Finish ?? Task.Start) is { } f ? f : Task.Start.Value).DayNumber - Task.Start.Value.DayNumber + 1) * vm.PxPerDay)
+        ? Math.Max(3, (((Task.Finish ?? Task.Start) is { } f ? f : Task.Start.Value).DayNumber - Math.Max(Task.Start.Value.DayNumber, vm.WindowStart.DayNumber) + 1) * vm.PxPerDay)
         : 0;
     /// <summary>
     /// Shifted left by 5 to centre the milestone diamond on its start day.
