@@ -62,12 +62,23 @@ public partial class FieldChangesView : UserControl
             valueBox.Bind(Visual.IsVisibleProperty, new Binding("IsValue"));
             valueBox.Watermark = "New value";
 
+            var existingGrid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions
+                {
+                    new ColumnDefinition(1, GridUnitType.Star),
+                    new ColumnDefinition(8, GridUnitType.Pixel),
+                    new ColumnDefinition(1, GridUnitType.Star)
+                }
+            };
+            editorPanel.Children.Add(existingGrid);
+
             var partBox = new AutoCompleteBox();
-            editorPanel.Children.Add(partBox);
+            existingGrid.Children.Add(partBox);
             partBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("PartChoices"));
             partBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedPart"));
             // The part search and the texture list share one visibility flag, so both show
-            // together in the same cell.
+            // together, side by side in the same cell.
             partBox.Bind(Visual.IsVisibleProperty, new Binding("IsReplaceExisting"));
             partBox.Watermark = "Search part…";
             // Custom mode hands all matching to PickerFilters.Part; without it ItemFilter is not
@@ -79,7 +90,8 @@ public partial class FieldChangesView : UserControl
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
-            editorPanel.Children.Add(textureBox);
+            existingGrid.Children.Add(textureBox);
+            Grid.SetColumn(textureBox, 2);
             textureBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("TextureChoices"));
             textureBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedTexture"));
             textureBox.Bind(Visual.IsVisibleProperty, new Binding("IsReplaceExisting"));
