@@ -112,6 +112,14 @@ public static partial class DoorListCsv
                 // Either spelling of the column, because the short label is what goes on a drawing tag
                 // and the long one is what goes in a sentence to the hardware supplier. Re-imported
                 // sheets come back in whichever version of the column set they were exported from.
+                if (!table.HasColumn(t.ShortLabel) && !table.HasColumn(t.Label))
+                {
+                    // A component column the sheet does not have leaves that component on the door as it is.
+                    Device? kept = job.Doors.FirstOrDefault(d => d.Tag.Equals(tag, StringComparison.OrdinalIgnoreCase)) is { } known
+                        ? job.FindOnDoor(known, t.Key) : null;
+                    if (kept is not null) items.Add(new ImportedItem(t.Key, kept.Quantity, kept.Responsibility, "", kept.PartId));
+                    continue;
+                }
                 string cell = table.HasColumn(t.ShortLabel) ? row[t.ShortLabel]
                     : table.HasColumn(t.Label) ? row[t.Label] : "";
                 ImportedItem? item = ParseCell(t.Key, cell, findPart);
@@ -213,7 +221,7 @@ public static partial class DoorListCsv
         || l.Label.Equals(text, StringComparison.OrdinalIgnoreCase);
 
     // The quantities people actually type down: "2", "2x", "2 ea", "2 * EA", "Qty 2", "(qty 2)", "2:".
-    [GeneratedRegex(@"^\s*(?:qty\s*)?\(?(\d+)\)?\s*(?:x|ea|pcs)?\s*[:\-]?\s*", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^\s*\(?\s*(?:qty\s*)?(\d+)\s*\)?\s*\*?\s*(?:x|ea|pcs)?\s*[:\-]?\s*", RegexOptions.IgnoreCase)]
     private static partial Regex QtyPrefix();
 
     [GeneratedRegex(@"\(?\s*(by\s+others|supplied\s+by\s+others|others|existing|by\s+seltarel|by\s+us)\s*\)?", RegexOptions.IgnoreCase)]
@@ -255,7 +263,7 @@ public static partial class DoorListCsv
         // 2, and a bare "5" would still read as five. Counts of 1000 and up are left in the part
         // text.
         if (q.Success && q.Length > 0 && int.TryParse(q.Groups[1].Value, out int n) && n is > 0 and < 1000
-            && (q.Value.Contains('x', StringComparison.OrdinalIgnoreCase) || q.Value.Contains('(') || text.Length == q.Length
+            && (q.Value.Contains('x', StringComparison.OrdinalIgnoreCase) || q.Value.Contains('(') || q.Value.Contains('*') || text.Length == q.Length
                 || q.Value.Contains("qty", StringComparison.OrdinalIgnoreCase)))
         {
             // Only when it is clearly a quantity: a part number may start with a digit, and "2580C" typed

@@ -56,5 +56,12 @@ public sealed class DoorListCsvTests : IDisposable
         Assert.Equal("Part from import: HES 9600", lockDev.Notes);
         Assert.Equal(2, job.DevicesOn(d1).Count());
         Assert.Equal(partId, job.FindOnDoor(d1, ComponentTypes.Reader.Key)!.PartId);
+
+        // A sheet without some component columns leaves those components on the door, and a
+        // quantity written with a star still reads as the quantity.
+        File.WriteAllLines(path, ["Door,Reader", "D1,2 * EA"]);
+        DoorListCsv.Apply(DoorListCsv.Plan(path, job, _ => null), job);
+        Assert.Equal(2, job.DevicesOn(d1).Count());
+        Assert.Equal(2, job.FindOnDoor(d1, ComponentTypes.Reader.Key)!.Quantity);
     }
 }
