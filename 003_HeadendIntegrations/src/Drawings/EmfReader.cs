@@ -365,8 +365,8 @@ public static class EmfReader
 					// the matching record comes.
 					_plusSaved[U32(this.d, d)] = (_plusWorld, _plusUnit, _plusClip);
 					break;
-				// BeginContainer keeps its state id after two rectangles and a unit, 36 bytes in.
-				case 0x4027: _plusSaved[U32(this.d, d + 36)] = (_plusWorld, _plusUnit, _plusClip); break; // BeginContainer
+				// BeginContainer keeps its state id after two rectangles, 32 bytes in; the unit is in the flags.
+				case 0x4027: _plusSaved[U32(this.d, d + 32)] = (_plusWorld, _plusUnit, _plusClip); break; // BeginContainer
 				case 0x4026: case 0x4029: // Restore, EndContainer
 					// An id with no matching save leaves the transform and clip as they are.
 					if (_plusSaved.Remove(U32(this.d, d), out var back))
