@@ -50,7 +50,11 @@ public static class VisioReader
         var page = pages[pageIndex];
         var walker = new Walker(package, page.Scale);
         if (page.BackgroundPart is { } bg)
+        {
+            walker.Part = pages.FirstOrDefault(p => p.Id == page.BackPageId) is { } back ? package.PartFor[back] : null;
             foreach (var s in bg) walker.Shape(s, Xform.Move(new Pt(0, 0)), 0, 0);
+        }
+        walker.Part = package.PartFor[page];
         foreach (var s in page.Shapes) walker.Shape(s, Xform.Move(new Pt(0, 0)), 0, 0);
 
         if (walker.Shapes.Count == 0)
@@ -393,6 +397,8 @@ public static class VisioReader
             _pageScale = pageScale;
         }
         public int Skipped;
+        /// The part whose shapes are being walked, whose relationships the pictures name first.
+        public string? Part;
         private readonly Package _pkg;
 
         /// m maps Visio coordinates (inches, up) to the grid: the composition of every
@@ -848,7 +854,10 @@ public static class VisioReader
                 ?? (string?)sh.Master?.Element(V + "ForeignData")?.Element(V + "Rel")?.Attribute(R + "id");
             var type = (string?)own.Element(V + "ForeignData")?.Attribute("ForeignType") ?? "";
             byte[]? bytes = null;
-            if (rel is not null)
+            if (rel is not null && Part is not null && _pkg.Rels(Part).TryGetValue(rel, out var pageTarget)
+                && _pkg.Bytes(Package.Combine(Path.GetDirectoryName(Part)!.Replace('\\', '/'), pageTarget)) is { } pageBytes)
+                bytes = pageBytes;
+            if (rel is not null && bytes is null)
                 foreach (var dir in new[] { "visio/pages", "visio/masters" })
                 {
                     foreach (var part in PartsIn(dir))
