@@ -63,6 +63,7 @@ public static partial class GcScheduleSync
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         var lines = new List<GcImportLine>();
+        var claimed = new HashSet<JobTask>(ReferenceEqualityComparer.Instance);
         foreach (var activity in activities)
         {
             var line = new GcImportLine(activity)
@@ -82,11 +83,13 @@ public static partial class GcScheduleSync
                 // tied to GC activities.
                 var match = tasks.FirstOrDefault(x =>
                     x.GcActivityId.Length == 0
+                    && !claimed.Contains(x)
                     && x.Trade != Trades.Us
                     && string.Equals(x.Title.Trim(), activity.Name.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (match != null)
                 {
                     line.LinkTo = match;
+                    claimed.Add(match);
                     line.Action = GcImportAction.Link;
                 }
                 else
