@@ -8,7 +8,9 @@ public static class PictureTools
     /// <summary>One PNG out, and a transparent Sketchpad photo prints as black, so it goes onto paper.</summary>
     public static byte[] ToPng(byte[] data)
     {
-        using var bmp = SKBitmap.Decode(data) ?? throw new InvalidDataException("That picture couldn't be read.");
+        using var codec = SKCodec.Create(new SKMemoryStream(data)) ?? throw new InvalidDataException("That picture couldn't be read.");
+        // Decoded without premultiplying, so a fully transparent pixel still holds its stored colour.
+        using var bmp = SKBitmap.Decode(codec, codec.Info.WithColorType(SKImageInfo.PlatformColorType)) ?? throw new InvalidDataException("That picture couldn't be read.");
         // Only a picture whose every pixel is fully transparent is made opaque; partly transparent
         // images are left as they are.
         if (bmp.ColorType is SKColorType.Rgba8888 or SKColorType.Bgra8888 &&
