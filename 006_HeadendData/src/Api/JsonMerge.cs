@@ -180,6 +180,14 @@ public static class JsonMerge
 
         if (p.ContainsKey("$items"))
         {
+            // A list patch meeting an object or scalar means the shape changed underneath; current
+            // stands and the path is a conflict.
+            if (current != null && current is not JsonArray)
+            {
+                conflicts.Add(path);
+                return current.DeepClone();
+            }
+
             return ApplyItems(current as JsonArray, p, conflicts, path);
         }
 
