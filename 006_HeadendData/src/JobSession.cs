@@ -71,9 +71,6 @@ public sealed class JobSession : IJobSession, IAsyncDisposable
             {
                 // The last argument tells it whether this plan has no snapshot yet.
                 await PlanShapes.ReplaceAllAsync(db, plan, !_shapes.ContainsKey(plan.Id), ct);
-                // The snapshot is updated inside the transaction, so if a later step throws it
-                // already holds rows that were never committed.
-                _shapes[plan.Id] = rows;
                 shapesChanged = true;
                 // Rewriting shapes also marks the plan modified, so its own row is saved with the
                 // shape rows.
@@ -82,6 +79,9 @@ public sealed class JobSession : IJobSession, IAsyncDisposable
             if (shapesChanged)
                 await db.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
+            // The snapshot is updated only after the commit, so if an earlier step throws it still
+            // holds the last committed rows.
+            foreach (var (plan, rows) in plansToWrite) _shapes[plan.Id] = rows;
             // Snapshots for plans that have left the design are dropped so the dictionary only
             // tracks current plans.
             foreach (var id in _shapes.Keys.Where(id => Design.Plans.All(p => p.Id != id)).ToList())
