@@ -193,12 +193,11 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
         {
             // Only ids the server returned get a new revision; the others keep the one they had.
             if (result.Revisions.TryGetValue(entity.Id, out var rev)) entity.Revision = rev;
-            // a fresh one is remembered as it stood once saved
-            if (Known(entity.Id)) continue;
-            // A plan that is new here always has a sentPlans entry, because the creation branch
-            // adds one.
+            // a fresh one is remembered as it stood once saved, one that existed as it was sent
+            // A plan always has a sentPlans entry here, because both the diff and the creation
+            // branches add one.
             if (entity is Plan) _plans[entity.Id] = sentPlans[entity.Id];
-            else _snapshot[entity.Id] = Serialize(entity);
+            else _snapshot[entity.Id] = Known(entity.Id) ? sent[entity.Id] : Serialize(entity);
         }
         foreach (var d in deletes) { _snapshot.Remove(d.Id); _plans.Remove(d.Id); }
         Design.Removed.Clear();
