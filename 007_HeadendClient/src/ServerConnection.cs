@@ -54,7 +54,7 @@ public sealed class ServerConnection : IDisposable
         PinnedFingerprint = pinnedFingerprint ?? "";
         // A caller can supply its own handler, so sockets are shared across everything
         // talking to a server. Without one the connection builds a handler of its own.
-        _http = handler is null ? new HttpClient(CreateHandler()) : new HttpClient(handler);
+        _http = handler is null ? new HttpClient(CreateHandler()) : new HttpClient(handler, disposeHandler: false);
         _http.BaseAddress = new Uri(BaseUrl + "/");
         _http.Timeout = TimeSpan.FromMinutes(5);    // uploads of large files
 
@@ -188,7 +188,7 @@ public sealed class ServerConnection : IDisposable
         HttpResponseMessage r;
         // Anonymous call; used to surface a certificate problem before any sign-in.
         try { r = await _http.GetAsync("api/health", ct); }
-        catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { throw new UntrustedServerException(fp); }
+        catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { LastUntrustedFingerprint = null; throw new UntrustedServerException(fp); }
         catch (HttpRequestException ex) { throw new ServerException("Can't reach the Headend server (" + ex.Message + ").", 0); }
         await ThrowIfError(r);
         return (await r.Content.ReadFromJsonAsync<ServerInfo>(Json, ct))!;
@@ -299,7 +299,7 @@ public sealed class ServerConnection : IDisposable
         // ServerException.
         HttpResponseMessage r;
         try { r = await _http.PostAsJsonAsync("api/auth/refresh", new RefreshRequest(_refresh ?? ""), Json, ct); }
-        catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { throw new UntrustedServerException(fp); }
+        catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { LastUntrustedFingerprint = null; throw new UntrustedServerException(fp); }
         catch (HttpRequestException ex) { throw new ServerException("Can't reach the Headend server (" + ex.Message + ").", 0); }
         await ThrowIfError(r);
         Accept((await r.Content.ReadFromJsonAsync<SignInResult>(Json, ct))!);
@@ -416,7 +416,7 @@ public sealed class ServerConnection : IDisposable
             using var req = make();
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _access);
             try { return await _http.SendAsync(req, ct); }
-            catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { throw new UntrustedServerException(fp); }
+            catch (HttpRequestException) when (LastUntrustedFingerprint is { } fp) { LastUntrustedFingerprint = null; throw new UntrustedServerException(fp); }
             catch (HttpRequestException ex) { throw new ServerException("Can't reach the Headend server (" + ex.Message + "). Check your internet connection.", 0); }
         }
 
