@@ -85,11 +85,13 @@ public static class KeyringLock
             using var p = Process.Start(psi); if (p == null) return null;
             // Closing input marks the end of the secret so the tool can finish.
             if (input != null) { p.StandardInput.Write(input); p.StandardInput.Close(); }
-            // Output is read before waiting so a full pipe can't stall the child; a child that
-            // never closes its output still blocks here.
-            var output = p.StandardOutput.ReadToEnd();
+            // Output is read while waiting so a full pipe can't stall the child, and a child that
+            // never closes its output can't block past the wait.
+            var outputTask = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             // A tool still running after 15 seconds is killed and counted as a failure.
             if (!p.WaitForExit(15000)) { try { p.Kill(); } catch (InvalidOperationException) { } return null; }
+            var output = outputTask.Result;
             return p.ExitCode == 0 ? output : null;
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or IOException) { return null; }
