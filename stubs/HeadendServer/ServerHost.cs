@@ -1,5 +1,5 @@
 // Stand-in for the Headend server, which is not in this repository. It answers the routes that
-// 007_HeadendClient and the desktop call, doing the work through Headend.Data and
+// Headend.Client and the desktop call, doing the work through Headend.Data and
 // Headend.Core.Accounts over its own SQLite file, on HTTPS with a self-signed certificate.
 using System.Net;
 using System.Security.Cryptography;
