@@ -193,7 +193,7 @@ public sealed class SoldRowVm
         Description = r.Description;
         Sold = r.Sold.ToString("0.##");
         Designed = r.Designed.ToString();
-        // A positive difference means more was sold than designed. The sign is flipped for the
+        // A positive difference means more was designed than sold. The sign is flipped for the
         // other case so it shows as a plain amount.
         Difference = r.Difference == 0 ? "" : r.Difference > 0 ? $"+{r.Difference:0.##} over" : $"{-r.Difference:0.##} not in design";
         DataSheet = r.PartId == null ? "not in library" : r.HasDataSheet ? "✓" : "missing";
