@@ -24,17 +24,17 @@ public static class InPlace
 
             var sv = p.GetValue(source);
 
-            if (IsList(p.PropertyType, out var item))
+            if (IsList(p.PropertyType, out var itemType))
             {
                 var tv = p.GetValue(target) as IList;
                 if (tv != null && sv is IList sl)
                 {
                     // Replace members in place by identity, so a child already in use
                     // keeps its identity when a newer copy of it arrives.
-                    var idp = item.GetProperty("Id");
+                    var idp = itemType.GetProperty("Id");
                     // Only class items with a Guid Id can be matched. Anything else falls through
                     // to the list rules below.
-                    if (item.IsClass && idp?.PropertyType == typeof(Guid))
+                    if (itemType.IsClass && idp?.PropertyType == typeof(Guid))
                     {
                         var existing = new Dictionary<Guid, object>();
                         foreach (var o in tv)
@@ -67,7 +67,7 @@ public static class InPlace
                     if (!p.CanWrite)
                     {
                         tv.Clear();
-                        foreach (var item2 in sl) tv.Add(item2);
+                        foreach (var element in sl) tv.Add(element);
                         continue;
                     }
                 }
@@ -78,13 +78,13 @@ public static class InPlace
         }
     }
 
-    private static bool IsList(Type t, out Type item)
+    private static bool IsList(Type t, out Type itemType)
     {
-        item = typeof(object);
+        itemType = typeof(object);
         // Only a concrete List<T> counts; arrays, IList<T> and other collections are copied as
         // plain values.
         if (!t.IsGenericType || t.GetGenericTypeDefinition() != typeof(List<>)) return false;
-        item = t.GetGenericArguments()[0];
+        itemType = t.GetGenericArguments()[0];
         return true;
     }
 }

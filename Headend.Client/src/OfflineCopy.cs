@@ -7,7 +7,7 @@ namespace Headend.Client;
 /// number it was taken at, and snapshots of its records and plans.
 /// </summary>
 public sealed record OfflineCopy(
-    JobPayload Here,
+    JobPayload Payload,
     long Seq,
     Dictionary<Guid, string> Snapshot,
     Dictionary<Guid, PlanSnap> Plans);

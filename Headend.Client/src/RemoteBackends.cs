@@ -195,11 +195,11 @@ public sealed class RemoteJobsBackend : IJobsBackend
                     .Select(e => e.Text))
                 .Where(k => k.Length > 0).Distinct().ToList(),
             new ParallelOptions { MaxDegreeOfParallelism = 4, CancellationToken = ct },
-            async (key, c) => { try { await files!.EnsureLocalAsync(key, c); } catch (ServerException) { } });
+            async (key, c) => { try { await files.EnsureLocalAsync(key, c); } catch (ServerException) { } });
 
         // The session is built only after prefetching, so drawings that downloaded are already in
         // the local cache when it first renders.
-        var session = new RemoteJobSession(server, payload, files!);
+        var session = new RemoteJobSession(server, payload, files);
         // The live connection is made last; if the GET or a non-server error fails first, no
         // session is created.
         await session.ConnectLiveAsync();

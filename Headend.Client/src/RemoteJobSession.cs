@@ -45,8 +45,8 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             }
             // count only what's actually different — a change that reduces to
             // nothing isn't waiting to be sent
-            if (_snapshot.TryGetValue(e.Id, out var was2) && (was2 == Serialize(e)
-                || JsonMerge.Diff(JsonNode.Parse(was2)!, JsonNode.Parse(Serialize(e))!, true) == null)) continue;
+            if (_snapshot.TryGetValue(e.Id, out var snapshotJson) && (snapshotJson == Serialize(e)
+                || JsonMerge.Diff(JsonNode.Parse(snapshotJson)!, JsonNode.Parse(Serialize(e))!, true) == null)) continue;
             n++;
         }
         // Removals are counted as they stand, including ones the server never saw, so this can run
@@ -62,7 +62,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
     /// server's.</summary>
     public static RemoteJobSession Restore(ServerConnection server, OfflineCopy copy, RemoteFilesBackend? files = null)
     {
-        var s = new RemoteJobSession(server, copy.Here, files);
+        var s = new RemoteJobSession(server, copy.Payload, files);
         s._snapshot.Clear();
         foreach (var (id, json) in copy.Snapshot) s._snapshot[id] = json;
         s._plans.Clear();
@@ -264,7 +264,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             // the field-value diff
             var obj = (JsonNode.Parse(p.Patch.GetRawText()) as JsonObject)!;
             // the server's own values beside the diff, laid on top once it is applied
-            var sums = p.Meta is { ValueKind: JsonValueKind.Object } m ? JsonNode.Parse(m.GetRawText()) as JsonObject : null;
+            var meta = p.Meta is { ValueKind: JsonValueKind.Object } m ? JsonNode.Parse(m.GetRawText()) as JsonObject : null;
 
             if (p.Type == "plan")
             {
@@ -274,7 +274,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
                     : _plans.TryGetValue(p.Id, out var had) ? (had, new HashSet<Guid>()) : (null, null);
                 if (start.Snap == null) { refetch.Add((p.Type, p.Id)); continue; }
                 var (applied, conflicting) = start.Snap.Apply(obj, new());
-                if (sums is not null) applied = applied.WithMeta(sums);
+                if (meta is not null) applied = applied.WithMeta(meta);
                 if (!applied.Matches(p.Hash, p.Shapes))
                 {
                     refetch.Add((p.Type, p.Id));
@@ -294,7 +294,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             if (local == null || !JobChangeApplier.Types.TryGetValue(p.Type, out var type))
             { refetch.Add((p.Type, p.Id)); continue; }
             var result = JsonMerge.Apply(local, obj, new(), "");
-            if (sums is not null && result is JsonObject ro) foreach (var (k, v) in sums) ro[k] = v?.DeepClone();
+            if (meta is not null && result is JsonObject ro) foreach (var (k, v) in meta) ro[k] = v?.DeepClone();
             records[p.Id] = Serialize((Entity)JsonSerializer.Deserialize(result, type, ServerConnection.Json)!);
             check[p.Id] = (p.Type, p.Hash, null);
         }
@@ -399,7 +399,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             }
             // edits of ours that aren't in what came down are laid back on top of theirs
             var was = sentPlans != null && sentPlans.TryGetValue(id, out var justSent) ? justSent : _plans.GetValueOrDefault(id);
-            PlanSnap now = snap; var written = compare;
+            PlanSnap now = snap;
             // Guid.Empty in TouchedPlans stands for every plan being touched.
             var pendingEdit = (sentPlans?.ContainsKey(id) ?? false) || Design.TouchedPlans.Contains(id) || Design.TouchedPlans.Contains(Guid.Empty);
             // Local plan edits are reapplied only when a save is pending for this plan or its
@@ -415,7 +415,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
                     now = merged;
                     // Shapes our merge moved are added to the compared set, so ApplyInPlace also
                     // writes them and not just the ones the server changed.
-                    written?.UnionWith(moved);
+                    compare?.UnionWith(moved);
                     if (lost.Count > 0 && sentPlans?.ContainsKey(id) != true)
                         conflicts.Add($"Plan {local.Name}: someone else changed " +
                             string.Join(", ", lost.Distinct().Take(4).Select(h => h.Length == 0 ? "it" : h)) + " at the same time, so theirs was kept");
@@ -424,7 +424,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             // As with records, the snapshot keeps the server's plan, not the merged plan, so our
             // unsent edits stay visible as a diff.
             _plans[id] = snap;
-            if (ApplyInPlace(local, now, written))
+            if (ApplyInPlace(local, now, compare))
             {
                 // underlays and background images arrive as file keys — listed on the
                 // plan, so catching up a plan downloads the files it references along with it
@@ -570,7 +570,7 @@ public sealed class RemoteJobSession : IJobSession, IAsyncDisposable
             _hub = new HubConnectionBuilder()
                 .WithUrl(_server.BaseUrl + "/hubs/jobs", o =>
                 {
-                    // signal-r does its own fetching rather than going through the
+                    // SignalR does its own fetching rather than going through the
                     // one this connection configured, so it gets the same handler
                     // and certificate check
                     o.AccessTokenProvider = _server.AccessTokenAsync;

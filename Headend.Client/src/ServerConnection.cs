@@ -336,16 +336,16 @@ public sealed class ServerConnection : IDisposable
         => await ReadAsync<T>(await SendAsync(() => new(HttpMethod.Get, path), ct), ct);
 
     public async Task<T> PostAsync<T>(string path, object? body, CancellationToken ct = default)
-        => await ReadAsync<T>(await SendAsync(() => Json_(HttpMethod.Post, path, body), ct), ct);
+        => await ReadAsync<T>(await SendAsync(() => JsonRequest(HttpMethod.Post, path, body), ct), ct);
 
     public async Task PostAsync(string path, object? body, CancellationToken ct = default)
-        => await ThrowIfError(await SendAsync(() => Json_(HttpMethod.Post, path, body), ct));
+        => await ThrowIfError(await SendAsync(() => JsonRequest(HttpMethod.Post, path, body), ct));
 
     public async Task<T> PutAsync<T>(string path, object body, CancellationToken ct = default)
-        => await ReadAsync<T>(await SendAsync(() => Json_(HttpMethod.Put, path, body), ct), ct);
+        => await ReadAsync<T>(await SendAsync(() => JsonRequest(HttpMethod.Put, path, body), ct), ct);
 
     public async Task PutAsync(string path, object body, CancellationToken ct = default)
-        => await ThrowIfError(await SendAsync(() => Json_(HttpMethod.Put, path, body), ct));
+        => await ThrowIfError(await SendAsync(() => JsonRequest(HttpMethod.Put, path, body), ct));
 
     public async Task DeleteAsync(string path, CancellationToken ct = default)
         => await ThrowIfError(await SendAsync(() => new HttpRequestMessage(HttpMethod.Delete, path), ct));
@@ -399,7 +399,7 @@ public sealed class ServerConnection : IDisposable
 
     // ── Plumbing ────────────────────────────────────────────────────────
 
-    private static HttpRequestMessage Json_(HttpMethod m, string path, object? body)
+    private static HttpRequestMessage JsonRequest(HttpMethod m, string path, object? body)
         => new(m, path)
         {
             Content = body == null ? null : JsonContent.Create(body, body.GetType(), options: Json),

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Headend.Data;
 
 /// <summary>
-/// Gives a WinForms screen the parts library without exposing EF. It offers a read of the whole
+/// Gives the program the parts library without exposing EF. It offers a read of the whole
 /// library and a few small writes. Each call opens its own context, so a part and its documents
 /// land together.
 /// </summary>

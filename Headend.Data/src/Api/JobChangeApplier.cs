@@ -56,7 +56,7 @@ public static class JobChangeApplier
             // A patch's job ownership is checked against the stored row before merging; the merged
             // result is checked again below, because the patch itself could carry a different job
             // id.
-            if (up.Patch is { ValueKind: JsonValueKind.Object } patch
+            if (up.Patch is { ValueKind: JsonValueKind.Object }
                 && existing is not null && JobIdOf(existing) != jobId)
                 throw new ArgumentException("Record belongs to a different job.");
             if (up.Patch is { ValueKind: JsonValueKind.Object } p)
@@ -68,7 +68,7 @@ public static class JobChangeApplier
                     notes.Add($"{Describe(up.Type, null)} was removed by someone else, so your change to it wasn't saved");
                     continue;
                 }
-                var here = new List<string>();
+                var fieldConflicts = new List<string>();
                 var raw = p.GetRawText();
                 var pr = (JsonObject)JsonNode.Parse(raw)!;
                 Dictionary<Guid, string>? shapes = null;
@@ -79,7 +79,7 @@ public static class JobChangeApplier
                     var se = pr["entities"];
                     pr.Remove("entities");
                     if (se is JsonObject so && so.ContainsKey("$items"))
-                        shapes = await PlanShapes.ApplyAsync(db, pp, so, here, "", ct);
+                        shapes = await PlanShapes.ApplyAsync(db, pp, so, fieldConflicts, "", ct);
                     else if (se is JsonObject ss && ss.ContainsKey("$v"))
                     {
                         pp.Entities = se["$v"]?.Deserialize<List<CadEntity>>(ApiJson.Options) ?? [];
@@ -93,7 +93,7 @@ public static class JobChangeApplier
                 // conflicts or overwrite them.
                 if (shapes is not null || existing is Plan)
                     ((JsonObject)existingJson).Remove("entities");
-                var merged = JsonMerge.Apply(existingJson, pr, here, "");
+                var merged = JsonMerge.Apply(existingJson, pr, fieldConflicts, "");
                 var patched = (Entity)(JsonSerializer.Deserialize(merged, type, ApiJson.Options)
                     ?? throw new ArgumentException("Empty record."));
                 // The merge may set any field, including Id and the job link, so the result is
@@ -136,10 +136,10 @@ public static class JobChangeApplier
                 if (shapes is { Count: > 0 } && db.Entry(existing).State == EntityState.Unchanged)
                     db.Entry(existing).State = EntityState.Modified;
                 tracked.Add(existing);
-                if (here.Count > 0)
+                if (fieldConflicts.Count > 0)
                     notes.Add($"{Describe(up.Type, existing)}: " +
                         $"someone else changed {string.Join(", ",
-                            here.Distinct().Take(4).Select(h => h.Length == 0 ? "it" : h))} first, so theirs was kept");
+                            fieldConflicts.Distinct().Take(4).Select(h => h.Length == 0 ? "it" : h))} first, so theirs was kept");
                 continue;
             }
             var incoming = (Entity)(JsonSerializer.Deserialize(up.Data, type, ApiJson.Options)
@@ -218,7 +218,7 @@ public static class JobChangeApplier
             await db.JobChanges.AsNoTracking()
                 .Where(c => c.Seq < change.Seq - 20_000 && c.Seq >= change.Seq - 20_500)
                 .ExecuteUpdateAsync(s => s.SetProperty(c => c.Patches, _ => new List<ChangeItem>()), ct);
-        // Records-only slice (change log slice 1): older saves' Items stop
+        // Records only: older saves' Items stop
         // naming record keys (unbounded-ish jobs would grow an unbounded
         // column for entries nothing reads), keeping only {by, at, records}.
         // The pre-cutoff newest save per job survives: it is a resync boundary.
@@ -423,9 +423,9 @@ public static class JobChangeApplier
     {
         var job = await db.Jobs.AsNoTracking().SingleOrDefaultAsync(j => j.Id == jobId, ct)
             ?? throw new KeyNotFoundException("That job no longer exists.");
-        // The payload's revision is the job's newest journal Seq, or 0 when it has none. A client
+        // The payload's Seq is the job's newest journal Seq, or 0 when it has none. A client
         // can use it as its `since` cursor.
-        var revision = await db.JobChanges.AsNoTracking().Where(c => c.JobId == jobId)
+        var seq = await db.JobChanges.AsNoTracking().Where(c => c.JobId == jobId)
             .Select(c => (long?)c.Seq).MaxAsync(ct) ?? 0;
         var locations = await db.Locations.AsNoTracking().Where(x => x.JobId == jobId).ToListAsync(ct);
         var doors = await db.Doors.AsNoTracking().Where(x => x.JobId == jobId).OrderBy(x => x.SortOrder).ToListAsync(ct);
@@ -437,6 +437,6 @@ public static class JobChangeApplier
         var tasks = await db.JobTasks.AsNoTracking().Where(x => x.JobId == jobId).OrderBy(x => x.SortOrder).ToListAsync(ct);
         var fieldChanges = await db.FieldChanges.AsNoTracking().Where(x => x.JobId == jobId).OrderBy(x => x.Number).ToListAsync(ct);
         return new JobPayload(job, locations, doors, devices, assignments, plans, placements,
-            revision, sold, tasks, fieldChanges);
+            seq, sold, tasks, fieldChanges);
     }
 }

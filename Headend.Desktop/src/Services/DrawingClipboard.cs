@@ -38,7 +38,7 @@ public static class DrawingClipboard
     private static uint SafeSequence()
     {
         // Off Windows, or on failure, this is 0, so a copy recorded there always still matches.
-        try { return (uint)(OperatingSystem.IsWindows() ? GetClipboardSequenceNumber() : 0); }
+        try { return OperatingSystem.IsWindows() ? GetClipboardSequenceNumber() : 0; }
         catch (Exception) { return 0; }
     }
 
