@@ -265,7 +265,7 @@ public partial class ClosetsView : UserControl
         equipment.Columns.Add(TextColumn("Type", "TypeLabel", new DataGridLength(140)));
         equipment.Columns.Add(TextColumn("Part", "Part", new DataGridLength(1, DataGridLengthUnitType.Star)));
         equipment.Columns.Add(TextColumn("Bus addr", "BusText", new DataGridLength(80)));
-        // Dotted paths show a related item's Name. If Controller or MountedIn is null, the cell is
+        // Dotted paths show a related item's Label. If Controller or Enclosure is null, the cell is
         // left blank.
         equipment.Columns.Add(TextColumn("Controller", "Controller.Label", new DataGridLength(95)));
         equipment.Columns.Add(TextColumn("Mounted in", "Enclosure.Label", new DataGridLength(95)));

@@ -50,7 +50,7 @@ public partial class ClosetsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
         Grid.SetColumn(choice, 1);
-        // Options is bound before SelectedOption so the list is already there when the selection
+        // Options is bound before Device so the list is already there when the selection
         // is matched against it.
         choice.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
         choice.Bind(ComboBox.SelectedItemProperty, new Binding("Device"));

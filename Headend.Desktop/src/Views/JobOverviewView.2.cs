@@ -73,7 +73,7 @@ namespace Headend.Desktop.Views
             };
             Grid.SetColumn(perCountBox, 6);
             perCountBox.Bind(NumericUpDown.ValueProperty, new Binding("Every"));
-            // The N box is shown only while IsPerN is true.
+            // The N box is shown only while ShowEvery is true.
             perCountBox.Bind(Visual.IsVisibleProperty, new Binding("ShowEvery"));
             ToolTip.SetTip(perCountBox, "N, e.g. 8 for one ACM8 per 8 locks");
             grid.Children.Add(perCountBox);

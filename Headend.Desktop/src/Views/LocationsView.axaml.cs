@@ -154,10 +154,10 @@ public partial class LocationsView : UserControl
 
         // A row that can take children splits into quarters (above / inside /
         // below); any other row into halves (above / below).
-        var third = height > 0 ? (pos.Y - top) / height : 0.5;
+        var fraction = height > 0 ? (pos.Y - top) / height : 0.5;
         var spot = LocationsViewModel.CanDropOn(node)
-            ? third < 0.25 ? DropSpot.Above : third > 0.75 ? DropSpot.Below : DropSpot.Into
-            : third < 0.5 ? DropSpot.Above : DropSpot.Below;
+            ? fraction < 0.25 ? DropSpot.Above : fraction > 0.75 ? DropSpot.Below : DropSpot.Into
+            : fraction < 0.5 ? DropSpot.Above : DropSpot.Below;
         return (item, node, spot, top, height);
     }
 
@@ -200,12 +200,12 @@ public partial class LocationsView : UserControl
         // row content's own, measured rather than guessed from the indent; its
         // width stops short of the overlay's right edge.
         var pt = Tree.TranslatePoint(default, DropOverlay) ?? default;
-        var indicator = item.GetVisualDescendants().OfType<StackPanel>()
+        var rowContent = item.GetVisualDescendants().OfType<StackPanel>()
             .FirstOrDefault(s => s.Classes.Contains("locrow")
                 && s.FindAncestorOfType<TreeViewItem>() == item);
         // Sits 6 px left of the row content so the box frames it; the overlay's own origin is the
         // fallback.
-        var left = (indicator?.TranslatePoint(default, DropOverlay)?.X ?? pt.X) - 6;
+        var left = (rowContent?.TranslatePoint(default, DropOverlay)?.X ?? pt.X) - 6;
         // Kept at least 20 px wide so a narrow overlay still shows something.
         var width = System.Math.Max(20, DropOverlay.Bounds.Width - left - 6);
         if (spot == DropSpot.Into)

@@ -160,7 +160,7 @@ public partial class SubmittalsView : UserControl
             },
         };
 
-        // Shares grid row 2 with pickBar. IsPreviewing and its negation make exactly one of the
+        // Shares grid row 2 with pickBar. Previewing and its negation make exactly one of the
         // two visible at a time.
         var previewBar = new Grid
         {

@@ -33,7 +33,7 @@ public partial class SubmittalsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         ToolTip.SetTip(addButton, "Pick the data sheet PDF for this part. It's saved to the part in the Parts Library.");
-        // The button shows only while the row's IsDataSheetMissing is true.
+        // The button shows only while the row's IsMissing is true.
         addButton.Bind(Visual.IsVisibleProperty, new Binding("IsMissing"));
         // Each row's DataContext is its part, so the attach command is bound from the DataContext
         // of the nearest enclosing UserControl instead.
