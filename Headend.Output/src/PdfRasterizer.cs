@@ -22,8 +22,8 @@ public static class PdfRasterizer
         }
     }
 
-    /// <summary>Renders a 1-based page to JPEG bytes; returns size and the point→inch scale.</summary>
-    public static (byte[] Jpeg, int Width, int Height, double Points) RenderPage(string pdfPath, int page, double dpi = 150,
+    /// <summary>Renders a 1-based page to JPEG bytes; returns size and pixels per inch.</summary>
+    public static (byte[] Jpeg, int Width, int Height, double Dpi) RenderPage(string pdfPath, int page, double dpi = 150,
         int maxPixels = 7000)
     {
         lock (Gate)

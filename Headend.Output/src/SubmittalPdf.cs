@@ -48,13 +48,13 @@ public static partial class SubmittalPdf
         List<(string Path, int Pages)> parts = [];
         Dictionary<string, int> startOf = new(StringComparer.OrdinalIgnoreCase);
 
-        int set = 0;
+        int drawingPages = 0;
         if (drawingsPdf is not null)
         {
-            set = Pages(drawingsPdf);
+            drawingPages = Pages(drawingsPdf);
             // An unreadable drawing set becomes a missing entry and is left out of the merge. Its
             // page count stays 0, so the pages after it do not shift.
-            if (set == 0) { missing.Add("Drawing set (could not read it)"); drawingsPdf = null; }
+            if (drawingPages == 0) { missing.Add("Drawing set (could not read it)"); drawingsPdf = null; }
         }
         foreach (SubmittalItem item in items)
             foreach (string path in item.FilePaths)
@@ -92,7 +92,7 @@ public static partial class SubmittalPdf
         // 2 + pagesOfIndex. With 50 rows, 2 index pages, the drawings start on page 4.
         int next = 1 + pagesOfIndex + 1;
         int drawingsAt = drawingsPdf is null ? 0 : next;
-        next += set;
+        next += drawingPages;
         foreach ((string path, int pages) in parts)
         {
             // The parts are assigned pages in the order they were first met, which is also the
@@ -109,7 +109,7 @@ public static partial class SubmittalPdf
         // The data-sheet start is computed again here rather than read from startOf, so the cover
         // can show it even when the first item's file is not the first part. With no readable data
         // sheets it passes 0, and Content then leaves that line off.
-        List<Sheet> sheets = [Cover(cover, pagesOfIndex, drawingsAt, parts.Count > 0 ? 1 + pagesOfIndex + 1 + set : 0, total)];
+        List<Sheet> sheets = [Cover(cover, pagesOfIndex, drawingsAt, parts.Count > 0 ? 1 + pagesOfIndex + 1 + drawingPages : 0, total)];
         for (int page = 0; page < pagesOfIndex; page++)
             sheets.Add(Index(cover, [.. rows.Skip(page * RowsPerPage).Take(RowsPerPage)], startOf, page + 2, total));
 
@@ -189,7 +189,7 @@ public static partial class SubmittalPdf
         Sheet s = new() { Key = "submittal-cover", Title = "Cover", Width = W, Height = H };
         s.Rect(0.4, 0.4, 7.7, 10.2, "E-SEC-BORD", .02);
 
-        double right = 0.75;
+        double textX = 0.75;
         if (c.LogoPath.Length > 0 && File.Exists(c.LogoPath))
         {
             double aspect = LogoTools.Aspect(c.LogoPath);
@@ -200,11 +200,11 @@ public static partial class SubmittalPdf
             s.Image(0.75, 9.25 + (1.2 - h) / 2, wide, h, c.LogoPath);
             // The company text starts 0.2 inches to the right of the logo, or at 0.75 inches when
             // there is no logo.
-            right = 0.75 + wide + 0.2;
+            textX = 0.75 + wide + 0.2;
         }
-        s.Text(right, 10.05, c.CompanyName, 0.2, "E-SEC-TEXT", bold: true);
+        s.Text(textX, 10.05, c.CompanyName, 0.2, "E-SEC-TEXT", bold: true);
         for (int i = 0; i < c.CompanyAddress.Count && i < 3; i++)
-            s.Text(right, 9.8 - i * .17, c.CompanyAddress[i], .11);
+            s.Text(textX, 9.8 - i * .17, c.CompanyAddress[i], .11);
         s.Line(0.75, 9.05, 7.75, 9.05);
 
         s.Text(4.25, 7.9, "PRODUCT DATA SUBMITTAL", .3, "E-SEC-TEXT", HAlign.Center, bold: true);

@@ -82,8 +82,8 @@ public sealed class PlanCanvas : Control
     /// <summary>Plan units per paper inch: line weights, dashes and pin sizes are paper inches.</summary>
     private double PaperInch => (Plan?.PrintScale ?? 96) / 12;
     private double Tolerance => 7 / _scale;
-    private Point S(Pt p) => new(_pan.X + p.X * _scale, _pan.Y - p.Y * _scale);
-    private Pt W(Point s) => new((s.X - _pan.X) / _scale, (_pan.Y - s.Y) / _scale);
+    private Point Screen(Pt p) => new(_pan.X + p.X * _scale, _pan.Y - p.Y * _scale);
+    private Pt World(Point s) => new((s.X - _pan.X) / _scale, (_pan.Y - s.Y) / _scale);
     private HashSet<string> Hidden => Plan?.Layers.Where(l => !l.Visible).Select(l => l.Name).ToHashSet() ?? new();
     private HashSet<string> Locked => Plan?.Layers.Where(l => l.Locked).Select(l => l.Name).ToHashSet() ?? new();
     private IEnumerable<PlanPlacement> Pins => Plan is { } plan && Host is { } h
@@ -123,19 +123,19 @@ public sealed class PlanCanvas : Control
         bool dark = ActualThemeVariant == ThemeVariant.Dark;
         ctx.FillRectangle(new SolidColorBrush(dark ? Color.FromRgb(42, 47, 54) : Color.FromRgb(233, 236, 240)), new Rect(Bounds.Size));
         if (Plan is not { } plan) return;
-        var view = W(new Point(0, Bounds.Height)); var view2 = W(new Point(Bounds.Width, 0));
+        var view = World(new Point(0, Bounds.Height)); var view2 = World(new Point(Bounds.Width, 0));
         var area = new PlanOps.Box(view.X, view.Y, view2.X, view2.Y);
         var hidden = Hidden;
 
         if (Host?.PaperArea is (var pw, var ph))
-            ctx.FillRectangle(Brushes.White, new Rect(S(new Pt(0, ph)), S(new Pt(pw, 0))).Normalize());
+            ctx.FillRectangle(Brushes.White, new Rect(Screen(new Pt(0, ph)), Screen(new Pt(pw, 0))).Normalize());
         else ctx.FillRectangle(Brushes.White, new Rect(Bounds.Size));
 
         if (plan.Underlay is { Visible: true } u)
         {
             if (!u.IsCad && Underlay is { } bitmap)
                 using (ctx.PushOpacity(u.Opacity))
-                    ctx.DrawImage(bitmap, new Rect(S(new Pt(u.Min.X, u.Max.Y)), S(new Pt(u.Max.X, u.Min.Y))).Normalize());
+                    ctx.DrawImage(bitmap, new Rect(Screen(new Pt(u.Min.X, u.Max.Y)), Screen(new Pt(u.Max.X, u.Min.Y))).Normalize());
             else if (u.IsCad && Drawing is { } d)
                 using (ctx.PushOpacity(u.Opacity))
                     foreach (var e in d.On(u).Near(area, hidden)) DrawEntity(ctx, plan, e, null, false);
@@ -150,17 +150,17 @@ public sealed class PlanCanvas : Control
         foreach (var pin in Pins.Where(p => Selected.Contains(p.Id)))
         {
             double r = PinRadius(pin) * _scale + 4;
-            ctx.DrawEllipse(null, new Pen(SelectBrush, 2), S(pin.Position), r, r);
+            ctx.DrawEllipse(null, new Pen(SelectBrush, 2), Screen(pin.Position), r, r);
         }
         DrawPreview(ctx, plan);
 
         if (_snap is { } snap)
         {
-            var at = S(snap.At);
+            var at = Screen(snap.At);
             ctx.DrawRectangle(null, new Pen(Brushes.OrangeRed, 1.5), new Rect(at.X - 5, at.Y - 5, 10, 10));
         }
         if (_boxing && _pressAt is { } from && _panFrom is null)
-            ctx.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 30, 144, 255)), new Pen(SelectBrush, 1), new Rect(from, S(CursorWorld)).Normalize());
+            ctx.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 30, 144, 255)), new Pen(SelectBrush, 1), new Rect(from, Screen(CursorWorld)).Normalize());
     }
 
     private static bool Overlaps(CadEntity e, PlanOps.Box area) => e.Points.Count == 0 || PlanOps.Reach(e).Overlaps(area);
@@ -192,13 +192,13 @@ public sealed class PlanCanvas : Control
             if (e.Filled && Hatching.Outline(e) is { Count: > 2 } outline)
                 ctx.DrawGeometry(ParseColor(e.FillColor) is { } f ? new SolidColorBrush(f) : ink, null, Poly(outline, true));
             var thin = new Pen(ink, 1);
-            foreach (var (a, b) in Hatching.Lines(e, PaperInch)) ctx.DrawLine(thin, S(a), S(b));
+            foreach (var (a, b) in Hatching.Lines(e, PaperInch)) ctx.DrawLine(thin, Screen(a), Screen(b));
         }
         switch (e.Kind)
         {
             case CadKind.Circle when pts.Count >= 2:
                 double r = Pt.Distance(pts[0], pts[1]) * _scale;
-                ctx.DrawEllipse(null, pen, S(pts[0]), r, r);
+                ctx.DrawEllipse(null, pen, Screen(pts[0]), r, r);
                 break;
             case CadKind.Text when pts.Count > 0:
                 if (!highlight)
@@ -213,11 +213,11 @@ public sealed class PlanCanvas : Control
             case CadKind.Dimension when pts.Count >= 3:
                 var lay = Dimensions.Lay(e, plan.IsDetailSheet ? v => v.ToString("0.###", CultureInfo.InvariantCulture) + "\"" : PlanOps.FeetInches);
                 var dimPen = highlight ? pen : new Pen(ink, 1);
-                foreach (var (a, b) in lay.Lines) ctx.DrawLine(dimPen, S(a), S(b));
+                foreach (var (a, b) in lay.Lines) ctx.DrawLine(dimPen, Screen(a), Screen(b));
                 if (!highlight) DrawText(ctx, lay.Text, lay.TextAt, e.TextHeight, lay.TextAngle, 0.5, false, ink);
                 break;
             case CadKind.Image when pts.Count >= 2:
-                var rect = new Rect(S(pts[0]), S(pts[1])).Normalize();
+                var rect = new Rect(Screen(pts[0]), Screen(pts[1])).Normalize();
                 if (!highlight && Picture(e.Text) is { } image) ctx.DrawImage(image, rect);
                 else ctx.DrawRectangle(null, highlight ? pen : new Pen(ink, 1), rect);
                 break;
@@ -236,7 +236,7 @@ public sealed class PlanCanvas : Control
                 if (!highlight && e.Text.Length > 0) DrawText(ctx, e.Text, Symbols.LabelAt(e), e.Size * 0.3, 0, 0, false, ink);
                 break;
             default:
-                foreach (var (a, b) in PlanOps.Segments(e)) ctx.DrawLine(pen, S(a), S(b));
+                foreach (var (a, b) in PlanOps.Segments(e)) ctx.DrawLine(pen, Screen(a), Screen(b));
                 break;
         }
     }
@@ -249,7 +249,7 @@ public sealed class PlanCanvas : Control
         // skipped as unreadable.
         double size = height * _scale * 1.38;
         if (text.Length == 0 || size < 1.5) return;
-        var at = S(anchor);
+        var at = Screen(anchor);
         var ft = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, bold ? Bold : Regular, size, ink);
         var origin = new Point(at.X - ft.Width * align, at.Y - ft.Baseline);
         if (degrees != 0)
@@ -263,8 +263,8 @@ public sealed class PlanCanvas : Control
         var g = new StreamGeometry();
         using (var gc = g.Open())
         {
-            gc.BeginFigure(S(pts[0]), closed);
-            foreach (var p in pts.Skip(1)) gc.LineTo(S(p));
+            gc.BeginFigure(Screen(pts[0]), closed);
+            foreach (var p in pts.Skip(1)) gc.LineTo(Screen(p));
             gc.EndFigure(closed);
         }
         return g;
@@ -278,7 +278,7 @@ public sealed class PlanCanvas : Control
         double bump = 0.12 * PaperInch;
         using (var gc = g.Open())
         {
-            gc.BeginFigure(S(pts[0]), false);
+            gc.BeginFigure(Screen(pts[0]), false);
             for (int i = 0; i < pts.Count; i++)
             {
                 var a = pts[i]; var b = pts[(i + 1) % pts.Count];
@@ -288,7 +288,7 @@ public sealed class PlanCanvas : Control
                 {
                     var to = a + (b - a) * ((double)j / bumps);
                     double r = len / bumps / 2 * _scale;
-                    gc.ArcTo(S(to), new Size(r, r), 0, false, SweepDirection.Clockwise);
+                    gc.ArcTo(Screen(to), new Size(r, r), 0, false, SweepDirection.Clockwise);
                 }
             }
             gc.EndFigure(true);
@@ -314,7 +314,7 @@ public sealed class PlanCanvas : Control
         foreach (var (pts, closed, fill) in DeviceIcons.Strokes(icon, pin.Position, radius, pin.Rotation))
             if (pts.Count >= 2) ctx.DrawGeometry(fill ? ink : null, pen, Poly(pts, closed));
         foreach (var (a, b) in DeviceIcons.Cone(icon, pin.Position, radius, pin.Rotation))
-            ctx.DrawLine(new Pen(ink, 1), S(a), S(b));
+            ctx.DrawLine(new Pen(ink, 1), Screen(a), Screen(b));
         string label = pin.DoorId is { } doorId ? h.Design.Doors.FirstOrDefault(d => d.Id == doorId)?.Tag ?? ""
             : pin.DeviceId is { } devId && h.Design.Devices.FirstOrDefault(d => d.Id == devId) is { } dev
                 ? (dev.Tag.Length > 0 ? dev.Tag : dev.Type.ShortLabel) : "";
@@ -346,16 +346,16 @@ public sealed class PlanCanvas : Control
         switch (Tool)
         {
             case PlanTool.Rectangle: ctx.DrawGeometry(null, ghost, Poly(PlanOps.RectCorners(_pts[0], c), true)); break;
-            case PlanTool.Circle: { double r = Pt.Distance(_pts[0], c) * _scale; ctx.DrawEllipse(null, ghost, S(_pts[0]), r, r); break; }
+            case PlanTool.Circle: { double r = Pt.Distance(_pts[0], c) * _scale; ctx.DrawEllipse(null, ghost, Screen(_pts[0]), r, r); break; }
             case PlanTool.Cloud when all.Count >= 2: ctx.DrawGeometry(null, ghost, Cloud(all)); break;
             case PlanTool.DimLinear or PlanTool.DimAligned when _pts.Count == 2:
                 var dim = Dimension(_pts[0], _pts[1], c, plan);
-                foreach (var (a, b) in Dimensions.Lay(dim, PlanOps.FeetInches).Lines) ctx.DrawLine(ghost, S(a), S(b));
+                foreach (var (a, b) in Dimensions.Lay(dim, PlanOps.FeetInches).Lines) ctx.DrawLine(ghost, Screen(a), Screen(b));
                 break;
             case PlanTool.MoveTool or PlanTool.CopyTool or PlanTool.RotateTool or PlanTool.ScaleTool or PlanTool.MirrorTool
                 when Xform(all) is { } m:
                 foreach (var e in plan.Entities.Where(e => Selected.Contains(e.Id)))
-                    foreach (var (a, b) in PlanOps.Segments(CadEdit.Transformed(e, m))) ctx.DrawLine(ghost, S(a), S(b));
+                    foreach (var (a, b) in PlanOps.Segments(CadEdit.Transformed(e, m))) ctx.DrawLine(ghost, Screen(a), Screen(b));
                 ctx.DrawGeometry(null, ghost, Poly(all, false));
                 break;
             default: ctx.DrawGeometry(null, ghost, Poly(all, false)); break;
@@ -370,7 +370,7 @@ public sealed class PlanCanvas : Control
     /// within reach, else squared to the last point when ortho is on.</summary>
     private Pt Resolve(Point screen)
     {
-        var p = W(screen);
+        var p = World(screen);
         _snap = null;
         if (SnapOn && Plan is { } plan && Tool != PlanTool.Select)
         {
@@ -425,7 +425,7 @@ public sealed class PlanCanvas : Control
         var p = Resolve(at);
         if (Tool == PlanTool.Select)
         {
-            var world = W(at);
+            var world = World(at);
             var hit = HitAt(world);
             if (e.ClickCount >= 2 && hit is { } open)
             {
@@ -467,7 +467,7 @@ public sealed class PlanCanvas : Control
         Host?.CursorAt(CursorWorld);
         if (_pressAt is { } pressed && Tool == PlanTool.Select && !_boxing
             && (_dragging || Math.Abs(at.X - pressed.X) + Math.Abs(at.Y - pressed.Y) > 4))
-            DragSelection(W(at));
+            DragSelection(World(at));
         InvalidateVisual();
     }
 
@@ -476,7 +476,7 @@ public sealed class PlanCanvas : Control
         base.OnPointerReleased(e);
         if (_panFrom is not null) { _panFrom = null; e.Pointer.Capture(null); return; }
         if (_dragging) { _dragging = false; _moving.Clear(); _movingPins.Clear(); Host?.EndChange(); }
-        else if (_boxing && _pressAt is { } from) BoxSelect(W(from), W(e.GetPosition(this)));
+        else if (_boxing && _pressAt is { } from) BoxSelect(World(from), World(e.GetPosition(this)));
         _pressAt = null; _boxing = false;
         // Released last: letting go of the capture raises CaptureLost, which would end the box
         // before it selects.

@@ -173,13 +173,13 @@ public sealed class SheetCanvas : Control
     /// <summary>
     /// Strokes never go thinner than .6 pixels, so hairlines stay visible when zoomed out.
     /// </summary>
-    private double Inch(double inches) => Math.Max(.6, inches * _scale);
-    private Pen Stroke(double weight, in Shape a, in Pen b)
+    private double Pixels(double inches) => Math.Max(.6, inches * _scale);
+    private Pen Stroke(double weight, in Shape shape, in Pen pen)
     {
-        double w = Inch(weight);
+        double w = Pixels(weight);
         // Avalonia dash lengths are in multiples of pen width, so sheet lengths are scaled to
         // pixels then divided by w.
-        return new Pen(b.Brush, w, a.Dash is { Length: > 1 } d ? new DashStyle(d.Select(x => Math.Max(.5, x * _scale) / w), 0) : null, PenLineCap.Square);
+        return new Pen(pen.Brush, w, shape.Dash is { Length: > 1 } d ? new DashStyle(d.Select(x => Math.Max(.5, x * _scale) / w), 0) : null, PenLineCap.Square);
     }
     private Bitmap? Picture(string path)
     {

@@ -103,14 +103,14 @@ public sealed class CsvTable
 
 public sealed class CsvRow
 {
-    private readonly List<string> _f;
-    public CsvRow(List<string> fields, int line) { _f = fields; Line = line; }
+    private readonly List<string> _fields;
+    public CsvRow(List<string> fields, int line) { _fields = fields; Line = line; }
     internal CsvTable? Table { get; set; }
     public int Line { get; }
     /// <summary>Reads are trimmed; a column the row lacks reads as empty.</summary>
     public string this[string column]
     {
         // Short rows read missing columns as empty rather than failing.
-        get { int i = Table!.IndexOf(column); return i < 0 || i >= _f.Count ? "" : _f[i].Trim(); }
+        get { int i = Table!.IndexOf(column); return i < 0 || i >= _fields.Count ? "" : _fields[i].Trim(); }
     }
 }

@@ -73,11 +73,11 @@ namespace Headend.Integrations.Drawings;
     public static Result Read(CadDocument doc)
     {
       // Units are fixed for the whole file from the header, so a wrong header scales everything.
-      var (toIn, units, guessed) = UnitsOf(doc.Header.InsUnits);
+      var (toFeet, units, guessed) = UnitsOf(doc.Header.InsUnits);
       var w = new Walker();
 
       // The unit factor is folded into the root transform, so every nested transform inherits it.
-      var start = new Xform(toIn, 0, 0, toIn, 0, 0);
+      var start = new Xform(toFeet, 0, 0, toFeet, 0, 0);
       foreach (var e in doc.ModelSpace.Entities)
       {
         if (w.HitLimit) break;
@@ -239,8 +239,7 @@ namespace Headend.Integrations.Drawings;
 
 	          case Arc a:
 	          {
-	            var t = ArcPoints(Plane(m, a.Normal), a.Center, a.Radius, a.StartAngle, a.EndAngle);
-	            Poly(label, t, false);
+	            Poly(label, ArcPoints(Plane(m, a.Normal), a.Center, a.Radius, a.StartAngle, a.EndAngle), false);
 	            break;
 	          }
 		          case Circle c:
@@ -323,13 +322,13 @@ namespace Headend.Integrations.Drawings;
 
 	          case Dimension d:
 	          {
-	            var db = d.Block;
-	            if (db == null)
+	            var block = d.Block;
+	            if (block == null)
 	            {
 	              Skipped++;
 	              break;
 	            }
-	            foreach (var inner in db.Entities)
+	            foreach (var inner in block.Entities)
 	              Add(inner, m, layer, depth + 1);
 	            break;
 	          }
@@ -384,17 +383,17 @@ namespace Headend.Integrations.Drawings;
         // Everything that reaches this line has at least two distinct points, so degenerate shapes
         // vanish rather than being counted as skipped.
         if (clean.Count < 2) return;
-        CadEntity ring;
+        CadEntity shape;
         if (clean.Count == 2 && !closed)
         {
-          ring = new CadEntity { Kind = CadKind.Line, Layer = layer, Points = clean };
+          shape = new CadEntity { Kind = CadKind.Line, Layer = layer, Points = clean };
         }
         else
         {
-          ring = new CadEntity { Kind = CadKind.Polyline, Layer = layer, Points = clean,
+          shape = new CadEntity { Kind = CadKind.Polyline, Layer = layer, Points = clean,
                                  Closed = closed && clean.Count > 2 };
         }
-        Shapes.Add(ring);
+        Shapes.Add(shape);
       }
 
       /// <summary>One line of text at its insertion point, with its height and angle

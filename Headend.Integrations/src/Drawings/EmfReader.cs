@@ -157,18 +157,18 @@ public static class EmfReader
 			switch (type)
 			{
 				case 1: // EMR.HEADER
-					int pxW = I32(d, o + 72), pxH = I32(d, o + 80);
+					int pxW = I32(d, o + 72), mmW = I32(d, o + 80);
 					// Device inches per device unit from the header's device size in millimetres
 					// and pixels: 1920 px over 508 mm gives 508 / 25.4 / 1920 = 1/96 inch.
-					if (pxW > 0 && pxH > 0) _inchPerDevice = pxH / 25.4 / pxW;
+					if (pxW > 0 && mmW > 0) _inchPerDevice = mmW / 25.4 / pxW;
 					// Only a header of 108 bytes or more carries the device size in micrometres.
 					if (size >= 108 && pxW > 0)
 					{
-						int mmNum = I32(d, o + 100); // MicrometersX
+						int umW = I32(d, o + 100); // MicrometersX
 						// The micrometre width is finer than the millimetre one, so it replaces
 						// the estimate above: 508000 µm over 1920 px gives 508000 / 25400 / 1920 =
 						// 1/96.
-						if (mmNum > 0) _inchPerDevice = mmNum / 25400.0 / pxW;
+						if (umW > 0) _inchPerDevice = umW / 25400.0 / pxW;
 					}
 					// The frame is in hundredths of a millimetre, and 2540 of them make an inch.
 					// It maps an embedded metafile onto its corners.
@@ -425,7 +425,7 @@ public static class EmfReader
 						{
 							var (px, py) = (flags & 0x4000) != 0
 								? (I16(this.d, o + i * 4), I16(this.d, o + i * 4 + 2))
-								: ((float)F32(this.d, o + i * 8), (float)F32(this.d, o + i * 8 + 4));
+								: (F32(this.d, o + i * 8), F32(this.d, o + i * 8 + 4));
 							p[i] = (px, py);
 						}
 						Embed(metafile, PlusMap(p[0].X, p[0].Y), PlusMap(p[1].X, p[1].Y), PlusMap(p[2].X, p[2].Y));
@@ -450,8 +450,7 @@ public static class EmfReader
 				case 0x400C: // FillPolygon
 				{
 					if (!_plusOnly) break;
-					var path = PlusPoints(flags, d + 8, (int)U32(this.d, d + 4));
-					PlusFill(flags, U32(this.d, d), path);
+					PlusFill(flags, U32(this.d, d), PlusPoints(flags, d + 8, (int)U32(this.d, d + 4)));
 					break;
 				}
 				case 0x4015: // DrawPath: each figure, stroked by the pen
@@ -682,8 +681,8 @@ public static class EmfReader
 					p += 8;
 				}
 			}
-			var points = new List<List<(double X, double Y)>>();
-			var done = new List<bool>();
+			var figures = new List<List<(double X, double Y)>>();
+			var closed = new List<bool>();
 			List<(double X, double Y)>? cur = null;
 			for (int i = 0; i < count; i++)
 			{
@@ -692,7 +691,7 @@ public static class EmfReader
 				{
 					// Type 0 starts a figure. Lines and curves before any start have no figure to
 					// join and are dropped.
-					case 0x00: cur = new() { pts[i] }; points.Add(cur); done.Add(false); break;
+					case 0x00: cur = new() { pts[i] }; figures.Add(cur); closed.Add(false); break;
 					case 0x03: // bezier: two controls and an end
 						if (cur is not null && i + 2 < count)
 						{
@@ -711,9 +710,9 @@ public static class EmfReader
 					default: cur?.Add(pts[i]); break; // 0x01 line
 				}
 				// Bit 0x80 closes the figure that is open now.
-				if ((t & 0x80) != 0 && done.Count > 0) done[^1] = true;
+				if ((t & 0x80) != 0 && closed.Count > 0) closed[^1] = true;
 			}
-			return new(points, done);
+			return new(figures, closed);
 		}
 
 		List<(double X, double Y)> PlusPoints(ushort flags, int o, int count)
@@ -727,7 +726,7 @@ public static class EmfReader
 			for (int i = 0; i < count; i++)
 				pts.Add((flags & 0x4000) != 0
 					? (I16(d, o + i * 4), I16(d, o + i * 4 + 2))
-					: ((float)F32(d, o + i * 8), (float)F32(d, o + i * 8 + 4)));
+					: (F32(d, o + i * 8), F32(d, o + i * 8 + 4)));
 			return pts;
 		}
 
@@ -744,8 +743,8 @@ public static class EmfReader
 				}
 				else
 				{
-					x = (float)F32(d, o + i * 16); y = (float)F32(d, o + i * 16 + 4);
-					w = (float)F32(d, o + i * 16 + 8); h = (float)F32(d, o + i * 16 + 12);
+					x = F32(d, o + i * 16); y = F32(d, o + i * 16 + 4);
+					w = F32(d, o + i * 16 + 8); h = F32(d, o + i * 16 + 12);
 				}
 				list.Add(new() { (x, y), (x + w, y), (x + w, y + h), (x, y + h) });
 			}
@@ -935,9 +934,9 @@ public static class EmfReader
 			// and cannot be read as text.
 			if ((opts & 1) == 0 || n == 0) return; // glyph indices rather than characters: no text to read
 			string s = System.Text.Encoding.Unicode.GetString(this.d, d + 16, n * 2);
-			int w = d + 16 + n * 2;
+			int posAt = d + 16 + n * 2;
 			// Only the first glyph's position is read; the whole string is placed there.
-			PlusText(s, fl(this.d, w), fl(this.d, w + 4), font, argb, TextAnchor.BottomLeft);
+			PlusText(s, fl(this.d, posAt), fl(this.d, posAt + 4), font, argb, TextAnchor.BottomLeft);
 
 			static float fl(byte[] b, int p) => BinaryPrimitives.ReadSingleLittleEndian(b.AsSpan(p));
 		}
@@ -1168,12 +1167,12 @@ public static class EmfReader
 		{
 			// The standalone form's first point is its start and counts as no control.
 			var cur = connected ? _s.Current : (pts.Count > 0 ? pts[0] : default);
-			var ship = connected ? pts : pts.Skip(1).ToList();
+			var curve = connected ? pts : pts.Skip(1).ToList();
 			var flat = new List<(double X, double Y)>();
 			var from = cur;
-			for (int i = 0; i + 2 < ship.Count; i += 3)
+			for (int i = 0; i + 2 < curve.Count; i += 3)
 			{
-				var b = ship[i]; var c = ship[i + 1]; var end = ship[i + 2];
+				var b = curve[i]; var c = curve[i + 1]; var end = curve[i + 2];
 				for (int s = 1; s <= 8; s++)
 				{
 					double f = s / 8.0, q = 1 - f;
@@ -1304,11 +1303,11 @@ public static class EmfReader
 			if (a.Y < b.Y)
 			{
 				// Drawn upside down: negating the height turns the bitmap's row order.
-				int hh = 22;
+				int heightAt = 22;
 				// The BMP header is 14 bytes and the height sits 8 bytes into the 40-byte info
 				// header, so 14 + 8 = 22. A positive height means rows run bottom-up; negating it
 				// flips them.
-				BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(hh), -BinaryPrimitives.ReadInt32LittleEndian(bmp.AsSpan(hh)));
+				BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(heightAt), -BinaryPrimitives.ReadInt32LittleEndian(bmp.AsSpan(heightAt)));
 			}
 			string key = $"pic{Pictures.Count + 1}";
 			Pictures[key] = bmp;

@@ -28,7 +28,7 @@ public static class ProductDrawingImport
         var (kept, dropped) = CadFileReader.Trim(file.Shapes, MaxShapes);
 
         // Scaled by 12 and moved onto the annotation layer, colour ByLayer.
-        var feet = kept.Select(s =>
+        var inches = kept.Select(s =>
         {
             // Work on a clone so the shapes returned by the reader are left unscaled.
             CadEntity c = s.Clone();
@@ -49,7 +49,7 @@ public static class ProductDrawingImport
             Category = "Product drawings",
             Source = "AutoCAD file " + Path.GetFileName(path)
         };
-        (List<CadEntity> shapes, template.Width, template.Height) = DetailOps.Normalize(feet);
+        (List<CadEntity> shapes, template.Width, template.Height) = DetailOps.Normalize(inches);
 
         // Pre-point the component at the product it is a drawing of, when the
         // file name names a part in the library.

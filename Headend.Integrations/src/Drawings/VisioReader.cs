@@ -494,8 +494,8 @@ public static class VisioReader
             var brush = (int)sh.Num("FillPattern", 1);
             var fill = Color(sh.Raw("FillForegnd")) ?? "#FFFFFF";
             // A line or a fill at full transparency is left out: the page shows through it.
-            var lineProductive = sh.Num("LineColorTrans") < 0.99;
-            var fillProductive = sh.Num("FillForegndTrans") < 0.99;
+            var lineVisible = sh.Num("LineColorTrans") < 0.99;
+            var fillVisible = sh.Num("FillForegndTrans") < 0.99;
 
             foreach (var (key, rowOwn, rowMaster) in sh.Sections("Geometry"))
             {
@@ -514,12 +514,12 @@ public static class VisioReader
 
                     // A line unless it's switched off; a fill only on a closed figure with a
                     // brush that isn't plain white.
-                    var drawLine = !noLine && pattern != 0 && lineProductive;
+                    var drawLine = !noLine && pattern != 0 && lineVisible;
                     // Plain white isn't filled, so the default white fill never hides shapes lying
                     // underneath.
-                    var drawFill = closedOk && pts.Count > 2 && !noFill && brush != 0 && fillProductive && fill != "#FFFFFF";
+                    var drawFill = closedOk && pts.Count > 2 && !noFill && brush != 0 && fillVisible && fill != "#FFFFFF";
                     if (!drawLine && !drawFill) continue;
-                    var plan = new CadEntity
+                    Shapes.Add(new CadEntity
                     {
                         Kind = pts.Count == 2 && !closedOk ? CadKind.Line : CadKind.Polyline,
                         Layer = "E-SEC-ANNO",
@@ -530,8 +530,7 @@ public static class VisioReader
                         LineType = drawLine ? Dash(pattern) : LineType.Continuous,
                         Filled = drawFill,
                         FillColor = drawFill ? fill : ""
-                    };
-                    Shapes.Add(plan);
+                    });
                 }
             }
             // Runs after the figures have been added, because the arrowheads attach to the last
@@ -557,8 +556,7 @@ public static class VisioReader
                 var u = dir * (1 / len); var n = new Pt(-u.Y, u.X);
                 // The head is a filled triangle with its tip on the line's end; the base sits one
                 // size back and is 0.7 of the size wide.
-                var fill = new CadEntity { Kind = CadKind.Polyline, Layer = "E-SEC-ANNO", Closed = true, Filled = true, Points = new List<Pt> { tip, tip - u * size + n * (size * 0.35), tip - u * size - n * (size * 0.35) }, Color = color == "#000000" ? "" : color, FillColor = color, LineWeight = Math.Max(0.005, weight) };
-                Shapes.Add(fill);
+                Shapes.Add(new CadEntity { Kind = CadKind.Polyline, Layer = "E-SEC-ANNO", Closed = true, Filled = true, Points = new List<Pt> { tip, tip - u * size + n * (size * 0.35), tip - u * size - n * (size * 0.35) }, Color = color == "#000000" ? "" : color, FillColor = color, LineWeight = Math.Max(0.005, weight) });
             }
             // The default size of 2 gives a head 0.06 + 0.05 = 0.11 long.
             double Size(string cell) => 0.06 + 0.025 * sh.Num(cell, 2);

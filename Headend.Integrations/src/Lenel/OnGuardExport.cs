@@ -108,9 +108,9 @@ public static class OnGuardExport
 
         // Manufacturer and part number together, trimmed so a blank manufacturer leaves no leading
         // space. Gives "" when there's no device or the part isn't in the index.
-        string Str(Device? d) => d is null ? "" : (parts.Get(d.PartId) is { } p ? (p.Manufacturer + " " + p.PartNumber).Trim() : "");
+        string MakerAndPart(Device? d) => d is null ? "" : (parts.Get(d.PartId) is { } p ? (p.Manufacturer + " " + p.PartNumber).Trim() : "");
         // The part number alone.
-        string P(Device? d) => d is null ? "" : parts.Get(d.PartId)?.PartNumber ?? "";
+        string PartNo(Device? d) => d is null ? "" : parts.Get(d.PartId)?.PartNumber ?? "";
         string AtLocation(Guid? id) => job.FindLocation(id)?.Label ?? "";
         string ClosetName(Device d) => AtLocation(d.ClosetId);
 
@@ -131,7 +131,7 @@ public static class OnGuardExport
                     "Subnet", "Gateway", "MAC Address", "Serial", "Downstream boards", "Notes" }
         };
         foreach (var p in panels)
-            panelRows.Add(new[] { Name(p, job), P(p), Str(p), ClosetName(p), p.IpAddress, p.Subnet, p.Gateway,
+            panelRows.Add(new[] { Name(p, job), PartNo(p), MakerAndPart(p), ClosetName(p), p.IpAddress, p.Subnet, p.Gateway,
                     p.MacAddress, p.SerialNumber,
                     $"{boards.Count(b => b.ParentId == p.Id)}", p.Notes });
         result.Tables.Add(new("1 Access Panels.csv", "Access panels", panelRows));
@@ -147,17 +147,17 @@ public static class OnGuardExport
             var cap = PortNeeds.Capacity(b, parts);
             // What OnGuard calls them: a board with reader ports is a reader interface, otherwise it's an
             // output or input panel by whichever it has more of.
-            string brand;
+            string onGuardType;
 
             // Any reader port makes it a reader interface, whatever inputs and outputs it also
             // has. A tie between outputs and inputs, including zero of each, counts as an input
             // panel.
             if (cap.GetValueOrDefault(PortTypes.Reader.Key) > 0)
-                brand = "Reader Interface";
+                onGuardType = "Reader Interface";
             else if (cap.GetValueOrDefault(PortTypes.Output.Key) > cap.GetValueOrDefault(PortTypes.Input.Key))
-                brand = "Alarm Output Panel";
+                onGuardType = "Alarm Output Panel";
             else
-                brand = "Alarm Input Panel";
+                onGuardType = "Alarm Input Panel";
 
             var parent = ParentName(b);
             if (parent.Length == 0)
@@ -165,7 +165,7 @@ public static class OnGuardExport
             if (b.BusAddress is null)
                 result.Notes.Add(b.Tag + " has no bus address.");
 
-            boardRows.Add(new[] { Name(b, job), brand, P(b), Str(b), parent, b.BusAddress?.ToString() ?? "",
+            boardRows.Add(new[] { Name(b, job), onGuardType, PartNo(b), MakerAndPart(b), parent, b.BusAddress?.ToString() ?? "",
                 ClosetName(b), $"{cap.GetValueOrDefault(PortTypes.Reader.Key)}",
                 $"{cap.GetValueOrDefault(PortTypes.Input.Key)}", $"{cap.GetValueOrDefault(PortTypes.Output.Key)}" });
         }
@@ -204,8 +204,8 @@ public static class OnGuardExport
                 {
                     readers.Count <= 1 ? DoorName(door) : DoorName(door) + (n == 1 ? " In" : n == 2 ? " Out" : $" Reader {n}"),
                     "Door " + door.Tag,
-                    at is null ? "" : ParentName(at.Value.dev), at is null ? "" : Name(at.Value.dev, job), at is null ? "" : $"{at.Value.port}",
-                    Str(r),
+                    at is null ? "" : ParentName(at.Value.board), at is null ? "" : Name(at.Value.board, job), at is null ? "" : $"{at.Value.port}",
+                    MakerAndPart(r),
                     Point(contact is null ? null : At(contact, PortTypes.Input.Key), "Input"),
                     Point(rex is null ? null : At(rex, PortTypes.Input.Key), "Input"),
                     Point(strikeAt is null ? null : At(strikeAt, PortTypes.Output.Key), "Output"),
@@ -242,17 +242,17 @@ public static class OnGuardExport
             // reader on its door was never marked, so it always gets an alarm row.
             if (resolved.Contains(dev.Id))
             {
-                var title = At(dev, a.PortTypeKey);
+                var readerPoint = At(dev, a.PortTypeKey);
                 // Only the point the reader row actually shows (this device's lowest port of this
                 // type) is skipped. Any other port the same device is wired to still gets its own
                 // alarm row, so a contact landed on two inputs shows up once here.
-                if (title is not null && title.Value.dev.Id == board.Id && title.Value.port == a.PortNumber) continue;
+                if (readerPoint is not null && readerPoint.Value.board.Id == board.Id && readerPoint.Value.port == a.PortNumber) continue;
             }
 
             var doorId = dev.DoorId;
             var door = doorId is null ? null : job.Doors.FirstOrDefault(d => d.Id == doorId);
             string[] row = { PointName(job, dev, door), ParentName(board), Name(board, job), $"{a.PortNumber}",
-                dev.Type.Label, Str(dev), door is null ? "" : "Door " + door.Tag, ClosetName(board) };
+                dev.Type.Label, MakerAndPart(dev), door is null ? "" : "Door " + door.Tag, ClosetName(board) };
             (a.PortTypeKey == "input" ? inputRows : outputRows).Add(row);
         }
         result.Tables.Add(new("4 Alarm Inputs.csv",  "Alarm inputs",  inputRows));
@@ -270,8 +270,8 @@ public static class OnGuardExport
             // The switch port it's on.
             var onSwitch = At(cam, PortTypes.Poe.Key);
 
-            cameraRows.Add(new[] { Name(cam, job), P(cam), Str(cam), cam.IpAddress, cam.Subnet, cam.Gateway, cam.MacAddress,
-                onSwitch?.dev.Tag ?? "", onSwitch is null ? "" : $"{onSwitch.Value.port}",
+            cameraRows.Add(new[] { Name(cam, job), PartNo(cam), MakerAndPart(cam), cam.IpAddress, cam.Subnet, cam.Gateway, cam.MacAddress,
+                onSwitch?.board.Tag ?? "", onSwitch is null ? "" : $"{onSwitch.Value.port}",
                 AtLocation(job.ClosetOf(cam)), job.PathOf(job.RoomOf(cam)) });
         }
         result.Tables.Add(new("6 Cameras.csv", "Cameras", cameraRows));
@@ -290,12 +290,12 @@ public static class OnGuardExport
         }
 
         // The board and port a device is on for a port type, the lowest port first.
-        (Device dev, int port)? At(Device d, string type)
+        (Device board, int port)? At(Device d, string type)
             => job.AssignmentsOf(d).Where(a => a.PortTypeKey == type).OrderBy(a => a.PortNumber)
-                .Select(a => byId.TryGetValue(a.BoardId, out var b) ? (dev: b, port: a.PortNumber) : ((Device, int)?)null)
+                .Select(a => byId.TryGetValue(a.BoardId, out var b) ? (board: b, port: a.PortNumber) : ((Device, int)?)null)
                 .FirstOrDefault(x => x is not null);
 
         // A point as board name, word and port, e.g. "B7 Input 1".
-        string Point((Device dev, int port)? at, string word) => at is null ? "" : $"{Name(at.Value.dev, job)} {word} {at.Value.port}";
+        string Point((Device board, int port)? at, string word) => at is null ? "" : $"{Name(at.Value.board, job)} {word} {at.Value.port}";
     }
 }
