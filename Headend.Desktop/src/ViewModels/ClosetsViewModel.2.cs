@@ -63,7 +63,7 @@ public sealed class EquipmentRow : ObservableObject
         set
         {
             // Fractions are truncated, 12.9 storing 12; a cleared box stores no address.
-            Device.BusAddress = value is { } v ? (int)v : (int?)null;
+            Device.BusAddress = value is { } v ? (int)v : null;
             OnPropertyChanged(nameof(BusAddress));
             OnPropertyChanged(nameof(BusText));
             _owner.EquipmentEdited();

@@ -15,7 +15,7 @@ public sealed partial class DevicesViewModel : ObservableObject
     public DevicesViewModel(JobWorkspaceViewModel ws)
     {
         _ws = ws;
-        // Rooms identify devices, so the lists follow the passport.
+        // Rooms identify devices, so the lists follow location changes.
         ws.LocationsChanged += RefreshLocationOptions;
         ws.Services.PartsChanged += () => PartOptions = BuildPartOptions();
         // Rows fetched after someone else saved a part are stale; our own saves

@@ -134,9 +134,9 @@ public sealed partial class DoorsViewModel : ObservableObject
         if (Search.Trim().Length == 0) return true;
         // A device with no part, or with a part missing from the index, adds nothing searchable.
         // This lets the search box find doors by part number.
-        var part = _ws.Design.DevicesOn(r.Door)
+        var partNumbers = _ws.Design.DevicesOn(r.Door)
             .Select(d => d.PartId is { } id ? _ws.Services.PartIndex.Get(id)?.PartNumber : null);
-        var text = $"{r.Tag} {r.Description} {r.DoorType} {r.Room.Label} {r.Closet.Label} {r.Detail} {r.Notes} {r.Summary} {string.Join(' ', part)}";
+        var text = $"{r.Tag} {r.Description} {r.DoorType} {r.Room.Label} {r.Closet.Label} {r.Detail} {r.Notes} {r.Summary} {string.Join(' ', partNumbers)}";
         return HasAll(text, Search);
     }
 

@@ -121,30 +121,30 @@ public sealed partial class PartEngineeringViewModel : ObservableObject
         AlarmMa          = D(e.AlarmMa);
         // Whole-number fields are held as decimal so the same numeric inputs serve every field;
         // Int truncates them again on save.
-        PoeClass         = e.PoeClass is { } pc ? pc : null;
+        PoeClass         = e.PoeClass;
         PoeWatts         = D(e.PoeWatts);
         OutputVoltage    = D(e.OutputVoltage);
         OutputAmps       = D(e.OutputAmps);
-        OutputCount      = e.OutputCount is { } oc ? oc : null;
+        OutputCount      = e.OutputCount;
         PoeBudgetWatts   = D(e.PoeBudgetWatts);
         BatteryAh        = D(e.BatteryAh);
         WidthIn          = D(e.WidthIn);
         HeightIn         = D(e.HeightIn);
         DepthIn          = D(e.DepthIn);
-        RackUnits        = e.RackUnits is { } ru ? ru : null;
-        BoardSpaces      = e.BoardSpaces is { } bs ? bs : null;
+        RackUnits        = e.RackUnits;
+        BoardSpaces      = e.BoardSpaces;
 
         // Lists are shown joined by ", " so that Split can turn the edited text back into separate
         // entries; an entry that itself contains a comma or semicolon comes back as two.
         MountsUnder          = string.Join(", ", e.MountsUnder);
-        SpacesBeforeBackplate= e.SpacesBeforeBackplate is { } sb ? sb : null;
+        SpacesBeforeBackplate= e.SpacesBeforeBackplate;
         BackplatePart        = e.BackplatePart;
 
-        EnclosureSlots   = e.EnclosureSlots is { } es ? es : null;
-        BatterySlots     = e.BatterySlots is { } bsl ? bsl : null;
+        EnclosureSlots   = e.EnclosureSlots;
+        BatterySlots     = e.BatterySlots;
         MaxBatteryAh     = D(e.MaxBatteryAh);
 
-        MaxBusDevices    = e.MaxBusDevices is { } mbd ? mbd : null;
+        MaxBusDevices    = e.MaxBusDevices;
 
         Mounting         = e.Mounting;
 

@@ -69,8 +69,7 @@ public sealed partial class PlansViewModel : ObservableObject, Headend.UI.Contro
         };
         if (tool is not null)
         {
-            var t = tool.Value;
-            SetTool(t);
+            SetTool(tool.Value);
             return;
         }
         // CAD words: COPY, MOVE, ROTATE, SCALE, TRIM, EXTEND, ARRAY, OFFSET, audit…

@@ -19,7 +19,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
 {
     private readonly JobWorkspaceViewModel _ws;
     private string? _pending;
-    private (Guid Id, bool IsDevice)? _placing;
+    private (Guid Id, bool IsDoor)? _placing;
     private bool _placingCloset;
     private string? _underlayKey;
     private const string OwnSheets = "Each on its own sheet";

@@ -451,8 +451,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Templates saved earlier but not loaded into this session's rows are carried over, so
         // someone on an older list doesn't delete them. A row deleted here is in _loadedTemplates,
         // so it is dropped rather than revived.
-        var kept = _services.Standards.ChecklistTemplates ?? [];
-        foreach (var existing in kept)
+        foreach (var existing in _services.Standards.ChecklistTemplates ?? [])
         {
             // A name clash with one this session's Settings typed is skipped rather
             // than failed on.

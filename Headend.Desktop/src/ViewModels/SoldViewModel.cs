@@ -70,7 +70,6 @@ public sealed partial class SoldViewModel : ObservableObject
     [RelayCommand]
     private async Task UpdateFromQ360Async()
     {
-        var j = _ws.Job;
         if (_ws.Dialogs is not { } dialogs) return;
 
         // A job that already holds sold items had an earlier import, so the shorter wording is shown.
@@ -121,7 +120,7 @@ public sealed partial class SoldViewModel : ObservableObject
         // Runs only after the user confirms. Cancelling at any earlier prompt returns before
         // anything on the job or design has been touched.
         _ws.Design.ApplySold(plan, _ws.Services.PartIndex, _ws.Services.CurrentUser);
-        j.Q360ProjectId = export.ProjectNo;
+        _ws.Job.Q360ProjectId = export.ProjectNo;
 
         // The design numbers come from here — they've changed, so anything drawn from them is stale.
         _ws.NotifySoldChanged();

@@ -68,7 +68,7 @@ public sealed partial class TaskBoardViewModel : ObservableObject
         {
             var jobsAll = await services.Jobs.ListAsync();
             var jobs = jobsAll.Where(j => j.Status != JobStatus.Closed).ToDictionary(j => j.Id);
-            var plan = await services.Jobs.ListAllTasksAsync();
+            var board = await services.Jobs.ListAllTasksAsync();
 
             // Today's date from the clock, read once per load.
             var today = DateOnly.FromDateTime(DateTime.Today);
@@ -78,19 +78,19 @@ public sealed partial class TaskBoardViewModel : ObservableObject
             var perJob = new List<BoardJobVm>();
             // Tasks whose job is archived or missing from the job list are dropped here, so they
             // never reach the board or the summary counts.
-            foreach (var jobTasks in plan.Tasks.Where(t => jobs.ContainsKey(t.JobId)).GroupBy(t => t.JobId))
+            foreach (var jobTasks in board.Tasks.Where(t => jobs.ContainsKey(t.JobId)).GroupBy(t => t.JobId))
             {
                 // Numbering below follows SortOrder, so a task's number is its 1-based position
                 // within its own job, not across the board.
                 var tasks = jobTasks.OrderBy(t => t.SortOrder).ToList();
                 // Dry run: what a reflow would flag. Nothing written.
-                var shifts = Schedule.Reflow(tasks, cal, today);
+                var issues = Schedule.Reflow(tasks, cal, today);
                 var job = jobs[jobTasks.Key];
                 for (var i = 0; i < tasks.Count; i++)
                     rows.Add(new BoardTaskVm(job, tasks[i], i + 1,
-                        plan.Places.GetValueOrDefault(tasks[i].LocationId ?? Guid.Empty, ""),
-                        shifts.Where(x => x.TaskId == tasks[i].Id).ToList(), today));
-                perJob.Add(new BoardJobVm(job, tasks, shifts, today));
+                        board.Places.GetValueOrDefault(tasks[i].LocationId ?? Guid.Empty, ""),
+                        issues.Where(x => x.TaskId == tasks[i].Id).ToList(), today));
+                perJob.Add(new BoardJobVm(job, tasks, issues, today));
             }
             _all = rows;
             // Jobs with the most late or overrunning tasks first, then by job number.

@@ -80,7 +80,7 @@ public sealed class TaskRowVm : ObservableObject
             // Ticking to the value already held does nothing, so no done mark or edit is recorded
             // twice.
             if (value == Task.IsDone) return;
-            Task.MarkDone(value, vm.Ws.Services.CurrentUser, value ? vm.Today : (DateOnly?)null);
+            Task.MarkDone(value, vm.Ws.Services.CurrentUser, value ? vm.Today : null);
             vm.Edited();
             // The open editor is rebuilt so it shows the new done state.
             if (ReferenceEquals(vm.Selected, this)) vm.Editor = new TaskEditorVm(vm, Task);
