@@ -70,19 +70,19 @@ public sealed partial class ClosetsViewModel
         finally { SyncingLists = false; }
 
         // Equipment rows: on a reload of the same closet, update them in place.
-        var shape = Design.Equipment(closetId).ToList();
+        var equipment = Design.Equipment(closetId).ToList();
         // On the same closet, rows are kept and synced in place so that edits and selection
         // survive; on a new closet they are rebuilt from scratch.
         if (sameCloset)
         {
-            RowSync.Sync(Equipment, shape, r => r.Device, d => new EquipmentRow(d, this));
-            foreach (var same in Equipment)
-                same.Refresh();
+            RowSync.Sync(Equipment, equipment, r => r.Device, d => new EquipmentRow(d, this));
+            foreach (var row in Equipment)
+                row.Refresh();
         }
         else
         {
             Equipment.Clear();
-            foreach (var d in shape)
+            foreach (var d in equipment)
                 Equipment.Add(new EquipmentRow(d, this));
         }
 

@@ -100,13 +100,13 @@ public sealed partial class ClosetsViewModel
             {
                 // If the device already uses all the connections of this type it needs, free
                 // unlocked ones elsewhere to make room for this one.
-                int capacity = PortNeeds.For(newDevice, Parts).GetValueOrDefault(type, 1);
+                int needed = PortNeeds.For(newDevice, Parts).GetValueOrDefault(type, 1);
                 var existing = Design.AssignmentsOf(newDevice).Where(a => a.PortTypeKey == type).ToList();
                 // Frees just enough unlocked assignments to leave room for this one; for example,
                 // needing 1 with 1 already assigned frees 1. Locked assignments are never freed,
                 // so the count can go over the need.
-                if (existing.Count >= capacity)
-                    foreach (var old in existing.Where(a => !a.Locked).Take(existing.Count - capacity + 1))
+                if (existing.Count >= needed)
+                    foreach (var old in existing.Where(a => !a.Locked).Take(existing.Count - needed + 1))
                         Design.Unassign(old);
                 // The assignment made by hand is passed true, so the same freeing rule protects it
                 // from later reassignment.

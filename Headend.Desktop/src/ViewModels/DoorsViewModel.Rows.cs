@@ -124,11 +124,11 @@ public sealed class DoorRow : RowBase
         {
             // Only items supplied by this job (Headend) count; equipment by others never affects
             // the pick status.
-            var device = Design.DevicesOn(Door).Where(d => d.Responsibility == Responsibility.Us).ToList();
-            int unpicked = device.Count(d => d.PartId is null);
+            var supplied = Design.DevicesOn(Door).Where(d => d.Responsibility == Responsibility.Us).ToList();
+            int unpicked = supplied.Count(d => d.PartId is null);
             // Example: three supplied items, one with a part chosen, gives "2 to pick"; no
             // supplied items gives "".
-            return device.Count == 0 ? "" : unpicked == 0 ? "✓" : $"{unpicked} to pick";
+            return supplied.Count == 0 ? "" : unpicked == 0 ? "✓" : $"{unpicked} to pick";
         }
     }
 

@@ -114,7 +114,7 @@ public sealed partial class JobWorkspaceViewModel : ObservableObject, IAsyncDisp
                 Doors.Selected = Doors.Rows.FirstOrDefault(r => r.Door.Id == p.TargetId);
                 break;
             case Headend.Core.Design.ProblemTarget.Device:
-                if (p.TargetId is Guid did) GoToItem(did);
+                if (p.TargetId is Guid deviceId) GoToItem(deviceId);
                 break;
             case Headend.Core.Design.ProblemTarget.Closet:
                 SelectedTab = TabPower;

@@ -146,12 +146,12 @@ public sealed partial class MainViewModel : ObservableObject
             _askedAbout = ready;
             // With no dialogs attached the user is never asked, but the version still counts as
             // asked about.
-            var make = Dialogs is not null && await Dialogs.ConfirmAsync(
+            var restartNow = Dialogs is not null && await Dialogs.ConfirmAsync(
                 "Update ready",
                 $"Headend {ready} is ready. Restart now to update? Your open job is saved first.\n\n" +
                 "Pick Cancel to keep working; the Restart to update button stays at the top.",
                 "Restart now");
-            if (make) await RestartToUpdateAsync();
+            if (restartNow) await RestartToUpdateAsync();
         }
         while (await timer.WaitForNextTickAsync());
     }
@@ -260,9 +260,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (OpenJob is not null && OpenJob.JobId == jobId)
         {
             CurrentPage = OpenJob;      // back from the task board
-            // The tab numbers are positions in the workspace tab strip, so they must change
-            // whenever tabs are added or reordered.
-            OpenJob.SelectedTab = 11;   // Tasks
+            OpenJob.SelectedTab = JobWorkspaceViewModel.TabTasks;
             // The filter is reset so the selected task is sure to be among the rows before
             // Selected is set; if no row matches, Selected becomes null.
             OpenJob.Tasks.Filter = "All";
@@ -292,7 +290,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (OpenJob is not null && OpenJob.JobId == jobId)
         {
             CurrentPage = OpenJob;
-            OpenJob.SelectedTab = 12;   // Field changes
+            OpenJob.SelectedTab = JobWorkspaceViewModel.TabFieldChanges;
             OpenJob.FieldChanges.Filter = "All";
             OpenJob.FieldChanges.Refresh();
             OpenJob.FieldChanges.Selected = OpenJob.FieldChanges.Rows
@@ -305,7 +303,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         if (OpenJob is null) return;
         CurrentPage = OpenJob;
-        OpenJob.SelectedTab = 10;   // Submittals
+        OpenJob.SelectedTab = JobWorkspaceViewModel.TabSubmittals;
     }
 
     private async Task OpenJobAsync(Job job)

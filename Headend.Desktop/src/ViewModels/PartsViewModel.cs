@@ -149,15 +149,13 @@ public sealed partial class PartsViewModel(AppServices services) : ObservableObj
         // change; the Id survives that, the row reference might not.
         Guid? keep = Selected?.Part.Id;
 
-        IEnumerable<PartRow> rows = _all.Where(r =>
+        var filtered = _all.Where(r =>
             (ShowInactive || r.Part.Lifecycle != PartLifecycle.Inactive) &&
             (!OnlyMissingDataSheet || !r.Part.HasDataSheet) &&
             (!OnlyMissingEngineering || !r.Part.Engineering.Verified) &&
             (Category == AllCategories || r.Category == Category) &&
             (Manufacturer == AllManufacturers || r.Manufacturer == Manufacturer) &&
-            words.All(r.SearchText.Contains));
-
-        var filtered = rows.ToList();
+            words.All(r.SearchText.Contains)).ToList();
         Rows = new ObservableCollection<PartRow>(filtered);
 
         // Filtering the grid's items doesn't cascade to its selection, so keep the

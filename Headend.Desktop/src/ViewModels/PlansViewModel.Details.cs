@@ -188,7 +188,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
         var to = _ws.Design.Plans.FirstOrDefault(p => p.IsDetailSheet && p.Name == MoveTarget && p != from);
         // Size comes from the detail's current bounds, so edits on this job that grew it are taken
         // into account.
-        var where = to == null ? (Pt?)null : DetailOps.FreeSpot(to, x1 - x0, y1 - y0, w, h);
+        var where = to == null ? null : DetailOps.FreeSpot(to, x1 - x0, y1 - y0, w, h);
         // Set before the move; the final status overwrites it, so this message is replaced when
         // the move completes.
         if (to != null && where == null) StatusText = "It doesn't fit on " + to.Name + ", so it went on a new sheet.";

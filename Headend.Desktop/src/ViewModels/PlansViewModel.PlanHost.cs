@@ -150,8 +150,7 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
                 // Render off the UI thread; large plans take a few seconds at 150 dpi.
                 // Clamped: a wide print at fine resolution is tens of megapixels, which
                 // exhausted memory exactly when you were trying to work.
-                var rendered = await Task.Run(() => PdfRasterizer.RenderPage(path, page, 150, 7000));
-                (image, w, h, dpi) = rendered;
+                (image, w, h, dpi) = await Task.Run(() => PdfRasterizer.RenderPage(path, page, 150, 7000));
             }
             else
             {

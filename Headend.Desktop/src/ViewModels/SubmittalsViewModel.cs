@@ -369,22 +369,22 @@ public sealed partial class SubmittalsViewModel : ObservableObject
         if (from.Item < 0)
         {
             if (onto.Group == from.Group) return;
-            PreviewGroup moving = _groups[from.Group];
+            PreviewGroup movingGroup = _groups[from.Group];
             // RemoveAt then Insert at the target's old index means it takes that place. Dragging
             // down lands the group after the target, and dragging up lands it before.
             _groups.RemoveAt(from.Group);
-            _groups.Insert(onto.Group, moving);
+            _groups.Insert(onto.Group, movingGroup);
             RenderOutline(selGroup: onto.Group);
             return;
         }
         if (onto.Group != from.Group)
             return;
         List<SubmittalRowVm> items = _groups[from.Group].Items;
-        SubmittalRowVm moving2 = items[from.Item];
+        SubmittalRowVm movingRow = items[from.Item];
         items.RemoveAt(from.Item);
         // Dropping onto a heading (Item -1) puts the item first in its group.
         int to = System.Math.Max(0, onto.Item);
-        items.Insert(to, moving2);
+        items.Insert(to, movingRow);
         RenderOutline(selGroup: from.Group, selItem: to);
     }
 
@@ -487,9 +487,9 @@ public sealed partial class SubmittalsViewModel : ObservableObject
 
         for (int i = 0; i < items.Count; i++)
         {
-            var part = items[i];
+            var item = items[i];
             // The product-drawing details that name this product, in name order.
-            List<Headend.Core.Plans.DetailTemplate> chosen = ours.Where(t => t.PartIds.Contains(part.Line.PartId)).OrderBy(t => t.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+            List<Headend.Core.Plans.DetailTemplate> chosen = ours.Where(t => t.PartIds.Contains(item.Line.PartId)).OrderBy(t => t.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
             if (chosen.Count == 0)
                 continue;
             var inlined = new List<Headend.Core.Plans.DetailTemplate>();
@@ -515,7 +515,7 @@ public sealed partial class SubmittalsViewModel : ObservableObject
             _tempFiles.Add(product);
             // The rendered sheets follow the item's own files. The record is replaced with with,
             // because items are records.
-            items[i] = part with { FilePaths = part.FilePaths.Concat([product]).ToArray() };
+            items[i] = item with { FilePaths = item.FilePaths.Concat([product]).ToArray() };
         }
     }
 

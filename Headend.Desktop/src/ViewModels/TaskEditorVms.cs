@@ -26,7 +26,7 @@ public sealed partial class TaskEditorVm : ObservableObject
         var locations = new List<LocationOption> { LocationOption.None };
         locations.AddRange(owner.Ws.Design.Locations
             // Tasks are scheduled by building, floor, area and closet — the rooms
-            // they're in are the detail underneath, in the room-by-room list (#109).
+            // they're in are the detail underneath, in the room-by-room list.
             .Where(l => l.Kind is LocationKind.Building or LocationKind.Floor or LocationKind.Area || l.IsCloset)
             .OrderBy(l => owner.Ws.Design.PathOf(l.Id))
             .Select(l => new LocationOption(l.Id, owner.Ws.Design.PathOf(l.Id))));
@@ -36,7 +36,7 @@ public sealed partial class TaskEditorVm : ObservableObject
             .Select(f => new LinkedChangeVm(owner.Ws, f)).ToList();
     }
 
-    /// <summary>Field changes linked to this task (#167) — normally just one.</summary>
+    /// <summary>Field changes linked to this task — normally just one.</summary>
     public List<LinkedChangeVm> FieldChangeLinks { get; }
 
     public bool HasFieldChanges => FieldChangeLinks.Count > 0;
@@ -51,7 +51,7 @@ public sealed partial class TaskEditorVm : ObservableObject
         var isDoor = item is { } id && ws.Design.Doors.Any(d => d.Id == id);
         // Switches to the field changes tab before adding, so the new change opens where it can be
         // edited.
-        ws.SelectedTab = 12;                                // Field changes
+        ws.SelectedTab = JobWorkspaceViewModel.TabFieldChanges;
         ws.FieldChanges.AddFor(fc =>
         {
             fc.TaskId = Task.Id;
@@ -59,7 +59,7 @@ public sealed partial class TaskEditorVm : ObservableObject
             fc.DeviceId = isDoor ? null : item;
             fc.LocationId = Task.LocationId;
             // The affected items start empty — you tick the ones you want, so a
-            // change to one door doesn't come with all the rest (#167).
+            // change to one door doesn't come with all the rest.
         });
     }
 
@@ -83,7 +83,7 @@ public sealed partial class TaskEditorVm : ObservableObject
     }
 
     /// <summary>Headend's live answer on a task that names its door (or a layout item)
-    /// — whose it is, its host, strike — from what the site and tasks hold today (#122).
+    /// — whose it is, its host, strike — from what the site and tasks hold today.
     /// Empty when the task names no subject.</summary>
     public string Live => TasksViewModel.LiveOf(Task, _owner.Ws, _owner.Tasks);
     public bool HasLive => Live.Length > 0;
@@ -130,7 +130,7 @@ public sealed partial class TaskEditorVm : ObservableObject
             Task.Milestone = value;
             // Turning milestone on keeps the stored duration as it is.
             if (value) return;
-            // Coming off milestone, the marker gets its one-day floor back (#135).
+            // Coming off milestone, the marker gets its one-day floor back.
             if (Task.Duration < 1) Task.Duration = 1;
         }, nameof(Milestone));
     }
@@ -161,17 +161,17 @@ public sealed partial class TaskEditorVm : ObservableObject
                 // A task's dates are owned by the logic once it has a predecessor —
                 // set them here and the first recompute puts them back (the scheduler
                 // earns the date, it's not entered). So moving a dependent line is
-                // "a date you're setting by hand" (#110): mark it fixed. A task with
-                // nothing to follow keeps its dates as typed (#135).
+                // "a date you're setting by hand": mark it fixed. A task with
+                // nothing to follow keeps its dates as typed.
                 if (Task.DependsOn.Count > 0) Task.FixedDates = true;
                 // The duration is read before the start is written so the finish can keep the same
                 // number of working days from the new start.
-                var d0 = Task.Duration;
+                var oldDuration = Task.Duration;
                 Task.Start = d;
                 // A milestone's finish is left alone here; only a fixed work task has its finish
                 // recomputed from the new start and the old length.
                 if (Task.FixedDates && !Task.Milestone)
-                    Task.Finish = _owner.Calendar.FinishOf(d, d0);   // hold its length
+                    Task.Finish = _owner.Calendar.FinishOf(d, oldDuration);   // hold its length
             }, nameof(StartDate));
         }
     }
@@ -237,7 +237,7 @@ public sealed partial class TaskEditorVm : ObservableObject
                 // note instead of the list, so "3, x, 99" keeps 3 and reports x and 99.
                 if (!int.TryParse(raw, out var n) || !byNumber.TryGetValue(n, out var id)) { skipped.Add(raw); continue; }
 
-                // Putting a loop back in isn't what anyone meant by typing a number (#96)
+                // Putting a loop back in isn't what anyone meant by typing a number
                 var target = _owner.Tasks.First(t => t.Id == id);
                 // Each candidate is checked against the saved task list, so two numbers that only
                 // loop with each other are each tested alone.
@@ -253,14 +253,14 @@ public sealed partial class TaskEditorVm : ObservableObject
     }
 
     /// <summary>What the scheduler just refused — typing a number that isn't a task,
-    /// or one that would loop (#96). Cleared on the next good edit.</summary>
+    /// or one that would loop. Cleared on the next good edit.</summary>
     [ObservableProperty] public partial string DependsNote { get; set; } = "";
 
     /// <summary>"Survey (ends 5/4)" — what the predecessors column reads as.</summary>
     public string DependsList => string.Join("\n", Task.DependsOn.Select(id => _owner.Tasks.FirstOrDefault(t => t.Id == id))
         .OfType<JobTask>().Select(t => $"{_owner.NumberOf.GetValueOrDefault(t.Id)}. {t.Title} ({(t.Milestone ? "" : "ends ")}{t.Finish:M/d})"));
 
-    /// <summary>What the inspector's Constraints tab reads (#077) — none means no tab.</summary>
+    /// <summary>What the inspector's Constraints tab reads — none means no tab.</summary>
     public string Warning => string.Join("\n", _owner.Issues.Where(i => i.TaskId == Task.Id).Select(i => i.Message));
     public bool HasWarning => Warning.Length > 0;
 
@@ -328,7 +328,7 @@ public sealed partial class TaskEditorVm : ObservableObject
         ChecklistEdited();
     }
 
-    /// <summary>Adds a saved field checklist (#194) — its wording, not one tied to
+    /// <summary>Adds a saved field checklist — its wording, not one tied to
     /// this task. Lines already on the checklist are skipped, so picking twice does
     /// nothing. The picker calls this "Use template…" since that's the noun people use.</summary>
     [RelayCommand]
@@ -363,13 +363,13 @@ public sealed partial class TaskEditorVm : ObservableObject
         ChecklistEdited();
     }
 
-    /// <summary>Whether this session may save a template for everyone (#194): an admin
+    /// <summary>Whether this session may save a template for everyone: an admin
     /// role on the server, or locally where there's no server at all.</summary>
     public bool CanSaveTemplate =>
         !_owner.Ws.Services.IsServerMode || _owner.Ws.Services.IsAdmin;
 
     /// <summary>Saves this task's checklist as a named template, so anyone can pull
-    /// the same field checklist onto any task (#194). Loads the latest saved standards
+    /// the same field checklist onto any task. Loads the latest saved standards
     /// and saves a copy of them with the template added, so templates someone else
     /// saved in between are kept.</summary>
     [RelayCommand]

@@ -214,16 +214,16 @@ public sealed partial class FieldPlannerVm : ObservableObject
             await dlg.ShowMessageAsync("Nothing to plan", "Tick at least one closet and one step.");
             return;
         }
-        var job = _owner.Ws.Design;
+        var design = _owner.Ws.Design;
         var old = _owner.Tasks.Where(t => t.GeneratedKey.StartsWith(FieldPlan.KeyPrefix, StringComparison.Ordinal)).ToList();
         if (old.Count > 0 && !await dlg.ConfirmAsync("Plan field work",
                 $"This replaces the {old.Count} field tasks planned before.", "Replace", danger: true)) return;
-        foreach (var t in old) job.RemoveTask(t);
+        foreach (var t in old) design.RemoveTask(t);
         var order = _owner.Tasks.Select(t => t.SortOrder).DefaultIfEmpty(0).Max();
-        var built = FieldPlan.Build(job, new FieldPlanOptions(stops, steps, Order, (int)(DoorsPerTask ?? 0),
+        var built = FieldPlan.Build(design, new FieldPlanOptions(stops, steps, Order, (int)(DoorsPerTask ?? 0),
             DateOnly.FromDateTime(Start.Value), Crew), _owner.Ws.Services.CurrentUser, order);
         _owner.Tasks.AddRange(built);
-        FieldPlan.Link(job, _owner.Tasks, built);
+        FieldPlan.Link(design, _owner.Tasks, built);
         _owner.FieldPlanner = null;
         _owner.Filter = "Field work";
         _owner.Refresh();
