@@ -404,8 +404,8 @@ public static class AutoDesigner
                 r.Messages.Add($"{box.Tag} needs a backplate, but part {use.BackplatePart} isn't in the Parts Library.");
                 continue;
             }
-            var shelf = job.AddEquipment(TypeFor(part), part.Id, closetId, NextTag(job, closetId, "BP"));
-            shelf.EnclosureId = box.Id;
+            var backplate = job.AddEquipment(TypeFor(part), part.Id, closetId, NextTag(job, closetId, "BP"));
+            backplate.EnclosureId = box.Id;
             r.EquipmentAdded++;
             r.Messages.Add($"Added a backplate ({part.PartNumber}) to {box.Tag}: "
                            + $"{use.Used} positions used, {use.BackplateAfter} fit without one.");

@@ -180,11 +180,10 @@ public static class DesignCheck
             }
 
             // Batteries: how many the enclosures hold, and the largest size they take.
-            var enclos = encs;
             var batts = here.Where(e => e.TypeKey == ComponentTypes.Battery.Key).ToList();
-            if (enclos.Count > 0 && batts.Count > 0)
+            if (encs.Count > 0 && batts.Count > 0)
             {
-                var slots = enclos.Sum(e => parts.Get(e.PartId)?.Engineering.BatterySlots ?? 0);
+                var slots = encs.Sum(e => parts.Get(e.PartId)?.Engineering.BatterySlots ?? 0);
                 // A battery with quantity zero or less still counts as one. For example,
                 // quantities 0, 2 and 3 count as 1 + 2 + 3 = 6 batteries against the slots.
                 var nBatts = batts.Sum(b => Math.Max(1, b.Quantity));
@@ -195,10 +194,10 @@ public static class DesignCheck
                 // Max over an empty sequence of nullable values returns null rather than throwing.
                 // So when no enclosure has a positive MaxBatteryAh, cap stays unset and the size
                 // check is skipped.
-                var maxAh = enclos.Select(e => parts.Get(e.PartId)?.Engineering.MaxBatteryAh).Where(v => v is > 0).Max();
-                var isAh = batts.Max(b => parts.Get(b.PartId)?.Engineering.BatteryAh ?? 0);
-                if (maxAh is { } cap && isAh > cap)
-                    list.Add(new(Severity.Warning, "Battery", $"{closet.Label}: {isAh:0.#} Ah batteries don't fit (enclosure takes up to {cap:0.#} Ah).", closet.Id, ProblemTarget.Closet));
+                var maxAh = encs.Select(e => parts.Get(e.PartId)?.Engineering.MaxBatteryAh).Where(v => v is > 0).Max();
+                var largestBatteryAh = batts.Max(b => parts.Get(b.PartId)?.Engineering.BatteryAh ?? 0);
+                if (maxAh is { } cap && largestBatteryAh > cap)
+                    list.Add(new(Severity.Warning, "Battery", $"{closet.Label}: {largestBatteryAh:0.#} Ah batteries don't fit (enclosure takes up to {cap:0.#} Ah).", closet.Id, ProblemTarget.Closet));
             }
         }
     }

@@ -192,9 +192,7 @@ public static class EnclosureFill
     {
         var all = items.ToList();
         var placed = all.Where(d => !CanMountUnder(d, parts)).ToList();
-        // Despite the name, this starts as the space of every item that is not a sub-module;
-        // sub-modules without a host are added to it below.
-        var floating = placed.Sum(d => SpacesOf(d, parts));
+        var spaces = placed.Sum(d => SpacesOf(d, parts));
         // Only items that take space can be hosts, as in For, where a zero-space board goes to
         // Loose and never gets a spot.
         var hosts = placed.Where(h => SpacesOf(h, parts) > 0).ToList();
@@ -205,9 +203,9 @@ public static class EnclosureFill
             // one-per-spot rule in For: two sub-modules and one host count as one host space plus
             // one extra.
             if (host is not null) hosts.Remove(host);   // shares its host's space
-            else floating += parts.Get(m.PartId)?.Engineering.BoardSpaces is not null ? SpacesOf(m, parts) : 1;
+            else spaces += parts.Get(m.PartId)?.Engineering.BoardSpaces is not null ? SpacesOf(m, parts) : 1;
         }
-        return floating;
+        return spaces;
     }
 
     /// <summary>

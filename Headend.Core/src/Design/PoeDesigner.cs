@@ -128,11 +128,11 @@ public static class PoeDesigner
             job.Unassign(a);
 
         // The budget drawn by what stays.
-        var sw = switches.Select(s => new Sw(s, PortCount(s, parts), Budget(s, parts))).ToList();
+        var loads = switches.Select(s => new SwitchLoading(s, PortCount(s, parts), Budget(s, parts))).ToList();
         var byDevice = devices.ToDictionary(d => d.Id);
         foreach (var a in job.Assignments.Where(a => a.PortTypeKey == PortTypes.Poe.Key && a.Locked))
         {
-            var s = sw.FirstOrDefault(s => s.Device.Id == a.BoardId);
+            var s = loads.FirstOrDefault(s => s.Device.Id == a.BoardId);
             // Locks that point at a board outside this closet's switches are skipped and use no
             // port or budget here.
             if (s is null) continue;
@@ -153,13 +153,13 @@ public static class PoeDesigner
             // 2 ports, 1 already held, adds 15 W here.
             double watts = Watts(d, parts).Watts * need / PortsFor(d, parts);
 
-            var s = sw.FirstOrDefault(s => s.Fits(need, watts));
+            var s = loads.FirstOrDefault(s => s.Fits(need, watts));
             if (s is null && addSwitches && settings.SwitchPartId is { } swPart)
             {
                 var added = job.AddEquipment(ComponentTypes.Switch.Key, swPart, closetId, AutoDesigner.NextTag(job, closetId, "SW"));
                 result.SwitchesAdded++;
-                var fresh = new Sw(added, PortCount(added, parts), Budget(added, parts));
-                sw.Add(fresh);
+                var fresh = new SwitchLoading(added, PortCount(added, parts), Budget(added, parts));
+                loads.Add(fresh);
                 // A switch part with no PoE port count can never fit a device, so adding more
                 // would repeat forever; the loop stops and the rest of the devices are not placed.
                 if (fresh.Ports == 0)
@@ -186,7 +186,7 @@ public static class PoeDesigner
                             + (result.SwitchesAdded > 0 ? $", {result.SwitchesAdded} switch(es) added." : ".")
                             + (report.Switches.Count > 0 ? " " + string.Join("; ", report.Switches.Select(s => s.Device.Tag + ": " + s.Text)) + "." : ""));
         // The closet hint only appears when there was no switch at all, including none added.
-        if (result.Unplaced.Count > 0 && sw.Count == 0)
+        if (result.Unplaced.Count > 0 && loads.Count == 0)
             result.Messages.Add(settings.SwitchPartId is not null
                 ? "No PoE switch in this closet: run Auto-design to add the chosen switch."
                 : "No PoE switch in this closet: add one, or pick a switch part in Design Settings so auto-design adds them.");
@@ -226,7 +226,7 @@ public static class PoeDesigner
     }
 
     /// <summary>A switch's PoE ports and power budget as it is being loaded.</summary>
-    private sealed class Sw(Device device, int ports, double? budget)
+    private sealed class SwitchLoading(Device device, int ports, double? budget)
     {
         public Device Device { get; } = device;
         public int Ports { get; } = ports;

@@ -39,9 +39,8 @@ public static class PortNeeds
         {
             // Used only when the chosen part lists no used ports; if neither the part nor the
             // template has any, the result is an empty dictionary.
-            List<PortSpec> fromTemplate = StarterTemplates.ForItemType(device.TypeKey)?.Build()
+            uses = StarterTemplates.ForItemType(device.TypeKey)?.Build()
                 .Ports.Where(p => p.Direction == PortDirection.Uses).ToList() ?? [];
-            uses = fromTemplate;
         }
 
         // A wiring box holds one termination per unit installed, so what it brings is

@@ -197,7 +197,7 @@ public static class DrawingSet
                 LineShape l => $"L{R(l.X1)},{R(l.Y1)},{R(l.X2)},{R(l.Y2)}",
                 RectShape r => $"R{R(r.X)},{R(r.Y)},{R(r.W)},{R(r.H)}",
                 TextShape t => $"T{R(t.X)},{R(t.Y)},{t.Text}" + (t.Rotation != 0 ? "@" + R(t.Rotation) : ""),
-                ImageShape y => $"I{R(y.X)},{R(y.Y)},{R(y.W)},{R(y.H)},{Path.GetFileName(y.Path)},{R(y.Opacity)}",
+                ImageShape img => $"I{R(img.X)},{R(img.Y)},{R(img.W)},{R(img.H)},{Path.GetFileName(img.Path)},{R(img.Opacity)}",
                 CircleShape c => $"C{R(c.X)},{R(c.Y)},{R(c.R)}",
                 PolylineShape p => "P" + string.Join(";", p.Points.Select(pt => R(pt.X) + "," + R(pt.Y))),
                 _ => "",

@@ -47,7 +47,7 @@ public sealed class SheetContext
     public CompanyStandards Standards { get; }
 
     /// <summary>
-    /// The fiber cable catalog in effect for this job (README.md §5.7): the job's own
+    /// The fiber cable catalog in effect for this job: the job's own
     /// <see cref="Settings.CableTypes"/> when it has them, else the shared <see cref="Standards"/>'s.
     /// </summary>
     public IReadOnlyList<CableType> CableTypes =>
@@ -106,6 +106,6 @@ public sealed class SheetContext
         return part is null ? "TBD" : $"{part.Manufacturer} {part.PartNumber}".Trim();
     }
 
-    /// <summary>The cable label annotation for a run letter (design_planning.md §5.3).</summary>
+    /// <summary>The cable label annotation for a run letter.</summary>
     public string CableLabel(string letter) => $"({letter})";
 }

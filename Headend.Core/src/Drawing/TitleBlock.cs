@@ -127,7 +127,7 @@ public static class TitleBlock
         TwoFields("JOB NUMBER", info.JobNumber, "DATE", info.Date);
         TwoFields("DRAWN BY", info.DrawnBy, "SCALE", info.Scale);
         y -= 0.2;
-        s.Text(left + 1.5, y, info.Status, 0.12, "E-SEC-TTLB", HAlign.Center, VAlign.Bottom, bold: true);
+        s.Text(left + Width / 2, y, info.Status, 0.12, "E-SEC-TTLB", HAlign.Center, VAlign.Bottom, bold: true);
         y -= 0.1;
         s.Line(left, y, right, y, "E-SEC-BORD", 0.01);
 
@@ -138,16 +138,16 @@ public static class TitleBlock
         s.Text(left + Width / 2, bottom + 0.2, s.Number, 0.3, "E-SEC-TTLB", HAlign.Center, VAlign.Bottom, bold: true);
 
         // --- legal disclaimer, bottom-up, clipped to stay above the number panel ---
-        var dy = numberY + 0.08;
+        var disclaimerY = numberY + 0.08;
         // Lines are reversed and stacked upward from the number panel, so when space runs out it
         // is the first lines of the disclaimer that are dropped.
         foreach (var line in Wrap(std.Disclaimer, w, 0.06).Reverse())
         {
-            s.Text(x, dy, line, 0.06, "E-SEC-TTLB", HAlign.Left, VAlign.Bottom);
-            dy += 0.09;
+            s.Text(x, disclaimerY, line, 0.06, "E-SEC-TTLB", HAlign.Left, VAlign.Bottom);
+            disclaimerY += 0.09;
             // Stops once the next line would come within 0.1 in of the last project rule, which
             // may drop part of the disclaimer.
-            if (dy > y - 0.1) break;
+            if (disclaimerY > y - 0.1) break;
         }
 
         // ---- local helpers ----

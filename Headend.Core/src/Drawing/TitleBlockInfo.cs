@@ -1,6 +1,6 @@
 namespace Headend.Core.Drawing;
 
-/// <summary>Everything the title block renders, per design_planning.md §5.4.</summary>
+/// <summary>Everything the title block renders.</summary>
 public sealed record TitleBlockInfo
 {
     /// <summary>Company-wide standards — also where <see cref="CompanyStandards.LogoPath"/> lives.</summary>

@@ -197,11 +197,11 @@ public sealed partial class JobDesign
     // --------------------------- Equipment ---------------------------
 
     /// <summary>A new piece of head-end equipment in a closet, last in the sort order.</summary>
-    public Device AddEquipment(string typeKey, Guid? partId = null, Guid? location = null, string tag = "")
+    public Device AddEquipment(string typeKey, Guid? partId = null, Guid? closetId = null, string tag = "")
     {
         var d = new Device
         {
-            JobId = Job.Id, TypeKey = typeKey, PartId = partId, ClosetId = location, Tag = tag,
+            JobId = Job.Id, TypeKey = typeKey, PartId = partId, ClosetId = closetId, Tag = tag,
             SortOrder = NextSort(Devices, x => x.SortOrder),
         };
         Devices.Add(d);

@@ -27,7 +27,7 @@ public static class StarterTemplates
         // The label is only used in names of types that share one template, so each still shows
         // its own type.
         var label = ComponentTypes.Get(typeKey).Label;
-        static PortSpec Ry(PortType t, int n = 1) =>
+        static PortSpec Uses(PortType t, int n = 1) =>
             new() { TypeKey = t.Key, Direction = PortDirection.Uses, Count = n };
 
         // Each call builds a new list and engineering object, so a template can be built again
@@ -43,24 +43,24 @@ public static class StarterTemplates
         // Keys not listed here and not custom types return null, leaving the editor blank.
         return typeKey switch
         {
-            "reader" => new Template("Card reader (uses 1 reader port)", () => Dev(Ry(PortTypes.Reader))),
-            "keypad" => new Template("Keypad (uses 1 reader port)", () => Dev(Ry(PortTypes.Reader))),
-            "dc" => new Template("Door contact (uses 1 input)", () => Dev(Ry(PortTypes.Input))),
+            "reader" => new Template("Card reader (uses 1 reader port)", () => Dev(Uses(PortTypes.Reader))),
+            "keypad" => new Template("Keypad (uses 1 reader port)", () => Dev(Uses(PortTypes.Reader))),
+            "dc" => new Template("Door contact (uses 1 input)", () => Dev(Uses(PortTypes.Input))),
             "motion" or "rex" or "ada" or "mushroom" or "panic" or "glassbreak" =>
-                new Template($"{label} (uses 1 input)", () => Dev(Ry(PortTypes.Input))),
-            "lock" => new Template("Lock / strike (uses 1 relay output)", () => Dev(Ry(PortTypes.Output))),
-            "exit" => new Template("Exit device (uses 1 relay output)", () => Dev(Ry(PortTypes.Output))),
-            "operator" => new Template("Auto door operator (uses 1 relay output)", () => Dev(Ry(PortTypes.Output))),
-            "sounder" => new Template("Local sounder (uses 1 relay output)", () => Dev(Ry(PortTypes.Output))),
-            "camera" or "intercom-station" => new Template($"{label} (uses 1 PoE port)", () => Dev(Ry(PortTypes.Poe))),
-            "intercom" => new Template("Door intercom (uses 1 PoE port)", () => Dev(Ry(PortTypes.Poe))),
+                new Template($"{label} (uses 1 input)", () => Dev(Uses(PortTypes.Input))),
+            "lock" => new Template("Lock / strike (uses 1 relay output)", () => Dev(Uses(PortTypes.Output))),
+            "exit" => new Template("Exit device (uses 1 relay output)", () => Dev(Uses(PortTypes.Output))),
+            "operator" => new Template("Auto door operator (uses 1 relay output)", () => Dev(Uses(PortTypes.Output))),
+            "sounder" => new Template("Local sounder (uses 1 relay output)", () => Dev(Uses(PortTypes.Output))),
+            "camera" or "intercom-station" => new Template($"{label} (uses 1 PoE port)", () => Dev(Uses(PortTypes.Poe))),
+            "intercom" => new Template("Door intercom (uses 1 PoE port)", () => Dev(Uses(PortTypes.Poe))),
 
             // Anything without its own starter falls back to what the type simply is.
             _ when ComponentTypes.Custom(typeKey)?.Wiring is { } wiring => wiring switch
             {
-                CustomWiring.Input => new Template($"{label} (uses 1 input)", () => Dev(Ry(PortTypes.Input))),
-                CustomWiring.Output => new Template($"{label} (uses 1 relay output)", () => Dev(Ry(PortTypes.Output))),
-                CustomWiring.ReaderPort => new Template($"{label} (uses 1 reader port)", () => Dev(Ry(PortTypes.Reader))),
+                CustomWiring.Input => new Template($"{label} (uses 1 input)", () => Dev(Uses(PortTypes.Input))),
+                CustomWiring.Output => new Template($"{label} (uses 1 relay output)", () => Dev(Uses(PortTypes.Output))),
+                CustomWiring.ReaderPort => new Template($"{label} (uses 1 reader port)", () => Dev(Uses(PortTypes.Reader))),
                 _ => null,
             },
             _ => null,
@@ -68,7 +68,7 @@ public static class StarterTemplates
     }
 
     /// <summary>
-    /// Ports a board offers to others, as opposed to Ry in ForItemType, which marks a port a field
+    /// Ports a board offers to others, as opposed to Uses in ForItemType, which marks a port a field
     /// device takes up.
     /// </summary>
     static PortSpec Has(PortType t, int n, string note = "") =>

@@ -146,7 +146,7 @@ public static class DetailPlanner
             // A zero or negative template size would divide by zero or flip the sign, so it is
             // placed at full scale instead.
             var scale = t.Width <= 0 || t.Height <= 0 ? 1.0
-                : Math.Min(1.0, Math.Min((areaW - 0.5) / t.Width, (areaH - 0.5 - 0.35) / t.Height));
+                : Math.Min(1.0, Math.Min((areaW - 0.5) / t.Width, (areaH - 0.5 - DetailOps.TitleRoom) / t.Height));
             var w = t.Width * scale;
             var h = t.Height * scale;
             var sheet = req.Sheet;

@@ -39,10 +39,10 @@ public static class Dimensions
         var origin = p0 + (across * offset);
         var endB = p0 + (along * measured) + (across * offset);
         // Clamped so a zero or negative text height still gives finite, non-collapsing geometry.
-        var text = System.Math.Max(1e-6, e.TextHeight);
-        var gap = text * 0.5;
-        var beyond = text * 0.6;
-        var half = text * 0.5;
+        var textHeight = System.Math.Max(1e-6, e.TextHeight);
+        var gap = textHeight * 0.5;
+        var beyond = textHeight * 0.6;
+        var half = textHeight * 0.5;
 
         var lines = new List<(Pt, Pt)>();
         void Extension(Pt from, Pt to)
@@ -79,7 +79,7 @@ public static class Dimensions
         var lift = new Pt(-System.Math.Sin(radians), System.Math.Cos(radians));
         var mid = (origin + endB) * 0.5;
 
-        return new Layout(lines, mid + (lift * (text * 0.35)), angle,
+        return new Layout(lines, mid + (lift * (textHeight * 0.35)), angle,
             e.Text.Trim().Length > 0 ? e.Text : format(System.Math.Abs(measured)),
             System.Math.Abs(measured));
     }
@@ -103,19 +103,17 @@ public static class Dimensions
         var maxX = System.Math.Max(p0.X, p1.X);
         var minY = System.Math.Min(p0.Y, p1.Y);
         var maxY = System.Math.Max(p0.Y, p1.Y);
-        // Despite the names, dx is the vertical distance above or below the box and dy the
-        // horizontal distance beside it.
-        var dx = through.Y > maxY ? through.Y - maxY : through.Y < minY ? minY - through.Y : 0;
-        var dy = through.X > maxX ? through.X - maxX : through.X < minX ? minX - through.X : 0;
+        var outsideY = through.Y > maxY ? through.Y - maxY : through.Y < minY ? minY - through.Y : 0;
+        var outsideX = through.X > maxX ? through.X - maxX : through.X < minX ? minX - through.X : 0;
 
-        if (dx == 0 && dy == 0)
+        if (outsideY == 0 && outsideX == 0)
         {
             // Point inside the box: a 10 by 4 span measures horizontally, 4 by 10 vertically.
             return System.Math.Abs(p1.X - p0.X) >= System.Math.Abs(p1.Y - p0.Y)
                 ? DimKind.Horizontal : DimKind.Vertical;
         }
 
-        // dx is the offset above or below the box, dy the offset beside it.
-        return dx >= dy ? DimKind.Horizontal : DimKind.Vertical;
+        // outsideY is the offset above or below the box, outsideX the offset beside it.
+        return outsideY >= outsideX ? DimKind.Horizontal : DimKind.Vertical;
     }
 }

@@ -4,7 +4,7 @@ namespace Headend.Core.Scheduling;
 
 /// <summary>
 /// A saved, named checklist whose Items seed a task's checklist when attached. Copying on attach keeps
-/// the template and the task's list independent (Approved decision, design.md §6.41a).
+/// the template and the task's list independent.
 /// </summary>
 public sealed class ChecklistTemplate
 {

@@ -34,7 +34,7 @@ namespace Headend.Core.Scheduling;
             var numberOf = all.OrderBy(t => t.SortOrder).Select((t, i) => (t.Id, Number: i + 1)).ToDictionary(x => x.Id, x => x.Number);
             // Tasks are numbered from the whole list, not from this pick, so a task keeps the same
             // number here and in the CSV.
-            var numbered = Pick(all, today, weeks);
+            var picked = Pick(all, today, weeks);
             var monday = WeekOf(today);
 
             // What actually prints, in order, with section headings.
@@ -42,7 +42,7 @@ namespace Headend.Core.Scheduling;
 
             // Late work has to be visible, not quietly missing. Otherwise the yard gets a clean-looking sheet
             // and shows up on the wrong site.
-            var late = numbered.Where(t => t.Finish is {} f && f < today).ToList();
+            var late = picked.Where(t => t.Finish is {} f && f < today).ToList();
             // A LATE task is listed only here, because each week below removes it with Except.
             if (late.Count > 0)
             {
@@ -57,7 +57,7 @@ namespace Headend.Core.Scheduling;
             for (var w = 0; w < weeks; w++)
             {
                 var ws = monday.AddDays(7 * w);
-                var wk = numbered.Except(late)
+                var wk = picked.Except(late)
                                  .Where(t => t.Start is {} s && s <= ws.AddDays(6)
                                            && t.Finish is {} f && f >= ws && (w == 0 || t.Start >= ws))
                                  .ToList();

@@ -50,7 +50,7 @@ public static class StarterTasks
         // first added task gets 1.
         int order = existing.Select(t => t.SortOrder).DefaultIfEmpty(0).Max();
 
-        JobTask M(string key, string phase, string title, string? trade, int days,
+        JobTask GetOrAdd(string key, string phase, string title, string? trade, int days,
             System.Collections.Generic.IEnumerable<JobTask> after,
             System.Collections.Generic.IEnumerable<string>? checklist = null,
             System.Guid? location = null, bool milestone = false, System.DateOnly? startOn = null)
@@ -108,17 +108,17 @@ public static class StarterTasks
         var closets = job.Closets.ToList();
 
         // ── Preconstruction ──────────────────────────────────────────────────
-        var kickoff = M("kickoff", PhasePrecon, "Kickoff / coordination meeting with GC", "Us", 1, System.Array.Empty<JobTask>(),
+        var kickoff = GetOrAdd("kickoff", PhasePrecon, "Kickoff / coordination meeting with GC", "Us", 1, System.Array.Empty<JobTask>(),
             new[] { "Get GC schedule and area turnover dates", "Confirm who supplies and installs door hardware",
                     "Confirm power at each closet", "Confirm owner IT contact for network", "Exchange contact list" },
             startOn: start);
         // Keys are fixed strings, so re-running matches these tasks and does not add them again.
-        var submittalSend = M("submittal-send", PhasePrecon, "Build and send product data submittal", "Us", 3, new[] { kickoff });
-        var submittal = M("submittal-approved", PhasePrecon, "Submittal approved", "Engineer / architect", 0,
+        var submittalSend = GetOrAdd("submittal-send", PhasePrecon, "Build and send product data submittal", "Us", 3, new[] { kickoff });
+        var submittal = GetOrAdd("submittal-approved", PhasePrecon, "Submittal approved", "Engineer / architect", 0,
             new[] { submittalSend }, milestone: true);
-        var orderTask = M("order", PhasePrecon, "Order equipment", "Us", 1, new[] { submittal });
-        var lead = M("lead-time", PhasePrecon, "Equipment lead time", "Distributor", 15, new[] { orderTask });
-        var eq = M("on-site", PhasePrecon, "Equipment on site", "Distributor", 0, new[] { lead }, milestone: true);
+        var orderTask = GetOrAdd("order", PhasePrecon, "Order equipment", "Us", 1, new[] { submittal });
+        var lead = GetOrAdd("lead-time", PhasePrecon, "Equipment lead time", "Distributor", 15, new[] { orderTask });
+        var onSite = GetOrAdd("on-site", PhasePrecon, "Equipment on site", "Distributor", 0, new[] { lead }, milestone: true);
 
         var others = job.Doors.Where(d => job.DevicesOn(d).Any(x => x.Responsibility == Responsibility.Others))
             .Select(d => "Door " + d.Tag + ": " + string.Join(", ", job.DevicesOn(d)
@@ -127,11 +127,11 @@ public static class StarterTasks
         // The coordination task and its per-door checklist exist only when at least one device is
         // supplied by others.
         if (others.Count > 0)
-            M("hardware-coord", PhasePrecon, "Coordinate door hardware supplied by others", "Us", 2, new[] { kickoff }, others);
-        var network = M("network-info", PhasePrecon, "Network info from owner IT (IP addresses, VLAN, switch ports)", "Owner IT", 10, new[] { kickoff });
+            GetOrAdd("hardware-coord", PhasePrecon, "Coordinate door hardware supplied by others", "Us", 2, new[] { kickoff }, others);
+        var network = GetOrAdd("network-info", PhasePrecon, "Network info from owner IT (IP addresses, VLAN, switch ports)", "Owner IT", 10, new[] { kickoff });
         // The power task needs at least one closet, because its checklist has one line per closet.
         if (closets.Count > 0)
-            M("power-circuits", PhasePrecon, "Dedicated power circuit at each closet", "Electrician", 10, new[] { kickoff },
+            GetOrAdd("power-circuits", PhasePrecon, "Dedicated power circuit at each closet", "Electrician", 10, new[] { kickoff },
                 closets.Select(c => c.Label));
 
         // ── Rough-in: GC milestones for each area ──
@@ -141,27 +141,27 @@ public static class StarterTasks
             var loc = areaId == System.Guid.Empty ? null : (System.Guid?)areaId;
             // The area id is part of each key, so a new area on re-run adds only its own three
             // milestones.
-            var ready = M($"area-ready:{areaId}", PhaseRough, "Area ready for rough-in – " + name, "GC", 0, new[] { kickoff }, milestone: true, location: loc);
-            M($"ceilings:{areaId}", PhaseRough, "Ceilings close – " + name, "GC", 0, new[] { ready }, milestone: true, location: loc);
-            M($"doors-hung:{areaId}", PhaseTrim, "Doors, frames and hardware installed – " + name, "Door hardware", 0, new[] { ready }, milestone: true, location: loc);
+            var ready = GetOrAdd($"area-ready:{areaId}", PhaseRough, "Area ready for rough-in – " + name, "GC", 0, new[] { kickoff }, milestone: true, location: loc);
+            GetOrAdd($"ceilings:{areaId}", PhaseRough, "Ceilings close – " + name, "GC", 0, new[] { ready }, milestone: true, location: loc);
+            GetOrAdd($"doors-hung:{areaId}", PhaseTrim, "Doors, frames and hardware installed – " + name, "Door hardware", 0, new[] { ready }, milestone: true, location: loc);
         }
 
         // Only doors are counted, not standalone devices, with a floor of 1. For example, 45 doors
         // gives Days(45, 20) + 1 = 4 days, and no doors gives 2 days.
-        int devDays = System.Math.Max(1, job.Doors.Count);
+        int doorCount = System.Math.Max(1, job.Doors.Count);
         // Programming follows equipment arrival and the network info.
-        var program = M("program", PhaseTest, "Program " + (platform.Length > 0 ? platform : "the system"), "Us",
-            Days(devDays, 20) + 1, new[] { network, eq },
+        var program = GetOrAdd("program", PhaseTest, "Program " + (platform.Length > 0 ? platform : "the system"), "Us",
+            Days(doorCount, 20) + 1, new[] { network, onSite },
             new[] {
                 "Doors / readers entered", "Card formats", "Access levels and schedules",
                 "Alarm monitoring", "Owner cardholder import",
             });
-        var punch = M("punch", PhaseTest, "Punch list walk with GC / owner", "Us", 1, new[] { program });
-        var training = M("training", PhaseCloseout, "Owner training", "Us", 1, new[] { punch });
-        var asBuilts = M("as-builts", PhaseCloseout, "As-built drawings", "Us", 2, new[] { punch });
-        var om = M("om", PhaseCloseout, "O&M manuals and warranty letter", "Us", 2, new[] { punch });
+        var punch = GetOrAdd("punch", PhaseTest, "Punch list walk with GC / owner", "Us", 1, new[] { program });
+        var training = GetOrAdd("training", PhaseCloseout, "Owner training", "Us", 1, new[] { punch });
+        var asBuilts = GetOrAdd("as-builts", PhaseCloseout, "As-built drawings", "Us", 2, new[] { punch });
+        var om = GetOrAdd("om", PhaseCloseout, "O&M manuals and warranty letter", "Us", 2, new[] { punch });
         // Final acceptance waits for all three closeout tasks.
-        M("final", PhaseCloseout, "Final acceptance", "Owner", 0, new[] { training, asBuilts, om }, milestone: true);
+        GetOrAdd("final", PhaseCloseout, "Final acceptance", "Owner", 0, new[] { training, asBuilts, om }, milestone: true);
 
         // Tag the tasks the starter just made with the lane that owns them.
         foreach (var task in added)

@@ -128,31 +128,31 @@ public static class TechServicesWork
         // Where several steps share a key, the first one in the list stands for that key.
         var byKey = all.Where(t => t.GeneratedKey.Length > 0).GroupBy(t => t.GeneratedKey).ToDictionary(g => g.Key, g => g.First());
         var links = 0;
-        void Finish(JobTask? task, JobTask? first)
+        void DependOn(JobTask? task, JobTask? prerequisite)
         {
             // A link is skipped when either end is missing, when it is already there, or when it
             // would make the schedule wait on itself.
-            if (task is null || first is null || task.DependsOn.Contains(first.Id) || Schedule.WouldLoop(all, task, first)) return;
-            task.DependsOn = [.. task.DependsOn, first.Id];
+            if (task is null || prerequisite is null || task.DependsOn.Contains(prerequisite.Id) || Schedule.WouldLoop(all, task, prerequisite)) return;
+            task.DependsOn = [.. task.DependsOn, prerequisite.Id];
             links++;
         }
-        JobTask? Field(string k) => byKey.GetValueOrDefault(k);
+        JobTask? ByKey(string k) => byKey.GetValueOrDefault(k);
         // Only the lines made in this run get new links, so links on lines made earlier are left
         // as they stand.
-        JobTask? Mine(string k) => made.Any(t => t.GeneratedKey == k) ? Field(k) : null;
+        JobTask? Mine(string k) => made.Any(t => t.GeneratedKey == k) ? ByKey(k) : null;
         // The controllers are benched once the crew is on site; the server, the database and the cameras
         // wait on the network info; the programming waits on every closet the field powers up.
-        Finish(Mine("ts:bench"), Field("on-site"));
-        Finish(Mine("ts:server"), Field("network-info"));
-        Finish(Mine("ts:database"), Field("network-info"));
-        Finish(Mine("ts:cameras"), Field("network-info"));
+        DependOn(Mine("ts:bench"), ByKey("on-site"));
+        DependOn(Mine("ts:server"), ByKey("network-info"));
+        DependOn(Mine("ts:database"), ByKey("network-info"));
+        DependOn(Mine("ts:cameras"), ByKey("network-info"));
         var program = Mine("program");
         if (program is not null)
-            foreach (var closet in all.Where(t => t.GeneratedKey.StartsWith("field:", StringComparison.Ordinal)
+            foreach (var powerUp in all.Where(t => t.GeneratedKey.StartsWith("field:", StringComparison.Ordinal)
                 && t.Title.StartsWith("Power up and bring online", StringComparison.Ordinal)))
-                Finish(program, closet);
+                DependOn(program, powerUp);
         // The punch list is tied to testing only when testing was made in this run.
-        Finish(Field("punch"), Mine("ts:test"));
+        DependOn(ByKey("punch"), Mine("ts:test"));
         return links;
     }
 

@@ -41,7 +41,7 @@ public sealed record SubmittalLine(
 public static class SubmittalPlanner
 {
     /// <summary>Group label for a line with no real manufacturer — a part consumer likely bought with only
-    /// NAMES (or one the scraper couldn't parse), so the grouping / manufacturer-order path never blanks (§6.64c).</summary>
+    /// NAMES (or one the scraper couldn't parse), so the grouping / manufacturer-order path never blanks.</summary>
     public const string NoManufacturer = "Manufacturer not set";
 
     /// <summary>Group label for a categorized order with no real category — a part consumer's
@@ -124,7 +124,7 @@ public static class SubmittalPlanner
     /// <summary>Group lines by the package's chosen order — one subtotal banner per group, with a stable
     /// order through the fallbacks so designs without manufacturer/category data keep today's layout:
     /// <see cref="SubmittalOrder.Manufacturer"/> / <see cref="SubmittalOrder.DeviceType"/> order groups and
-    /// lines within them; unknown groups trail named ones (§6.63).</summary>
+    /// lines within them; unknown groups trail named ones.</summary>
     public static List<(string Key, List<SubmittalLine> Rows)> Group(IEnumerable<SubmittalLine> lines,
         SubmittalOrder order)
     {

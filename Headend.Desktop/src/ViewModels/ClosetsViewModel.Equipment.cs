@@ -86,7 +86,7 @@ public sealed partial class ClosetsViewModel
     {
         if (type == null || SelectedCloset?.Id is not Guid closetId) return;
         string prefix = AutoDesigner.TagPrefix(type.Key);
-        var dev = Design.AddEquipment(type.Key, location: closetId,
+        var dev = Design.AddEquipment(type.Key, closetId: closetId,
             tag: AutoDesigner.NextTag(Design, closetId, prefix));
 
         // If a rack is selected, put the new device in it.

@@ -24,9 +24,9 @@ public static class BatteryCalcSheet
             var s = ctx.NewSheet("battery:" + closet.Id, closet.Label + " Battery Calculations", SheetKind.BatteryCalc);
             s.SourceIds.Add(closet.Id);
             foreach (var d in ctx.Job.Equipment(closet.Id)) s.SourceIds.Add(d.Id);
-            var (x0, top, _, h) = s.Content;
+            var (x0, bottom, _, h) = s.Content;
             var x = x0 + 0.4;
-            var y = top + h - 0.2;
+            var y = bottom + h - 0.2;
 
             s.Text(x, y - 0.3, "BATTERY CAPACITY CALCULATION — " + closet.Label.ToUpperInvariant(), 0.20,
                    "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, true);
@@ -43,7 +43,7 @@ public static class BatteryCalcSheet
                 l.StandbyMaEach is { } ma ? $"{ma / 1000:0.000}" : "—",
                 l.StandbyMaEach is { } _ ? $"{l.StandbyAmps:0.000}" : "not entered",
             }).ToList();
-            (_, y) = SheetTable.Draw(s, x, y - 0.6, cols, rows, 0, top + 2.6, 0.11);
+            (_, y) = SheetTable.Draw(s, x, y - 0.6, cols, rows, 0, bottom + 2.6, 0.11);
             var tw = cols.Sum(c => c.Width);
 
             // The load rows — connected load, alarm load, standby duration, spare factor and capacities.

@@ -17,8 +17,8 @@ public static class CoverSheet
         // The number is set before the index rows are built, so the cover lists itself first.
         sheet.Number = number;
         sheet.SourceIds.Add(job.Id);
-        var (x, top, w, h) = sheet.Content;
-        var y = top + h;
+        var (x, bottom, w, h) = sheet.Content;
+        var y = bottom + h;
 
         sheet.Text(x + 0.3, y - 0.6, job.Name.ToUpperInvariant(), 0.30, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, true);
         sheet.Text(x + 0.3, y - 0.95, $"JOB {job.JobNumber}   ·   {job.Customer}", 0.15, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, false);
@@ -39,11 +39,11 @@ public static class CoverSheet
         SheetTable.Draw(sheet, x + 0.3, y - 2.2, new[]
         {
             new SheetTable.Column("SHEET", 1.2), new SheetTable.Column("TITLE", 5.2),
-        }, rows, 0, top, 0.11, "SHEET INDEX");
+        }, rows, 0, bottom, 0.11, "SHEET INDEX");
 
         // The legend sits in a 3.0 wide strip at the right edge of the content area, beside the
         // index.
-        AccessRiserSheet.WireLegend(ctx, sheet, x + w - 3.0, top, 3.0);
+        AccessRiserSheet.WireLegend(ctx, sheet, x + w - 3.0, bottom, 3.0);
 
         return sheet;
     }

@@ -84,25 +84,25 @@ public static class PanelLayoutSheet
             // of the 0.18 gap between rows. The range check keeps it between two drawn rows.
             double ly = At(after - 1).Item2 - 0.09;
             s.Shapes.Add(new LineShape(ex + 0.1, ly, ex + ew - 0.1, ly, "E-SEC-EQPM", 0.015) { Dash = [0.15, 0.08] });
-            string blt = "BELOW: ON BACKPLATE (" + use.BackplatePart.ToUpperInvariant() + ")";
-            double tw = Sheet.TextWidth(blt, 0.07) + 0.1;
+            string backplateLabel = "BELOW: ON BACKPLATE (" + use.BackplatePart.ToUpperInvariant() + ")";
+            double tw = Sheet.TextWidth(backplateLabel, 0.07) + 0.1;
             // A white pad under it, so the dashed line doesn't show through
             // the words.
             s.Shapes.Add(new RectShape(ex + ew - 0.2 - tw, ly - 0.06, tw, 0.12, "E-SEC-EQPM", 0, true) { Color = "#FFFFFF", FillColor = "#FFFFFF" });
-            s.Text(ex + ew - 0.25, ly, blt, 0.07, "E-SEC-TEXT", HAlign.Right, VAlign.Middle);
+            s.Text(ex + ew - 0.25, ly, backplateLabel, 0.07, "E-SEC-TEXT", HAlign.Right, VAlign.Middle);
         }
 
         int b = 0;
         foreach (EnclosureSpot sp in use.Spots)
         {
             (double px, double py) = At(b);
-            (double ex2, double ey2) = At(b + sp.Spaces - 1);
+            (double endX, double endY) = At(b + sp.Spaces - 1);
             double rx, ry, rw, rh;
             // A module that starts and ends in the same row spans both columns. One that starts in
             // the right column and wraps to the next row is drawn in its first box only.
-            if (Math.Abs(py - ey2) < 1e-6)
+            if (Math.Abs(py - endY) < 1e-6)
             {
-                rx = px; ry = py; rw = ex2 + bw - px; rh = bh;
+                rx = px; ry = py; rw = endX + bw - px; rh = bh;
             }
             else
             {

@@ -31,7 +31,7 @@ public static class PlanSheet
 
     private static void Draw(SheetContext ctx, Sheet s, Plan plan)
     {
-        var (b, cy, cw, ch) = s.Content;
+        var (cx, cy, cw, ch) = s.Content;
         var pins = ctx.Job.Placements.Where(p => p.PlanId == plan.Id).ToList();
         double wFt, hFt;
         var pts = new List<Pt>();
@@ -50,7 +50,7 @@ public static class PlanSheet
         }
         if (pts.Count == 0)
         {
-            s.Text(b + cw / 2, cy + ch / 2, "(empty plan)", 0.2, "E-SEC-TEXT", HAlign.Center, VAlign.Bottom);
+            s.Text(cx + cw / 2, cy + ch / 2, "(empty plan)", 0.2, "E-SEC-TEXT", HAlign.Center, VAlign.Bottom);
             return;
         }
         double minX = pts.Min(p => p.X), maxX = pts.Max(p => p.X), minY = pts.Min(p => p.Y), maxY = pts.Max(p => p.Y);
@@ -96,7 +96,7 @@ public static class PlanSheet
         double inchPerFoot = 12 / ratio;
         // These offsets centre the extents in the work area and shift minX and minY to the edge of
         // that centred box.
-        double ox = b + (cw - wFt * inchPerFoot) / 2 - minX * inchPerFoot;
+        double ox = cx + (cw - wFt * inchPerFoot) / 2 - minX * inchPerFoot;
         double oy = cy + (ch - hFt * inchPerFoot) / 2 - minY * inchPerFoot;
 
         (double X, double Y) P(Pt p) => (ox + p.X * inchPerFoot, oy + p.Y * inchPerFoot);
@@ -122,7 +122,7 @@ public static class PlanSheet
 
         DrawPins(ctx, s, plan, pins, hidden, P);
 
-        s.Text(b, cy - 0.15, "SCALE: " + s.ScaleText, 0.09, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, bold: true);
+        s.Text(cx, cy - 0.15, "SCALE: " + s.ScaleText, 0.09, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom, bold: true);
     }
 
     public static IEnumerable<Sheet> BuildDetails(SheetContext ctx)

@@ -16,13 +16,13 @@ public static class VideoRiserSheet
         {
             // Only cameras, intercom stations and network devices appear; a closet with none gets
             // no sheet.
-            var cams = job.StandaloneDevices.Where(d => d.ClosetId == closet.Id
+            var devices = job.StandaloneDevices.Where(d => d.ClosetId == closet.Id
                 && d.TypeKey is "camera" or "intercom-station" or "network")
                 .OrderBy(d => d.SortOrder).ToList();
-            if (cams.Count == 0) continue;
+            if (devices.Count == 0) continue;
 
             var page = 0;
-            for (var i = 0; i < cams.Count;)
+            for (var i = 0; i < devices.Count;)
             {
                 var title = closet.Label + " CCTV Riser" + (++page > 1 ? $" ({page})" : "");
                 var s = ctx.NewSheet($"riser-cctv:{closet.Id}:{page}", title, SheetKind.VideoRiser);
@@ -45,7 +45,7 @@ public static class VideoRiserSheet
                 var cameraLeft = switchX + 3.2;
                 var colRoom = (left + width) - cameraLeft;
                 // At least one column is used even when the room is narrower than a box.
-                var perColumn = Math.Max(1, (int)(colRoom / (BoxW + 0.25)));
+                var perColumn = Math.Max(1, (int)(colRoom / colW));
                 // Rows per column come from the height below the 2 in header band; each row takes
                 // 1.2 in (1.05 box + 0.15 gap).
                 var maxPerColumn = Math.Max(1, (int)((height - 2.0) / (BoxH + 0.15)));
@@ -57,7 +57,7 @@ public static class VideoRiserSheet
                 s.Text(switchX + 2.8, top - 1.30, ctx.CableLabel(cable), 0.08, "E-SEC-TEXT", HAlign.Left, VAlign.Bottom);
 
                 var placed = 0;
-                for (var c = 0; c < perColumn && i < cams.Count; c++)
+                for (var c = 0; c < perColumn && i < devices.Count; c++)
                 {
                     var cx = cameraLeft + c * colW;
                     var trunkX = cx - 0.12;
@@ -65,9 +65,9 @@ public static class VideoRiserSheet
                     // overlap.
                     s.Line(switchX + 2.75, trunkY - c * 0.04, trunkX, trunkY - c * 0.04, "E-SEC-WIRE", 0.01);
                     var colY = trunkY;
-                    for (var r = 0; r < maxPerColumn && i < cams.Count; r++)
+                    for (var r = 0; r < maxPerColumn && i < devices.Count; r++)
                     {
-                        var d = cams[i];
+                        var d = devices[i];
                         var cy = top - 0.4 - r * (BoxH + 0.15);
 
                         s.Rect(cx, cy - BoxH, BoxW, BoxH, "E-SEC-DEVC", 0.012);
