@@ -109,12 +109,12 @@ public sealed partial class ClosetsViewModel
     [RelayCommand]
     private async Task RemoveEquipmentAsync()
     {
-        if (SelectedEquipment == null || _ws.Dialogs == null) return;
+        if (SelectedEquipment is not { } row || _ws.Dialogs == null) return;
         int connected = Design.AssignmentsOn(SelectedEquipment.Device).Count();
         string message = $"Remove {SelectedEquipment.Tag}?" +
                          (connected > 0 ? $" Its {connected} connections will be cleared." : "");
         if (!await _ws.Dialogs.ConfirmAsync("Remove equipment", message, "Remove", true)) return;
-        Design.RemoveDevice(SelectedEquipment.Device);
+        Design.RemoveDevice(row.Device);
         // Cleared before the reload so that LoadCloset does not try to keep the removed device
         // selected.
         SelectedEquipment = null;

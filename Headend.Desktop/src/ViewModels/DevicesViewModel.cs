@@ -126,12 +126,12 @@ public sealed partial class DevicesViewModel : ObservableObject
     private async Task RemoveAsync()
     {
         // Without a dialog host there is no way to confirm, so nothing is removed.
-        if (Selected is null || _ws.Dialogs is null) return;
-        if (!await _ws.Dialogs.ConfirmAsync("Remove device", $"Remove {Selected.TypeLabel} {Selected.Editor.Tag}?", "Remove", danger: true)) return;
+        if (Selected is not { } row || _ws.Dialogs is null) return;
+        if (!await _ws.Dialogs.ConfirmAsync("Remove device", $"Remove {row.TypeLabel} {row.Editor.Tag}?", "Remove", danger: true)) return;
         // Remove from the design before dropping the row, so the count shown matches the saved
         // data.
-        _ws.Design.RemoveDevice(Selected.Device);
-        Rows.Remove(Selected);
+        _ws.Design.RemoveDevice(row.Device);
+        Rows.Remove(row);
         Selected = null;
         OnPropertyChanged(nameof(IsEmpty));
         OnPropertyChanged(nameof(CountText));

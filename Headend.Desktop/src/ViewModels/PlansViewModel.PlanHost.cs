@@ -105,10 +105,10 @@ public sealed partial class PlansViewModel : ObservableObject, IPlanHost
     [RelayCommand]
     private async Task RemovePlanAsync()
     {
-        if (SelectedPlan == null || _ws.Dialogs == null) return;
-        if (!await _ws.Dialogs.ConfirmAsync("Remove plan", $"Remove \"{SelectedPlan.Name}\"? Its drawn shapes are removed and its doors/devices become unplaced (they stay in the job).", "Remove", true)) return;
-        _ws.Design.RemovePlan(SelectedPlan);
-        Plans.Remove(SelectedPlan);
+        if (SelectedPlan is not { } plan || _ws.Dialogs == null) return;
+        if (!await _ws.Dialogs.ConfirmAsync("Remove plan", $"Remove \"{plan.Name}\"? Its drawn shapes are removed and its doors/devices become unplaced (they stay in the job).", "Remove", true)) return;
+        _ws.Design.RemovePlan(plan);
+        Plans.Remove(plan);
         // After removal the first remaining plan is selected, or null when none are left.
         SelectedPlan = Plans.FirstOrDefault();
         TouchAll(); OnPropertyChanged(nameof(IsEmpty)); RefreshChoices();

@@ -22,7 +22,9 @@ public sealed class ScriptedDialogs : IDialogs
     public Task<string?> SaveFileAsync(string title, string suggestedName, string filterName, string extension) => Task.FromResult(File);
     public Task<string?> PickFolderAsync(string title) => Task.FromResult(File);
     public Task<bool> ConfirmPartSyncAsync(PartSyncPlan plan, string fileName) => Task.FromResult(Confirm);
-    public Task<bool> ConfirmAsync(string title, string message, string okText = "OK", bool danger = false) => Task.FromResult(Confirm);
+    /// <summary>What happens elsewhere while a confirm dialog is open, such as another person's change arriving.</summary>
+    public Action? WhileAsking { get; set; }
+    public Task<bool> ConfirmAsync(string title, string message, string okText = "OK", bool danger = false) { WhileAsking?.Invoke(); return Task.FromResult(Confirm); }
     public Task<string?> AskTextAsync(string title, string prompt, string initial = "") => Task.FromResult(Text);
     public Task ShowMessageAsync(string title, string message) { Messages.Add(title); return Task.CompletedTask; }
     public Task<int?> ChooseAsync(string title, string prompt, IReadOnlyList<string> options) => Task.FromResult<int?>(0);
@@ -348,6 +350,40 @@ public sealed class ViewModelJobTests : IAsyncLifetime
         await _main.Jobs.OpenCommand.ExecuteAsync(_main.Jobs.Rows.Single());
         Assert.Equal(3, _main.OpenJob!.Design.Devices.Count);
         Assert.Single(_main.OpenJob.Design.Doors);
+    }
+
+    [Fact]
+    public async Task RemovingWhatAnotherPersonRemovedWhileAskingLeavesTheRestAlone()
+    {
+        var ws = await NewJobAsync();
+        var update = (string type) => new Headend.Data.JobUpdate(new HashSet<Guid>(), new HashSet<string> { type }, [], [], false);
+        ws.Devices.AddDeviceCommand.Execute(ComponentTypes.Camera);
+        ws.Devices.AddDeviceCommand.Execute(ComponentTypes.Camera);
+        var device = ws.Devices.Selected!.Device;
+        _dialogs.WhileAsking = () => { ws.Design.RemoveDevice(device); ws.Devices.ApplyUpdate(update("device")); };
+        await ws.Devices.RemoveCommand.ExecuteAsync(null);
+        Assert.Equal("C-1", Assert.Single(ws.Devices.Rows).Device.Tag);
+
+        _dialogs.Text = "Level 1";
+        _dialogs.File = null;
+        await ws.Plans.AddPlanCommand.ExecuteAsync(null);
+        _dialogs.Text = "Level 2";
+        await ws.Plans.AddPlanCommand.ExecuteAsync(null);
+        var plan = ws.Plans.SelectedPlan!;
+        _dialogs.WhileAsking = () => { ws.Design.RemovePlan(plan); ws.Plans.ApplyUpdate(update("plan")); };
+        await ws.Plans.RemovePlanCommand.ExecuteAsync(null);
+        Assert.Equal("Level 1", Assert.Single(ws.Design.Plans).Name);
+
+        ws.Locations.AddBuildingCommand.Execute(null);
+        ws.Locations.AddClosetCommand.Execute(null);
+        ws.SelectedTab = JobWorkspaceViewModel.TabClosets;
+        ws.Closets.AddEquipmentCommand.Execute(ComponentTypes.PowerSupply);
+        ws.Closets.AddEquipmentCommand.Execute(ComponentTypes.Controller);
+        var board = ws.Closets.SelectedEquipment!.Device;
+        // On the Closets tab an update reloads the closet, which picks another board.
+        _dialogs.WhileAsking = () => { ws.Design.RemoveDevice(board); ws.Closets.LoadCloset(); };
+        await ws.Closets.RemoveEquipmentCommand.ExecuteAsync(null);
+        Assert.Equal(ComponentTypes.PowerSupply.Key, Assert.Single(ws.Design.Equipment(ws.Closets.SelectedCloset!.Id)).TypeKey);
     }
 
     [Fact]
